@@ -1,0 +1,34 @@
+using Microsoft.Win32;
+using System;
+
+namespace AutoUpdateExe
+{
+    public class RegistryHelpers
+    {
+        public static RegistryKey GetRegistryKey()
+        {
+            return GetRegistryKey(null);
+        }
+
+        public static RegistryKey GetRegistryKey(string keyPath)
+        {
+            RegistryKey baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+            return string.IsNullOrEmpty(keyPath) ? baseRegistryKey : baseRegistryKey.OpenSubKey(keyPath);
+        }
+
+        public static object GetRegistryValue(string keyPath, string keyName)
+        {
+            object result = null;
+            try
+            {
+                RegistryKey registryKey = RegistryHelpers.GetRegistryKey(keyPath);
+                if (registryKey != null) result = registryKey.GetValue(keyName);
+            }
+            catch (Exception)
+            {
+                result = null;
+            }
+            return result;
+        }
+    }
+}

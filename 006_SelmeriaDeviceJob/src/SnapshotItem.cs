@@ -1,0 +1,7 @@
+namespace Selmeria.Device.Job
+{
+    public class SnapshotItem
+    {
+        public string mode { get; set; }
+    }
+}

@@ -1,0 +1,48 @@
+using Microsoft.AspNetCore.Mvc;
+using Selmeria.Device.ComputerInterface;
+using Selmeria.Device.Job;
+using Selmeria.Device.Swift;
+using Selmeria.Device.TPEInformation;
+using Selmeria.Utility;
+
+namespace Swift.Controllers
+{
+    [Route("api/v1/utility/[controller]")]
+    [ApiController]
+    public class resetController : ControllerBase
+    {
+        [HttpPost]
+        public ObjectResult PostResetAsync(SystemResetOfJobs systemResetOfJobs)
+        {
+            try
+            {               
+                List<string> checkedDeviceIpList = systemResetOfJobs.deviceIpList!;
+                DeviceApi.ResetDeviceIpList(checkedDeviceIpList);
+                systemResetOfJobs.deviceIpList = checkedDeviceIpList;
+
+                AbstractJobs parametersOfJobs = systemResetOfJobs;
+
+                Setting.SetLogPath();
+
+                string folderName = Setting._TaskFolder;
+                Directory.CreateDirectory(folderName);
+
+                SwiftGlobalValues.setJobUCO._jobStatusCallBack = WebSocketHandler.wsJobStatus;
+                SwiftGlobalValues.setJobUCO.SetJob(parametersOfJobs);
+
+                return StatusCode(200, "");
+            }
+            catch (Exception ex)
+            {
+                ErrorData paraData = new ErrorData();
+                paraData.error = new Error();
+                paraData.error.message = "System Reset: Unknown Error";
+                paraData.error.exception = ex.ToString();
+                paraData.error.code = 400;
+                return StatusCode(400, paraData);
+            }
+
+        }
+    }
+
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+using Selmeria.Device.Job;
+using Selmeria.Utility;
+namespace Selmeria.Device.Ethernet
+{
+    public interface ISettingEthernetBehavior
+    {
+        void PrepareTask(List<int> deviceIndexList, JobStatus jobStatus);
+        void GetPayloadItem(object payload);
+        int ExecuteConfigTask(JobStatus jobStatus, int deviceIndex, DeviceInfo deviceInfo);
+    }
+}

@@ -1,0 +1,9 @@
+using Selmeria.Utility;
+
+namespace Selmeria.Device.Scanning
+{
+    public interface IScanDeviceBehavior
+    {
+        TpeAndPlatformList ScanTpeAndPlatformDevice();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Selmeria.Utility;
+
+public class DLM2OfJobs : RegistrationOfJobs
+{
+    public string projectName { get; set; } = null!;
+}

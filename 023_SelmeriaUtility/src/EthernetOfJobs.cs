@@ -1,0 +1,6 @@
+namespace Selmeria.Utility;
+
+public class EthernetOfJobs : AbstractJobs
+{
+    public Ethernet ethernet { get; set; } = null!;
+}

@@ -1,0 +1,7 @@
+namespace Selmeria.Utility;
+
+public class JobCsvData
+{
+    public string filePath { get; set; }
+    public string planId { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace Selmeria.Utility
+{
+    public enum LogLevel
+    {
+        INFO = 0,
+        WARN,
+        ERROR
+    }
+}

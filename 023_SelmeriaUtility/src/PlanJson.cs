@@ -1,0 +1,8 @@
+namespace Selmeria.Utility
+{
+    public class PlanJson
+    {
+        public IList<Job> jobList { get; set; }
+
+    }
+}

@@ -1,0 +1,6 @@
+namespace Selmeria.Utility;
+
+public class RegistrationOfJobs : AbstractJobs
+{
+    
+}

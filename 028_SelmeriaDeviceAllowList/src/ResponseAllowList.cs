@@ -1,0 +1,7 @@
+namespace Selmeria.Device.AllowList
+{
+    public class ResponseAllowList
+    {
+        public ResponseAllowListData data { get; set; }
+    }
+}
