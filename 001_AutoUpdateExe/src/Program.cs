@@ -180,7 +180,7 @@ namespace AutoUpdateExe
                 recordConfig = JsonConvert.DeserializeObject<RecordConfig>(jsonUserDataContent);
                 EligibleDeviceRoot eligibleDeviceRoot = new EligibleDeviceRoot();
 
-                string jsonOriginalPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "AIGQuickOn.json"));
+                string jsonOriginalPath = Path.GetFullPath(Path.Combine(Setting.BaseDirectoryPath, "AIGQuickON.json"));
                 Console.WriteLine(jsonOriginalPath);
                 var jsonOriginalData= File.ReadAllText(jsonOriginalPath);
                 eligibleDeviceRoot = JsonConvert.DeserializeObject<EligibleDeviceRoot>(jsonOriginalData);

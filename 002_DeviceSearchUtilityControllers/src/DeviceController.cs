@@ -6,11 +6,11 @@ using Selmeria.Device.TPEInformation;
 using Selmeria.Device.Configuration;
 using Selmeria.Device.Scanning;
 using Selmeria.Device.Control;
-using Selmeria.Device.COMMapping;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using Newtonsoft.Json;
+using Selmeria.Utility;
 
 namespace DeviceSearchUtility.Controllers
 {

@@ -1,10 +1,9 @@
 using System.Net.WebSockets;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.SwaggerGen;
-using Selmeria.Device.COMMapping;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Device.Control;
-using DeviceSearchUtility.ApiSchema;
+using ResultSchema = Selmeria.Device.TPEInformation.IDDResultSchema;
 
 namespace DeviceSearchUtility.Controllers
 {

@@ -3,6 +3,8 @@ using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
 using Newtonsoft.Json;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Protocol
 {

@@ -2,6 +2,9 @@ using Selmeria.Device.Job;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
 using System.ComponentModel;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.Protocol
 {

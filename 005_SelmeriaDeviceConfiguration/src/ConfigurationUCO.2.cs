@@ -1,5 +1,5 @@
 using Selmeria.Utility;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 using Selmeria.Device.Control;
 using System;
 using System.Collections.Generic;

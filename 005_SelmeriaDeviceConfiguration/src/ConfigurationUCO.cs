@@ -12,7 +12,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using Selmeria.Device.Control;
 using Selmeria.Device.Scanning;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 using Selmeria.Utility;
 using Selmeria.Device.Certificate;
 using System.Diagnostics;

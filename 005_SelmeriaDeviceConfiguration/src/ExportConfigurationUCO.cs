@@ -6,7 +6,7 @@
  * or -1 when the request could not be built.
  */
 using Selmeria.Utility;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 using System.Linq;
 using System.Net;
 using System.Diagnostics;

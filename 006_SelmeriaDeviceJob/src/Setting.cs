@@ -26,7 +26,7 @@ namespace Selmeria.Device.Job
 
         public ExportCSV(string folderPath, string time)
         {
-            FileController.CreateDirectory(folderPath);
+            new FileController().CreateDirectory(folderPath);
             CsvPath = Path.GetFullPath(Path.Combine(folderPath, $"{time}.csv"));
 
             if (File.Exists(CsvPath))

@@ -2,6 +2,8 @@ using Selmeria.Utility;
 using Selmeria.Device.TPEInformation;
 using static System.Net.Mime.MediaTypeNames;
 using Microsoft.AspNetCore.Http;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using DeviceTask = Selmeria.Utility.DeviceTask;
 
 namespace Selmeria.Device.Job
 {
@@ -288,7 +290,7 @@ namespace Selmeria.Device.Job
 
                     t = null;
                 }
-                FileController.DeleteDirectory(folderName, true);
+                new FileController().DeleteDirectory(folderName, true);
                 Setting._logger.LogEvent("DeleteDownLoadFolder Finish");
                 GC.Collect();
                 GC.WaitForPendingFinalizers();

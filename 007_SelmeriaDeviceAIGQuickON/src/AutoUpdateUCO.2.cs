@@ -6,7 +6,7 @@ using System.Diagnostics;
 using RestSharp;
 using System.Net;
 using System.Net.Http;
-using Selmeria.Utility.Repo;
+using static Selmeria.Utility.Repo;
 using System.Globalization;
 using Ionic.Zip;
 using Newtonsoft.Json;

@@ -14,6 +14,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Arg = System.String;
+using UpdateInfo = Selmeria.Utility.Repo.RepoInfo;
 
 namespace Selmeria.Device.AIGQuickON
 {

@@ -1,5 +1,5 @@
 using Selmeria.Utility;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 using RestSharp;
 using System;
 using System.Collections;
@@ -618,7 +618,7 @@ namespace Selmeria.Device.AIGQuickON
 
                         if (item.Key.Equals("softwareUpgrade"))
                         {
-                            SoftwareUpgrade softwareUpgrade = new SoftwareUpgrade();
+                            Selmeria.Utility.SoftwareUpgrade softwareUpgrade = new Selmeria.Utility.SoftwareUpgrade();
                             softwareUpgrade.enable = bool.Parse(stepsResults["enable"].ToString());
                             softwareUpgrade.isLocal = bool.Parse(stepsResults["isLocal"].ToString());
 
@@ -695,7 +695,7 @@ namespace Selmeria.Device.AIGQuickON
                         }
                         else if (item.Key.Equals("configuration"))
                         {
-                            Configuration configuration = new Configuration();
+                            Selmeria.Utility.Configuration configuration = new Selmeria.Utility.Configuration();
                             configuration.enable = bool.Parse(stepsResults["enable"].ToString());
                             configuration.password = stepsResults["password"].ToString();
                             configuration.configurationFileName = stepsResults["configurationFileName"].ToString();
@@ -717,7 +717,7 @@ namespace Selmeria.Device.AIGQuickON
                         }
                         else if (item.Key.Equals("linuxCommand"))
                         {
-                            LinuxCommand linuxCommand = new LinuxCommand();
+                            Selmeria.Utility.LinuxCommand linuxCommand = new Selmeria.Utility.LinuxCommand();
                             linuxCommand.enable = bool.Parse(stepsResults["enable"].ToString());
                             if (stepsResults["timeout"].ToString() != string.Empty)
                                 linuxCommand.timeout = int.Parse(stepsResults["timeout"].ToString());
@@ -764,7 +764,7 @@ namespace Selmeria.Device.AIGQuickON
                         }
                         else if (item.Key.Equals("security"))
                         {
-                            Security security = new Security();
+                            Selmeria.Utility.Security security = new Selmeria.Utility.Security();
                             security.disableProvisionService = bool.Parse(stepsResults["disableProvisionService"].ToString());
                             security.newPassword = stepsResults["newPassword"].ToString();
                             smartPlan.security = security;
@@ -982,7 +982,7 @@ namespace Selmeria.Device.AIGQuickON
                         deviceIpList.Add(GlobalSettings._tpeAndPlatformList.data.tpeDevices[i].ipv6Address);
                     }
 
-                    ReviewDeviceData reviewDeviceData = CheckEligibleDeviceUCO.CheckDeviceFirmware(planId, deviceIpList , GlobalSettings._tpeAndPlatformList.data.tpeDevices);
+                    ReviewDeviceData reviewDeviceData = new Selmeria.Device.GeneralInformation.CheckEligibleDeviceUCO().CheckDeviceFirmware(planId, deviceIpList , GlobalSettings._tpeAndPlatformList.data.tpeDevices);
 
                     GlobalSettings._logger.LogEvent("IneligibleDevices " + reviewDeviceData.data.ineligibleDevices.Count.ToString());
 

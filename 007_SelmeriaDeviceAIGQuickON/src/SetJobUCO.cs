@@ -13,10 +13,10 @@ using Selmeria.Device.Ethernet;
 using Selmeria.Device.LinuxCommand;
 using Selmeria.Device.Scanning;
 using Selmeria.Utility;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 using Selmeria.Device.Registration;
 using Selmeria.Device.SoftwareUpgrade;
-using Selmeria.Utility.SoftwareUpgradeCheck;
+using static Selmeria.Utility.SoftwareUpgradeCheck;
 using Selmeria.Device.Certificate;
 
 namespace Selmeria.Device.AIGQuickON
@@ -297,7 +297,7 @@ namespace Selmeria.Device.AIGQuickON
                     System.Diagnostics.Debug.WriteLine("EthernetOfJobs");
                     GlobalSettings._logger.LogEvent("EthernetOfJobs");
                     GlobalSettings._jobStatus.provisioningAction = "setNetwork";
-                    var ethernetOfJobs = new EthernetUCO(GlobalSettings._jobStatus, abstractJobs);
+                    var ethernetOfJobs = new EthernetUCO(Selmeria.Device.Job.Setting._jobStatus, new Selmeria.Device.Job.EthernetAIGOfJobs { deviceIpList = abstractJobs.deviceIpList, ethernet = Newtonsoft.Json.JsonConvert.DeserializeObject<Selmeria.Device.Job.Ethernet>(Newtonsoft.Json.JsonConvert.SerializeObject(((EthernetOfJobs)abstractJobs).ethernet)) });
                     ethernetOfJobs.ExecuteEthernetTask();
                     break;
                 case "LinuxCommandOfJobs":

@@ -2,11 +2,9 @@ using Selmeria.Utility;
 using Selmeria.Device.Scanning;
 using System.IO;
 using RestSharp;
-using Selmeria.AbnormalManagment;
 using Selmeria.Device.LinuxCommand;
-using Selmeria.Utility.ExecuteCommand;
-using Selmeria.Utility.DTOs;
 using Newtonsoft.Json;
+using Setting = Selmeria.Utility.Setting;
 
 namespace Selmeria.Device.AIGQuickON
 {

@@ -6,6 +6,10 @@
 using Selmeria.Device.SystemUpgrade;
         using Selmeria.Device.TPEInformation;
         using Selmeria.Utility;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
         namespace Swift.Controllers
         {
             [Route("api/v1/utility/software-upgrade")]
@@ -24,8 +28,8 @@ using Selmeria.Device.SystemUpgrade;
                         SystemImageUCO systemImageUCO = new SystemImageUCO();
                         systemImageUCO.modelname = modelname;
                         ISettingSystemUpgradeBehavior settingBehavior = systemImageUCO;
-                        settingBehavior.PrepareTask(null);
-                        settingBehavior.ExecuteConfigTask();
+                        settingBehavior.PrepareTask(null, null);
+                        settingBehavior.ExecuteConfigTask(null, 0, null);
 
                         return StatusCode(200,systemImageUCO.systemImageRoot);
                     }

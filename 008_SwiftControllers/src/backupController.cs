@@ -21,6 +21,9 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Selmeria.Utility;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 
 namespace Swift.Controllers;
@@ -261,7 +264,7 @@ public class backupController : ControllerBase
             System.IO.Directory.CreateDirectory(folderName);
             // The archive is written into the task folder and awaited before `SetJob`, so the job
             // is only queued once the file is fully on disk.
-            await FileController.DownloadFile(backupFromFileOfJobs.backupFile, folderName);
+            await new FileController().DownloadFile(backupFromFileOfJobs.backupFile, folderName);
             SwiftGlobalValues.setJobUCO._jobStatusCallBack = WebSocketHandler.wsJobStatus;
             SwiftGlobalValues.setJobUCO.SetJob(parametersOfJobs);
             return StatusCode(200, "");

@@ -6,12 +6,15 @@ using Selmeria.Device.Job;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Selmeria.Device.Scanning;
-using Selmeria.Device.Scanning.Task;
 using Selmeria.Device.Swift;
 using Selmeria.Utility;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using Selmeria.Device.TPEInformation;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 
     namespace Swift.Controllers   {

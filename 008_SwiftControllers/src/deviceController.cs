@@ -14,6 +14,8 @@ using Selmeria.Device.Swift;
 using System.Threading;
 using Selmeria.Device.Hostname;
 using Selmeria.Device.Backup;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using ErrorData = Selmeria.Device.Job.ErrorData;
 
 namespace Swift.Controllers
 {
@@ -64,8 +66,8 @@ namespace Swift.Controllers
                 }
 
                 Setting._logger.LogEvent(Setting._scaning.ToString() + " PostBroadcastSearch ");
-                Selmeria.Device.GeneralInformation.Setting.utility_type = UtilityType.swift;
-                GeneralUCO.GetGeneral(Setting._GeneralEligibleDeviceList, UtilityType.swift);
+                Selmeria.Device.GeneralInformation.Setting.utility_type = UtilityType.Swift;
+                GeneralUCO.GetGeneral(Setting._GeneralEligibleDeviceList, UtilityType.Swift.ToString());
                 Setting.SetLogPath();
                 DisConnectUCO disConnectUCO = new DisConnectUCO();
                 disConnectUCO.DisConnectSSHTunnel();
@@ -144,7 +146,7 @@ namespace Swift.Controllers
         {
             try
             {
-                Selmeria.Device.GeneralInformation.Setting.utility_type = UtilityType.swift;
+                Selmeria.Device.GeneralInformation.Setting.utility_type = UtilityType.Swift;
                 parameterForPlatformAndDeviceScanning.platformAccount.name = parameterForPlatformAndDeviceScanning.platformAccount.userName;
                 parameterForPlatformAndDeviceScanning.tpeDeviceAccount = new PlatformAccount()
                 {
@@ -519,7 +521,7 @@ namespace Swift.Controllers
             try
             {
                 Setting._scanLock_LoadIPList = LoadDeviceIPList.deviceIpList;
-                Selmeria.Device.GeneralInformation.Setting.utility_type = UtilityType.swift;
+                Selmeria.Device.GeneralInformation.Setting.utility_type = UtilityType.Swift;
                 Setting.SetLogPath();
                 while (Setting._scaning)
                 {

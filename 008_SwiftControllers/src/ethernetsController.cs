@@ -10,6 +10,10 @@ using Selmeria.Utility;
 using Newtonsoft.Json;
 
 using static Selmeria.Device.Swift.SwiftGlobalValues;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 namespace Swift.Controllers;
 
 

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Selmeria.Device.GeneralInformation;
 using Selmeria.Device.Job;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Swift.Controllers;
 
@@ -21,7 +22,7 @@ public class generalController  : ControllerBase
 
 
         
-            var general = GeneralUCO.GetGeneral(Setting._GeneralEligibleDeviceList, UtilityType.Swift);
+            var general = Selmeria.Utility.GeneralUCO.GetGeneral(Setting._GeneralEligibleDeviceList, UtilityType.Swift.ToString());
             return StatusCode(200, general);
 
         }

@@ -6,6 +6,9 @@ using Selmeria.Device.Swift;
 using Selmeria.Utility;
 using Swift;
 using System.Net.Http.Headers;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Swift.Controllers
 {
@@ -30,10 +33,10 @@ namespace Swift.Controllers
                 Directory.CreateDirectory(folderName);
 
                 if (scriptOfJobs.packageFile != null)
-                    await Selmeria.Utility.FileController.DownloadFile(scriptOfJobs.packageFile, folderName);
+                    await new Selmeria.Utility.FileController().DownloadFile(scriptOfJobs.packageFile, folderName);
 
                 if (scriptOfJobs.scriptFile != null)
-                    await Selmeria.Utility.FileController.DownloadFile(scriptOfJobs.scriptFile, folderName);
+                    await new Selmeria.Utility.FileController().DownloadFile(scriptOfJobs.scriptFile, folderName);
 
                 SwiftGlobalValues.setJobUCO._jobStatusCallBack = WebSocketHandler.wsJobStatus;
                 SwiftGlobalValues.setJobUCO.SetJob(parametersOfJobs);
@@ -66,7 +69,7 @@ namespace Swift.Controllers
                 Directory.CreateDirectory(folderName);
 
                 //Download file from user.
-                await Selmeria.Utility.FileController.DownloadFile(scriptFile, folderName);
+                await new Selmeria.Utility.FileController().DownloadFile(scriptFile, folderName);
 
                 Selmeria.Device.Script.ScriptUCO scriptUCO = new Selmeria.Device.Script.ScriptUCO();
                 Selmeria.Device.Script.ScriptContent scriptContent = scriptUCO.GetContent(folderName!, scriptFile);

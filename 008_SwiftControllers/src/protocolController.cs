@@ -4,6 +4,10 @@ using Selmeria.Device.Protocol;
 using Selmeria.Device.Swift;
 using Selmeria.Utility;
 using Selmeria.Device.TPEInformation;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Swift.Controllers
 {
@@ -23,8 +27,8 @@ namespace Swift.Controllers
                 GetSNMPUCO getSNMPUCO = new GetSNMPUCO();
                 getSNMPUCO.serialNumber = serialNumber;
                 ISettingProtocolBehavior settingBehavior = getSNMPUCO;
-                settingBehavior.PrepareTask(null);
-                var statusCode = settingBehavior.ExecuteSecurityTask();
+                settingBehavior.PrepareTask(null, null);
+                var statusCode = settingBehavior.ExecuteSecurityTask(null, 0, 0, null);
 
                 ErrorData errorData = getSNMPUCO.GetErrorData();
 
@@ -57,8 +61,8 @@ namespace Swift.Controllers
                 GetMdnsUCO getMdnsUCO = new GetMdnsUCO();
                 getMdnsUCO.serialNumber = serialNumber;
                 ISettingProtocolBehavior settingBehavior = getMdnsUCO;
-                settingBehavior.PrepareTask(null);
-                var statusCode = settingBehavior.ExecuteSecurityTask();
+                settingBehavior.PrepareTask(null, null);
+                var statusCode = settingBehavior.ExecuteSecurityTask(null, 0, 0, null);
 
                 ErrorData errorData = getMdnsUCO.GetErrorData();
 

@@ -6,6 +6,10 @@ using Selmeria.Device.Security;
 using Selmeria.Device.Swift;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Swift.Controllers
 {
@@ -29,8 +33,8 @@ namespace Swift.Controllers
                 getLoginAttemptsUCO = new GetInvalidLoginLogoutUCO();
                 getLoginAttemptsUCO.serialNumber = serialNumber;
                 ISettingSecurityBehavior settingBehavior = getLoginAttemptsUCO;
-                settingBehavior.PrepareTask(null);
-                var statusCode = settingBehavior.ExecuteSecurityTask();
+                settingBehavior.PrepareTask(null, null);
+                var statusCode = settingBehavior.ExecuteSecurityTask(null, 0, 0, null);
 
                 ErrorData errorData = getLoginAttemptsUCO.GetErrorData();
 
@@ -65,8 +69,8 @@ namespace Swift.Controllers
                 getLogoutTimeUCO = new GetInvalidLoginLogoutUCO();
                 getLogoutTimeUCO.serialNumber = serialNumber;
                 ISettingSecurityBehavior settingBehavior = getLogoutTimeUCO;
-                settingBehavior.PrepareTask(null);
-                var statusCode = settingBehavior.ExecuteSecurityTask();
+                settingBehavior.PrepareTask(null, null);
+                var statusCode = settingBehavior.ExecuteSecurityTask(null, 0, 0, null);
 
                 ErrorData errorData = getLogoutTimeUCO.GetErrorData();
 
@@ -102,8 +106,8 @@ namespace Swift.Controllers
                 getFirewallUCO.serialNumber = serialNumber;
                 getFirewallUCO.type = type;
                 ISettingSecurityBehavior settingBehavior = getFirewallUCO;
-                settingBehavior.PrepareTask(null);
-                var statusCode = settingBehavior.ExecuteSecurityTask();
+                settingBehavior.PrepareTask(null, null);
+                var statusCode = settingBehavior.ExecuteSecurityTask(null, 0, 0, null);
 
                 ErrorData errorData = getFirewallUCO.GetErrorData();
 

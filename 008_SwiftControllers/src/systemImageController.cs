@@ -4,6 +4,10 @@ using Selmeria.Device.Job;
 using Selmeria.Device.Swift;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Swift.Controllers
 {

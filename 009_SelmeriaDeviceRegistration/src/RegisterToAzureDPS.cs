@@ -87,7 +87,7 @@ namespace Selmeria.Device.Registration
             _deviceTask.path = @"/api/v1/azure-iotedge";
             _deviceTask.payload = string.Empty;
             _deviceTask.method = "GET";
-            this.deviceApi.Execute(_deviceTask, ref statusCode, ref result, isRegister: true);
+            this.deviceApi.Execute(_deviceTask, ref statusCode, ref result, isToken: true);
             if (statusCode == 200 || statusCode ==201)
             {
                 IotEdgeData _IotEdgeData = JsonConvert.DeserializeObject<IotEdgeData>(result);
@@ -105,7 +105,7 @@ namespace Selmeria.Device.Registration
             DeviceTask _deviceTask = new DeviceTask();
             _deviceTask.path = $"https://{scope}/enrollments/{this.dpsApiWorker.regid}?api-version=2019-03-31";
             _deviceTask.method = $"DELETE";
-            this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isRegister: true);
+            this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isToken: true);
             if (result.Contains("Enrollment not found"))
                 statusCode = 200;
 
@@ -121,7 +121,7 @@ namespace Selmeria.Device.Registration
             DeviceTask _deviceTask = new DeviceTask();
             _deviceTask.path = $"https://{scope}/enrollments/{this.dpsApiWorker.regid}?api-version=2019-03-31";
             _deviceTask.method = $"GET";
-            this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isRegister: true);
+            this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isToken: true);
 
             if (result.Contains("201"))
             {
@@ -138,7 +138,7 @@ namespace Selmeria.Device.Registration
             DeviceTask _deviceTask = new DeviceTask();
             _deviceTask.path = $"https://{scope}/enrollments/{this.dpsApiWorker.regid}/attestationmechanism?api-version=2019-03-31";
             _deviceTask.method = $"POST";
-            this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isRegister: true);
+            this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isToken: true);
 
             if (result.Contains("symmetricKey"))
             {
@@ -236,7 +236,7 @@ namespace Selmeria.Device.Registration
                     _deviceTask1.path = $"https://{scope}/enrollments/{this.dpsApiWorker.regid}/attestationmechanism?api-version=2019-03-31";
                     _deviceTask1.method = $"POST";
                     int _statusCode = 0;
-                    this.dpsApiWorker.Execute(_deviceTask1, ref _statusCode, ref result, isRegister: true);
+                    this.dpsApiWorker.Execute(_deviceTask1, ref _statusCode, ref result, isToken: true);
 
                     if (result.Contains("symmetricKey"))
                     {
@@ -276,7 +276,7 @@ namespace Selmeria.Device.Registration
             data = data.Replace("\"initialTwin\":null", "\"initialTwin\" :" + payloadList["initialTwin"].ToString());
             _deviceTask.payload = data;
 
-            this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isRegister: true);
+            this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isToken: true);
             Thread.Sleep(1000);
             if (result.Contains("Enrollment already exists"))
                 statusCode = 201;
@@ -294,7 +294,7 @@ namespace Selmeria.Device.Registration
             _deviceTask.path = "/api/v1/azure-iotedge";
             ProvisioningEdgeConfiguration _settings = SetProvisionEdgeConfiguraion();
             _deviceTask.payload = JsonConvert.SerializeObject(_settings, Formatting.Indented);
-            this.deviceApi.Execute(_deviceTask, ref statusCode, ref result, isRegister: true);
+            this.deviceApi.Execute(_deviceTask, ref statusCode, ref result, isToken: true);
             return statusCode;
         }
 

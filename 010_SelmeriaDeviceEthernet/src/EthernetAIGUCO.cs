@@ -5,6 +5,10 @@ using Selmeria.Device.Job;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
 using Newtonsoft.Json;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using DeviceTask = Selmeria.Utility.DeviceTask;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 namespace Selmeria.Device.Ethernet
 {
     public class EthernetAIGUCO : ISettingEthernetBehavior

@@ -6,6 +6,10 @@ using System.Threading;
 using Selmeria.Device.Job;
 using Selmeria.Utility;
 using Renci.SshNet;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using EthernetOfJobs = Selmeria.Device.Job.EthernetOfJobs;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.Ethernet
 {

@@ -6,6 +6,8 @@ using Newtonsoft.Json;
 using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Ethernet
 {

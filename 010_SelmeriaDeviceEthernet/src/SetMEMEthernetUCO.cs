@@ -6,6 +6,8 @@ using Selmeria.Device.Job;
 using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Utility;
 using Newtonsoft.Json;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Ethernet
 {

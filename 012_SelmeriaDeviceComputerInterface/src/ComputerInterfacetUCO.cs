@@ -5,6 +5,9 @@ using System.Linq;
 using Selmeria.Device.Job;
 using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Utility;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.ComputerInterface
 {

@@ -5,6 +5,8 @@ using Selmeria.Device.Job;
 using Selmeria.Utility;
 using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Device.TPEInformation;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.ComputerInterface
 {

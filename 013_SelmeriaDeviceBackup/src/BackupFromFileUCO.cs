@@ -11,6 +11,9 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.IO.Compression;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.Backup
 {
@@ -316,7 +319,7 @@ namespace Selmeria.Device.Backup
             #region create restore temp folder
 
             //create folder
-            FileController.CreateDirectory(folderName);
+            new FileController().CreateDirectory(folderName);
             //Create backup file path
            
             backupFilePath = Path.GetFullPath(Path.Combine(Setting._TaskFolder, Path.GetFileName(backupFromFileOfJobs.backupFile.FileName)));

@@ -5,6 +5,9 @@ using Selmeria.Device.Job;
 using System.ComponentModel;
 using System.Linq;
 using System.Collections.Generic;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.Backup
 {

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using Selmeria.Device.Job;
 using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Utility;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 
 namespace Selmeria.Device.Backup;

@@ -3,6 +3,8 @@ using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Utility;
 using Newtonsoft.Json;
 using System.Net;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Backup
 {
@@ -57,7 +59,7 @@ namespace Selmeria.Device.Backup
                         if (Setting._tpeAndPlatformList.data.platformDevices[platformIndex].backupFilePath != null &&
                             !Setting._tpeAndPlatformList.data.platformDevices[platformIndex].backupFilePath.Equals(string.Empty))
                         {
-                            FileController.DeleteFile(Setting._tpeAndPlatformList.data.platformDevices[platformIndex].backupFilePath);
+                            new FileController().DeleteFile(Setting._tpeAndPlatformList.data.platformDevices[platformIndex].backupFilePath);
                         }
                         Task<BackupSizeRoot> downloadTask = DownloadFileAsync(deviceInfo.tunnelIP, deviceLogin, newBackupFilePath);
                         while (!download_finish && !downloadTask.IsCompleted)

@@ -5,6 +5,8 @@ using Selmeria.Utility;
 using Newtonsoft.Json;
 using System.Net;
 using static System.Net.WebRequestMethods;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Backup
 {

@@ -9,6 +9,7 @@ using Selmeria.Device.GeneralInformation;
 using Selmeria.Device.Job;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
+using LoginDevice = Selmeria.Device.TPEInformation.LoginDevice;
 
 namespace Selmeria.Device.Scanning
 {

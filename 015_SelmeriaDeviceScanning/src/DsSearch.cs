@@ -57,8 +57,10 @@ namespace Selmeria.Device.Scanning
         public unsafe DsSearch()
         {
             // Library progress callback
-            libproc = (func, step, value, dsOneInfo) =>
+            libproc = (func, step, value, user) =>
             {
+                // the library hands back the device's DsOneInfo given to dsc_LibSetProc
+                DsList.DsOneInfo dsOneInfo = (DsList.DsOneInfo)GCHandle.FromIntPtr(user).Target;
                 // Update dsOneInfo status based on callback
                 dsOneInfo.proc_func = func;
                 dsOneInfo.proc_step = step;
@@ -190,7 +192,7 @@ namespace Selmeria.Device.Scanning
                     }
                     catch (Exception e)
                     {
-                        Setting.logger.LogEvent("enumsearchproc exception: {0}", e);
+                        TPEInformation.Setting.logger.LogEvent("enumsearchproc exception: {0}", e);
                         return 1;
                     }
                 }
@@ -288,7 +290,7 @@ namespace Selmeria.Device.Scanning
                     }
                     catch (Exception e)
                     {
-                        Setting.logger.LogEvent("enumsearchprocSdsci exception: {0}", e);
+                        TPEInformation.Setting.logger.LogEvent("enumsearchprocSdsci exception: {0}", e);
                         return 1;
                     }
                 }
@@ -510,7 +512,7 @@ namespace Selmeria.Device.Scanning
                 }
                 catch (Exception error)
                 {
-                    Setting.logger.LogEvent("DSCI.dsc_EnumSearch crash: {0}", error);
+                    TPEInformation.Setting.logger.LogEvent("DSCI.dsc_EnumSearch crash: {0}", error);
                 }
             }
         }
@@ -549,7 +551,7 @@ namespace Selmeria.Device.Scanning
                 }
                 catch (Exception error)
                 {
-                    Setting.logger.LogEvent("DSCI.dsc_EnumSearch crash: {0}", error);
+                    TPEInformation.Setting.logger.LogEvent("DSCI.dsc_EnumSearch crash: {0}", error);
                 }
                 Console.WriteLine("SDS_Search_DoWork out");
             }
@@ -722,7 +724,7 @@ namespace Selmeria.Device.Scanning
             }
             catch (Exception error)
             {
-                Setting.logger.LogEvent("Info_DoWork Error : {0}", error);
+                TPEInformation.Setting.logger.LogEvent("Info_DoWork Error : {0}", error);
                 return;
             }
             Console.WriteLine("Info_DoWork out");
@@ -753,7 +755,7 @@ namespace Selmeria.Device.Scanning
                 {
                     if (Index < 0 || Index >= DsList.OneInfoList.Count || DsList.OneInfoList[Index] == null)
                     {
-                        Setting.logger.LogEvent("DeviceInfo_DoWork: Invalid index {0}", Index);
+                        TPEInformation.Setting.logger.LogEvent("DeviceInfo_DoWork: Invalid index {0}", Index);
                         return;
                     }
                 }
@@ -778,7 +780,7 @@ namespace Selmeria.Device.Scanning
             }
             catch (Exception error)
             {
-                Setting.logger.LogEvent("DeviceInfo_DoWork Exception: {0}", error);
+                TPEInformation.Setting.logger.LogEvent("DeviceInfo_DoWork Exception: {0}", error);
             }
         }
 
@@ -797,7 +799,7 @@ namespace Selmeria.Device.Scanning
                 {
                     if (tmpIndex < 0 || tmpIndex >= DsList.OneInfoList.Count || DsList.OneInfoList[tmpIndex] == null)
                     {
-                        Setting.logger.LogEvent("DS_DeviceInfo CountIndexError: Count = {0}, Index = {1}",
+                        TPEInformation.Setting.logger.LogEvent("DS_DeviceInfo CountIndexError: Count = {0}, Index = {1}",
                                                 DsList.OneInfoList.Count, tmpIndex);
                         return;
                     }
@@ -811,7 +813,7 @@ namespace Selmeria.Device.Scanning
                     byte[] tmpMac = { 0, 0, 0, 0, 0, 0 };
                     CheckLan(DsList.OneInfoList[tmpIndex], ref tmpPseudoIpAddr, ref tmpMac);
 
-                    Setting.logger.LogEvent("DS_DeviceInfo DsList.Count = {0}, tmpIndex = {1}, ip = {2}, MAC = {3}",
+                    TPEInformation.Setting.logger.LogEvent("DS_DeviceInfo DsList.Count = {0}, tmpIndex = {1}, ip = {2}, MAC = {3}",
                                                 DsList.OneInfoList.Count, tmpIndex,
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                                 BYTEtoMAC(tmpMac));
@@ -841,7 +843,7 @@ namespace Selmeria.Device.Scanning
                         Console.WriteLine("DS_DeviceInfo ip = {0}, mac = {1}, dsc_Attach failed, ret = {2}",
                                             DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                             BYTEtoMAC(tmpMac), ret);
-                        Setting.logger.LogEvent("DS_DeviceInfo ip = {0}, mac = {1}, dsc_Attach failed, ret = {2}",
+                        TPEInformation.Setting.logger.LogEvent("DS_DeviceInfo ip = {0}, mac = {1}, dsc_Attach failed, ret = {2}",
                                             DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                             BYTEtoMAC(tmpMac), ret);
                         DsList.OneInfoList[tmpIndex].flag |= 4;
@@ -854,7 +856,7 @@ namespace Selmeria.Device.Scanning
                     DsList.OneInfoList[tmpIndex].flag |= 16;
                     DsList.OneInfoList[tmpIndex].ds_handle = ds_handle;
 
-                    ret = DSCI.dsc_LibSetProc(ds_handle, libproc, DsList.OneInfoList[tmpIndex]);
+                    ret = DSCI.dsc_LibSetProc(ds_handle, libproc, GCHandle.ToIntPtr(GCHandle.Alloc(DsList.OneInfoList[tmpIndex])));
 
                     if (m_stop_search)
                     {
@@ -911,7 +913,7 @@ namespace Selmeria.Device.Scanning
                                 Console.WriteLine("DS_DeviceInfo ip = {0}, mac = {1}, dsc_GetDSInfo_op3 failed, ret = {2}",
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                                 BYTEtoMAC(tmpMac), ret);
-                                Setting.logger.LogEvent("DS_DeviceInfo ip = {0}, mac = {1}, dsc_GetDSInfo_op3 failed, ret = {2}",
+                                TPEInformation.Setting.logger.LogEvent("DS_DeviceInfo ip = {0}, mac = {1}, dsc_GetDSInfo_op3 failed, ret = {2}",
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                                 BYTEtoMAC(tmpMac), ret);
                                 DsList.OneInfoList[tmpIndex].isBackgroundWorkerFinish = true;
@@ -939,7 +941,7 @@ namespace Selmeria.Device.Scanning
                         {
                             Console.WriteLine("DS_DeviceInfo ip = {0}, Not support dsc_GetDSInfo_op3",
                                     DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), ret);
-                            Setting.logger.LogEvent("DS_DeviceInfo ip = {0}, Not support dsc_GetDSInfo_op3",
+                            TPEInformation.Setting.logger.LogEvent("DS_DeviceInfo ip = {0}, Not support dsc_GetDSInfo_op3",
                                     DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), ret);
                         }
                     }
@@ -947,7 +949,7 @@ namespace Selmeria.Device.Scanning
                     {
                         Console.WriteLine("DS_DeviceInfo ip = {0}, mac = {1}, handle = {2}, dsc_GetKernelInfo failed ret = {3}",
                                            DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), BYTEtoMAC(tmpMac), ds_handle, ret);
-                        Setting.logger.LogEvent("DS_DeviceInfo ip = {0}, mac = {1}, handle = {2}, dsc_GetKernelInfo failed ret = {3}",
+                        TPEInformation.Setting.logger.LogEvent("DS_DeviceInfo ip = {0}, mac = {1}, handle = {2}, dsc_GetKernelInfo failed ret = {3}",
                                             DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), BYTEtoMAC(tmpMac), ds_handle, ret);
                         DsList.OneInfoList[tmpIndex].isBackgroundWorkerFinish = true;
                         return;
@@ -967,7 +969,7 @@ namespace Selmeria.Device.Scanning
                         Console.WriteLine("MAC = {0}, DeviceInfo_DoWork ip_addr = {1}, dsc_GetName failed ret = {2}",
                                                 BYTEtoMAC(tmpMac),
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), ret);
-                        Setting.logger.LogEvent("MAC = {0}, DeviceInfo_DoWork ip_addr = {1}, dsc_GetName failed ret = {2}",
+                        TPEInformation.Setting.logger.LogEvent("MAC = {0}, DeviceInfo_DoWork ip_addr = {1}, dsc_GetName failed ret = {2}",
                                                 BYTEtoMAC(tmpMac),
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), ret);
                         DsList.OneInfoList[tmpIndex].serverName = "";
@@ -999,7 +1001,7 @@ namespace Selmeria.Device.Scanning
                             Console.WriteLine("DeviceInfo_DoWork ip = {0}, MAC = {1}, dsc_GetDSInfo_op3 failed, ret = {2}",
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                                 BYTEtoMAC(tmpMac), ret);
-                            Setting.logger.LogEvent("DeviceInfo_DoWork ip = {0}, MAC = {1}," +
+                            TPEInformation.Setting.logger.LogEvent("DeviceInfo_DoWork ip = {0}, MAC = {1}," +
                                                 "dsc_GetDSInfo_op3 failed, ret = {2}",
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                                 BYTEtoMAC(tmpMac), ret);
@@ -1038,7 +1040,7 @@ namespace Selmeria.Device.Scanning
                     if (ret != 1)
                     {
                         Console.WriteLine("dsc_GetConsole failed, ret = {0}", ret);
-                        Setting.logger.LogEvent("dsc_GetConsole failed, ret = {0}", ret);
+                        TPEInformation.Setting.logger.LogEvent("dsc_GetConsole failed, ret = {0}", ret);
                         int apsys_cap = 0;
                         DSCI.GetDSBuffCap((DSCI.DSINFO)DsList.OneInfoList[tmpIndex].suppInfo.dsinfo, ref apsys_cap);
                         if ((apsys_cap & 0x10000L) != 0)
@@ -1206,8 +1208,8 @@ namespace Selmeria.Device.Scanning
                 }
                 catch (Exception error)
                 {
-                    Setting.logger.LogEvent("DeviceInfo Error tmpIndex: {0}, Count: {1}", tmpIndex, DsList.OneInfoList.Count);
-                    Setting.logger.LogEvent("DeviceInfo Error : {0}", error);
+                    TPEInformation.Setting.logger.LogEvent("DeviceInfo Error tmpIndex: {0}, Count: {1}", tmpIndex, DsList.OneInfoList.Count);
+                    TPEInformation.Setting.logger.LogEvent("DeviceInfo Error : {0}", error);
                     return;
                 }
             }
@@ -1229,7 +1231,7 @@ namespace Selmeria.Device.Scanning
                     Console.WriteLine("SDS_DeviceInfo CountIndexError DsList.Count = {0}, tmpIndex = {1}, ip = {2}",
                                                 DsList.OneInfoList.Count, tmpIndex,
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr));
-                    Setting.logger.LogEvent("SDS_DeviceInfo CountIndexError DsList.Count = {0}, tmpIndex = {1}, ip = {2}",
+                    TPEInformation.Setting.logger.LogEvent("SDS_DeviceInfo CountIndexError DsList.Count = {0}, tmpIndex = {1}, ip = {2}",
                                                         DsList.OneInfoList.Count, tmpIndex,
                                                         DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr)
                                                         );
@@ -1244,7 +1246,7 @@ namespace Selmeria.Device.Scanning
                     byte[] tmpMac = { 0, 0, 0, 0, 0, 0 };
                     CheckLan(DsList.OneInfoList[tmpIndex], ref tmpPseudoIpAddr, ref tmpMac);
 
-                    Setting.logger.LogEvent("SDS_DeviceInfo DsList.Count = {0}, tmpIndex = {1}, ip = {2}, MAC = {3}",
+                    TPEInformation.Setting.logger.LogEvent("SDS_DeviceInfo DsList.Count = {0}, tmpIndex = {1}, ip = {2}, MAC = {3}",
                                                 DsList.OneInfoList.Count, tmpIndex,
                                                 DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                                 BYTEtoMAC(tmpMac));
@@ -1269,7 +1271,7 @@ namespace Selmeria.Device.Scanning
                         Console.WriteLine("SDSDeviceInfo ip = {0}, MAC = {1}, sdsc_Attach failed, ret = {2}",
                                             DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                             BYTEtoMAC(tmpMac), ret);
-                        Setting.logger.LogEvent("SDSDeviceInfo ip = {0}, MAC = {1}, sdsc_Attach failed, ret = {2}",
+                        TPEInformation.Setting.logger.LogEvent("SDSDeviceInfo ip = {0}, MAC = {1}, sdsc_Attach failed, ret = {2}",
                                             DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr),
                                             BYTEtoMAC(tmpMac), ret);
                         DsList.OneInfoList[tmpIndex].flag |= 4;
@@ -1299,7 +1301,7 @@ namespace Selmeria.Device.Scanning
                     {
                         Console.WriteLine("SDSDeviceInfo ip = {0}, MAC = {1}, handle = {2}, sdsc_GetLoginInfo failed ret = {3}",
                                            DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), BYTEtoMAC(tmpMac), ds_handle, ret);
-                        Setting.logger.LogEvent("SDSDeviceInfo ip = {0}, MAC = {1}, handle = {2}, sdsc_GetLoginInfo failed ret = {3}",
+                        TPEInformation.Setting.logger.LogEvent("SDSDeviceInfo ip = {0}, MAC = {1}, handle = {2}, sdsc_GetLoginInfo failed ret = {3}",
                                             DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), BYTEtoMAC(tmpMac), ds_handle, ret);
                         DsList.OneInfoList[tmpIndex].isBackgroundWorkerFinish = true;
                         return;
@@ -1330,7 +1332,7 @@ namespace Selmeria.Device.Scanning
                     if (ret != 1)
                     {
                         Console.WriteLine("sdsc_GetDeviceServiceInfo failed, ret = {0}", ret);
-                        Setting.logger.LogEvent("sdsc_GetDeviceServiceInfo failed, ret = {0}", ret);
+                        TPEInformation.Setting.logger.LogEvent("sdsc_GetDeviceServiceInfo failed, ret = {0}", ret);
                     }
                     else
                     {
@@ -1404,9 +1406,9 @@ namespace Selmeria.Device.Scanning
                     uint tmpPseudoIpAddr = 0;
                     byte[] tmpMac = { 0, 0, 0, 0, 0, 0 };
                     CheckLan(DsList.OneInfoList[tmpIndex], ref tmpPseudoIpAddr, ref tmpMac);
-                    Setting.logger.LogEvent("SDSDeviceInfo ip = {0}, MAC = {1}, tmpIndex = {2}",
+                    TPEInformation.Setting.logger.LogEvent("SDSDeviceInfo ip = {0}, MAC = {1}, tmpIndex = {2}",
                                             DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), BYTEtoMAC(tmpMac), tmpIndex);
-                    Setting.logger.LogEvent("SDSDeviceInfo Error : {0}", error);
+                    TPEInformation.Setting.logger.LogEvent("SDSDeviceInfo Error : {0}", error);
                     return;
                 }
             }

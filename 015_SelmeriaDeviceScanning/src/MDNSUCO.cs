@@ -47,7 +47,7 @@ namespace Selmeria.Device.Scanning
                 }
                 else
                 {
-                    Setting._logger.LogEvent("++DNSSD_ScanLockDevice start++");
+                    Job.Setting._logger.LogEvent("++DNSSD_ScanLockDevice start++");
                     // The neighbour table is read and the multicast scan runs only when no IP list
                     // was supplied.
                     if(!_withIP)
@@ -56,30 +56,30 @@ namespace Selmeria.Device.Scanning
                         // through the static field.
                         _neighborInfoList = new List<NeighborInfo>();
                         _neighborInfoList = GetIPv6RouteOutput();
-                        Setting._logger.LogEvent("_neighborInfoList" + _neighborInfoList.Count.ToString());
-                        for (int _loop = 0; _loop < Setting.ScanRetry; _loop++)
+                        Job.Setting._logger.LogEvent("_neighborInfoList" + _neighborInfoList.Count.ToString());
+                        for (int _loop = 0; _loop < Job.Setting.ScanRetry; _loop++)
                         {
                             DNSSD_ScanLockDevice(ref deviceInfoList, ref timeout);
                         }
                         mdnsScan_End = true;
                     }
-                    Setting._logger.LogEvent("++DNSSD_ScanLockDevice end++");
+                    Job.Setting._logger.LogEvent("++DNSSD_ScanLockDevice end++");
                 }
 
             }
             catch (Exception ex)
             {
-                Setting._logger.LogEvent("Scan device: Unknown Error : {0}", ex);
+                Job.Setting._logger.LogEvent("Scan device: Unknown Error : {0}", ex);
             }
         }
 
         private DeviceLogin InitScanValue(List<DeviceInfo> deviceInfoList, string userName, string password, ref int timeout)
         {
-            // A timeout of 0 means the default from Setting.ScanMilliSeconds. The change goes back
+            // A timeout of 0 means the default from Job.Setting.ScanMilliSeconds. The change goes back
             // to the caller through ref.
             if (timeout == 0)
             {
-                timeout = Setting.ScanMilliSeconds;
+                timeout = Job.Setting.ScanMilliSeconds;
             }
             DeviceLogin newDeviceLogin = new DeviceLogin();
             newDeviceLogin.name = userName;
@@ -87,7 +87,7 @@ namespace Selmeria.Device.Scanning
             // EULA acceptance is always set for the login used in unlocking.
             newDeviceLogin.acceptEULA = true;
             // Any supplied device list or a loaded IP list switches the scan to IP mode.
-            if (deviceInfoList.Count != 0 || Setting._scanLock_LoadIPList.Count != 0) { _withIP = true; }
+            if (deviceInfoList.Count != 0 || Job.Setting._scanLock_LoadIPList.Count != 0) { _withIP = true; }
             else
             {
                 deviceInfoList.Clear();
@@ -101,7 +101,7 @@ namespace Selmeria.Device.Scanning
 
         public static void DNSSD_ScanLockDevice(ref List<DeviceInfo> deviceInfoList, ref int timeout)
         {
-            Setting._logger.LogEvent("DNSSD_ScanLockDevice start " );
+            Job.Setting._logger.LogEvent("DNSSD_ScanLockDevice start " );
 
             //DNSSD mdns dll will start the new thread, so it not will stuck
 
@@ -343,7 +343,7 @@ namespace Selmeria.Device.Scanning
             }
             catch (Exception ex)
             {
-                Setting._logger.LogEvent("DNSSD_Scan Stop"+ex.Message.ToString());
+                Job.Setting._logger.LogEvent("DNSSD_Scan Stop"+ex.Message.ToString());
             }
             finally
             {
@@ -354,14 +354,14 @@ namespace Selmeria.Device.Scanning
                 // Devices already stored in the platform list as mdns entries with an IPv6 address
                 // are left out below. Over the ScanRetry passes, each such device is stored and
                 // reported only once.
-                HashSet<string> existingIpv6Addresses = new HashSet<string>(Setting._scanLock_MDNSPlatformList.data.platformDevices.Where(d => !string.IsNullOrEmpty(d.ipv6Address) && d.scanType == ScanType.mdns).Select(d => d.ipv6Address));
+                HashSet<string> existingIpv6Addresses = new HashSet<string>(Job.Setting._scanLock_MDNSPlatformList.data.platformDevices.Where(d => !string.IsNullOrEmpty(d.ipv6Address) && d.scanType == ScanType.mdns).Select(d => d.ipv6Address));
                 // A device with no IPv6 address is never stored or reported, even if it has an
                 // IPv4 address.
                 List<DeviceInfo> filteredList = deviceInfoList.Where(d => !string.IsNullOrEmpty(d.ipv6Address) && !existingIpv6Addresses.Contains(d.ipv6Address)).ToList();
                 foreach (var newDevice in filteredList)
                 {
 
-                    int existingDeviceIndex = Setting._scanLock_MDNSPlatformList.data.platformDevices.FindIndex(d => d.ipAddress == newDevice.ipAddress);
+                    int existingDeviceIndex = Job.Setting._scanLock_MDNSPlatformList.data.platformDevices.FindIndex(d => d.ipAddress == newDevice.ipAddress);
                     // The match uses Contains, so a device address such as "fe80::1%12" still
                     // matches a neighbour entry "fe80::1".
                     int chacheIndex = _neighborInfoList.FindIndex(neighbor => newDevice.ipAddress.Contains(neighbor.IPAddress));
@@ -371,29 +371,29 @@ namespace Selmeria.Device.Scanning
                     }
                     if (existingDeviceIndex >= 0)
                     {
-                        if (Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].scanType != ScanType.mdns)
+                        if (Job.Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].scanType != ScanType.mdns)
                         {
 
                             // An entry found by a non-mdns scan is replaced by the mDNS record,
                             // but its interfaceIndex is kept.
-                            int originalValue = Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].interfaceIndex;
-                            Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex] = newDevice;
-                            Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].interfaceIndex = originalValue;
+                            int originalValue = Job.Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].interfaceIndex;
+                            Job.Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex] = newDevice;
+                            Job.Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].interfaceIndex = originalValue;
                         }
                         // Zero is treated as an unknown interface, so the index from the neighbour
                         // table fills it.
-                        if (Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].interfaceIndex == 0)
+                        if (Job.Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].interfaceIndex == 0)
                         {
-                            Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].interfaceIndex = newDevice.interfaceIndex;
+                            Job.Setting._scanLock_MDNSPlatformList.data.platformDevices[existingDeviceIndex].interfaceIndex = newDevice.interfaceIndex;
                         }
                     }
                     else
                     {
-                        Setting._scanLock_MDNSPlatformList.data.platformDevices.Add(newDevice);
+                        Job.Setting._scanLock_MDNSPlatformList.data.platformDevices.Add(newDevice);
                     }
                 }
 
-                Setting._ScanCallBackDeviceList.AddRange(filteredList);
+                Job.Setting._ScanCallBackDeviceList.AddRange(filteredList);
 
                 List<AbstractDeviceInfo> oneInfoList = new List<AbstractDeviceInfo>();
                 oneInfoList.AddRange(filteredList);
@@ -403,7 +403,7 @@ namespace Selmeria.Device.Scanning
                 // Clears the list that was passed in and filled by the handler. The filtered list
                 // built above is a separate list, so clearing this one does not empty it.
                 newdeviceInfoList.Clear();
-                Setting._logger.LogEvent("DNSSD_ScanLockDevice end " );
+                Job.Setting._logger.LogEvent("DNSSD_ScanLockDevice end " );
                 // Set in finally, so the end flag is raised even when the scan throws.
                 mdnsScan_End = true;
                 // The discovery object is disposed before the multicast service stops. A new pair
@@ -425,7 +425,7 @@ namespace Selmeria.Device.Scanning
         }
         /// <summary>
         /// Runs netsh and returns neighbour rows whose adapter index is resolved against
-        /// Setting._networkNameIndex.
+        /// Job.Setting._networkNameIndex.
         /// </summary>
         public static List<NeighborInfo> GetIPv6RouteOutput()
         {
@@ -465,16 +465,16 @@ namespace Selmeria.Device.Scanning
                 // follow are tagged with the last header index found in _networkNameIndex. Before
                 // any match, the tag is 0.
                 int lineIndex = ExtractIndexFromLine(line.Normalize(NormalizationForm.FormC));
-                var foundAdapter = Setting._networkNameIndex.FindIndex(adapter => (adapter.index == lineIndex));
+                var foundAdapter = Job.Setting._networkNameIndex.FindIndex(adapter => (adapter.index == lineIndex));
                 if (foundAdapter != -1)
                 {
-                    currentName = Setting._networkNameIndex[foundAdapter].name;
-                    currentIndex = Setting._networkNameIndex[foundAdapter].index;
-                    Setting._logger.LogEvent("adapterName " + currentName + " index = " + currentIndex.ToString());
+                    currentName = Job.Setting._networkNameIndex[foundAdapter].name;
+                    currentIndex = Job.Setting._networkNameIndex[foundAdapter].index;
+                    Job.Setting._logger.LogEvent("adapterName " + currentName + " index = " + currentIndex.ToString());
 
                 }
                 // Only link-local entries or lines with a known MAC prefix are kept.
-                if ((line.Contains("fe80") || Setting.macPrefixes.Any(prefix => line.Contains(prefix))))
+                if ((line.Contains("fe80") || Job.Setting.macPrefixes.Any(prefix => line.Contains(prefix))))
                 {
 
                     // All-zero MACs are skipped. Requiring '-' keeps only lines that carry a MAC

@@ -2,6 +2,7 @@ using Selmeria.Device.Job;
 using Selmeria.Utility;
 using System.Text.RegularExpressions;
 using Setting = Selmeria.Device.Job.Setting;
+using ErrorData = Selmeria.Device.Job.ErrorData;
 
 namespace Selmeria.Device.Scanning
 {
@@ -25,7 +26,7 @@ namespace Selmeria.Device.Scanning
         public ErrorData GetScanDevices(ref TpeAndPlatformList tpeAndPlatformList)
         {
             SetLogPath();
-            Setting._scaning = true;
+            Job.Setting._scaning = true;
             PerformScanDevice(ref tpeAndPlatformList);
             ErrorData errorData = new ErrorData();
             bool accountCorrect = tpeAndPlatformList.data.platformDevices.Any(existingDevice => existingDevice.lockStatus);
@@ -47,14 +48,14 @@ namespace Selmeria.Device.Scanning
                 errorData.error.code = 200;
             }
 
-            Setting._logger.LogEvent("GetScanDevices Done...");
+            Job.Setting._logger.LogEvent("GetScanDevices Done...");
             return errorData;
         }
 
         private void SetLogPath()
         {
-            Setting._BaseDirectoryPath = Selmeria.Utility.Setting.SetBasePath();
-            Setting._logger.SetLogPath(Path.Combine(Setting._BaseDirectoryPath, "Log", "Log.txt"));
+            Job.Setting._BaseDirectoryPath = Selmeria.Utility.Setting.SetBasePath();
+            Job.Setting._logger.SetLogPath(Path.Combine(Job.Setting._BaseDirectoryPath, "Log", "Log.txt"));
         }
 
         public void PerformScanDevice(ref TpeAndPlatformList tpeAndPlatformList)
@@ -82,7 +83,7 @@ namespace Selmeria.Device.Scanning
                 }
                 else
                 {
-                    Setting._logger.LogEvent(tpeAndPlatformList.data.platformDevices[i].ipAddress + " Remove");
+                    Job.Setting._logger.LogEvent(tpeAndPlatformList.data.platformDevices[i].ipAddress + " Remove");
                     tpeAndPlatformList.data.platformDevices.RemoveAt(i);
                     i--;
                 }

@@ -6,6 +6,7 @@ using System.Net;
 
 using Selmeria.Device.TPEInformation;
 using static Selmeria.Device.TPEInformation.DsList;
+using Selmeria.Utility;
 
 namespace Selmeria.Device.Scanning
 {

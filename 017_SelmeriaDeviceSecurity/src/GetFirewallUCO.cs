@@ -5,6 +5,8 @@ using Selmeria.Utility;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Security
 {

@@ -9,6 +9,10 @@ using System.Globalization;
 using Selmeria.Utility;
 using Selmeria.Device.Job;
 using Setting = Selmeria.Device.Job.Setting;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using JobUCO = Selmeria.Device.Job.JobUCO;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using ExportCSV = Selmeria.Device.Job.ExportCSV;
 
 
 namespace Selmeria.Device.Swift

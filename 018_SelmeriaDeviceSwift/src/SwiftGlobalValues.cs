@@ -1,5 +1,3 @@
-using Selmeria.Device.Common;
-using static Selmeria.Device.Common.BackupToPC;
 
 namespace Selmeria.Device.Swift
 {

@@ -6,6 +6,8 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Setting = Selmeria.Device.Job.Setting;
+using ErrorData = Selmeria.Device.Job.ErrorData;
 
 namespace Selmeria.Device.Reset
 {
@@ -39,18 +41,18 @@ namespace Selmeria.Device.Reset
                     int pingRetry = 0;
                     do
                     {
-                        FindPlatform.PingIPv6NetworkInterfaces();
+                        new FindPlatform().PingIPv6NetworkInterfaces();
                         if (deviceInfo.interfaceIndex != 0)
                         {
-                            result = SSHController.PingHost($"{deviceInfo.ipAddress}%{deviceInfo.interfaceIndex}");
+                            result = new SSHController().PingHost($"{deviceInfo.ipAddress}%{deviceInfo.interfaceIndex}");
                         }
                         else
                         {
-                            result = SSHController.PingHost($"{deviceInfo.ipAddress}");
+                            result = new SSHController().PingHost($"{deviceInfo.ipAddress}");
                         }
                         if (!result)
                         {
-                            result = SSHController.PingHost($"{deviceInfo.ipAddress}");
+                            result = new SSHController().PingHost($"{deviceInfo.ipAddress}");
                             deviceInfo.interfaceIndex = 0;
                         }
                         if (result) { break; }

@@ -8,6 +8,8 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Setting = Selmeria.Device.Job.Setting;
+using ErrorData = Selmeria.Device.Job.ErrorData;
 
 namespace Selmeria.Device.Reset
 {
@@ -105,18 +107,18 @@ namespace Selmeria.Device.Reset
             int pingRetry = 0;
             do
             {
-                FindPlatform.PingIPv6NetworkInterfaces();
+                new FindPlatform().PingIPv6NetworkInterfaces();
                 if (platformInfo.interfaceIndex != 0)
                 {
-                    result = SSHController.PingHost($"{platformInfo.ipAddress}%{platformInfo.interfaceIndex}");
+                    result = new SSHController().PingHost($"{platformInfo.ipAddress}%{platformInfo.interfaceIndex}");
                 }
                 else
                 {
-                    result = SSHController.PingHost($"{platformInfo.ipAddress}");
+                    result = new SSHController().PingHost($"{platformInfo.ipAddress}");
                 }
                 if (!result)
                 {
-                    result = SSHController.PingHost($"{platformInfo.ipAddress}");
+                    result = new SSHController().PingHost($"{platformInfo.ipAddress}");
                     platformInfo.interfaceIndex = 0;
                 }
                 if (result) { break; }

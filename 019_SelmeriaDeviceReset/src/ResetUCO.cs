@@ -6,6 +6,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.Reset
 {
@@ -13,7 +16,7 @@ namespace Selmeria.Device.Reset
     {
         public JobStatus jobStatus { get; set; }
         public ResetOfJobs resetOfJobs { get; set; }
-        public Ethernet ethernet { get; set; }
+        public Job.Ethernet ethernet { get; set; }
 
         public string task { get; set; }
 

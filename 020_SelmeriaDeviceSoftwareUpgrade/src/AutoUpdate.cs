@@ -20,6 +20,7 @@ using System.Threading.Tasks;
 using System.Security.Cryptography;
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
+using CheckEligibleDeviceUCO = Selmeria.Device.GeneralInformation.CheckEligibleDeviceUCO;
 
 namespace Selmeria.Device.SoftwareUpgrade
 {
@@ -204,7 +205,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                 {
                     if (statusCode == 200 || statusCode == 202)
                     {
-                        int welcome = WelcomeUCO.GetWelcome(ipAddress, 60000);
+                        int welcome = WelcomeUCO.GetWelcome(ipAddress, newlogin, 60000);
 
                         if (welcome == 200)
                         {
@@ -287,7 +288,7 @@ namespace Selmeria.Device.SoftwareUpgrade
             for (int i = 0; i < maxRetries; i++)
             {
                 string sha256Url = string.Empty;
-                debUrl = CheckEligibleDeviceUCO.GetSoftwareRepo(deviceOperationStatusList.modelName, deviceOperationStatusList.firmwareVersion, deviceOperationStatusList.softwareVersion, type, ref message, ref sha256Url, ref checksumString);
+                debUrl = checkEligibleDeviceUCO.GetSoftwareRepo(deviceOperationStatusList.modelName, deviceOperationStatusList.firmwareVersion, deviceOperationStatusList.softwareVersion, type, ref message, ref sha256Url, ref checksumString);
 
                 if (!string.IsNullOrEmpty(debUrl))
                 {

@@ -4,7 +4,7 @@
  */
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 using Selmeria.Utility;
 
 namespace Selmeria.Device.SoftwareUpgrade

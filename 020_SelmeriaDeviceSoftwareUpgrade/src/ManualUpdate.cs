@@ -231,7 +231,7 @@ namespace Selmeria.Device.SoftwareUpgrade
       {
         if (statusCode == 200 || statusCode == 202)
         {
-          var welcome = GetWelcome(ipAddress, 60000);
+          var welcome = GetWelcome(ipAddress, newlogin, 60000);
           if (welcome == 200)
           {
             statusCode = SoftwareUpgradeUCO.SetFirmwareVersion(

@@ -12,7 +12,7 @@ using Selmeria.Device.Control;
 using Selmeria.Device.Certificate;
 using RestSharp;
 using System.Linq;
-using Selmeria.Utility.SoftwareUpgradeCheck;
+using static Selmeria.Utility.SoftwareUpgradeCheck;
 using Newtonsoft.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -64,7 +64,7 @@ namespace Selmeria.Device.SoftwareUpgrade
         public async Task<bool> UpgradeSoftware(string folderName, SoftwareUpgradeByUrl softwareUpgradeByUrl)
         {
             _folderpath = folderName;
-            FileController.CreateDirectory(_folderpath);
+            new FileController().CreateDirectory(_folderpath);
             GetPayloadItem(softwareUpgradeOfJobs.softwareUpgrade);
             bool downloadSucceed = await ApplySoftwareToDevice(folderName, softwareUpgradeByUrl);
 
@@ -317,7 +317,7 @@ namespace Selmeria.Device.SoftwareUpgrade
 
         private async void ApplyFirmwareWork(object sender, DoWorkEventArgs e)
         {
-            FileController.CreateDirectory(_folderpath);
+            new FileController().CreateDirectory(_folderpath);
             var deviceIndex = (int)e.Argument;
             PrepareJobStatus(deviceIndex);
             Login newlogin;

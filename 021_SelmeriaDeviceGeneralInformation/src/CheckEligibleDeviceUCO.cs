@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using static Selmeria.Utility.Repo;
 
 namespace Selmeria.Device.GeneralInformation
 {
@@ -22,18 +23,18 @@ namespace Selmeria.Device.GeneralInformation
         {
             var response = new ReviewDeviceData();
             response.data = new ReviewDeviceListData();
-            response.data.EligibleDevices = new List<ReviewDeviceInfo>();
-            response.data.IneligibleDevices = new List<ReviewDeviceInfo>();
+            response.data.eligibleDevices = new List<ReviewDeviceInfo>();
+            response.data.ineligibleDevices = new List<ReviewDeviceInfo>();
             List<ReviewDeviceInfo> reviewDeviceInfoList = new List<ReviewDeviceInfo>();
 
             for (int i = 0; i < deviceIpList.Count; i++)
             {
                 for (int j = 0; j < deviceList.Count; j++)
                 {
-                    if (deviceList[j].ipAddress.Equals(deviceIpList[i]))
+                    if (deviceList[j].ipv6Address.Equals(deviceIpList[i]))
                     {
                         ReviewDeviceInfo reviewDeviceInfo = new ReviewDeviceInfo();
-                        reviewDeviceInfo.ipAddress = deviceList[j].ipAddress;
+                        reviewDeviceInfo.ipAddress = deviceList[j].ipv6Address;
                         reviewDeviceInfo.ipv4Address = deviceList[j].ipv4Address;
                         reviewDeviceInfo.ipv6Address = deviceList[j].ipv6Address;
 
@@ -59,10 +60,10 @@ namespace Selmeria.Device.GeneralInformation
                 }
             }
 
-            if (Selmeria.Device.Job.Setting._PlanContent.data.supportModel != null)
+            if (GlobalSettings._PlanContent.data.supportModel != null)
             {
-                if (!Selmeria.Device.Job.Setting._PlanContent.data.supportModel.model.Equals(string.Empty)
-                  && Selmeria.Device.Job.Setting._PlanContent.data.supportModel.model != null)
+                if (!GlobalSettings._PlanContent.data.supportModel.model.Equals(string.Empty)
+                  && GlobalSettings._PlanContent.data.supportModel.model != null)
                 {
                     reviewDeviceInfoList = CheckSupportModel(planId, reviewDeviceInfoList, response );
                 }
@@ -77,7 +78,7 @@ namespace Selmeria.Device.GeneralInformation
                 {
                     reviewDeviceInfoList[k].message.key = "DEVICE_PASSWORD_ERROR";
                     reviewDeviceInfoList[k].message.value = "Wrong password for the target device.";
-                    response.data.IneligibleDevices.Add(reviewDeviceInfoList[k]);
+                    response.data.ineligibleDevices.Add(reviewDeviceInfoList[k]);
                     Setting.logger.LogEvent( reviewDeviceInfoList[k].ipv6Address + reviewDeviceInfoList[k].modelName + " Ineligible message =" + reviewDeviceInfoList[k].message.value);
                     continue;
                 }
@@ -85,19 +86,19 @@ namespace Selmeria.Device.GeneralInformation
                 {
                     reviewDeviceInfoList[k].message.key = "DEVICE_APP_ERROR";
                     reviewDeviceInfoList[k].message.value = "No response from device.";
-                    response.data.IneligibleDevices.Add(reviewDeviceInfoList[k]);
+                    response.data.ineligibleDevices.Add(reviewDeviceInfoList[k]);
                     Setting.logger.LogEvent( reviewDeviceInfoList[k].ipv6Address + reviewDeviceInfoList[k].modelName + " Ineligible message =" + reviewDeviceInfoList[k].message.value);
                     continue;
                 }
 
                 bool isDeviceIn = false;
-                for (int j = 0; j < response.data.EligibleDevices.Count; j++)
+                for (int j = 0; j < response.data.eligibleDevices.Count; j++)
                 {
-                    if (reviewDeviceInfoList[k].serialNumber.Equals(response.data.EligibleDevices[j].serialNumber))
+                    if (reviewDeviceInfoList[k].serialNumber.Equals(response.data.eligibleDevices[j].serialNumber))
                     {
                         reviewDeviceInfoList[k].message.key = "DEVICE_IS_EXISTED";
                         reviewDeviceInfoList[k].message.value = "There is already the device with the same Serial Number.";
-                        response.data.IneligibleDevices.Add(reviewDeviceInfoList[k]);
+                        response.data.ineligibleDevices.Add(reviewDeviceInfoList[k]);
                         Setting.logger.LogEvent( reviewDeviceInfoList[k].ipv6Address + reviewDeviceInfoList[k].modelName + " Ineligible message =" + reviewDeviceInfoList[k].message.value);
                         isDeviceIn = true;
                         break;
@@ -111,11 +112,11 @@ namespace Selmeria.Device.GeneralInformation
 
                 if (!reviewDeviceInfoList[k].tpeInstalled)
                 {
-                    if (!Selmeria.Device.Job.Setting._PlanContent.data.tpeInstallation.enable)
+                    if (!GlobalSettings._PlanContent.data.tpeInstallation.enable)
                     {
                         reviewDeviceInfoList[k].message.key = "NO_OPTION_TO_INSTALL_TPE";
                         reviewDeviceInfoList[k].message.value = "Can't proceed the provision plan due to the option of TPE installation is disabled.";
-                        response.data.IneligibleDevices.Add(reviewDeviceInfoList[k]);
+                        response.data.ineligibleDevices.Add(reviewDeviceInfoList[k]);
                         Setting.logger.LogEvent( reviewDeviceInfoList[k].ipv6Address + reviewDeviceInfoList[k].modelName + " Ineligible message =" + reviewDeviceInfoList[k].message.value);
                         continue;
                     }
@@ -126,17 +127,17 @@ namespace Selmeria.Device.GeneralInformation
                     if (message.value != null)
                     {
                         reviewDeviceInfoList[k].message = message;
-                        response.data.IneligibleDevices.Add(reviewDeviceInfoList[k]);
+                        response.data.ineligibleDevices.Add(reviewDeviceInfoList[k]);
                         Setting.logger.LogEvent( reviewDeviceInfoList[k].ipv6Address + reviewDeviceInfoList[k].modelName + " Ineligible message =" + reviewDeviceInfoList[k].message.value);
                         continue;
                     }
                     reviewDeviceInfoList[k].ExpectedSoftwareVersion = tpedownloadUrl;
-                    response.data.EligibleDevices.Add(reviewDeviceInfoList[k]);
+                    response.data.eligibleDevices.Add(reviewDeviceInfoList[k]);
                     continue;
                 }
                 else
                 {
-                    response.data.EligibleDevices.Add(reviewDeviceInfoList[k]);
+                    response.data.eligibleDevices.Add(reviewDeviceInfoList[k]);
                     continue;
                 }
             }
@@ -149,7 +150,7 @@ namespace Selmeria.Device.GeneralInformation
             List<ReviewDeviceInfo> supportModelList = new List<ReviewDeviceInfo>();
             for (int i = 0; i < reviewDeviceInfoList.Count; i++)
             {
-                if (Selmeria.Device.Job.Setting._PlanContent.data.supportModel.model.Equals(reviewDeviceInfoList[i].modelName))
+                if (GlobalSettings._PlanContent.data.supportModel.model.Equals(reviewDeviceInfoList[i].modelName))
                 {
                     supportModelList.Add(reviewDeviceInfoList[i]);
                 }
@@ -157,7 +158,7 @@ namespace Selmeria.Device.GeneralInformation
                 {
                     reviewDeviceInfoList[i].message.key = "NO_SUPPORT_MODEL";
                     reviewDeviceInfoList[i].message.value = "There is no applicable Model for the device.";
-                    newReviewDeviceData.data.IneligibleDevices.Add(reviewDeviceInfoList[i]);
+                    newReviewDeviceData.data.ineligibleDevices.Add(reviewDeviceInfoList[i]);
                 }
             }
             return supportModelList;
@@ -517,7 +518,7 @@ namespace Selmeria.Device.GeneralInformation
                 }
                 else
                 {
-                    EligibleDeviceRoot config = GetEligibleDeviceUCO.ReadConfig(Setting.utility_type);
+                    EligibleDeviceRoot config = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
                     dlm = config.data.DLM;
                     dlmContent = config.data.DLM;
                 }

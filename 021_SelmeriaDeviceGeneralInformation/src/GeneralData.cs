@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Selmeria.Device.TPEInformation;
+using Selmeria.Utility;
 
 namespace Selmeria.Device.GeneralInformation
 {

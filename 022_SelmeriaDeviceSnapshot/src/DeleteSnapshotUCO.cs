@@ -4,6 +4,8 @@ using System.Net;
 using Selmeria.Device.Scanning;
 using Selmeria.Utility;
 using Newtonsoft.Json;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Snapshot
 {

@@ -4,6 +4,8 @@ using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Device.Job;
 using Selmeria.Device.Scanning;
 using Newtonsoft.Json;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Snapshot
 {
@@ -36,7 +38,7 @@ namespace Selmeria.Device.Snapshot
                     Setting._tpeAndPlatformList.data.platformDevices[existingIndex].message = "Processing Device Reboot";
                     deviceInfo.message = "Processing Device Reboot";
                     WelcomeUCO.CheckWelcomeStatus(deviceInfo.tunnelIP, deviceInfo.platformAccount, 10000, "restore");
-                    statusCode = MEMDeviceUCO.ReSetTunnel(deviceInfo, deviceLogin, 60000);
+                    statusCode = MEMDeviceUCO.ReSetTunnel(deviceInfo, deviceLogin, 60000, false);
                 }
                 else
                 {

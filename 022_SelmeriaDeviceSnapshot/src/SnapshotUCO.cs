@@ -4,6 +4,9 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.Snapshot
 {

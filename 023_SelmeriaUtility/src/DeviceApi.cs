@@ -1,4 +1,3 @@
-using SelmeriaDeviceUtility;
 using Newtonsoft.Json;
 using RestSharp;
 using System.Diagnostics;

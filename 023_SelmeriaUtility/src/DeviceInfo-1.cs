@@ -8,9 +8,8 @@
  * tunnel objects. Classes marked with ItemNullValueHandling.Ignore leave null members out when
  * serialized.
  */
-using Selmeria.ADSDashboard.Server.Dashboard;
-using SelmeriaDeviceUtility;
 using Newtonsoft.Json;
+using Selmeria.Device.TPEInformation;
 using Renci.SshNet;
 
 namespace Selmeria.Utility
@@ -46,7 +45,7 @@ namespace Selmeria.Utility
         /// <summary>
         /// Defaults to 0 when the incoming JSON has no scanType.
         /// </summary>
-        public int scanType { get; set; } = 0;
+        public ScanType scanType { get; set; } = 0;
         public string hostName { get; set; }
         public string ethernetConnect { get; set; }
         /// <summary>
@@ -87,6 +86,35 @@ namespace Selmeria.Utility
         /// Defaults to false when the JSON omits it.
         /// </summary>
         public bool sshFailDevices { get; set; } = false;
+
+        // Industrial computer (Swift) record: address used for the device, its account, tunnel and area settings
+        public string ipAddress { get; set; }
+        public int interfaceIndex { get; set; }
+        public int id { get; set; }
+        public int ethernetId { get; set; }
+        public int profileId { get; set; }
+        public string status { get; set; }
+        public string message { get; set; }
+        public string messageDetails { get; set; }
+        public string swiftAgentVesion { get; set; }
+        public string thingsProVersion { get; set; }
+        public bool httpsEnable { get; set; }
+        public bool mdns { get; set; }
+        public bool edge { get; set; }
+        public bool changePassword { get; set; }
+        public string ipv4Mode { get; set; }
+        public string ipv6Mode { get; set; }
+        public string netmask { get; set; }
+        public string mp_flag { get; set; }
+        public string mm_flags { get; set; }
+        public string snapshotAvailableSpace { get; set; }
+        public string snapshotEstimatedSpaceRequired { get; set; }
+        public string backupAvailableSpace { get; set; }
+        public string backupEstimatedSpaceRequired { get; set; }
+        public List<BackupFileData> backupList { get; set; }
+        public string backupFilePath { get; set; }
+        public PartitionOptions partitionOptions { get; set; }
+        public PlatformAccount platformAccount { get; set; }
 
     }
 
@@ -139,6 +167,7 @@ namespace Selmeria.Utility
         public string newPassword { get; set; }
         public string? sshPassword { get; set; }
         public string? token { get; set; }
+        public string timeZoneId { get; set; }
     }
 
     public class DeviceMacAddress
@@ -146,10 +175,16 @@ namespace Selmeria.Utility
         public string macAddress { get; set; }
     }
 
-    public class PlatformAccount
+    public class PlatformAccount : DeviceLogin
     {
         public string userName { get; set; }
-        public string password { get; set; }
+        public string newPassword { get; set; }
+        public int timeout { get; set; }
+
+        public PlatformAccount Clone()
+        {
+            return (PlatformAccount)MemberwiseClone();
+        }
     }
 
     /// <summary>
@@ -158,7 +193,7 @@ namespace Selmeria.Utility
     /// </summary>
     public abstract class AbstractDeviceScanning
     {
-        public ParameterForDeviceScanning tpeDeviceAccount { get; set; }
+        public PlatformAccount tpeDeviceAccount { get; set; }
         public PlatformAccount platformAccount { get; set; }
     }
 
@@ -192,6 +227,8 @@ namespace Selmeria.Utility
     public class ReviewDeviceInfo
     {
         public string modelName { get; set; }
+        public string ipAddress { get; set; }
+        public string ipv4Address { get; set; }
         public string ipv6Address { get; set; }
         public string serialNumber { get; set; }
 
@@ -216,6 +253,16 @@ namespace Selmeria.Utility
         public string value { get; set; }
 
         public ErrorData data { get; set; }
+
+        public Message Clone()
+        {
+            Message message = (Message)MemberwiseClone();
+            if (data != null)
+            {
+                message.data = new ErrorData { key = data.key, value = data.value, exception = data.exception };
+            }
+            return message;
+        }
     }
 
     public class ErrorData
@@ -243,7 +290,8 @@ namespace Selmeria.Utility
     public class TpeAndPlatformListData
     {
         public List<DeviceInfo> tpeDevices { get; set; }
-        public List<PlatformDevicesItem> platformDevices { get; set; }
+        public List<DeviceInfo> platformDevices { get; set; }
+        public List<IDDDeviceInfo> deviceList { get; set; }
     }
     public class TpeAndPlatformList
     {
@@ -261,178 +309,6 @@ namespace Selmeria.Utility
         public List<DeviceInfo> sshFailDevices { get; set; }
     }
 
-    public class IDDConsoleSupport
-    {
-        public int http { get; set; }
-        public int https { get; set; }
-        public int https_ipv6 { get; set; }
-        public int ssh { get; set; }
-        public int ssh_ipv6 { get; set; }
-        public int telnet { get; set; }
-    }
-
-    public class IDDLocateSupport
-    {
-        public bool ipv4Support { get; set; }
-        public bool ipv6Support { get; set; }
-    }
-
-    public class IDDAssignIPSupport
-    {
-        public bool ipv6Support { get; set; }
-    }
-
-    public class IDDAllowListSupport
-    {
-        public bool allowListSupport { get; set; }
-        /// <summary>
-        /// Defaults to 0 when the reply gives no maxRulesNumber.
-        /// </summary>
-        public int maxRulesNumber { get; set; } = 0;
-    }
-
-    public class IDDConfigurationSupport
-    {
-        public bool configurationSupport { get; set; }
-        public bool gsdFileSupport { get; set; }
-    }
-
-    public class IDDCertificateSupport
-    {
-        public bool certificateSupport { get; set; }
-    }
-
-    /// <summary>
-    /// Groups the per-feature support blocks of one IDD device; any block the reply omits stays
-    /// null.
-    /// </summary>
-    public class IDDSupportInfo
-    {
-        public IDDConsoleSupport console { get; set; }
-        public IDDLocateSupport locate { get; set; }
-        public IDDAssignIPSupport assignIp { get; set; }
-        public IDDAllowListSupport allowList { get; set; }
-        public IDDConfigurationSupport configuration { get; set; }
-        public IDDCertificateSupport certificate { get; set; }
-    }
-
-    /// <summary>
-    /// Holds two address slots of each kind, numbered 1 and 2, plus the nested support block.
-    /// </summary>
-    public class IDDDeviceInfo
-    {
-        public string modelName { get; set; }
-        public string serverName { get; set; }
-        public string ipv4Address1 { get; set; }
-        public string ipv4Address2 { get; set; }
-        public string ipv6Address1 { get; set; }
-        public string ipv6Address2 { get; set; }
-        public string macAddress1 { get; set; }
-        public string macAddress2 { get; set; }
-        public string serialNo { get; set; }
-        public string firmwareVersion { get; set; }
-        public int loginPermission { get; set; }
-        public bool lockStatus { get; set; }
-        public IDDSupportInfo support { get; set; }
-    }
-
-    public class IDDDeviceAddress
-    {
-        public string ipAddress { get; set; }
-        public string macAddress { get; set; }
-    }
-
-    public class IDDScanIpRange
-    {
-        public string startIpAddress { get; set; }
-        public string endIpAddress { get; set; }
-    }
-
-    public abstract class AbstractIDDDeviceScanning
-    {
-        public ParameterForDeviceScanning iddAccount { get; set; }
-    }
-
-    /// <summary>
-    /// Request body for IDD operations. Targets can be given as address-and-MAC pairs, as a list of
-    /// addresses, or as a start-to-end range; each of the three stays null when unused.
-    /// </summary>
-    public class ParameterForIDDDeviceScanning : AbstractIDDDeviceScanning
-    {
-        public List<IDDDeviceAddress> deviceAddressList { get; set; }
-        public List<string> searchIpList { get; set; }
-        public IDDScanIpRange searchIpRange { get; set; }
-    }
-
-    public class IDDDeviceListData
-    {
-        public List<IDDDeviceInfo> deviceList { get; set; }
-    }
-
-    public class IDDDeviceListResponse
-    {
-        public IDDDeviceListData data { get; set; }
-    }
-
-    /// <summary>
-    /// One per-device result of an IDD operation, tied to the device by ipAddress and macAddress,
-    /// with a numeric code and message text.
-    /// </summary>
-    public class IDDResultSchema
-    {
-        public string ipAddress { get; set; }
-        public string macAddress { get; set; }
-        public string message { get; set; }
-        public int code { get; set; }
-    }
-
-    public class IDDResponseResult
-    {
-        public List<IDDResultSchema> result { get; set; }
-    }
-
-    public class IDDResponse
-    {
-        public IDDResponseResult data { get; set; }
-    }
-    public class IDDUnlockResponse
-    {
-        public IDDUnlockResponseResult data { get; set; }
-    }
-
-    public class IDDUnlockResponseResult
-    {
-        public List<IDDUnlockResultSchema> result { get; set; }
-    }
-
-    /// <summary>
-    /// Adds the device details returned with an unlock result on top of the common result fields.
-    /// </summary>
-    public class IDDUnlockResultSchema : IDDResultSchema
-    {
-        public IDDDeviceInfo deviceInformation { get; set; }
-    }
-
-    /// <summary>
-    /// Status snapshot for one device; status and lastUpdatedTime are kept as the strings received,
-    /// not parsed values.
-    /// </summary>
-    public class IDDDeviceOperationStatus
-    {
-        public string ipAddress { get; set; }
-        public string macAddress { get; set; }
-        public string modelName { get; set; }
-        public string serverName { get; set; }
-        public string status { get; set; }
-        public string lastUpdatedTime { get; set; }
-        public IDDDeviceOperationStatusMessage message { get; set; }
-    }
-
-    public class IDDDeviceOperationStatusMessage
-    {
-        public string key { get; set; }
-        public string value { get; set; }
-    }
     public class BackupFileData
     {
         public string name { get; set; }
@@ -469,6 +345,9 @@ namespace Selmeria.Utility
         public string DLM { get; set; }
         public bool showTutorial { get; set; }
         public int upgradetimeOut { get; set; }
+        public int ScanRetry { get; set; }
+        public int ScanMilliSeconds { get; set; }
+        public List<string> macPrefixes { get; set; }
     }
 
     /// <summary>

@@ -8,7 +8,7 @@
  */
 using Amazon;
 using Microsoft.Win32;
-using Selmeria.Utility.Repo;
+using static Selmeria.Utility.Repo;
 using Renci.SshNet;
 using RestSharp;
 using System.Diagnostics;

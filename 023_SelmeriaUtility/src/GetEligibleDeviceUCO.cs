@@ -162,6 +162,10 @@ namespace Selmeria.Utility
                 {
                     passFile = File.ReadAllText(GlobalSettings._AIGQuickONJsonpath);
                 }
+                else if (type == "Swift")
+                {
+                    passFile = File.ReadAllText(Selmeria.Device.GeneralInformation.Setting.SwiftJsonpath);
+                }
 
                 configSetting = Newtonsoft.Json.JsonConvert.DeserializeObject<EligibleDeviceRoot>(passFile)!;
 

@@ -50,7 +50,7 @@ namespace Selmeria.Utility
             data = new TpeAndPlatformListData()
             {
                 tpeDevices = new List<DeviceInfo>(),
-                platformDevices = new List<PlatformDevicesItem>()
+                platformDevices = new List<DeviceInfo>()
             }
         };
 
@@ -59,7 +59,7 @@ namespace Selmeria.Utility
             data = new TpeAndPlatformListData()
             {
                 tpeDevices = new List<DeviceInfo>(),
-                platformDevices = new List<PlatformDevicesItem>()
+                platformDevices = new List<DeviceInfo>()
             }
         };
 

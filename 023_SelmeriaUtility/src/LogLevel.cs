@@ -4,6 +4,8 @@ namespace Selmeria.Utility
     {
         INFO = 0,
         WARN,
-        ERROR
+        ERROR,
+        DEBUG,
+        Exception
     }
 }

@@ -71,6 +71,14 @@ namespace Selmeria.Utility
         }
 
         /// <summary>
+        /// write the operation log in the txt file, marked with its level
+        /// </summary>
+        public void LogEvent(string message, LogLevel level)
+        {
+            LogEvent(string.Format("[{0}] {1}", level, message));
+        }
+
+        /// <summary>
         /// write the operation log in the txt file
         /// </summary>
         /// <param name="message"></param>

@@ -3,6 +3,7 @@ namespace Selmeria.Utility
     public abstract class Login
     {
         public string token { get; set; }
+        public int id { get; set; }
     }
 
     public class DlmLogin : Login

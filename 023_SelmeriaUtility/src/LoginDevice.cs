@@ -72,19 +72,5 @@ namespace Selmeria.Utility
     }
 
 
-    /// <summary>
-    /// base login information
-    /// </summary>
-    public abstract class Login
-    {
-        /// <summary>
-        /// token for working with local device
-        /// </summary>
-        public string token
-        {
-            get;
-            set;
-        }
-    }
 
 }

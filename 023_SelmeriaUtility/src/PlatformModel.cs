@@ -1,4 +1,3 @@
-using ThingsPro.ProxyRestfulApi.Utils;
 
 namespace Selmeria.Utility
 {
@@ -36,5 +35,21 @@ namespace Selmeria.Utility
         /// Use IPv6 to Scan.
         /// </summary>
         IPV6,
+
+        /// <summary>
+        /// found by the mDNS scan (the same as MDNS).
+        /// </summary>
+        mdns = MDNS,
+        Existing,
+        FULL_SCAN,
+        Reachable,
+        SCANTYPE_UPDATE,
+        SELMERIA_NEW_DEVICE,
+        SELMERIA_PLATFORM,
+
+        /// <summary>
+        /// unlocked through the device's agent (MEM platform), the same as SELMERIA_PLATFORM.
+        /// </summary>
+        mem = SELMERIA_PLATFORM,
     }
 }

@@ -14,9 +14,19 @@ namespace Selmeria.Utility
             public string approach { get; set; }
             public string enhancement { get; set; }
             public string verification { get; set; }
+            public string newFeatures { get; set; }
+            public string bugFixed { get; set; }
         }
         public class Dependency
         {
+            public List<string> applicableVersion { get; set; }
+            public string minFirmwareVersion { get; set; }
+            public List<string> applicableModel { get; set; }
+            public ThingsPro thingspro { get; set; }
+        }
+        public class ThingsPro
+        {
+            public List<string> edition { get; set; }
             public List<string> applicableVersion { get; set; }
         }
         public class RepoItem
@@ -38,6 +48,7 @@ namespace Selmeria.Utility
             public ReleaseNote releaseNote { get; set; }
             public string importance { get; set; }
             public string downloadUrl { get; set; }
+            public string firmwareVersion { get; set; }
             public string yamlUrl { get; set; }
             public string checksumUrl { get; set; }
             public string checksum { get; set; }

@@ -7,6 +7,8 @@ namespace Selmeria.Utility
     public class SCPParameter
     {
         public string? ipv6Address { get; set; }
+        public string? ipAddress { get; set; }
+        public int interfaceIndex { get; set; }
         public string? username { get; set; }
         public string? password { get; set; }
         public string? localFilePath { get; set; }

@@ -14,6 +14,7 @@ namespace Selmeria.Utility
     public class SmartPlan
     {
         public SupportModel supportModel { get; set; }
+        public TPEInstallation tpeInstallation { get; set; }
         public SoftwareUpgrade softwareUpgrade { get; set; }
         public Configuration configuration { get; set; }
         public CloudService cloudService { get; set; }

@@ -22,7 +22,7 @@ namespace Selmeria.Utility
         {
             bool result = false;
             debPath = string.Empty;
-            ArrayList debpath = FileController.GetFilesPath(_DebPoolPath, type);
+            ArrayList debpath = new FileController().GetFilesPath(_DebPoolPath, type);
             for (int i = 0; i < debpath.Count; i++)
             {
                 string[] words = debpath[i].ToString().Split('\\');
@@ -75,7 +75,7 @@ namespace Selmeria.Utility
                 var yamlObject = deserializer.Deserialize<dynamic>(json)["spec"]["location"];
                 var serializer = new Newtonsoft.Json.JsonSerializer();
                 debInfo.debfilename = yamlObject;
-                FileController.DeleteFile(filePath);
+                new FileController().DeleteFile(filePath);
             }
             else
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Selmeria.Device.Job;
 using System.Threading;
 using Selmeria.Device.Scanning;
-using Selmeria.Device.Job.lib;
 using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Utility;
 using Newtonsoft.Json;
@@ -11,6 +10,8 @@ using Renci.SshNet;
 using System.Text.RegularExpressions;
 using System.Linq;
 using Renci.SshNet.Common;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.SystemUpgrade;
 

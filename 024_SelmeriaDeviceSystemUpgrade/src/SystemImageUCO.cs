@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Intrinsics.X86;
 using Selmeria.Device.Job;
-using Selmeria.Device.Job.lib;
 using Selmeria.Device.SystemUpgrade;
 using Selmeria.Utility;
 

@@ -10,6 +10,7 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Selmeria.Utility;
 using System.Threading;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.SystemUpgrade;
 
@@ -104,7 +105,7 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
             Setting._debDownloadList.Add(entity);
         }
 
-        if (await FileController.DownloadFile(downloadUrl,tarfilePath))
+        if (await SoftwareUpgradeCheck.DownloadFile(downloadUrl,tarfilePath))
         {
             var Index = Setting._debDownloadList.FindIndex(x => x == entity);
             Setting._debDownloadList[Index].debFileSucceed = true;

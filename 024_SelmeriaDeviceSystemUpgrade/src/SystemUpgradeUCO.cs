@@ -17,6 +17,8 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Setting = Selmeria.Device.Job.Setting;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.SystemUpgrade {
   public class SystemUpgradeUCO

@@ -1,6 +1,9 @@
 using System.ComponentModel;
 using Selmeria.Device.Job;
 using Selmeria.Utility;
+using AbstractJobs = Selmeria.Device.Job.AbstractJobs;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.AssignIP;
 

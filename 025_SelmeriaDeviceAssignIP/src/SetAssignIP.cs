@@ -6,6 +6,8 @@ using Selmeria.Device.Job;
 using Newtonsoft.Json;
 using Selmeria.Device.MemPlatformInfo;
 using Selmeria.Device.Scanning;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.AssignIP;
 

@@ -207,6 +207,25 @@ namespace Selmeria.Device.MemPlatformInfo
             statusCode = (int)response.StatusCode;
         }
 
+        // Same upload with the name the device shall keep the file under
+        public void UploadFileAndName(MEMDeviceTask deviceTask, ref int statusCode, ref string content, string fileName, string name)
+        {
+            var client = new RestClient(new RestClientOptions($"https://{this.ip}")
+            {
+                ConfigureMessageHandler = handler => Setting._clientHandler
+            });
+            var request = new RestRequest(deviceTask.path, this.GetMethod(deviceTask.method));
+            request.Timeout = TimeSpan.FromSeconds(6000);
+            request.AddHeader("Authorization", this.Authorization + this.token);
+            request.AddHeader("X-Auth-Uid", this.id);
+            request.AddFile("file", fileName);
+            request.AddParameter("name", name);
+            var response = client.Execute(request);
+
+            content = response.Content;
+            statusCode = (int)response.StatusCode;
+        }
+
 
         public async Task<bool> DownloadFileAsync(MEMDeviceTask deviceTask, string fileName)
         {

@@ -9,6 +9,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using static Selmeria.Device.MemPlatformInfo.MEMDeviceApi;
 using static Selmeria.Device.Reboot.RebootDeviceUCO;
+using ErrorData = Selmeria.Device.Job.ErrorData;
+using Setting = Selmeria.Device.Job.Setting;
+using JobUCO = Selmeria.Device.Job.JobUCO;
 
 namespace Selmeria.Device.Reboot
 {

@@ -266,11 +266,11 @@ namespace Selmeria.Device.AllowList
                                 }
                                 else if (DsList.OneInfoList[index].ds_info.apid == 0x80005217)
                                 {
-                                    DSCI.ACCESSIPINFO[] ipFilter = new DSCI.ACCESSIPINFO[24];
+                                    DSCI.ACCESSIPINFO[] ipFilterAcl = new DSCI.ACCESSIPINFO[24];
                                     // Arguments are passed by pointer, which is why the method is
                                     // unsafe. The device writes the enable flag and the slot count
                                     // through them.
-                                    if (DSCI.dsc_GetIPFilter(DsList.OneInfoList[index].ds_handle, 0, &enable, ipFilter, &num) == 1)
+                                    if (DSCI.dsc_GetIPFilter(DsList.OneInfoList[index].ds_handle, 0, &enable, ipFilterAcl, &num) == 1)
                                     {
                                         // The device's slot count becomes the reported maximum.
                                         _maxRuleNumber = num;
@@ -285,12 +285,12 @@ namespace Selmeria.Device.AllowList
 
                                         // Bounded by both the device count and the 24-entry
                                         // buffer. For example, num 32 reads only 24 slots.
-                                        for (int i = 0; i < num && i < ipFilter.Length; i++)
+                                        for (int i = 0; i < num && i < ipFilterAcl.Length; i++)
                                         {
-                                            if (ipFilter[i].ip_addr != 0)
+                                            if (ipFilterAcl[i].ip_addr != 0)
                                             {
                                                 AllowListRule tempRule = new AllowListRule();
-                                                if (ipFilter[i].mode != 1)
+                                                if (ipFilterAcl[i].mode != 1)
                                                 {
                                                     tempRule.active = false;
                                                 }
@@ -299,22 +299,22 @@ namespace Selmeria.Device.AllowList
                                                     tempRule.active = true;
                                                 }
 
-                                                if (ipFilter[i].ip_addr == 0 || ipFilter[i].ip_addr == 0xFFFFFFFF)
+                                                if (ipFilterAcl[i].ip_addr == 0 || ipFilterAcl[i].ip_addr == 0xFFFFFFFF)
                                                 {
                                                     tempRule.ipAddress = "";
                                                 }
                                                 else
                                                 {
-                                                    tempRule.ipAddress = DSCI.IPAddressToString(ipFilter[i].ip_addr);
+                                                    tempRule.ipAddress = DSCI.IPAddressToString(ipFilterAcl[i].ip_addr);
                                                 }
 
-                                                if (ipFilter[i].mask == 0)
+                                                if (ipFilterAcl[i].mask == 0)
                                                 {
                                                     tempRule.netmask = "";
                                                 }
                                                 else
                                                 {
-                                                    tempRule.netmask = DSCI.IPAddressToString(ipFilter[i].mask);
+                                                    tempRule.netmask = DSCI.IPAddressToString(ipFilterAcl[i].mask);
                                                 }
                                                 if (tempRule.ipAddress != "")
                                                 {

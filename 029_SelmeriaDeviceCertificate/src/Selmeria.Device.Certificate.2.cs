@@ -5,7 +5,7 @@ using System.Net;
 using System.Threading;
 using Selmeria.Utility;
 using Newtonsoft.Json;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 
 namespace Selmeria.Device.Certificate
 {

@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Threading;
 using Newtonsoft.Json;
 using Selmeria.Utility;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 
 namespace Selmeria.Device.Certificate
 {
@@ -14,7 +14,7 @@ namespace Selmeria.Device.Certificate
     {
         public JobStatus jobStatus { get; set; }
         public ChangePasswordOfJobs changePasswordOfJobs { get; set; }
-        public Security security { get; set; }
+        public Utility.Security security { get; set; }
         public int deviceCount { get; set; }
 
         public int jobDeviceCount { get; set; }
@@ -104,7 +104,7 @@ namespace Selmeria.Device.Certificate
         }
         void GetPayloadItem(dynamic payload)
         {
-            this.security = new Security();
+            this.security = new Utility.Security();
             string payloadStr = Convert.ToString(payload);
             if (!payloadStr.StartsWith("{"))
                 payloadStr = "{" + payloadStr.Replace("\"", "'") + "}";

@@ -8,6 +8,8 @@ using Newtonsoft.Json;
 
 using System.Diagnostics;
 using System.Threading;
+using DeviceApi = Selmeria.Utility.DeviceApi;
+using DeviceTask = Selmeria.Utility.DeviceTask;
 
 namespace Selmeria.Device.Control
 {
@@ -22,7 +24,7 @@ namespace Selmeria.Device.Control
             deviceTask.method = "GET";
             deviceTask.path = "/api/v1/device/leds";
             var api = new DeviceApi(deviceLogin, ipAddress);
-            api.Execute(deviceTask, out statusCode, out result, true);
+            api.Execute(deviceTask, ref statusCode, ref result, true);
             return result;
         }
 
@@ -86,7 +88,7 @@ namespace Selmeria.Device.Control
                 var api = new DeviceApi(deviceLogin, ipAddress);
                 if(api.loginStatus == 401)
                     break;
-                api.Execute(deviceTask, out statusCode, out responseString, true);
+                api.Execute(deviceTask, ref statusCode, ref responseString, true);
                 Debug.WriteLine("{0} {1} Led statusCode : {2}", ipAddress, result, statusCode);
                 GlobalSettings._logger.LogEvent(ipAddress + " " + result + " Led statusCode :  " + statusCode.ToString());
 
@@ -261,7 +263,7 @@ namespace Selmeria.Device.Control
             var api = new DeviceApi(NewDeviceLogin, ipAddress);
 
             //SyncTime
-            SyncTimeUCO.SyncTime(ipAddress, out statusCode, out message, NewDeviceLogin);
+            SyncTimeUCO.SyncTime(ipAddress, ref statusCode, ref message, NewDeviceLogin);
 
             Thread.Sleep(5000);
 

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Selmeria.Device.TPEInformation
 {
-	public class DSCI
+	public partial class DSCI
 	{
 
 		private static readonly object _LockInit = new object();
@@ -263,7 +263,7 @@ namespace Selmeria.Device.TPEInformation
 		public static extern int dsc_LibSetTimeout(int dshandle, int timeout, int retrycnt);
 
 		[DllImport(dsci, CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-		public static extern int dsc_LibSetProc(int dshandle, WNDLIBPROC lplibproc, DsList.DsOneInfo dsOneInfo);
+		public static extern int dsc_LibSetProc(int dshandle, WNDLIBPROC lplibproc, IntPtr dsOneInfo);
 
 		[DllImport(dsci, CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Ansi)]
 		public unsafe static extern int dsc_GetDNS(int dshandle, int ifid, uint* dns1, uint* dns2);
@@ -541,7 +541,7 @@ namespace Selmeria.Device.TPEInformation
 		public delegate int WNDENUMSEARCHPROC(IntPtr intPtr);
 
 		[UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-		public delegate int WNDLIBPROC(int func, int step, int value, DsList.DsOneInfo dsOneInfo);
+		public delegate int WNDLIBPROC(int func, int step, int value, IntPtr dsOneInfo);
 
 		#endregion
 	}

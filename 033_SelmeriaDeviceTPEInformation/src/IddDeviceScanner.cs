@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Selmeria.Utility;
 
 namespace Selmeria.Device.TPEInformation
 {

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace Selmeria.Device.TPEInformation
 {
-    public class SDSCI
+    public partial class SDSCI
     {
         public const string sdsci = "sdsci.dll";
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Newtonsoft.Json;
+using Selmeria.Utility;
 
 namespace Selmeria.Device.TPEInformation
 {

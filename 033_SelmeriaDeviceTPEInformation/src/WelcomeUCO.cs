@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Newtonsoft.Json;
 using RestSharp;
+using Selmeria.Utility;
 
 namespace Selmeria.Device.TPEInformation
 {

@@ -3,7 +3,7 @@ using Selmeria.Utility;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 using System;
 using System.Collections.Generic;
 using System.IO;

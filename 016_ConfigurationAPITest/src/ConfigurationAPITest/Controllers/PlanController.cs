@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Selmeria.Device.AIGQuickON;
 using Selmeria.Utility;
-using Selmeria.Utility.OperationStatus;
+using static Selmeria.Utility.OperationStatus;
 using System.IO;
 using Selmeria.Device.Scanning;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -139,7 +139,7 @@ namespace ConfigurationAPITest.Controllers
 
                     if (GlobalSettings._PlanContent.data.planId.Equals(planId))
                     {
-                        ReviewDeviceData reviewDeviceData = CheckEligibleDeviceUCO.CheckDeviceFirmware(planId, applyPlanData.provisioningDevices, GlobalSettings._tpeAndPlatformList.data.tpeDevices);
+                        ReviewDeviceData reviewDeviceData = new Selmeria.Device.GeneralInformation.CheckEligibleDeviceUCO().CheckDeviceFirmware(planId, applyPlanData.provisioningDevices, GlobalSettings._tpeAndPlatformList.data.tpeDevices);
 
                         return StatusCode(200, reviewDeviceData);
                     }
@@ -287,7 +287,7 @@ namespace ConfigurationAPITest.Controllers
             try
             {
 
-                SupportModelData supportMode = GeneralUCO.GetSupportMode(GlobalSettings.utility_type);
+                SupportModelData supportMode = (SupportModelData)GeneralUCO.GetSupportMode(GlobalSettings.utility_type);
                 return StatusCode(200, supportMode);
             }
             catch (Exception ex)

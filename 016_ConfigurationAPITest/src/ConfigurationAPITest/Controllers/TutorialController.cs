@@ -27,7 +27,7 @@ namespace ConfigurationAPITest.Controllers
             {
                 Message message = new Message();
                 message.data = new ErrorData();
-                Setting.logger.LogEvent("Get Tutorial: Unknown Error : {0}",getTutorialException);
+                GlobalSettings._logger.LogEvent("Get Tutorial: Unknown Error : {0}",getTutorialException);
                 message.key = "GET_TUTORIAL_UNKNOWN_ERROR";
                 message.value = "Get Tutorial: Unknown Error";
                 return StatusCode(400, message);
@@ -47,7 +47,7 @@ namespace ConfigurationAPITest.Controllers
             {
                 Message message = new Message();
                 message.data = new ErrorData();
-                Setting.logger.LogEvent("Put Tutorial: Unknown Error : {0}",putTutorialException);
+                GlobalSettings._logger.LogEvent("Put Tutorial: Unknown Error : {0}",putTutorialException);
                 message.key = "PUT_TUTORIAL_UNKNOWN_ERROR";
                 message.value = "Put Tutorial: Unknown Error";
                 return StatusCode(400,message);

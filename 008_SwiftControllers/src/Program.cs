@@ -1,0 +1,32 @@
+using Selmeria.Device.GeneralInformation;
+using Selmeria.Utility;
+
+namespace Swift;
+
+/// <summary>
+/// Start of the Swift web API: controllers, the WebSocket at /ws, downloads from the web root,
+/// and the settings that the code reads and nothing else sets.
+/// </summary>
+public class Program
+{
+    public static void Main(string[] args)
+    {
+        string webRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot");
+        Directory.CreateDirectory(webRoot);
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, WebRootPath = webRoot });
+        builder.Services.AddControllers();
+        var app = builder.Build();
+
+        Selmeria.Utility.Setting.SetClientHandler();
+        GlobalSettings.SetClientHandler();
+        Selmeria.Device.Job.Setting.SetLogPath();
+        Selmeria.Device.Job.Setting._wwwrootPath = app.Environment.WebRootPath;
+        Selmeria.Device.GeneralInformation.Setting.utility_type = UtilityType.Swift;
+
+        app.UseWebSockets();
+        app.Map("/ws", WebSocketHandler.Accept);
+        app.UseStaticFiles(new StaticFileOptions { ServeUnknownFileTypes = true });
+        app.MapControllers();
+        app.Run();
+    }
+}

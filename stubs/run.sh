@@ -1,0 +1,14 @@
+#!/bin/bash
+# Starts one program with the stand-ins it needs: stubs/run.sh dsu|swift|quickon|updater
+set -e
+ROOT="$(cd "$(dirname "$0")/.." && pwd)"
+source "$ROOT/stubs/setup.sh"
+set -e
+dotnet dev-certs https >/dev/null 2>&1 || true
+case "$1" in
+  dsu) exec dotnet run --project "$ROOT/002_DeviceSearchUtilityControllers/DeviceSearchUtility.csproj" ;;
+  swift) exec dotnet run --project "$ROOT/008_SwiftControllers/Swift.csproj" ;;
+  quickon) exec dotnet run --project "$ROOT/016_ConfigurationAPITest/ConfigurationAPITest.csproj" ;;
+  updater) exec dotnet run --project "$ROOT/001_AutoUpdateExe/AutoUpdateExe.csproj" < /dev/null ;;
+  *) echo "usage: stubs/run.sh dsu|swift|quickon|updater" >&2; exit 2 ;;
+esac

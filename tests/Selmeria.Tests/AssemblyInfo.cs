@@ -1,0 +1,2 @@
+// The programs keep their state in static fields, so test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
