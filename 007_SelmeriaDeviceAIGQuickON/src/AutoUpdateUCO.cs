@@ -182,7 +182,7 @@ namespace Selmeria.Device.AIGQuickON
                 UpdateInfo infomation = JsonConvert.DeserializeObject<UpdateInfo>(temp)!;
 
                 EligibleDeviceRoot eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
-                var _eligibleJsonFilePath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, $"AIGQuickON.json"));
+                var _eligibleJsonFilePath = GlobalSettings._AIGQuickONJsonpath;
 
                 eligibleDeviceData.data.newPackageVersion = $"{infomation.data[0].version} ({infomation.data[0].buildNumber})";
                 eligibleDeviceData.data.downloadUrl = infomation.data[0].downloadUrl;
@@ -196,7 +196,7 @@ namespace Selmeria.Device.AIGQuickON
                 UpdateInfo infomation = JsonConvert.DeserializeObject<UpdateInfo>(temp)!;
 
                 EligibleDeviceRoot eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
-                var _eligibleJsonFilePath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, $"AIGQuickON.json"));
+                var _eligibleJsonFilePath = GlobalSettings._AIGQuickONJsonpath;
 
                 eligibleDeviceData.data.newPackageVersion = string.Empty;
                 eligibleDeviceData.data.downloadUrl = string.Empty;
@@ -252,7 +252,7 @@ namespace Selmeria.Device.AIGQuickON
         public static void RecordUpgradeDate()
         {
             EligibleDeviceRoot eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
-            var _eligibleJsonFilePath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, $"AIGQuickON.json"));
+            var _eligibleJsonFilePath = GlobalSettings._AIGQuickONJsonpath;
             string month = DateTime.Now.ToString("MMMM", new CultureInfo("en-us")).Substring(0, 3);
             string currentFormattedDate = DateTime.Now.ToString(" dd, yyyy HH:mm:ss");
             eligibleDeviceData.data.lastCheckedTime = month + (string)currentFormattedDate;
@@ -303,14 +303,14 @@ namespace Selmeria.Device.AIGQuickON
         public static void SetCloseStatus(bool status)
         {
             EligibleDeviceRoot eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
-            var _eligibleJsonFilePath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, $"AIGQuickON.json"));
+            var _eligibleJsonFilePath = GlobalSettings._AIGQuickONJsonpath;
             eligibleDeviceData.data.closeStatus = status;
             File.WriteAllText(_eligibleJsonFilePath, JsonConvert.SerializeObject(eligibleDeviceData));
         }
         public static void SetAutoChecking(bool status)
         {
             EligibleDeviceRoot eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
-            var _eligibleJsonFilePath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, $"AIGQuickON.json"));
+            var _eligibleJsonFilePath = GlobalSettings._AIGQuickONJsonpath;
             eligibleDeviceData.data.autoCheckSetting = status;
             File.WriteAllText(_eligibleJsonFilePath, JsonConvert.SerializeObject(eligibleDeviceData));
         }

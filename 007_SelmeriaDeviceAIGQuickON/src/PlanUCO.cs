@@ -410,7 +410,7 @@ namespace Selmeria.Device.AIGQuickON
         {
             LoadPlanList loadPlanList = new LoadPlanList();
             string loadPlanLists = string.Empty;
-            string loadPlanListPath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, "loadPlanList.json"));
+            string loadPlanListPath = GlobalSettings.LoadPlanListFilePath;
             try
             {
                 loadPlanLists = System.IO.File.ReadAllText(loadPlanListPath);
@@ -1439,7 +1439,7 @@ namespace Selmeria.Device.AIGQuickON
             message.data = new ErrorData();
             LoadPlanList loadPlanList = new LoadPlanList();
             string jsonString = string.Empty;
-            string loadPlanListPath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, "loadPlanList.json"));
+            string loadPlanListPath = GlobalSettings.LoadPlanListFilePath;
             string loadPlanLocation = GlobalSettings._LoadTaskFolder;
 
             FileController fileController = new FileController();
@@ -1544,7 +1544,7 @@ namespace Selmeria.Device.AIGQuickON
 
             LoadPlanList loadPlanList = new LoadPlanList();
             string jsonString = string.Empty;
-            string loadPlanListPath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, "loadPlanList.json"));
+            string loadPlanListPath = GlobalSettings.LoadPlanListFilePath;
             try
             {
                 jsonString = System.IO.File.ReadAllText(loadPlanListPath);
@@ -1579,7 +1579,7 @@ namespace Selmeria.Device.AIGQuickON
                         }
                     }
 
-                    for (int j = 0; j < loadPlanList.count; j++)
+                    for (int j = 0; j < loadPlanList.data.Count; j++)
                     {
                         if (fileName.Contains(loadPlanList.data[j].planFileName))
                         {

@@ -181,8 +181,23 @@ hub.MapDelete("", (HttpRequest r, string id) =>
     return Results.NoContent();
 });
 
+app.MapGet("/statistics/devices", (HttpRequest r) =>
+{
+    if (Sas(r, "iotHubs") == null) return HubError(401, "IotHubUnauthorizedAccess", "Unauthorized");
+    lock (gate)
+    {
+        var n = hubDevices.Keys.Count(k => k.StartsWith(r.Host.Host + "/", StringComparison.OrdinalIgnoreCase));
+        return J(new { totalDeviceCount = n, enabledDeviceCount = n, disabledDeviceCount = 0 });
+    }
+}).RequireHost("*.azure-devices.net");
+
 var enrollments = new Dictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase); // "{dps}/{registrationId}"
 IResult DpsError(int code, string message) => J(new { errorCode = code, message }, code);
+app.MapPost("/enrollments/query", (HttpRequest r) =>
+{
+    if (Sas(r, "dps") == null) return DpsError(401, "Unauthorized");
+    lock (gate) return J(enrollments.Where(e => e.Key.StartsWith(r.Host.Host + "/", StringComparison.OrdinalIgnoreCase)).Select(e => e.Value).ToList());
+}).RequireHost("*.azure-devices-provisioning.net");
 var dps = app.MapGroup("/enrollments/{id}").RequireHost("*.azure-devices-provisioning.net");
 dps.MapGet("", (HttpRequest r, string id) =>
 {

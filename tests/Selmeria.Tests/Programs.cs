@@ -16,6 +16,15 @@ public static class Programs
     public static readonly WebApplicationFactory<Swift.Program> Swift = new();
     public static readonly WebApplicationFactory<ConfigurationAPITest.Program> QuickOn = new();
 
+    static Programs()
+    {
+        // The programs share the library's statics: each start sets the shared HTTPS handler, which
+        // cannot be changed once it has sent a request. So all three start before any test calls one.
+        _ = Dsu.Server;
+        _ = Swift.Server;
+        _ = QuickOn.Server;
+    }
+
     public static async Task<(int status, JToken body)> Call(this HttpClient client, HttpMethod method, string route, object body = null)
     {
         var request = new HttpRequestMessage(method, "api/v1/utility/" + route);
@@ -96,9 +105,12 @@ public sealed class Pushes : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (socket.State == WebSocketState.Open)
+        try
         {
-            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+            await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        }
+        catch (Exception ex) when (ex is ObjectDisposedException || ex is WebSocketException || ex is InvalidOperationException)
+        {
         }
         await Task.WhenAny(reader, Task.Delay(2000));
     }
