@@ -66,7 +66,7 @@ public static class Dev
     public static bool Rebooting => DateTime.UtcNow < BootUntil;
     public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
-    static JObject Defaults()
+    public static JObject Defaults()
     {
         var leds = new JObject();
         foreach (string led in new[] { "SIGNAL1-1", "SIGNAL1-2", "SIGNAL1-3", "SIGNAL2-1", "SIGNAL2-2", "SIGNAL2-3", "PROGRAMMABLE1-1", "PROGRAMMABLE1-2" })

@@ -1,0 +1,23 @@
+#!/bin/bash
+# Starts the device stand-in (stands in for the device; see README.md) in the background, building it
+# first if needed; waits until its welcome answers and prints its PID (also in NAME.pid; log in NAME.log).
+# Usage: start.sh [NAME]   (NAME defaults to "device"; give another NAME, with other DEVICE_* settings,
+# for a second device). Stop it with stop.sh [NAME]. Run setup.sh first.
+set -e
+cd "$(dirname "$0")"
+NAME="${1:-device}"
+if [ -f "$NAME.pid" ] && kill -0 "$(cat "$NAME.pid")" 2>/dev/null; then cat "$NAME.pid"; exit 0; fi
+if [ ! -f bin/out/Device.dll ] || [ -n "$(find ./*.cs Device.csproj -newer bin/out/Device.dll)" ]; then
+  dotnet build Device.csproj -c Release -o bin/out -nologo -v q >&2
+fi
+nohup dotnet bin/out/Device.dll > "$NAME.log" 2>&1 &
+echo $! > "$NAME.pid"
+url="${DEVICE_HTTPS_URLS:-https://127.0.0.1:8443}"
+url="${url%%;*}"
+for _ in $(seq 1 120); do
+  if curl -gskf "$url/api/_/welcome" >/dev/null 2>&1; then cat "$NAME.pid"; exit 0; fi
+  kill -0 "$(cat "$NAME.pid")" 2>/dev/null || { cat "$NAME.log" >&2; exit 1; }
+  sleep 0.5
+done
+echo "device stand-in did not answer on $url" >&2
+exit 1
