@@ -14,7 +14,8 @@ public class Program
         string webRoot = Path.Combine(AppContext.BaseDirectory, "wwwroot");
         Directory.CreateDirectory(webRoot);
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, WebRootPath = webRoot });
-        builder.Services.AddControllers();
+        // Newtonsoft, as the devices' records are written for it ([JsonObject] settings; tunnel objects it leaves alone while null)
+        builder.Services.AddControllers().AddNewtonsoftJson();
         var app = builder.Build();
 
         Selmeria.Utility.Setting.SetClientHandler();
