@@ -65,9 +65,9 @@ public static class Api
             }
             string header = context.Request.Headers.Authorization.ToString();
             string token = header.StartsWith("Bearer ", StringComparison.Ordinal) ? header[7..] : "";
-            if (!Open.Contains(path) && !Dev.Tokens.Contains(token))
+            if (!Open.Contains(path) && !Dev.Tokens.ContainsKey(token))
             {
-                await Error(401, "Unauthorized: log in first").ExecuteAsync(context);
+                await Error(401, "Unauthorized").ExecuteAsync(context);
                 return;
             }
             await next();
@@ -102,13 +102,21 @@ public static class Api
         app.MapPut("/api/v1/users/me/password", async (HttpRequest r) =>
         {
             var body = await Object(r);
+            string me = Dev.Tokens[r.Headers.Authorization.ToString()[7..]];
             string oldPassword = (string)body["oldPassword"], newPassword = (string)body["newPassword"];
-            Need(oldPassword == Dev.Password, "The old password is incorrect");
+            Need(me == Conf.User ? oldPassword == Dev.Password : Dev.CheckSystemPassword(me, oldPassword, out _), "The old password is incorrect");
             Need(!string.IsNullOrEmpty(newPassword) && !newPassword.Contains(':') && !newPassword.Contains('\n'), "The new password is not valid");
             Need(newPassword != oldPassword, "The same password is not allowed");
-            Dev.SetPassword(newPassword);
-            Dev.MustChange = false;
-            return Data(new JObject { ["name"] = Conf.User, ["changedPasswordAt"] = Dev.ChangedPasswordAt });
+            if (me == Conf.User)
+            {
+                Dev.SetPassword(newPassword);
+                Dev.MustChange = false;
+            }
+            else
+            {
+                Dev.SetSystemPassword(me, newPassword);
+            }
+            return Data(new JObject { ["name"] = me, ["changedPasswordAt"] = Dev.Now() });
         });
 
         app.MapGet("/api/v1/device/general", () => Data(Dev.General()));
@@ -465,11 +473,14 @@ public static class Api
         });
     }
 
+    /// <summary>The device account (in memory, kept equal to the OS account), or the new-device account, which the OS checks.</summary>
     static async Task<IResult> Login(HttpRequest r)
     {
         var body = await Object(r);
-        string name = (string)body["name"] ?? (string)body["email"];
-        if (name != Conf.User || (string)body["password"] != Dev.Password)
+        string name = (string)body["name"] ?? (string)body["email"], password = (string)body["password"];
+        bool mustChange = Dev.MustChange;
+        bool ok = name == Conf.User ? password == Dev.Password : name == Conf.NewUser && Dev.CheckSystemPassword(name, password, out mustChange);
+        if (!ok)
         {
             return Error(401, "Incorrect username or password");
         }
@@ -478,14 +489,14 @@ public static class Api
             Dev.EulaAccepted = true;
         }
         string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-        Dev.Tokens.Add(token);
+        Dev.Tokens[token] = name;
         return Data(JObject.FromObject(new
         {
             token,
             user = new
             {
-                id = 1, name = Conf.User, email = "", description = "device account", isActive = "true", createdAt = "2026-01-01T00:00:00Z",
-                loginAt = Dev.Now(), expiredAfter = "", changedPasswordAt = Dev.ChangedPasswordAt, flag = Dev.MustChange ? "[passwordMustChange]" : "",
+                id = name == Conf.User ? 1 : 2, name, email = "", description = "device account", isActive = "true", createdAt = "2026-01-01T00:00:00Z",
+                loginAt = Dev.Now(), expiredAfter = "", changedPasswordAt = name == Conf.User ? Dev.ChangedPasswordAt : "", flag = mustChange ? "[passwordMustChange]" : "",
                 lastReadLogID = 0, remindPasswordExpiredAfter = "", roles = new[] { new { id = 1, name = "admin" } }, permissions = new[] { "*" }
             }
         }));

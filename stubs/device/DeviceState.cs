@@ -35,6 +35,8 @@ public static class Conf
     public static readonly int UpgradeSeconds = int.Parse(Env("DEVICE_UPGRADE_SECONDS", "0"));
     public static readonly bool SystemAccount = Env("DEVICE_SYSTEM_ACCOUNT", "1") != "0";
     public static readonly bool MustChange = Env("DEVICE_PASSWORD_MUST_CHANGE", "0") == "1";
+    public static readonly string NewUser = Env("DEVICE_NEW_USER", "newdevice");
+    public static readonly int RestartSeconds = int.Parse(Env("DEVICE_RESTART_SECONDS", "3"));
     public const long DiskTotal = 16L << 30, DiskBase = 5L << 30;
 }
 
@@ -54,7 +56,8 @@ public static class Dev
     public static string Password = Conf.Password;
     public static bool MustChange = Conf.MustChange, EulaAccepted;
     public static string ChangedPasswordAt = "";
-    public static readonly HashSet<string> Tokens = new();
+    /// <summary>Session token → account name.</summary>
+    public static readonly Dictionary<string, string> Tokens = new();
     public static Stored Backup, Snapshot;
     public static readonly List<JObject> Upgrades = new();
     public static readonly Dictionary<int, byte[]> UpgradeFiles = new();
@@ -64,6 +67,16 @@ public static class Dev
     public static Action<bool> DiscoveryChanged = _ => { };
 
     public static bool Rebooting => DateTime.UtcNow < BootUntil;
+
+    /// <summary>The agent service restarts (systemctl restart, SIGHUP): not ready for a few seconds; settings and sessions stay.</summary>
+    public static void Restart()
+    {
+        var until = DateTime.UtcNow.AddSeconds(Conf.RestartSeconds);
+        if (until > BootUntil)
+        {
+            BootUntil = until;
+        }
+    }
     public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
     public static JObject Defaults()
@@ -352,13 +365,43 @@ public static class Dev
     {
         Password = password;
         ChangedPasswordAt = Now();
-        if (!Conf.SystemAccount || Environment.UserName != "root" || !File.ReadLines("/etc/passwd").Any(l => l.StartsWith(Conf.User + ":")))
+        if (Conf.SystemAccount)
+        {
+            SetSystemPassword(Conf.User, password);
+        }
+    }
+
+    static bool IsRoot => Environment.UserName == "root";
+
+    static string[] Shadow(string user) => IsRoot && File.Exists("/etc/shadow")
+        ? File.ReadLines("/etc/shadow").Select(l => l.Split(':')).FirstOrDefault(f => f.Length > 2 && f[0] == user) : null;
+
+    public static void SetSystemPassword(string user, string password)
+    {
+        if (Shadow(user) == null)
         {
             return;
         }
         using var chpasswd = Process.Start(new ProcessStartInfo("chpasswd") { RedirectStandardInput = true, UseShellExecute = false });
-        chpasswd.StandardInput.Write(Conf.User + ":" + password + "\n");
+        chpasswd.StandardInput.Write(user + ":" + password + "\n");
         chpasswd.StandardInput.Close();
         chpasswd.WaitForExit();
+    }
+
+    [System.Runtime.InteropServices.DllImport("libcrypt.so.1", EntryPoint = "crypt")]
+    static extern IntPtr Crypt(string key, string setting);
+
+    /// <summary>The password check of the device's second (new-device) account, which only the OS knows: its hash in
+    /// /etc/shadow (as root). mustChange: the password is expired (chage -d 0), as a new device's first password is.</summary>
+    public static bool CheckSystemPassword(string user, string password, out bool mustChange)
+    {
+        var entry = Shadow(user);
+        mustChange = entry != null && entry[2] == "0";
+        if (entry == null || entry[1].Length < 3 || entry[1][0] != '$' || password == null)
+        {
+            return false;
+        }
+        IntPtr hash = Crypt(password, entry[1]);
+        return hash != IntPtr.Zero && System.Runtime.InteropServices.Marshal.PtrToStringUTF8(hash) == entry[1];
     }
 }

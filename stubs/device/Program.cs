@@ -38,6 +38,12 @@ if (Conf.Mdns)
 {
     Discovery.Start((ushort)new Uri(urls[0]).Port);
 }
+// systemctl restart of the agent (the stand-in systemctl sends SIGHUP): the service restarts, settings stay
+using var restart = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGHUP, signal =>
+{
+    signal.Cancel = true;
+    Dev.Restart();
+});
 app.Run();
 
 static X509Certificate2 SelfSigned()

@@ -8,10 +8,15 @@ cd "$(dirname "$0")"
 NAME="${1:-device}"
 if [ -f "$NAME.pid" ] && kill -0 "$(cat "$NAME.pid")" 2>/dev/null; then cat "$NAME.pid"; exit 0; fi
 if [ ! -f bin/out/Device.dll ] || [ -n "$(find ./*.cs Device.csproj -newer bin/out/Device.dll)" ]; then
-  dotnet build Device.csproj -c Release -o bin/out -nologo -v q >&2
+  # build beside, then swap: a device that is running keeps its (deleted) files
+  rm -rf bin/next
+  dotnet build Device.csproj -c Release -o bin/next -nologo -v q >&2
+  rm -rf bin/out
+  mv bin/next bin/out
 fi
-nohup dotnet bin/out/Device.dll > "$NAME.log" 2>&1 &
+setsid dotnet bin/out/Device.dll > "$NAME.log" 2>&1 < /dev/null &
 echo $! > "$NAME.pid"
+export -p | grep '^declare -x DEVICE_' > "$NAME.env" || true   # its settings, for the systemctl stand-in
 url="${DEVICE_HTTPS_URLS:-https://127.0.0.1:8443}"
 url="${url%%;*}"
 for _ in $(seq 1 120); do
