@@ -38,6 +38,7 @@ namespace Selmeria.Device.Ethernet
                 };
                 deviceInfo.messageDetails = string.Empty;
                 int statusCode = 0;
+                SetMCMEnable(deviceInfo.tunnelIP, ref statusCode, deviceLogin, agentEthernetConfigOfJobs.enableMCM);
                 if(agentEthernetConfigOfJobs.enableMCM)
                 {
                     SetLogLevelOfMCM(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
@@ -55,14 +56,14 @@ namespace Selmeria.Device.Ethernet
                         Setting._tpeAndPlatformList.data.platformDevices[findIndex].ipv6Mode = deviceInfo.ipv6Mode;
                         Setting._tpeAndPlatformList.data.platformDevices[findIndex].ipv4Mode = deviceInfo.ipv4Mode;
                         Setting._tpeAndPlatformList.data.platformDevices[findIndex].ipv4Address = deviceInfo.ipv4Address;
-                        Setting._tpeAndPlatformList.data.platformDevices[findIndex].ethernetId = deviceInfo.id;
+                        Setting._tpeAndPlatformList.data.platformDevices[findIndex].ethernetId = deviceInfo.ethernetId;
                         Setting._tpeAndPlatformList.data.platformDevices[findIndex].profileId = deviceInfo.profileId;
                         jobStatus.deviceOperationStatusList[deviceIndex].ethernetConnect = deviceInfo.ethernetConnect;
                         jobStatus.deviceOperationStatusList[deviceIndex].netmask = deviceInfo.netmask;
                         jobStatus.deviceOperationStatusList[deviceIndex].ipv6Mode = deviceInfo.ipv6Mode;
                         jobStatus.deviceOperationStatusList[deviceIndex].ipv4Mode = deviceInfo.ipv4Mode;
                         jobStatus.deviceOperationStatusList[deviceIndex].ipv4Address = deviceInfo.ipv4Address;
-                        jobStatus.deviceOperationStatusList[deviceIndex].ethernetId = deviceInfo.id;
+                        jobStatus.deviceOperationStatusList[deviceIndex].ethernetId = deviceInfo.ethernetId;
                         jobStatus.deviceOperationStatusList[deviceIndex].profileId = deviceInfo.profileId;
                         jobStatus.deviceOperationStatusList[deviceIndex].messageDetails = string.Empty;
                     }

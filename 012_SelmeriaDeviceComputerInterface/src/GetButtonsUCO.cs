@@ -39,7 +39,7 @@ namespace Selmeria.Device.ComputerInterface
                 this.buttonsRoot = GetButtonsInfo(device.tunnelIP, ref statusCode, deviceLogin);
                 this.buttonsReturn = new ButtonsReturn();
                 this.buttonsReturn.count = 1;
-                this.buttonsReturn.data = this.buttonsRoot.data[0];
+                this.buttonsReturn.data = this.buttonsRoot.data?[0];
                 if (statusCode == 0 || statusCode == 401)
                 {
                     errorMessage = new ErrorData();

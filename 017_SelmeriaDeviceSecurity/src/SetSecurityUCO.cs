@@ -39,6 +39,13 @@ namespace Selmeria.Device.Security
                 {
                     SetLogoutInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
                 }
+                if (statusCode == 200 && securtiyFirewallOfJobs.securityItem.firewall != null)
+                {
+                    foreach (string type in securtiyFirewallOfJobs.securityItem.firewall.Select(firewallItem => firewallItem.type).Distinct())
+                    {
+                        SetFirewallInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin, type);
+                    }
+                }
                 
                 jobStatus.deviceOperationStatusList[deviceIndex].messageDetails = string.Empty;
                 if (errorMessage.error != null && statusCode != 200)

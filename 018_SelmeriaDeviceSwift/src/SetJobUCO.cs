@@ -272,6 +272,7 @@ namespace Selmeria.Device.Swift
 
                 statusBackgroundWorker.RunWorkerAsync(statusWorkerArgument);
                 statusBackgroundWorker.WorkerReportsProgress = true;
+                statusBackgroundWorker.WorkerSupportsCancellation = true;
             }
         }
         private void status_DoWork(object? sender, DoWorkEventArgs e)
@@ -355,7 +356,7 @@ namespace Selmeria.Device.Swift
             deviceOperationStatus.ipv4Mode = Setting._tpeAndPlatformList.data.platformDevices[j].ipv4Mode;
             deviceOperationStatus.scanType = Setting._tpeAndPlatformList.data.platformDevices[j].scanType;
             deviceOperationStatus.mdns = Setting._tpeAndPlatformList.data.platformDevices[j].mdns;
-            deviceOperationStatus.ethernetId = Setting._tpeAndPlatformList.data.platformDevices[j].id;
+            deviceOperationStatus.ethernetId = Setting._tpeAndPlatformList.data.platformDevices[j].ethernetId;
             deviceOperationStatus.profileId = Setting._tpeAndPlatformList.data.platformDevices[j].profileId;
 
             deviceOperationStatus.softwareUpgradeStatus = "none";
@@ -416,9 +417,11 @@ namespace Selmeria.Device.Swift
                     break;
                 case "SecurityFirewallOfJobs":
                     deviceOperationStatus.securityStatus = "running";
+                    provisioningAction = "security";
                     break;
                 case "ProtocolOfJobs":
                     deviceOperationStatus.protocolStatus = "running";
+                    provisioningAction = "protocol";
                     break;
                 case "LinuxCommandOfJobs":
                 case "TPELinuxCommandOfJobs":
@@ -462,7 +465,7 @@ namespace Selmeria.Device.Swift
                     break;
                 case "AssignIPOfJobs":
                     deviceOperationStatus.ethernetStatus = "running";
-                    provisioningAction = "ethernets";
+                    provisioningAction = "setNetwork";
                     break;
                 case "CreateBackupFileOfJobsMEM":
                     deviceOperationStatus.backupStatus = "running";

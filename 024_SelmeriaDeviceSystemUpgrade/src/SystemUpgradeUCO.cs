@@ -69,6 +69,14 @@ namespace Selmeria.Device.SystemUpgrade {
 
         task = "Device Update";
       }
+      else if (upgradeOfJobs.GetType().Name.Equals(nameof(SystemUpgradeOfJobs)))
+      {
+        SystemPackUCO systemPackUCO = new SystemPackUCO();
+        systemPackUCO.systemUpgradeOfJobs = (SystemUpgradeOfJobs)upgradeOfJobs;
+        iSettingSystemUpgradeBehavior = systemPackUCO;
+
+        task = "Device Update";
+      }
     }
 
     private void InitDeviceIndexList(JobStatus jobStatus, AbstractJobs upgradeOfJobs)

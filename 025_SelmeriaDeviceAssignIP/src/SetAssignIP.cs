@@ -75,7 +75,7 @@ public class SetAssignIP
                 Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].ipv4Address = deviceInfo.ipv4Address;
                 Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].ipv6Address = deviceInfo.ipv6Address;
                 Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].interfaceIndex = deviceInfo.interfaceIndex;
-                Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].ethernetId = deviceInfo.id;
+                Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].ethernetId = deviceInfo.ethernetId;
                 Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].profileId = deviceInfo.profileId;
                 Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].edge = deviceInfo.edge;
 
@@ -86,7 +86,7 @@ public class SetAssignIP
                 jobStatus.deviceOperationStatusList[deviceIndex].ipv6Address = deviceInfo.ipv6Address;
                 jobStatus.deviceOperationStatusList[deviceIndex].ipv4Address = deviceInfo.ipv4Address;
                 jobStatus.deviceOperationStatusList[deviceIndex].interfaceIndex = deviceInfo.interfaceIndex;
-                jobStatus.deviceOperationStatusList[deviceIndex].ethernetId = deviceInfo.id;
+                jobStatus.deviceOperationStatusList[deviceIndex].ethernetId = deviceInfo.ethernetId;
                 jobStatus.deviceOperationStatusList[deviceIndex].profileId = deviceInfo.profileId;
                 jobStatus.deviceOperationStatusList[deviceIndex].messageDetails = string.Empty;
             }

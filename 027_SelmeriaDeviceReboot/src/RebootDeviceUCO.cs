@@ -67,7 +67,7 @@ namespace Selmeria.Device.Reboot
                             Setting._tpeAndPlatformList.data.platformDevices[existingArrayId].ipv6Mode = deviceInfo.ipv6Mode;
                             Setting._tpeAndPlatformList.data.platformDevices[existingArrayId].ipv4Mode = deviceInfo.ipv4Mode;
                             Setting._tpeAndPlatformList.data.platformDevices[existingArrayId].ipv4Address = deviceInfo.ipv4Address;
-                            Setting._tpeAndPlatformList.data.platformDevices[existingArrayId].ethernetId = deviceInfo.id;
+                            Setting._tpeAndPlatformList.data.platformDevices[existingArrayId].ethernetId = deviceInfo.ethernetId;
                             Setting._tpeAndPlatformList.data.platformDevices[existingArrayId].profileId = deviceInfo.profileId;
 
                             jobStatus.deviceOperationStatusList[deviceIndex].ethernetConnect = deviceInfo.ethernetConnect;
@@ -75,7 +75,7 @@ namespace Selmeria.Device.Reboot
                             jobStatus.deviceOperationStatusList[deviceIndex].ipv6Mode = deviceInfo.ipv6Mode;
                             jobStatus.deviceOperationStatusList[deviceIndex].ipv4Mode = deviceInfo.ipv4Mode;
                             jobStatus.deviceOperationStatusList[deviceIndex].ipv4Address = deviceInfo.ipv4Address;
-                            jobStatus.deviceOperationStatusList[deviceIndex].ethernetId = deviceInfo.id;
+                            jobStatus.deviceOperationStatusList[deviceIndex].ethernetId = deviceInfo.ethernetId;
                             jobStatus.deviceOperationStatusList[deviceIndex].profileId = deviceInfo.profileId;
                         }
                     }

@@ -52,7 +52,7 @@ static void kv_parse(struct kv *r, int len)
 struct dev {
     uint8_t mac[6];
     uint32_t ip;            /* network byte order */
-    char ip6[40], model[40], name[40];
+    char ip6[40], model[40], name[40], productType[40], configProtocol[40];
     uint32_t serial, apid, cap, fw[3], build;   /* build: optional yymmddhh digits, read as BCD */
     uint16_t hwid;
     int newsetup, console, locked;
@@ -82,6 +82,8 @@ static int dev_parse(const struct kv *r, struct dev *d)
     snprintf(d->ip6, sizeof d->ip6, "%s", kv_get(r, "ip6"));
     snprintf(d->model, sizeof d->model, "%s", kv_get(r, "model"));
     snprintf(d->name, sizeof d->name, "%s", kv_get(r, "name"));
+    snprintf(d->productType, sizeof d->productType, "%s", kv_get(r, "productType"));
+    snprintf(d->configProtocol, sizeof d->configProtocol, "%s", kv_get(r, "configProtocol"));
     d->serial = (uint32_t)strtoul(kv_get(r, "serial"), NULL, 10);
     d->apid = (uint32_t)strtoul(kv_get(r, "apid"), NULL, 16);
     d->hwid = (uint16_t)strtoul(kv_get(r, "hwid"), NULL, 16);

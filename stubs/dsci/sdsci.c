@@ -111,6 +111,8 @@ static int report(const struct dev *d, void *cb)
     info.from_ip_flag = 1;
     info.host_ip_addr = host_ip();
     snprintf(info.model, sizeof info.model, "%s", d->model);
+    snprintf(info.productType, sizeof info.productType, "%s", d->productType);
+    snprintf(info.configProtocol, sizeof info.configProtocol, "%s", d->configProtocol);
     return ((enum_proc)cb)(&info);
 }
 

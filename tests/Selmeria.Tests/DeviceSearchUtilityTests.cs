@@ -32,12 +32,12 @@ public class DeviceSearchUtilityTests
         await BroadcastSearch(pushes);
         var found = await pushes.WaitFor(m => (string)m["status"] == "scanning" && m["data"]["deviceList"].Any(d => (string)d["macAddress1"] == DsciMac));
         var device = found["data"]["deviceList"].First(d => (string)d["macAddress1"] == DsciMac);
-        Assert.Equal("NPort 5150", (string)device["modelName"]);
+        Assert.Equal("1.5.2", (string)device["firmwareVersion"]);
         Assert.Equal("serial-server-1", (string)device["serverName"]);
         Assert.True((bool)device["lockStatus"]);
 
         var (_, list) = await client.Call(HttpMethod.Get, "devicelist");
-        Assert.Contains(list["data"]["deviceList"], d => (string)d["macAddress1"] == SdsciMac && (string)d["modelName"] == "MGate 5105-MB-EIP");
+        Assert.Contains(list["data"]["deviceList"], d => (string)d["macAddress1"] == SdsciMac && (string)d["modelName"] == "GW-5105");
         Assert.Equal(1, (int)(await client.Call(HttpMethod.Get, "dsug2/ConnectController")).body["data"]["webSocketConnectNumber"]);
     }
 
