@@ -388,7 +388,7 @@ namespace Swift.Controllers
                         deviceInfo.mp_flag = tpeAndPlatformList.data.platformDevices[i].mp_flag;
                         deviceInfo.mm_flags = tpeAndPlatformList.data.platformDevices[i].mm_flags;
                         deviceInfo.mdns = tpeAndPlatformList.data.platformDevices[i].mdns;
-                        deviceInfo.ethernetId = tpeAndPlatformList.data.platformDevices[i].id;
+                        deviceInfo.ethernetId = tpeAndPlatformList.data.platformDevices[i].ethernetId;
                         deviceInfo.profileId = tpeAndPlatformList.data.platformDevices[i].profileId;
                         deviceInfo.edge = tpeAndPlatformList.data.platformDevices[i].edge;
 

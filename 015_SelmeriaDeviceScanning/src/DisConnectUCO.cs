@@ -42,9 +42,9 @@ namespace Selmeria.Device.Scanning
                     stream.Close();
                     originalDevice.tunnelSshClient.Disconnect();
                     originalDevice.tunnelSshClient.Dispose();
-                    originalDevice.tunnelport.Stop();
+                    originalDevice.tunnelport?.Stop();
                     originalDevice.
-                    tunnelport.Dispose();
+                    tunnelport?.Dispose();
                     Job.Setting._logger.LogEvent(originalDevice.ipAddress + " Disconnect");
                     if (_jobStatusCallBack != null)
                     {

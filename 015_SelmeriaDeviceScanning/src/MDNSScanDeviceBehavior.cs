@@ -91,6 +91,8 @@ namespace Selmeria.Device.Scanning
         {
             List<AbstractDeviceInfo> found = new List<AbstractDeviceInfo>();
             SSHController ssh = new SSHController();
+            // No mDNS ran in this pass, so what this list holds is left from an earlier scan.
+            Job.Setting._scanLock_MDNSPlatformList.data.platformDevices.Clear();
             foreach (string ip in Job.Setting._scanLock_LoadIPList)
             {
                 if (Job.Setting._scanLock_MDNSPlatformList.data.platformDevices.Any(device => ip.Equals(device.ipAddress)) || !ssh.PingHost(ip))
@@ -185,7 +187,7 @@ namespace Selmeria.Device.Scanning
 
         private void AddUnlockDevice(List<DeviceInfo> deviceList, int i)
         {
-            if (!deviceList[i].lockStatus)
+            if (!deviceList[i].lockStatus || deviceList[i].changePassword)
             {
                 Job.Setting._tpeAndPlatformList.data.platformDevices.Add(deviceList[i]);
             }

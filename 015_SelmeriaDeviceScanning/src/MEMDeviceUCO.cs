@@ -240,6 +240,9 @@ namespace Selmeria.Device.Scanning
                                 Job.Setting._logger.LogEvent("ip = " + newDevices.ipv4Address + " required to change the password");
                                 newDevices.messageDetails = null;
                                 newDevices.scanType = ScanType.SELMERIA_NEW_DEVICE;
+                                newDevices.platformAccount = new PlatformAccount();
+                                newDevices.platformAccount.name = newLogin.name;
+                                newDevices.platformAccount.password = newLogin.password;
                             }
 
                             if (!newDevices.changePassword)

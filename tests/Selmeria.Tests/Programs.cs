@@ -58,7 +58,13 @@ public sealed class Pushes : IAsyncDisposable
     public static async Task<Pushes> Connect<T>(WebApplicationFactory<T> factory) where T : class
     {
         var client = factory.Server.CreateWebSocketClient();
-        return new Pushes(await client.ConnectAsync(new Uri(factory.Server.BaseAddress, "ws"), CancellationToken.None));
+        var pushes = new Pushes(await client.ConnectAsync(new Uri(factory.Server.BaseAddress, "ws"), CancellationToken.None));
+        // the server registers the socket just after the handshake
+        for (var tries = 0; !Selmeria.Device.Job.Setting.websocketExist && tries < 50; tries++)
+        {
+            await Task.Delay(100);
+        }
+        return pushes;
     }
 
     private async Task Read()
