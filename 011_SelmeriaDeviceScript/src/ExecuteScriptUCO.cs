@@ -64,7 +64,7 @@ namespace Selmeria.Device.Script
             try
             {
                 shell = sshClient.CreateShellStream("xterm", 80, 60, 800, 600, 65536);
-                if (Run(shell, "mktemp -d \"$HOME/swift-script-XXXXXXXX\"", CommandTimeout, out string output) != 0)
+                if (Scanning.FindPlatform.RunCommand(shell, "mktemp -d \"$HOME/swift-script-XXXXXXXX\"", CommandTimeout, out string output) != 0)
                 {
                     return Fail(jobStatus, deviceIndex, "Unable to create a folder on the device. " + output);
                 }
@@ -93,7 +93,7 @@ namespace Selmeria.Device.Script
                 }
 
                 string script = Quote(Path.GetFileName(scriptPath));
-                int exitStatus = Run(shell, "cd " + Quote(remoteFolder) + " && chmod 755 ./" + script + " && ./" + script + " < /dev/null", ScriptTimeout, out output);
+                int exitStatus = Scanning.FindPlatform.RunCommand(shell, "cd " + Quote(remoteFolder) + " && chmod 755 ./" + script + " && ./" + script + " < /dev/null", ScriptTimeout, out output);
                 Setting._logger.LogEvent(deviceInfo.ipAddress + " script exit status " + exitStatus + "\n" + output);
                 if (exitStatus == 0)
                 {
@@ -155,7 +155,7 @@ namespace Selmeria.Device.Script
                 shell.WriteLine(password);
                 shell.Expect(new Regex(@"#\s*$"), PromptTimeout);
             }
-            return Run(shell, "id -u", CommandTimeout, out string uid) == 0 && uid == "0";
+            return Scanning.FindPlatform.RunCommand(shell, "id -u", CommandTimeout, out string uid) == 0 && uid == "0";
         }
 
         private static void RemoveFolder(ShellStream shell, string remoteFolder)
@@ -166,34 +166,12 @@ namespace Selmeria.Device.Script
             }
             try
             {
-                Run(shell, "cd / && rm -rf " + Quote(remoteFolder), CommandTimeout, out _);
+                Scanning.FindPlatform.RunCommand(shell, "cd / && rm -rf " + Quote(remoteFolder), CommandTimeout, out _);
             }
             catch (Exception ex)
             {
                 Setting._logger.LogEvent("Remove " + remoteFolder + ": " + ex.Message);
             }
-        }
-
-        /// <summary>
-        /// Runs one command line in the shell and returns its exit status (-1 when it did not end
-        /// within the timeout; it is then interrupted) and what it printed. The marks are written
-        /// with split quotes, so the echoed command line never matches them.
-        /// </summary>
-        private static int Run(ShellStream shell, string command, TimeSpan timeout, out string output)
-        {
-            string mark = Guid.NewGuid().ToString("N").Substring(0, 12);
-            shell.WriteLine("echo \"BEGIN\"\"" + mark + "\"; " + command + "; echo \"END\"\"" + mark + ":$?\"");
-            string text = shell.Expect(new Regex("END" + mark + @":\d+\r?\n"), timeout);
-            Match match = text == null ? Match.Empty : Regex.Match(text, "BEGIN" + mark + @"\r?\n(?<output>[\s\S]*?)END" + mark + @":(?<status>\d+)");
-            if (!match.Success)
-            {
-                shell.Write("\u0003");
-                shell.Expect(new Regex(@"[#$>]\s*$"), PromptTimeout);
-                output = string.Empty;
-                return -1;
-            }
-            output = match.Groups["output"].Value.Replace("\r", string.Empty).Trim();
-            return int.Parse(match.Groups["status"].Value);
         }
 
         private static string Quote(string value)

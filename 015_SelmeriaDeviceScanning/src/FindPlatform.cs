@@ -41,20 +41,34 @@ namespace Selmeria.Device.Scanning
         }
 
         /// <summary>
-        /// Runs one command in the shell and returns what it printed before the end mark.
+        /// Runs one command in the shell and returns what it printed.
         /// </summary>
         public static string RunCommand(ShellStream stream, string command, int waitSeconds = 10)
         {
-            string mark = "END" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            stream.Read();
-            stream.WriteLine(command + "; echo " + mark + "$((1+1))");
-            string output = stream.Expect(new Regex(mark + "2"), TimeSpan.FromSeconds(waitSeconds)) ?? string.Empty;
-            int start = output.IndexOf(command, StringComparison.Ordinal);
-            if (start >= 0)
+            RunCommand(stream, command, TimeSpan.FromSeconds(waitSeconds), out string output);
+            return output;
+        }
+
+        /// <summary>
+        /// Runs one command line in the shell and returns its exit status (-1 when it did not end
+        /// within the timeout; it is then interrupted) and what it printed. The marks are written
+        /// with split quotes, so the echoed command line never matches them.
+        /// </summary>
+        public static int RunCommand(ShellStream stream, string command, TimeSpan timeout, out string output)
+        {
+            string mark = Guid.NewGuid().ToString("N").Substring(0, 12);
+            stream.WriteLine("echo \"BEGIN\"\"" + mark + "\"; " + command + "; echo \"END\"\"" + mark + ":$?\"");
+            string text = stream.Expect(new Regex("END" + mark + @":\d+\r?\n"), timeout);
+            Match match = text == null ? Match.Empty : Regex.Match(text, "BEGIN" + mark + @"\r?\n(?<output>[\s\S]*?)END" + mark + @":(?<status>\d+)");
+            if (!match.Success)
             {
-                output = output.Substring(start + command.Length);
+                stream.Write("\u0003");
+                stream.Expect(new Regex(@"[#$>]\s*$"), TimeSpan.FromSeconds(10));
+                output = string.Empty;
+                return -1;
             }
-            return output.Replace(mark + "2", string.Empty).Replace(mark + "$((1+1))", string.Empty).Trim();
+            output = match.Groups["output"].Value.Replace("\r", string.Empty).Trim();
+            return int.Parse(match.Groups["status"].Value);
         }
 
         private static string PackageVersion(ShellStream stream, string package)
@@ -306,14 +320,6 @@ namespace Selmeria.Device.Scanning
                             WaitForProcessEnd(stream, "Current password", 1);
                         }
                         stream.WriteLine(oldPassword);
-                        WaitForProcessEnd(stream, "New password", 1);
-                        stream.WriteLine(newPassword);
-                        WaitForProcessEnd(stream, "Retype new password", 1);
-                        stream.WriteLine(newPassword);
-                        if (!WaitForProcessEnd(stream, "password updated successfully", 3))
-                        {
-                            throw new InvalidOperationException("The new password was not accepted.");
-                        }
                     }
                     else
                     {
@@ -322,14 +328,14 @@ namespace Selmeria.Device.Scanning
                         stream.WriteLine(oldPassword);
                         Thread.Sleep(500);
                         stream.WriteLine("passwd " + deviceInfo.platformAccount.name);
-                        WaitForProcessEnd(stream, "New password", 1);
-                        stream.WriteLine(newPassword);
-                        WaitForProcessEnd(stream, "Retype new password", 1);
-                        stream.WriteLine(newPassword);
-                        if (!WaitForProcessEnd(stream, "password updated successfully", 3))
-                        {
-                            throw new InvalidOperationException("The new password was not accepted.");
-                        }
+                    }
+                    WaitForProcessEnd(stream, "New password", 1);
+                    stream.WriteLine(newPassword);
+                    WaitForProcessEnd(stream, "Retype new password", 1);
+                    stream.WriteLine(newPassword);
+                    if (!WaitForProcessEnd(stream, "password updated successfully", 3))
+                    {
+                        throw new InvalidOperationException("The new password was not accepted.");
                     }
                 }
 
