@@ -3,7 +3,6 @@ using Selmeria.Device.TPEInformation;
 using static System.Net.Mime.MediaTypeNames;
 using Microsoft.AspNetCore.Http;
 using DeviceApi = Selmeria.Utility.DeviceApi;
-using DeviceTask = Selmeria.Utility.DeviceTask;
 
 namespace Selmeria.Device.Job
 {
@@ -104,7 +103,6 @@ namespace Selmeria.Device.Job
                     for (int i = 0; i < Setting._jobStatus.deviceOperationStatusList.Count; i++) {
                         var s = Setting._jobStatus.deviceOperationStatusList[i];
                         GetStatus(ref Setting._jobStatus, ref s, ref failed);
-                        Setting._jobStatus.deviceOperationStatusList[i] = s;
                     }
                     for (int j = 0; j < Setting._jobStatus.deviceOperationStatusList.Count; j++) {
                         if (!(Setting._jobStatus.deviceOperationStatusList[j].overallStatus.Equals("succeed") || Setting._jobStatus.deviceOperationStatusList[j].overallStatus.Equals("failed"))) {
@@ -313,7 +311,6 @@ namespace Selmeria.Device.Job
                 {
                     var s = Setting._jobStatus.deviceOperationStatusList[i];
                     GetStatus(ref Setting._jobStatus, ref s, ref failed);
-                    Setting._jobStatus.deviceOperationStatusList[i] = s;
                 }
                 SetAllJobsStatus();
                 return Setting._jobStatus;
