@@ -277,9 +277,10 @@ void Aws(string method, string pattern, Func<HttpRequest, Iot, JsonNode, object>
         await c.Request.Body.CopyToAsync(body);
         try
         {
-            var s = AwsAuth(c, body.ToArray());
+            byte[] bytes = body.ToArray();
+            var s = AwsAuth(c, bytes);
             JsonNode b;
-            try { b = body.Length > 0 ? JsonNode.Parse(body.ToArray()) : null; }
+            try { b = bytes.Length > 0 ? JsonNode.Parse(bytes) : null; }
             catch (JsonException) { throw new AwsError(400, "SerializationException", "The request body is not valid JSON."); }
             lock (gate) return J(handle(c.Request, s, b));
         }

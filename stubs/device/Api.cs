@@ -104,7 +104,7 @@ public static class Api
             var body = await Object(r);
             string me = Dev.Tokens[r.Headers.Authorization.ToString()[7..]];
             string oldPassword = (string)body["oldPassword"], newPassword = (string)body["newPassword"];
-            Need(me == Conf.User ? oldPassword == Dev.Password : Dev.CheckSystemPassword(me, oldPassword, out _), "The old password is incorrect");
+            Need(me == Conf.User ? Dev.CheckPassword(oldPassword) : Dev.CheckSystemPassword(me, oldPassword, out _), "The old password is incorrect");
             Need(!string.IsNullOrEmpty(newPassword) && !newPassword.Contains(':') && !newPassword.Contains('\n'), "The new password is not valid");
             Need(newPassword != oldPassword, "The same password is not allowed");
             if (me == Conf.User)
@@ -400,7 +400,8 @@ public static class Api
             }
             var body = JToken.Parse(string.IsNullOrEmpty(provisioning) ? "null" : provisioning) as JObject ?? throw new Fail(400, "The provisioning part is missing");
             var settings = body["provisioning"] as JObject ?? body;
-            foreach (string field in new[] { "caCertFile", "caPkFile", "rootCaCertFile" })
+            string[] fields = { "caCertFile", "caPkFile", "rootCaCertFile" };
+            foreach (string field in fields)
             {
                 var file = form.Files[field] ?? throw new Fail(400, $"The file {field} is missing");
                 using var stream = new MemoryStream();
@@ -409,7 +410,7 @@ public static class Api
             }
             var aws = Section("aws");
             aws["provisioning"] = settings.DeepClone();
-            aws["files"] = new JObject(new[] { "caCertFile", "caPkFile", "rootCaCertFile" }.Select(f => new JProperty(f, new JObject { ["name"] = form.Files[f].FileName, ["size"] = Dev.Files["aws/" + f].Length })));
+            aws["files"] = new JObject(fields.Select(f => new JProperty(f, new JObject { ["name"] = form.Files[f].FileName, ["size"] = Dev.Files["aws/" + f].Length })));
             return Data(aws.DeepClone());
         });
 
@@ -479,7 +480,7 @@ public static class Api
         var body = await Object(r);
         string name = (string)body["name"] ?? (string)body["email"], password = (string)body["password"];
         bool mustChange = Dev.MustChange;
-        bool ok = name == Conf.User ? password == Dev.Password : name == Conf.NewUser && Dev.CheckSystemPassword(name, password, out mustChange);
+        bool ok = name == Conf.User ? Dev.CheckPassword(password) : name == Conf.NewUser && Dev.CheckSystemPassword(name, password, out mustChange);
         if (!ok)
         {
             return Error(401, "Incorrect username or password");
@@ -540,15 +541,17 @@ public static class Api
             }
             return Data(Status(Get()));
         });
+        // free storage, with the room of the file that a new one replaces
+        long Room() => Dev.Free() + (Get()?.Data.Length ?? 0);
         app.MapGet("/api/v1/system/" + kind + "/estimate", () => Data(new JObject
         {
-            ["estimationSizeMB"] = Dev.EstimateMB(kind), ["availableSizeMB"] = ((Dev.Free() + (Get()?.Data.Length ?? 0)) >> 20).ToString()
+            ["estimationSizeMB"] = Dev.EstimateMB(kind), ["availableSizeMB"] = (Room() >> 20).ToString()
         }));
         app.MapPost("/api/v1/system/" + kind, () =>
         {
             string createTime = Dev.Now();
             byte[] data = Dev.Archive(kind, createTime);
-            Need(data.Length <= Dev.Free() + (Get()?.Data.Length ?? 0), "Insufficient storage for the " + kind);
+            Need(data.Length <= Room(), "Insufficient storage for the " + kind);
             Set(new Stored(data, createTime));
             return Data(Status(Get()));
         });

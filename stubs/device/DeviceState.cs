@@ -200,13 +200,13 @@ public static class Dev
     public static JObject General()
     {
         var general = (JObject)Cfg["general"].DeepClone();
-        long used = Used();
+        long used = Used(), free = Conf.DiskTotal - used;
+        double percent = Math.Round(used * 100.0 / Conf.DiskTotal, 1);
         general["lastBootTime"] = LastBoot;
         general["disk"] = new JArray(JObject.FromObject(new
         {
-            name = "root", mount = "/", device = "/dev/mmcblk0p3", total = Conf.DiskTotal, free = Conf.DiskTotal - used, used,
-            percent = Math.Round(used * 100.0 / Conf.DiskTotal, 1),
-            tags = new { used = SizeText(used), free = SizeText(Conf.DiskTotal - used), percent = Math.Round(used * 100.0 / Conf.DiskTotal, 1) + "%" }
+            name = "root", mount = "/", device = "/dev/mmcblk0p3", total = Conf.DiskTotal, free, used, percent,
+            tags = new { used = SizeText(used), free = SizeText(free), percent = percent + "%" }
         }));
         return general;
     }
@@ -297,10 +297,12 @@ public static class Dev
         }
         byte[] salt = RandomNumberGenerator.GetBytes(16);
         using var aes = Aes.Create();
-        aes.Key = Rfc2898DeriveBytes.Pbkdf2(password, salt, 10000, HashAlgorithmName.SHA256, 32);
+        aes.Key = ConfigKey(password, salt);
         aes.GenerateIV();
         return Encoding.ASCII.GetBytes("SCFE").Concat(salt).Concat(aes.IV).Concat(aes.EncryptCbc(packed.ToArray(), aes.IV)).ToArray();
     }
+
+    static byte[] ConfigKey(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(password, salt, 10000, HashAlgorithmName.SHA256, 32);
 
     public static JObject ReadConfiguration(byte[] data, string password)
     {
@@ -313,7 +315,7 @@ public static class Dev
         else if (magic == "SCFE" && data.Length > 36)
         {
             using var aes = Aes.Create();
-            aes.Key = Rfc2898DeriveBytes.Pbkdf2(password ?? "", data[4..20], 10000, HashAlgorithmName.SHA256, 32);
+            aes.Key = ConfigKey(password ?? "", data[4..20]);
             try
             {
                 packed = aes.DecryptCbc(data[36..], data[20..36]);
@@ -370,6 +372,11 @@ public static class Dev
             SetSystemPassword(Conf.User, password);
         }
     }
+
+    /// <summary>The REST account's password check: with an OS account, the OS password, so that one changed over SSH
+    /// (passwd) counts for REST too.</summary>
+    public static bool CheckPassword(string password) =>
+        Conf.SystemAccount && Shadow(Conf.User) != null ? CheckSystemPassword(Conf.User, password, out _) : password == Password;
 
     static bool IsRoot => Environment.UserName == "root";
 

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 
 public static class DsResponder
 {
-    static readonly string[] Hidden = { "user", "password", "locked", "locate" };
+    static readonly string[] Hidden = { "user", "password", "locked", "locate", "tz" };
 
     public static void Start(string file, int port)
     {
@@ -71,7 +71,7 @@ public static class DsResponder
     static string Describe(JObject device)
     {
         var text = new StringBuilder("op=search\n");
-        foreach (var field in device.Properties().Where(p => !Hidden.Contains(p.Name) && p.Name != "tz"))
+        foreach (var field in device.Properties().Where(p => !Hidden.Contains(p.Name)))
         {
             text.Append(field.Name).Append('=').Append(field.Value.Type == JTokenType.Boolean ? ((bool)field.Value ? "1" : "0") : field.Value.ToString()).Append('\n');
         }
