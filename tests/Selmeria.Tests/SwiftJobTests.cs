@@ -56,7 +56,7 @@ public static class SwiftJob
 /// </summary>
 public static class DeviceRest
 {
-    private static readonly HttpClient http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
+    public static readonly HttpClient http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
     {
         BaseAddress = new Uri("https://127.0.0.1:8443/")
     };

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
 using Xunit.Abstractions;
@@ -25,20 +24,10 @@ public class WrittenOrder : ITestCaseOrderer
 public class SwiftSessionTests
 {
     private readonly HttpClient client = Programs.Swift.CreateClient();
-    private static readonly HttpClient device = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
-    {
-        BaseAddress = new Uri("https://127.0.0.1:8443/")
-    };
 
-    private static Task<HttpResponseMessage> Login(string password) => device.PostAsJsonAsync("api/v1/auth", new { name = SwiftDevice.User, password });
+    private static Task<HttpResponseMessage> Login(string password) => DeviceRest.http.PostAsJsonAsync("api/v1/auth", new { name = SwiftDevice.User, password });
 
-    private static async Task<JToken> FromDevice(string path)
-    {
-        var login = JToken.Parse(await (await Login(SwiftDevice.Password)).Content.ReadAsStringAsync());
-        var request = new HttpRequestMessage(HttpMethod.Get, path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", (string)login["data"]["token"]);
-        return JToken.Parse(await (await device.SendAsync(request)).Content.ReadAsStringAsync())["data"];
-    }
+    private static Task<JToken> FromDevice(string path) => DeviceRest.Send(HttpMethod.Get, path);
 
     private static JToken Listed(JToken body) => body["data"]["platformDevices"].Single(d => (string)d["ipAddress"] == SwiftDevice.Ip);
 
@@ -150,7 +139,7 @@ public class SwiftSessionTests
         Assert.Equal(SwiftDevice.Serial, (string)row["serialNumber"]);
         Assert.True((bool)row["lockStatus"]);
         Assert.True((bool)Listed((await client.Call(HttpMethod.Get, "device")).body)["lockStatus"]);
-        await Assert.ThrowsAnyAsync<HttpRequestException>(() => device.GetAsync($"https://{tunnel}/api/_/welcome"));
+        await Assert.ThrowsAnyAsync<HttpRequestException>(() => DeviceRest.http.GetAsync($"https://{tunnel}/api/_/welcome"));
 
         Assert.Equal(200, (await client.Call(HttpMethod.Post, "device/deviceScan")).status);
         var (status, body) = await client.Call(HttpMethod.Post, "device/unlock", new { platformAccount = SwiftDevice.Account("Wrong#Pass0"), deviceIpList = new[] { SwiftDevice.Ip } });
@@ -178,7 +167,7 @@ public class SwiftSessionTests
         Assert.Equal(200, status);
         Assert.False((bool)Listed(body)["lockStatus"]);
         Assert.Equal(SwiftDevice.Serial, (string)Listed(body)["serialNumber"]);
-        Assert.Equal(200, (int)(await device.PostAsJsonAsync("api/v1/auth", new { name = "newdevice", password = "New#Pass2" })).StatusCode);
+        Assert.Equal(200, (int)(await DeviceRest.http.PostAsJsonAsync("api/v1/auth", new { name = "newdevice", password = "New#Pass2" })).StatusCode);
         await client.Call(HttpMethod.Post, "device/revoke");
     }
 
