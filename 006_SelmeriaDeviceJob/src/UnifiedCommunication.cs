@@ -106,6 +106,9 @@ namespace Selmeria.Device.Job
                     }
                     for (int j = 0; j < Setting._jobStatus.deviceOperationStatusList.Count; j++) {
                         if (!(Setting._jobStatus.deviceOperationStatusList[j].overallStatus.Equals("succeed") || Setting._jobStatus.deviceOperationStatusList[j].overallStatus.Equals("failed"))) {
+                            // A job class moves a status between pending and running without the lock:
+                            // pending is checked on both sides of running, so that a status in either counts.
+                            finish = CheckStatusPending(finish, j);
                             finish = CheckStatusRunning(finish, j);
                             if (finish) {
                                 finish = CheckStatusPending(finish, j);

@@ -124,6 +124,8 @@ public class SwiftJobTests
         var (status, body) = await client.Call(HttpMethod.Post, "device/deviceScan");
         Assert.True(status == 200, body?.ToString());
         await pushes.WaitFor(m => (string)m["eventType"] == "BROADCAST_SEARCH" && m["data"]["deviceList"].Any(d => (string)d["ipv6Address"] == SwiftDevice.Ip));
+        // The next job starts only after this one: its end would otherwise be pushed as the next job's.
+        await pushes.WaitFor(m => (string)m["eventType"] == "JOB_STATUS" && (string)m["status"] == "complete", 120);
     }
 
     [Fact]
