@@ -85,7 +85,7 @@ public class QuickOnUpdateTests
             var (status, _) = await client.Call(HttpMethod.Post, "aigQuickOn-upgrade");
             Assert.Equal(200, status);
             string log = Path.Combine(state, "C", "Program Files", "Selmeria", "Auto Updater", "Log\\Log.txt");
-            for (int i = 0; i < 300 && !File.Exists(log); i++)
+            for (int i = 0; i < 300 && !(File.Exists(log) && File.ReadAllText(log).Contains("None Install package")); i++)
             {
                 await Task.Delay(100);
             }
