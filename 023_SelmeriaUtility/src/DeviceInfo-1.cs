@@ -113,7 +113,6 @@ namespace Selmeria.Utility
         public string backupEstimatedSpaceRequired { get; set; }
         public List<BackupFileData> backupList { get; set; }
         public string backupFilePath { get; set; }
-        public PartitionOptions partitionOptions { get; set; }
         public PlatformAccount platformAccount { get; set; }
 
     }

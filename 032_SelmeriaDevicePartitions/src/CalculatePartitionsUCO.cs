@@ -4,8 +4,6 @@ using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
 using System;
 using System.Collections.Generic;
-using ErrorData = Selmeria.Device.Job.ErrorData;
-using Setting = Selmeria.Device.Job.Setting;
 
 namespace Selmeria.Device.Partitions
 {
