@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using Selmeria.Utility;
 
@@ -64,14 +63,6 @@ public class QuickOnUpdateTests
     {
         string state = Directory.CreateTempSubdirectory("qo18").FullName, before = Environment.GetEnvironmentVariable("STUB_STATE_DIR");
         Environment.SetEnvironmentVariable("STUB_STATE_DIR", state);
-        File.Delete(GlobalSettings._updaterInstall);
-        using (var msi = ZipFile.Open(GlobalSettings._updaterInstall, ZipArchiveMode.Create))
-        {
-            foreach (var file in AutoUpdateExeTests.UpdaterFiles)
-            {
-                msi.CreateEntryFromFile(Path.Combine(AppContext.BaseDirectory, file), file);
-            }
-        }
         string package = Path.Combine(GlobalSettings._autoUpdateFolderPath, "update-1.1.0");
         if (Directory.Exists(package))
         {
