@@ -1,6 +1,7 @@
 #!/bin/bash
 # Setup of the cloud stand-in (stands in for the outside servers): makes a local CA and a server certificate for
-# every host name below, trusts the CA system-wide and points the names at 127.0.0.1 in /etc/hosts. Idempotent;
+# every host name below, trusts the CA system-wide, makes the update package's installer and points the names at
+# 127.0.0.1 in /etc/hosts. Idempotent;
 # more host names may be given as arguments (they must also be in cloud.json where a credential names them).
 set -e
 cd "$(dirname "$0")"
@@ -30,5 +31,9 @@ if ! cmp -s certs/ca.crt /usr/local/share/ca-certificates/cloud-stand-in.crt; th
   cp certs/ca.crt /usr/local/share/ca-certificates/cloud-stand-in.crt
   update-ca-certificates >/dev/null 2>&1
 fi
+# The update package (served zipped from files/update-1.1.0): the installer stand-in of stubs/bin with the files of the
+# new version (payload/update-1.1.0) appended as a tar.gz.
+mkdir -p files/update-1.1.0
+{ cat ../bin/installer/AIG-QuickON-setup.exe; tar -C payload/update-1.1.0 -czf - .; } > files/update-1.1.0/AIG-QuickON-1.1.0-setup.exe
 { grep -v ' # cloud-stand-in$' /etc/hosts || true; for h in $HOSTS; do echo "127.0.0.1 $h # cloud-stand-in"; done; } > certs/etc-hosts
 cat certs/etc-hosts > /etc/hosts

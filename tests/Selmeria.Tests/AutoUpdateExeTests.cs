@@ -1,11 +1,12 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 
 namespace Selmeria.Tests;
 
 /// <summary>
 /// UP-1: the updater run in an install folder, on the stand-ins of stubs/bin (sc.exe, the
-/// installer template) found on PATH.
+/// installer template) found on PATH, with the update package that the cloud stand-in serves.
 /// </summary>
 public class AutoUpdateExeTests
 {
@@ -41,7 +42,7 @@ public class AutoUpdateExeTests
     }
 
     [Fact]
-    public void UpdateReplacesTheInstallAndCarriesTheSettingsOver()
+    public async Task UpdateReplacesTheInstallAndCarriesTheSettingsOver()
     {
         string state = Directory.CreateTempSubdirectory("up1").FullName, home = Path.Combine(state, "install") + "/";
         Run(Installer(Path.Combine(state, "v1"), "AIG-QuickON-1.0.0-setup.exe", new() { ["AIGQuickON.json"] = "{\"data\":{\"tppVersion\":\"1.0.0 (1)\",\"showTutorial\":true}}", ["old.txt"] = "1" }), $"/DIR={home}", state);
@@ -51,17 +52,16 @@ public class AutoUpdateExeTests
         }
         Directory.CreateDirectory(Path.Combine(state, "services", "AIG QuickOn"));
         File.WriteAllText(Path.Combine(state, "services", "AIG QuickOn", "state"), "RUNNING");
-        string package = home + "AutoUpdateFolder\\/AIG-QuickON-2.0.0";
-        Installer(package, "AIG-QuickON-2.0.0-setup.exe", new() { ["AIGQuickON.json"] = "{\"data\":{\"tppVersion\":\"2.0.0 (2)\",\"showTutorial\":true}}", ["new.txt"] = "2" });
+        string package = home + "AutoUpdateFolder\\/update-1.1.0";
+        ZipFile.ExtractToDirectory(await new HttpClient().GetStreamAsync("https://api.update-prod.example/files/update-1.1.0.zip"), package);
         File.WriteAllText(Path.Combine(package, "SettingFile.json"), "{\"releaseNoteUrl\":\"https://notes\",\"lastCheckeTime\":\"Jan 02, 2024 10:00:00\",\"autoCheckSetting\":true,\"showTutorial\":false}");
 
         Assert.Equal(0, Run("dotnet", home + "AutoUpdateExe.dll", state).ExitCode);
 
         Assert.False(File.Exists(home + "old.txt"));
-        Assert.True(File.Exists(home + "new.txt"));
         Assert.False(Directory.Exists(Path.Combine(state, "services", "AIG QuickOn")));
         var settings = JObject.Parse(File.ReadAllText(home + "AIGQuickON.json"))["data"];
-        Assert.Equal("2.0.0 (2)", (string)settings["tppVersion"]);
+        Assert.Equal("1.1.0 (100)", (string)settings["tppVersion"]);
         Assert.False((bool)settings["showTutorial"]);
         Assert.True((bool)settings["autoCheckSetting"]);
         Assert.Equal("Jan 02, 2024 10:00:00", (string)settings["lastCheckedTime"]);
