@@ -7,6 +7,8 @@ if [ -f cloud.pid ] && kill -0 "$(cat cloud.pid)" 2>/dev/null; then cat cloud.pi
 if [ ! -f bin/out/CloudStandIn.dll ] || [ -n "$(find Program.cs CloudStandIn.csproj -newer bin/out/CloudStandIn.dll)" ]; then
   dotnet build CloudStandIn.csproj -c Release -o bin/out -nologo -v q >&2
 fi
+# the program keeps none of the caller's other descriptors (a `flock FILE -c` caller's lock would stay held by it)
+for fd in $(ls /proc/$$/fd); do [ "$fd" -gt 2 ] && [ "$fd" -lt 255 ] && eval "exec $fd>&-"; done
 nohup dotnet bin/out/CloudStandIn.dll > cloud.log 2>&1 &
 echo $! > cloud.pid
 for _ in $(seq 1 120); do

@@ -14,6 +14,8 @@ if [ ! -f bin/out/Device.dll ] || [ -n "$(find ./*.cs Device.csproj -newer bin/o
   rm -rf bin/out
   mv bin/next bin/out
 fi
+# the program keeps none of the caller's other descriptors (a `flock FILE -c` caller's lock would stay held by it)
+for fd in $(ls /proc/$$/fd); do [ "$fd" -gt 2 ] && [ "$fd" -lt 255 ] && eval "exec $fd>&-"; done
 setsid dotnet bin/out/Device.dll > "$NAME.log" 2>&1 < /dev/null &
 echo $! > "$NAME.pid"
 export -p | grep '^declare -x DEVICE_' > "$NAME.env" || true   # its settings, for the systemctl stand-in
