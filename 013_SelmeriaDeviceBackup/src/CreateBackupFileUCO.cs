@@ -79,6 +79,7 @@ public class CreateBackupFileUCO : IBackupBehavior
                             deviceInfo.backupSize = obj.data.size;
                             deviceInfo.backupCreateTime = obj.data.createTime;
                             deviceInfo.backupAvailable = obj.data.size != null;
+                            deviceInfo.backupList = new List<BackupFileData> { new BackupFileData { name = deviceInfo.backupCreateTime.Replace(":", "") + "-" + deviceInfo.modelName + "-backup.tar", createTime = deviceInfo.backupCreateTime, size = deviceInfo.backupSize } };
 
 
                             GeneralRoot generalRoot = Device.GetCurrentInfo(deviceInfo.tunnelIP,
@@ -110,6 +111,7 @@ public class CreateBackupFileUCO : IBackupBehavior
                         deviceInfo.backupCreateTime;
                     Setting._tpeAndPlatformList.data.platformDevices[index].backupAvailable =
                         deviceInfo.backupAvailable;
+                    Setting._tpeAndPlatformList.data.platformDevices[index].backupList = deviceInfo.backupList;
                     Setting._tpeAndPlatformList.data.platformDevices[index].backupAvailableSpace =
                         deviceInfo.backupAvailableSpace;
                     Setting._tpeAndPlatformList.data.platformDevices[index].backupEstimatedSpaceRequired =

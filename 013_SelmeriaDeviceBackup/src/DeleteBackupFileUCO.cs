@@ -43,6 +43,7 @@ public class DeleteBackupFileUCO : IBackupBehavior
                         deviceInfo.backupSize = string.Empty;
                         deviceInfo.backupCreateTime = string.Empty;
                         deviceInfo.backupAvailable = false;
+                        deviceInfo.backupList = new List<BackupFileData>();
 
                         EstimateRoot estimateRootForSpace =
                             Device.GetBackupInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
@@ -67,6 +68,7 @@ public class DeleteBackupFileUCO : IBackupBehavior
                 Setting._tpeAndPlatformList.data.platformDevices[index].backupCreateTime =
                     deviceInfo.backupCreateTime;
                 Setting._tpeAndPlatformList.data.platformDevices[index].backupAvailable = deviceInfo.backupAvailable;
+                Setting._tpeAndPlatformList.data.platformDevices[index].backupList = deviceInfo.backupList;
                 Setting._tpeAndPlatformList.data.platformDevices[index].backupAvailableSpace =
                     deviceInfo.backupAvailableSpace;
                 Setting._tpeAndPlatformList.data.platformDevices[index].backupEstimatedSpaceRequired =

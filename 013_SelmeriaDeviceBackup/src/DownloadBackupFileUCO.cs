@@ -43,7 +43,7 @@ namespace Selmeria.Device.Backup
                 {                  
                     return statusCode;
                 }
-                if (getBackupInfoRoot.data.size.Equals(string.Empty))
+                if (string.IsNullOrEmpty(getBackupInfoRoot.data.size))
                 {
                     if (errorMessage.error == null)
                         errorMessage.error = new Job.Error();

@@ -30,9 +30,9 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
             bool IsFailbackIp = systemUpgradeOfJobs.failbackIpList.Any(x => x.Contains(jobStatus.deviceOperationStatusList[deviceIndex].ipAddress));
             if (deviceIndex == 0)
             {
+                modelname = deviceInfo.modelName;
                 var downloadUrl = GetDownloadUrlbyID();
-                FirstDowloadFile(downloadUrl);
-                copyFileResult = true;
+                copyFileResult = FirstDowloadFile(downloadUrl).Result;
             }
             else
             {
@@ -55,6 +55,8 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
             if (!copyFileResult) {
                 jobStatus.deviceOperationStatusList[deviceIndex].message.key = JobStatusMsgType.DOWNLOADING_PACK;
                 jobStatus.deviceOperationStatusList[deviceIndex].message.value = $"[System Upgrade] : Downloading Pack Error - code: TIMEOUT";
+            } else {
+                copyFileResult = CopyPackToDevice(jobStatus, deviceIndex, deviceInfo.platformAccount);
             }
             return copyFileResult ? 200:400;
 
@@ -92,7 +94,7 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
         return systemImageRoot.data.updateList.FirstOrDefault(x => x.id.Equals(systemUpgradeOfJobs.id)).downloadUrl;
         
     }
-    private async void FirstDowloadFile(string downloadUrl)
+    private async Task<bool> FirstDowloadFile(string downloadUrl)
     {
         tarfilePath = Path.Combine(Setting._TaskFolder, tarfileName);
         SoftwareUpgradeByUrl entity = new SoftwareUpgradeByUrl();
@@ -116,13 +118,14 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
             entity.downloadCompleted = true;
         }
 
+        return entity.debFileSucceed;
     }
     
     private bool CopyPackToDevice(JobStatus jobStatus, int deviceIndex, PlatformAccount platformAccount) {
         
         //step.1 PUT File to Device
         SCPParameter scpParameter = new SCPParameter();
-        scpParameter.ipv6Address = jobStatus.deviceOperationStatusList[deviceIndex].ipAddress;
+        scpParameter.ipAddress = jobStatus.deviceOperationStatusList[deviceIndex].ipAddress;
         scpParameter.interfaceIndex = jobStatus.deviceOperationStatusList[deviceIndex].interfaceIndex;
         scpParameter.username = platformAccount.name;
         scpParameter.password = platformAccount.password;
@@ -179,7 +182,7 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
                 shell.WriteLine("ls");
                 Thread.Sleep(500);
                 Regex regexpackfoldere = new Regex(@"[/a-zA-Z_0-9-.+=@]*-pack");
-                resultString = shell.Expect(new Regex(@"([$#>:])"), new TimeSpan(0,0,2));
+                resultString = shell.Expect(regexpackfoldere, new TimeSpan(0,0,2));
                 Match packfodler = regexpackfoldere.Match(resultString);
                 if (packfodler.Success) {
                     debfilename = packfodler.Value;

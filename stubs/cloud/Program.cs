@@ -4,7 +4,8 @@
 //   repo.{prod,stage,dev}.example  software repository: GET /api/v1/packages?category=&model=
 //   each host under "apiKeys"      update service and DLM software list: GET /software (x-api-key, x-api-secret)
 //   any host                       GET /files/{name}: a file of filesDir; when absent, {name}.sha256 is computed from
-//                                  {name} and {name}.zip is zipped from the folder {name}
+//                                  {name} and {name}.zip is zipped from the folder {name}; {name}.tar.gz is tarred
+//                                  and gzipped from the folder {name}
 //   www.amazontrust.com            GET /repository/AmazonRootCA1.pem: the local CA certificate (certs/ca.crt)
 //   *.azure-devices.net            IoT Hub registry: PUT/GET/DELETE /devices/{id}, SAS checked against "iotHubs"
 //   *.azure-devices-provisioning.net  DPS: GET/PUT /enrollments/{id}, POST .../attestationmechanism, SAS against "dps"
@@ -126,6 +127,12 @@ app.MapGet("/files/{name}", (string name) =>
         var zip = new MemoryStream();
         ZipFile.CreateFromDirectory(source, zip);
         return Results.File(zip.ToArray(), "application/zip", name);
+    }
+    if (name.EndsWith(".tar.gz") && Directory.Exists(path[..^7]))
+    {
+        var tgz = new MemoryStream();
+        using (var gzip = new GZipStream(tgz, CompressionLevel.Optimal, true)) System.Formats.Tar.TarFile.CreateFromDirectory(path[..^7], gzip, false);
+        return Results.File(tgz.ToArray(), "application/gzip", name);
     }
     return Results.NotFound();
 });

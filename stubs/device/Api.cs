@@ -565,7 +565,7 @@ public static class Api
 
     static JObject Status(Stored stored) => new JObject
     {
-        ["size"] = stored == null ? "" : Dev.SizeText(stored.Data.Length), ["createTime"] = stored?.CreateTime ?? "", ["status"] = "idle"
+        ["size"] = stored == null ? null : Dev.SizeText(stored.Data.Length), ["createTime"] = stored?.CreateTime ?? "", ["status"] = "idle"
     };
 
     /// <summary>Version of a package file named like name_1.2.3-45_arch.deb.</summary>

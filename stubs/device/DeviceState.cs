@@ -199,6 +199,13 @@ public static class Dev
 
     public static JObject General()
     {
+        if (File.Exists(Conf.Serial + ".version"))
+        {
+            // a software pack that the OS's mx-sw-updater installed leaves its version here
+            Cfg["general"]["softwareVersion"] = File.ReadAllText(Conf.Serial + ".version").Trim();
+            Cfg["general"]["thingsproVersion"] = Cfg["general"]["softwareVersion"].DeepClone();
+            File.Delete(Conf.Serial + ".version");
+        }
         var general = (JObject)Cfg["general"].DeepClone();
         long used = Used(), free = Conf.DiskTotal - used;
         double percent = Math.Round(used * 100.0 / Conf.DiskTotal, 1);

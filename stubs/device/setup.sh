@@ -67,6 +67,9 @@ else
   ln -sfn "$DIR/systemctl" /usr/local/sbin/systemctl
 fi
 
+# the device's software updater (installs a software pack over SSH): the stand-in of this folder
+ln -sfn "$DIR/mx-sw-updater" /usr/local/bin/mx-sw-updater
+
 # mDNS between programs on this machine: loopback must carry multicast; without another multicast
 # interface, multicast is routed over loopback too
 ip link set lo multicast on 2>/dev/null || true

@@ -104,12 +104,17 @@ public class SwiftJobTests
         Assert.Equal((string)row["backupCreateTime"], (string)backup["createTime"]);
         Assert.Equal(SwiftDevice.Serial, (string)backup["serialNumber"]);
 
-        Assert.Equal(200, (await client.Call(HttpMethod.Get, "backup/" + SwiftDevice.Serial)).status);
+        var listed = (await client.Call(HttpMethod.Get, "backup/" + SwiftDevice.Serial)).body["data"].Single();
+        var onDevice = await DeviceRest.Send(HttpMethod.Get, "api/v1/system/backup");
+        Assert.Equal((string)onDevice["createTime"], (string)listed["createTime"]);
+        Assert.Equal((string)onDevice["size"], (string)listed["size"]);
+        Assert.Equal((string)body["data"]["name"], (string)listed["name"]);
         Assert.Equal(400, (await client.Call(HttpMethod.Get, "backup/NOSUCHSERIAL")).status);
 
         row = await client.Run(HttpMethod.Post, "backup/delete", new { deviceIpList = SwiftJob.Device });
         Assert.Equal("succeed", (string)row["backupStatus"]);
         Assert.False((bool)row["backupAvailable"]);
+        Assert.Empty((await client.Call(HttpMethod.Get, "backup/" + SwiftDevice.Serial)).body["data"]);
         (status, body) = await client.Call(HttpMethod.Post, "backup/download/" + Uri.EscapeDataString(SwiftDevice.Ip));
         Assert.Equal(400, status);
         Assert.Equal("no backup file", (string)body["error"]["message"]);
@@ -168,7 +173,10 @@ public class SwiftJobTests
         row = await client.Run(HttpMethod.Post, "snapshot/delete", new { deviceIpList = SwiftJob.Device });
         Assert.Equal("succeed", (string)row["snapshotStatus"]);
         Assert.False((bool)row["snapshotAvailable"]);
-        Assert.Equal("", (string)(await DeviceRest.Send(HttpMethod.Get, "api/v1/system/snapshot"))["size"]);
+        Assert.Null((string)(await DeviceRest.Send(HttpMethod.Get, "api/v1/system/snapshot"))["size"]);
+        // Unlock reads the device's snapshot again: none.
+        var (_, body) = await client.Call(HttpMethod.Post, "device/unlock", new { platformAccount = SwiftDevice.Account(), deviceIpList = SwiftJob.Device });
+        Assert.False((bool)body["data"]["platformDevices"].Single(d => (string)d["ipAddress"] == SwiftDevice.Ip)["snapshotAvailable"]);
     }
 
     [Fact]
@@ -223,10 +231,23 @@ public class SwiftJobTests
         Assert.Equal("system-image-1.1.0", (string)body["data"]["imageList"].Single()["id"]);
 
         await SwiftDevice.Unlocked(client);
-        var row = await client.Run(HttpMethod.Post, "software-upgrade", new { deviceIpList = SwiftJob.Device, failbackIpList = Array.Empty<string>(), id = "system-update-1.1.0" });
+        var pack = (await client.Call(HttpMethod.Get, "software-upgrade/IPC-2000")).body["data"]["updateList"].Single(u => (string)u["id"] == "system-update-2.4.0");
+        var row = await client.Run(HttpMethod.Post, "software-upgrade", new { deviceIpList = SwiftJob.Device, failbackIpList = Array.Empty<string>(), id = (string)pack["id"] }, 300);
         Assert.Equal("succeed", (string)row["softwareUpgradeStatus"]);
+        Assert.Equal($"{pack["version"]}-{pack["buildNumber"]}", (string)(await DeviceRest.Send(HttpMethod.Get, "api/v1/device/general"))["softwareVersion"]);
         row = await client.Run(HttpMethod.Post, "software-upgrade", new { deviceIpList = SwiftJob.Device, failbackIpList = Array.Empty<string>(), id = "no-such-update" });
         Assert.Equal("failed", (string)row["softwareUpgradeStatus"]);
+    }
+
+    [Fact]
+    public async Task SoftwareUpgradeWithAPackOfAnotherModelFails()
+    {
+        await SwiftDevice.Unlocked(client);
+        string before = (string)(await DeviceRest.Send(HttpMethod.Get, "api/v1/device/general"))["softwareVersion"];
+        var row = await client.Run(HttpMethod.Post, "software-upgrade", new { deviceIpList = SwiftJob.Device, failbackIpList = Array.Empty<string>(), id = "system-update-2.4.0-ipc-2100" }, 300);
+        Assert.Equal("failed", (string)row["softwareUpgradeStatus"]);
+        Assert.Equal("Device Update failed", (string)row["message"]["value"]);
+        Assert.Equal(before, (string)(await DeviceRest.Send(HttpMethod.Get, "api/v1/device/general"))["softwareVersion"]);
     }
 
     [Fact]
