@@ -8,7 +8,7 @@ dotnet dev-certs https >/dev/null 2>&1 || true
 case "$1" in
   dsu) exec dotnet run --project "$ROOT/002_DeviceSearchUtilityControllers/DeviceSearchUtility.csproj" ;;
   swift) exec dotnet run --project "$ROOT/008_SwiftControllers/Swift.csproj" ;;
-  quickon) exec dotnet run --project "$ROOT/016_ConfigurationAPITest/ConfigurationAPITest.csproj" ;;
+  quickon) cd "$ROOT/016_ConfigurationAPITest" && exec dotnet run --project ConfigurationAPITest.csproj ;;  # its working folder holds the AWS policy file
   updater) exec dotnet run --project "$ROOT/001_AutoUpdateExe/AutoUpdateExe.csproj" < /dev/null ;;
   *) echo "usage: stubs/run.sh dsu|swift|quickon|updater" >&2; exit 2 ;;
 esac

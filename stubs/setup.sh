@@ -14,6 +14,9 @@ bash "$STUBS/cloud/setup.sh"
 sh "$STUBS/dsci/build.sh"
 bash "$STUBS/cloud/start.sh" >/dev/null
 bash "$STUBS/device/start.sh" >/dev/null
+# a second device, a gateway for the plan jobs of ConfigurationAPITest: [::1]:8444, its own REST password
+DEVICE_HTTPS_URLS='https://[::1]:8444' DEVICE_MODEL=AIG-101 DEVICE_SERIAL=AIG101A0001 DEVICE_MAC=02:00:00:10:10:01 \
+  DEVICE_MDNS=0 DEVICE_DSCI_PORT=0 DEVICE_SYSTEM_ACCOUNT=0 bash "$STUBS/device/start.sh" gateway >/dev/null
 export PATH="$STUBS/bin:$PATH"
 export LD_LIBRARY_PATH="$STUBS/dsci/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 set +e

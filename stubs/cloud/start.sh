@@ -9,7 +9,7 @@ if [ ! -f bin/out/CloudStandIn.dll ] || [ -n "$(find Program.cs CloudStandIn.csp
 fi
 # the program keeps none of the caller's other descriptors (a `flock FILE -c` caller's lock would stay held by it)
 for fd in $(ls /proc/$$/fd); do [ "$fd" -gt 2 ] && [ "$fd" -lt 255 ] && eval "exec $fd>&-"; done
-nohup dotnet bin/out/CloudStandIn.dll > cloud.log 2>&1 &
+setsid dotnet bin/out/CloudStandIn.dll > cloud.log 2>&1 < /dev/null &
 echo $! > cloud.pid
 for _ in $(seq 1 120); do
   if (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then cat cloud.pid; exit 0; fi

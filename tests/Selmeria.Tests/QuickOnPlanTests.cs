@@ -1,30 +1,44 @@
+using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
 using Selmeria.Utility;
 
 namespace Selmeria.Tests;
 
 /// <summary>
-/// The plan jobs of ConfigurationAPITest (QO-1 .. QO-12). The program knows no gateway (nothing
-/// fills the scanned device list), so review and apply run over devices it does not know.
+/// The plan jobs of ConfigurationAPITest (QO-1 .. QO-12), reviewed and applied to the device
+/// stand-in, which the request names by its address and account.
 /// </summary>
 public class QuickOnPlanTests
 {
+    private const string Gateway = "[::1]:8444", Model = "AIG-101", Serial = "AIG101A0001";
     private readonly HttpClient client = Programs.QuickOn.CreateClient();
 
-    /// <summary>POST plan (software upgrade and cloud service off unless given); waits until the zip is made.</summary>
+    private static object Devices(params string[] addresses) => new { tpeDeviceAccount = new { userName = SwiftDevice.User, password = SwiftDevice.Password }, provisioningDevices = addresses };
+
+    /// <summary>POST plan (every task off unless given); waits until the zip is made.</summary>
     private async Task<string> CreatePlan(string name, string password = "pw",
         string softwareUpgrade = "{\"enable\":false,\"isLocal\":true,\"auto\":false,\"url\":\"\",\"softwareUpgradeFileName\":\"\"}",
-        string cloudService = "{\"enable\":false,\"serviceType\":\"\",\"post\":{}}")
+        string cloudService = "{\"enable\":false,\"serviceType\":\"\",\"post\":{}}", string model = Model,
+        string configuration = "{\"enable\":false,\"password\":\"\",\"configurationFileName\":\"\"}",
+        string security = "{\"disableProvisionService\":false,\"newPassword\":\"\"}", string linuxCommand = null, params (string field, string name, byte[] data)[] files)
     {
         var form = new MultipartFormDataContent
         {
-            { new StringContent("{\"model\":\"AIG-301\"}"), "supportModel" },
+            { new StringContent($"{{\"model\":\"{model}\"}}"), "supportModel" },
             { new StringContent(softwareUpgrade), "softwareUpgrade" },
-            { new StringContent("{\"enable\":false,\"password\":\"\",\"configurationFileName\":\"\"}"), "configuration" },
+            { new StringContent(configuration), "configuration" },
             { new StringContent(cloudService), "cloudService" },
-            { new StringContent("{\"disableProvisionService\":false,\"newPassword\":\"\"}"), "security" },
+            { new StringContent(security), "security" },
             { new StringContent($"{{\"planName\":\"{name}\",\"password\":\"{password}\"}}"), "planProtection" },
         };
+        if (linuxCommand != null)
+        {
+            form.Add(new StringContent(linuxCommand), "linuxCommand");
+        }
+        foreach (var file in files)
+        {
+            form.Add(new ByteArrayContent(file.data), file.field, file.name);
+        }
         var response = await client.PostAsync("api/v1/utility/plan", form);
         var body = JToken.Parse(await response.Content.ReadAsStringAsync());
         Assert.Equal(200, (int)response.StatusCode);
@@ -56,12 +70,12 @@ public class QuickOnPlanTests
         return ((int)response.StatusCode, JToken.Parse(await response.Content.ReadAsStringAsync()));
     }
 
-    /// <summary>A plan created, uploaded and applied (to no device): what the loaded plan list keeps.</summary>
+    /// <summary>A plan created, uploaded and applied (without tasks) to the device: what the loaded plan list keeps.</summary>
     private async Task<string> LoadPlan(string name)
     {
         string planId = await CreatePlan(name);
         await Upload(name, planId, "pw");
-        await client.Call(HttpMethod.Put, $"plan/{planId}?apply=true", new { provisioningDevices = new string[0] });
+        await client.Call(HttpMethod.Put, $"plan/{planId}?apply=true", Devices(Gateway));
         for (int i = 0; i < 100 && (!File.ReadAllText(GlobalSettings.LoadPlanListFilePath).Contains(planId) || GlobalSettings._jobStatus.allJobsCompleted != "succeed"); i++)
         {
             await Task.Delay(100);
@@ -88,40 +102,130 @@ public class QuickOnPlanTests
         (status, body) = await Upload("verify", planId, "secret");
         Assert.Equal(200, status);
         Assert.Equal(planId, (string)body["data"]["planId"]);
-        Assert.Equal("AIG-301", (string)body["data"]["supportModel"]["model"]);
+        Assert.Equal(Model, (string)body["data"]["supportModel"]["model"]);
         (status, body) = await client.Call(HttpMethod.Get, $"plan/{planId}/overview");
         Assert.Equal("verify", (string)body["data"]["planName"]);
     }
 
     [Fact]
-    public async Task ReviewFindsNoEligibleDeviceAmongUnknownOnes()
+    public async Task ReviewListsTheAnsweringDeviceOfThePlansModelAsEligible()
     {
         string planId = await CreatePlan("review");
         await Upload("review", planId, "pw");
-        var (status, body) = await client.Call(HttpMethod.Put, $"plan/{planId}?apply=false", new { provisioningDevices = new[] { "fe80::99" } });
+        var (status, body) = await client.Call(HttpMethod.Put, $"plan/{planId}?apply=false", Devices(Gateway, "127.0.0.1:8449"));
         Assert.Equal(200, status);
+        var eligible = Assert.Single(body["data"]["eligibleDevices"]);
+        Assert.Equal(Gateway, (string)eligible["ipAddress"]);
+        Assert.Equal(Serial, (string)eligible["serialNumber"]);
+        Assert.Empty(body["data"]["ineligibleDevices"]);
+
+        planId = await CreatePlan("other-model", model: "AIG-301");
+        await Upload("other-model", planId, "pw");
+        (_, body) = await client.Call(HttpMethod.Put, $"plan/{planId}?apply=false", Devices(Gateway));
         Assert.Empty(body["data"]["eligibleDevices"]);
-        (status, _) = await client.Call(HttpMethod.Put, $"plan/{Guid.NewGuid()}?apply=false", new { provisioningDevices = new[] { "fe80::99" } });
+        Assert.Equal("NO_SUPPORT_MODEL", (string)Assert.Single(body["data"]["ineligibleDevices"])["message"]["key"]);
+        (status, _) = await client.Call(HttpMethod.Put, $"plan/{Guid.NewGuid()}?apply=false", Devices(Gateway));
         Assert.Equal(400, status);
     }
 
-    [Fact]
-    public async Task AppliedPlanRunsToItsEndAndIsKeptInTheLoadedList()
+    private static readonly HttpClient gateway = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
     {
-        string file = await LoadPlan("apply");
+        BaseAddress = new Uri("https://" + Gateway + "/")
+    };
+
+    /// <summary>A call to the gateway stand-in's own REST API, logged in with the given password.</summary>
+    private static async Task<HttpResponseMessage> OnGateway(HttpMethod method, string path, object body = null, string password = SwiftDevice.Password)
+    {
+        var login = await gateway.PostAsJsonAsync("api/v1/auth", new { name = SwiftDevice.User, password });
+        var request = new HttpRequestMessage(method, path) { Content = body == null ? null : JsonContent.Create(body) };
+        request.Headers.Authorization = new("Bearer", (string)JToken.Parse(await login.Content.ReadAsStringAsync())["data"]?["token"]);
+        return await gateway.SendAsync(request);
+    }
+
+    private static async Task<JToken> GatewayData(string path) => JToken.Parse(await (await OnGateway(HttpMethod.Get, path)).Content.ReadAsStringAsync())["data"];
+
+    [Fact]
+    public async Task AppliedPlanDoesEveryTaskOnTheDevice()
+    {
+        string hostName = "plan-" + Random.Shared.Next(1000, 9999), marker = Path.Combine(Path.GetTempPath(), "plan-command-" + Guid.NewGuid());
+        await OnGateway(HttpMethod.Patch, "api/v1/device/general", new { hostName });
+        byte[] configuration = await (await OnGateway(HttpMethod.Get, "api/v1/system/configuration?action=download")).Content.ReadAsByteArrayAsync();
+        await OnGateway(HttpMethod.Patch, "api/v1/device/general", new { hostName = "before-plan" });
+        const string newPassword = "Plan#Pass2", hub = "HostName=quickon-hub.azure-devices.net;SharedAccessKeyName=iothubowner;SharedAccessKey=aHViLW93bmVyLWtleS1vZi10aGUtc3RhbmQtaW4tMDE=";
+        string planId = await CreatePlan("every-task", "pw",
+            "{\"enable\":true,\"isLocal\":true,\"auto\":false,\"url\":\"\",\"softwareUpgradeFileName\":\"edge-agent_2.4.0-2000_armhf.deb\"}",
+            "{\"enable\":true,\"cloudServiceList\":[" +
+            "{\"serviceType\":\"thingsProCloud\",\"post\":{\"email\":\"user@example.com\",\"password\":\"Passw0rd!\",\"projectName\":\"Factory\",\"enableAutoConnect\":true,\"reconnectInterval\":60}}," +
+            $"{{\"serviceType\":\"azureIotHub\",\"post\":{{\"connectionString\":\"{hub}\",\"authenticationType\":\"symmetricKey\"}}}}," +
+            "{\"serviceType\":\"awsIotCore\",\"post\":{\"accessKeyId\":\"AKIASTANDIN000000001\",\"secretAccessKey\":\"stand-in/secret/access/key/0000000000001\",\"region\":\"US East (N. Virginia)\"}}]}",
+            configuration: "{\"enable\":true,\"password\":\"\",\"configurationFileName\":\"plan-configuration.tar.gz\"}",
+            security: $"{{\"disableProvisionService\":true,\"newPassword\":\"{newPassword}\"}}",
+            linuxCommand: $"{{\"enable\":true,\"timeout\":30,\"linuxCommandFileName\":\"command.sh\",\"linuxAccount\":\"{SwiftDevice.User}\",\"linuxPassword\":\"{SwiftDevice.Password}\"}}",
+            files: new[]
+            {
+                ("softwareUpgradeFile", "edge-agent_2.4.0-2000_armhf.deb", new byte[] { 1, 2, 3 }),
+                ("configurationFile", "plan-configuration.tar.gz", configuration),
+                ("linuxCommandFile", "command.sh", System.Text.Encoding.ASCII.GetBytes("touch " + marker)),
+            });
+        await Upload("every-task", planId, "pw");
+        HttpResponseMessage restored = null;
+        try
+        {
+            var (status, _) = await client.Call(HttpMethod.Put, $"plan/{planId}?apply=true", Devices(Gateway));
+            Assert.Equal(200, status);
+            for (int i = 0; i < 600 && GlobalSettings._jobStatus.allJobsCompleted == "running"; i++)
+            {
+                await Task.Delay(500);
+            }
+            var row = Assert.Single(GlobalSettings._jobStatus.deviceOperationStatusList);
+            Assert.True(GlobalSettings._jobStatus.allJobsCompleted == "succeed", Newtonsoft.Json.JsonConvert.SerializeObject(row));
+        }
+        finally
+        {
+            restored = await OnGateway(HttpMethod.Put, "api/v1/users/me/password", new { oldPassword = newPassword, newPassword = SwiftDevice.Password }, newPassword);
+        }
+        Assert.True(restored.IsSuccessStatusCode);
+        Assert.True(File.Exists(marker));
+        var general = await GatewayData("api/v1/device/general");
+        Assert.Equal("2.4.0-2000", (string)general["softwareVersion"]);
+        Assert.Equal(hostName, (string)general["hostName"]);
+        var dlm = await GatewayData("api/v1/dlm");
+        Assert.True((bool)dlm["enable"]);
+        Assert.Equal("device.crt", (string)dlm["certFilename"]);
+        Assert.Contains("DeviceId=" + Serial, (string)(await GatewayData("api/v1/azure-device"))["provisioning"]["connectionString"]);
+        Assert.Equal(Serial, (string)(await GatewayData("api/v1/aws"))["provisioning"]["thingID"]);
+        Assert.False((bool)(await GatewayData("api/v1/system/provision"))["schedule"]["enable"]);
+    }
+
+    [Fact]
+    public async Task SoftwareUpgradeByUrlInstallsThePackageOnAReviewedDevice()
+    {
+        string planId = await CreatePlan("upgrade");
+        await Upload("upgrade", planId, "pw");
+        await client.Call(HttpMethod.Put, $"plan/{planId}?apply=false", Devices(Gateway));
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent($"[\"{Gateway}\"]"), "deviceIpList" },
+            { new StringContent("{\"enable\":true,\"isLocal\":false,\"auto\":false,\"url\":\"https://repo.prod.example/files/edge-agent_2.3.1-1234.yaml\"}"), "softwareUpgrade" },
+        };
+        var response = await client.PostAsync("api/v1/utility/software-upgrade", form);
+        Assert.Equal(200, (int)response.StatusCode);
+        for (int i = 0; i < 600 && GlobalSettings._jobStatus.allJobsCompleted == "running"; i++)
+        {
+            await Task.Delay(500);
+        }
         Assert.Equal("succeed", GlobalSettings._jobStatus.allJobsCompleted);
-        Assert.Equal(file, "apply_" + GlobalSettings._jobStatus.planId);
-        var (_, body) = await client.Call(HttpMethod.Get, "plan/loadedPlanList");
-        Assert.Contains(file, body["data"].Select(p => (string)p["planFileName"]));
-        (_, body) = await client.Call(HttpMethod.Get, "plan");
-        Assert.Equal(0, (int)body["count"]);
-        Assert.Null(GlobalSettings._planId);
+        Assert.Equal("2.3.1-1234", (string)(await GatewayData("api/v1/device/general"))["softwareVersion"]);
     }
 
     [Fact]
     public async Task LoadedPlanIsSelectedAgainWithItsPasswordAndThenDeleted()
     {
         string first = await LoadPlan("loaded"), second = await LoadPlan("other");
+        Assert.Equal("succeed", GlobalSettings._jobStatus.allJobsCompleted);
+        Assert.Equal(second, "other_" + GlobalSettings._jobStatus.planId);
+        var (_, list) = await client.Call(HttpMethod.Get, "plan/loadedPlanList");
+        Assert.Contains(first, list["data"].Select(p => (string)p["planFileName"]));
         var (status, body) = await client.Call(HttpMethod.Post, "plan/selectLoadedPlan", new { planFileName = first, password = "pw" });
         Assert.Equal(200, status);
         Assert.Equal("loaded", (string)body["data"]["planName"]);

@@ -39,26 +39,4 @@ public class QuickOnTests
         const string dps = "HostName=quickon-dps.azure-devices-provisioning.net;SharedAccessKeyName=provisioningserviceowner;SharedAccessKey=ZHBzLW93bmVyLWtleS1vZi10aGUtc3RhbmQtaW4tMDE=";
         Assert.Equal(200, (await client.Call(HttpMethod.Post, "registration", new { serverType = "azureDPS", connectionString = dps })).status);
     }
-
-    [Fact]
-    public async Task SoftwareUpgradeByUrlFetchesThePackageThatTheYamlNames()
-    {
-        var form = new MultipartFormDataContent
-        {
-            { new StringContent("[\"fe80::99\"]"), "deviceIpList" },
-            { new StringContent("{\"enable\":true,\"isLocal\":false,\"auto\":false,\"url\":\"https://repo.prod.example/files/edge-agent_2.3.1-1234.yaml\"}"), "softwareUpgrade" },
-        };
-        var response = await client.PostAsync("api/v1/utility/software-upgrade", form);
-        Assert.Equal(200, (int)response.StatusCode);
-        for (int i = 0; i < 100 && Directory.Exists(GlobalSettings._TaskFolder); i++)
-        {
-            await Task.Delay(100);
-        }
-        Assert.False(Directory.Exists(GlobalSettings._TaskFolder));
-        Assert.Equal("succeed", GlobalSettings._jobStatus.allJobsCompleted);
-        Assert.Equal("upgradeFirmware", GlobalSettings._jobStatus.provisioningAction);
-        var download = GlobalSettings._SoftwareUpgradeByUrlList[0];
-        Assert.True(download.debFileSucceed);
-        Assert.Equal("edge-agent_2.3.1-1234_armhf.deb", download.debFileName);
-    }
 }

@@ -123,6 +123,7 @@ namespace ConfigurationAPITest.Controllers
             {
                 PlanUCO planUCO = new PlanUCO();
                 planUCO = SetJobUCO._PlanUCO;
+                AddProvisioningDevices(applyPlanData);
 
                 if (apply)
                 {
@@ -161,6 +162,49 @@ namespace ConfigurationAPITest.Controllers
 
         }
 
+
+        /// <summary>
+        /// The devices that the request names, read with its device account (general information, firmware and
+        /// the first ethernet's MAC), as the gateway scan would have listed them; an address that does not answer or refuses the login stays out.
+        /// </summary>
+        private static void AddProvisioningDevices(ApplyPlanData applyPlanData)
+        {
+            GlobalSettings._parameterForPlatformAndDeviceScanning = new ParameterForPlatformAndDeviceScanning()
+            {
+                tpeDeviceAccount = new PlatformAccount() { userName = applyPlanData.tpeDeviceAccount.userName, name = applyPlanData.tpeDeviceAccount.userName, password = applyPlanData.tpeDeviceAccount.password, timeout = applyPlanData.tpeDeviceAccount.timeout },
+                platformAccount = applyPlanData.platformAccount
+            };
+            foreach (string ipAddress in applyPlanData.provisioningDevices)
+            {
+                if (GlobalSettings._tpeAndPlatformList.data.tpeDevices.Any(device => device.ipv6Address.Equals(ipAddress)))
+                    continue;
+                DeviceLogin deviceLogin = new DeviceLogin() { acceptEULA = true, name = applyPlanData.tpeDeviceAccount.userName, password = applyPlanData.tpeDeviceAccount.password };
+                string deviceToken = string.Empty;
+                bool flagPwdChange = false;
+                int statusCode = LoginDevice.GetLogin(deviceLogin, ipAddress, "/api/v1/auth", ref deviceToken, ref flagPwdChange);
+                if (statusCode != 200)
+                    continue;
+                deviceLogin.token = deviceToken;
+                GeneralConfigurationData generalConfigurationData = null;
+                Selmeria.Utility.Device.GetCurrentFirmwareVersion(ipAddress, ref statusCode, ref generalConfigurationData, deviceLogin, true);
+                if (statusCode != 200)
+                    continue;
+                var ethernets = Selmeria.Device.MemPlatformInfo.Device.GetEthernetsInfo(ipAddress, ref statusCode, deviceLogin);
+                GlobalSettings._tpeAndPlatformList.data.tpeDevices.Add(new DeviceInfo()
+                {
+                    ipAddress = ipAddress,
+                    ipv6Address = ipAddress,
+                    macAddress = ethernets.data?.ethernets?.FirstOrDefault()?.mac,
+                    modelName = generalConfigurationData.data.modelName,
+                    serialNumber = generalConfigurationData.data.serialNumber,
+                    hostName = generalConfigurationData.data.hostName,
+                    softwareVersion = generalConfigurationData.data.thingsproVersion,
+                    firmwareVersion = System.Text.RegularExpressions.Regex.Replace(generalConfigurationData.data.firmwareVersion, "[A-Z,a-z]", string.Empty),
+                    pwdMustChange = flagPwdChange,
+                    parameterForDeviceScanning = new ParameterForDeviceScanning() { userName = applyPlanData.tpeDeviceAccount.userName, password = applyPlanData.tpeDeviceAccount.password, timeout = applyPlanData.tpeDeviceAccount.timeout, token = deviceToken }
+                });
+            }
+        }
 
         [HttpGet("{planId?}")]
         public IActionResult DownloadPlanGet(string planId, bool download)
