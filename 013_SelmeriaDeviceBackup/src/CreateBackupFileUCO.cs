@@ -79,7 +79,7 @@ public class CreateBackupFileUCO : IBackupBehavior
                             deviceInfo.backupSize = obj.data.size;
                             deviceInfo.backupCreateTime = obj.data.createTime;
                             deviceInfo.backupAvailable = obj.data.size != null;
-                            deviceInfo.backupList = new List<BackupFileData> { new BackupFileData { name = deviceInfo.backupCreateTime.Replace(":", "") + "-" + deviceInfo.modelName + "-backup.tar", createTime = deviceInfo.backupCreateTime, size = deviceInfo.backupSize } };
+                            deviceInfo.backupList = new List<BackupFileData> { BackupFileData.Of(deviceInfo.backupCreateTime, deviceInfo.modelName, deviceInfo.backupSize) };
 
 
                             GeneralRoot generalRoot = Device.GetCurrentInfo(deviceInfo.tunnelIP,

@@ -554,7 +554,7 @@ namespace Selmeria.Device.Scanning
                             newDevices.backupSize = jsonBackupSpaceSize.data.size;
                             newDevices.backupCreateTime = jsonBackupSpaceSize.data.createTime;
                             newDevices.backupAvailable = (jsonBackupSpaceSize.data.size != null) ? true : false;
-                            newDevices.backupList = newDevices.backupAvailable ? new List<BackupFileData> { new BackupFileData { name = newDevices.backupCreateTime.Replace(":", "") + "-" + newDevices.modelName + "-backup.tar", createTime = newDevices.backupCreateTime, size = newDevices.backupSize } } : new List<BackupFileData>();
+                            newDevices.backupList = newDevices.backupAvailable ? new List<BackupFileData> { BackupFileData.Of(newDevices.backupCreateTime, newDevices.modelName, newDevices.backupSize) } : new List<BackupFileData>();
                         }
                         #endregion
                         #region GET Snapshots Size information

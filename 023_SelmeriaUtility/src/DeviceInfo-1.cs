@@ -314,6 +314,10 @@ namespace Selmeria.Utility
         public string createTime { get; set; }
         public string size { get; set; }
         public string filePath { get; set; }
+
+        /// <summary>A device's backup as listed, named as its download is (create time without ':', model).</summary>
+        public static BackupFileData Of(string createTime, string modelName, string size) =>
+            new BackupFileData { name = createTime.Replace(":", "") + "-" + modelName + "-backup.tar", createTime = createTime, size = size };
     }
 
     public class ModelsItem
