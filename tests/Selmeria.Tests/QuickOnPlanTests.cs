@@ -142,6 +142,15 @@ public class QuickOnPlanTests
         return await gateway.SendAsync(request);
     }
 
+    /// <summary>Waits (up to 5 minutes) while the started jobs run.</summary>
+    private static async Task JobsEnded()
+    {
+        for (int i = 0; i < 600 && GlobalSettings._jobStatus.allJobsCompleted == "running"; i++)
+        {
+            await Task.Delay(500);
+        }
+    }
+
     private static async Task<JToken> GatewayData(string path) => JToken.Parse(await (await OnGateway(HttpMethod.Get, path)).Content.ReadAsStringAsync())["data"];
 
     [Fact]
@@ -173,10 +182,7 @@ public class QuickOnPlanTests
         {
             var (status, _) = await client.Call(HttpMethod.Put, $"plan/{planId}?apply=true", Devices(Gateway));
             Assert.Equal(200, status);
-            for (int i = 0; i < 600 && GlobalSettings._jobStatus.allJobsCompleted == "running"; i++)
-            {
-                await Task.Delay(500);
-            }
+            await JobsEnded();
             var row = Assert.Single(GlobalSettings._jobStatus.deviceOperationStatusList);
             Assert.True(GlobalSettings._jobStatus.allJobsCompleted == "succeed", Newtonsoft.Json.JsonConvert.SerializeObject(row));
         }
@@ -210,10 +216,7 @@ public class QuickOnPlanTests
         };
         var response = await client.PostAsync("api/v1/utility/software-upgrade", form);
         Assert.Equal(200, (int)response.StatusCode);
-        for (int i = 0; i < 600 && GlobalSettings._jobStatus.allJobsCompleted == "running"; i++)
-        {
-            await Task.Delay(500);
-        }
+        await JobsEnded();
         Assert.Equal("succeed", GlobalSettings._jobStatus.allJobsCompleted);
         Assert.Equal("2.3.1-1234", (string)(await GatewayData("api/v1/device/general"))["softwareVersion"]);
     }
