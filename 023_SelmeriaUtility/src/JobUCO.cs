@@ -96,6 +96,8 @@ namespace Selmeria.Utility
                 }
                 for (int i = 0; i < GlobalSettings._jobStatus.deviceOperationStatusList.Count; i++)
                 {
+                    // a job class moves a status from pending to running without the lock: pending is checked on both sides of running
+                    finish = CheckStatusPending(finish, i);
                     finish = CheckStatusRunning(finish, i);
                     if (finish) finish = CheckStatusPending(finish, i);
 

@@ -209,16 +209,25 @@ public class QuickOnPlanTests
         string planId = await CreatePlan("upgrade");
         await Upload("upgrade", planId, "pw");
         await client.Call(HttpMethod.Put, $"plan/{planId}?apply=false", Devices(Gateway));
-        var form = new MultipartFormDataContent
+        const string uploaded = "{\"enable\":true,\"isLocal\":true,\"auto\":false,\"url\":\"\",\"softwareUpgradeFileName\":\"other-agent_3.0.0-7_armhf.deb\"}",
+            byUrl = "{\"enable\":true,\"isLocal\":false,\"auto\":false,\"url\":\"https://repo.prod.example/files/edge-agent_2.3.1-1234.yaml\"}";
+        foreach (var (softwareUpgrade, version) in new[] { (uploaded, "3.0.0-7"), (byUrl, "2.3.1-1234") })
         {
-            { new StringContent($"[\"{Gateway}\"]"), "deviceIpList" },
-            { new StringContent("{\"enable\":true,\"isLocal\":false,\"auto\":false,\"url\":\"https://repo.prod.example/files/edge-agent_2.3.1-1234.yaml\"}"), "softwareUpgrade" },
-        };
-        var response = await client.PostAsync("api/v1/utility/software-upgrade", form);
-        Assert.Equal(200, (int)response.StatusCode);
-        await JobsEnded();
-        Assert.Equal("succeed", GlobalSettings._jobStatus.allJobsCompleted);
-        Assert.Equal("2.3.1-1234", (string)(await GatewayData("api/v1/device/general"))["softwareVersion"]);
+            var form = new MultipartFormDataContent
+            {
+                { new StringContent($"[\"{Gateway}\"]"), "deviceIpList" },
+                { new StringContent(softwareUpgrade), "softwareUpgrade" },
+            };
+            if (softwareUpgrade == uploaded)
+            {
+                form.Add(new ByteArrayContent(new byte[] { 1, 2, 3 }), "softwareUpgradeFile", "other-agent_3.0.0-7_armhf.deb");
+            }
+            var response = await client.PostAsync("api/v1/utility/software-upgrade", form);
+            Assert.Equal(200, (int)response.StatusCode);
+            await JobsEnded();
+            Assert.Equal("succeed", GlobalSettings._jobStatus.allJobsCompleted);
+            Assert.Equal(version, (string)(await GatewayData("api/v1/device/general"))["softwareVersion"]);
+        }
     }
 
     [Fact]
