@@ -36,7 +36,7 @@ namespace AutoUpdateExe
             {
                 if (string.IsNullOrEmpty(this.LogPath))
                 {
-                    this.LogPath = string.Format(@"{0}\{0:yyyy}\{0:MM}\{0:yyyy-MM-dd}.txt",
+                    this.LogPath = string.Format(@"{0}\{1:yyyy}\{1:MM}\{1:yyyy-MM-dd}.txt",
                         AppDomain.CurrentDomain.BaseDirectory, DateTime.Now);
                 }
 
@@ -72,7 +72,7 @@ namespace AutoUpdateExe
         public void SetLogPath(string logPath)
         {
             Console.Write("Logger : SetLogPath");
-            this.logPath = logPath;
+            this.LogPath = logPath;
         }
         public void SetLogSize(int logSize)
         {
