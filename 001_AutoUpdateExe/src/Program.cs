@@ -61,7 +61,8 @@ namespace AutoUpdateExe
 
         private static void RunArgument(string filename, string arguments)
         {
-            Process p = new Process();
+            using (Process p = new Process())
+            {
             p.StartInfo.FileName = filename;
             p.StartInfo.Arguments = arguments;
             p.StartInfo.UseShellExecute = true;
@@ -71,6 +72,7 @@ namespace AutoUpdateExe
 
             p.Start();
             p.WaitForExit();
+            }
         }
 
         /// <summary>
@@ -118,7 +120,7 @@ namespace AutoUpdateExe
             string tempPath = Setting.autoUpdateFolderPath;
 
 
-            string[] directoryLargeLastWriteTime = Directory.GetDirectories(tempPath);
+            string[] directoryLargeLastWriteTime = Directory.Exists(tempPath) ? Directory.GetDirectories(tempPath) : new string[0];
 
             DateTime maxTime = new DateTime();
             string fullInstallPath = string.Empty;
@@ -136,6 +138,12 @@ namespace AutoUpdateExe
                 }
             }
 
+            if (string.IsNullOrEmpty(intallFileDir))
+            {
+                Setting.logger.LogEvent("None Install package");
+                return installSuccess;
+            }
+
             string[] installFilePaths = Directory.GetFiles(intallFileDir);
             
             for (int i = 0; i < installFilePaths.Length; i++)
@@ -143,6 +151,9 @@ namespace AutoUpdateExe
                 if (installFilePaths[i].Contains("AIG-QuickON") && installFilePaths[i].Contains(".exe"))
                     fullInstallPath = installFilePaths[i];
             }
+
+            if (fullInstallPath == string.Empty || !Remove())
+                return installSuccess;
 
             try
             {
@@ -212,12 +223,9 @@ namespace AutoUpdateExe
 
             Setting.SetBasePath();
             string intallFileDir = string.Empty;
-            if (Remove()) 
+            if (Install(ref intallFileDir))
             {
-                if (Install(ref intallFileDir))
-                {
-                    TPPJsonSetting(intallFileDir);
-                }
+                TPPJsonSetting(intallFileDir);
             }
         }
     }
