@@ -13,7 +13,8 @@ namespace AutoUpdateExe
         public static RegistryKey GetRegistryKey(string keyPath)
         {
             RegistryKey baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-            return string.IsNullOrEmpty(keyPath) ? baseRegistryKey : baseRegistryKey.OpenSubKey(keyPath);
+            if (string.IsNullOrEmpty(keyPath)) return baseRegistryKey;
+            using (baseRegistryKey) return baseRegistryKey.OpenSubKey(keyPath);
         }
 
         public static object GetRegistryValue(string keyPath, string keyName)
@@ -21,8 +22,8 @@ namespace AutoUpdateExe
             object result = null;
             try
             {
-                RegistryKey registryKey = RegistryHelpers.GetRegistryKey(keyPath);
-                if (registryKey != null) result = registryKey.GetValue(keyName);
+                using (RegistryKey registryKey = RegistryHelpers.GetRegistryKey(keyPath))
+                    if (registryKey != null) result = registryKey.GetValue(keyName);
             }
             catch (Exception)
             {
