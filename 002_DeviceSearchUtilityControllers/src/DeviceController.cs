@@ -253,6 +253,10 @@ namespace DeviceSearchUtility.Controllers
 
             DsScanDeviceBehavior duc = new DsScanDeviceBehavior();
 
+            if (request.iddAccount == null)
+            {
+                return StatusCode(400, "iddAccount is null.");
+            }
             duc.username = request.iddAccount.userName;
             duc.password = request.iddAccount.password;
             duc.timeZoneId = request.iddAccount.timeZoneId;
