@@ -16,6 +16,7 @@ namespace Selmeria.Device.Hostname
         public int _deviceCount { get; set; }
         public int _deviceFinishCount { get; set; }
         public ErrorData errorData { get; set; }
+        private readonly object _finishCountLock = new object();
 
         public TpeAndPlatformList ExecuteConfigTask(List<HostnameData> hostnameList)
         {
@@ -23,7 +24,11 @@ namespace Selmeria.Device.Hostname
             for (int i = 0; i < hostnameList.Count; i++)
             {
                 //find deviceInfo
-                DeviceInfo findDevice = Setting._tpeAndPlatformList.data.platformDevices.Where(existingDevice => existingDevice.ipAddress.Contains(hostnameList[i].deviceIp)).FirstOrDefault();
+                DeviceInfo findDevice = Setting._tpeAndPlatformList.data.platformDevices.Where(existingDevice => existingDevice.ipAddress == hostnameList[i].deviceIp).FirstOrDefault();
+                if (findDevice == null)
+                {
+                    continue;
+                }
                 findDevice.messageDetails = string.Empty;
                 
                 System.ComponentModel.BackgroundWorker bw = new System.ComponentModel.BackgroundWorker();
@@ -60,10 +65,12 @@ namespace Selmeria.Device.Hostname
             GeneralRoot SetHostnameResponse = SetHostname(deviceInfo, ref statusCode, hostname);
             if (statusCode == 200)
             {
-                int index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
-                Setting._tpeAndPlatformList.data.platformDevices[index].hostName =SetHostnameResponse.data.hostName;
+                deviceInfo.hostName = SetHostnameResponse.data.hostName;
             }
-            _deviceFinishCount++;
+            lock (_finishCountLock)
+            {
+                _deviceFinishCount++;
+            }
         }
 
         /// <summary>
