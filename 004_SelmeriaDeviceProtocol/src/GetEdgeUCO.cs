@@ -41,9 +41,11 @@ namespace Selmeria.Device.Protocol
 
                 var statusCode = 200;
 
-                var stream = device.tunnelSshClient.CreateShellStream("xterm", 80, 60, 800, 600, 65536);
-                edgeStatus = FindPlatform.CheckSelmeriaEdgeInstall(device,stream);
-                stream.Close();
+                using (var stream = device.tunnelSshClient.CreateShellStream("xterm", 80, 60, 800, 600, 65536))
+                {
+                    edgeStatus = FindPlatform.CheckSelmeriaEdgeInstall(device,stream);
+                    stream.Close();
+                }
 
                 if (errorMessage.error != null)
                 {
@@ -61,7 +63,7 @@ namespace Selmeria.Device.Protocol
             }
             catch(NullReferenceException)
             {
-                var devicesIndex = device == null ? -1 : Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(device.ipAddress));
+                var devicesIndex = device == null ? -1 : Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == device.ipAddress);
 
                 if (devicesIndex != -1)
                 {
@@ -113,7 +115,7 @@ namespace Selmeria.Device.Protocol
                 }
                 else if ((statusCode == 0) || (statusCode == 401))
                 {
-                    var devicesIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(ipAddress));
+                    var devicesIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.tunnelIP == ipAddress || existingDevice.ipAddress == ipAddress);
 
                     if (devicesIndex != -1)
                     {
