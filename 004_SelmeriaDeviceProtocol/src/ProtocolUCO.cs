@@ -155,10 +155,20 @@ namespace Selmeria.Device.Protocol
         private async void Protocol_DoWork(object? sender, DoWorkEventArgs e)
         {
             int deviceIndex = (int)(e.Argument as List<object>)[0];
-            PrepareJobStatus(deviceIndex);
-            DeviceInfo deviceInfo = JobUCO.GetMilAccount(deviceIndex, jobStatus);
-            int protocolStatusCodeValue = setSNMPUCO.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
-            CheckErrorStatus(deviceIndex, protocolStatusCodeValue);
+            try
+            {
+                PrepareJobStatus(deviceIndex);
+                DeviceInfo deviceInfo = JobUCO.GetMilAccount(deviceIndex, jobStatus);
+                int protocolStatusCodeValue = setSNMPUCO.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
+                CheckErrorStatus(deviceIndex, protocolStatusCodeValue);
+            }
+            catch (Exception ex)
+            {
+                Setting._logger.LogEvent("[Error]:Set Protocol of " + jobStatus.deviceOperationStatusList[deviceIndex].ipAddress + " " + ex.Message);
+                jobStatus.deviceOperationStatusList[deviceIndex].protocolStatus = "failed";
+                jobStatus.deviceOperationStatusList[deviceIndex].message.value = "Configuration failed";
+                jobStatus.deviceOperationStatusList[deviceIndex].overallStatus = "failed";
+            }
             FinishTask(deviceIndex);
         }
         /// <summary>
