@@ -143,6 +143,7 @@ namespace Selmeria.Device.Configuration
                         jobStatus.deviceOperationStatusList[deviceIndexList[i]].configurationStatus.Equals("succeed") ||
                         jobStatus.deviceOperationStatusList[deviceIndexList[i]].configurationStatus.Equals("failed")))
                     {
+                        jobStatus.deviceOperationStatusList[deviceIndexList[i]].configurationStatus = "running";
                         BackgroundWorker backgroundWorker = new BackgroundWorker();
                         backgroundWorker.DoWork += new DoWorkEventHandler(ConfigurationWork);
                         backgroundWorker.RunWorkerAsync(deviceIndexList[i]);
