@@ -103,6 +103,7 @@ namespace Selmeria.Device.Configuration
             System.IO.Directory.CreateDirectory(filePath);
 
             SettingDsOneInfomationList.Clear();
+            exportStatus = 0;
             IDDDeviceAddress _deviceAddress = new IDDDeviceAddress()
             {
             };
@@ -211,6 +212,7 @@ namespace Selmeria.Device.Configuration
                         string url = System.Environment.GetEnvironmentVariable("ASPNETCORE_URLS");
                         int pos = 8;
                         int pos2 = url.IndexOf(";");
+                        if (pos2 < 0) pos2 = url.Length;
                         string url4 = url.Substring(pos, pos2 - 8);
                         int pos3 = url4.IndexOf(":") + 1;
                         address = url4.Substring(pos3, url4.Length - pos3);
@@ -238,6 +240,7 @@ namespace Selmeria.Device.Configuration
             {
             };
             SettingDsOneInfomationList.Clear();
+            _operationStatusList.Clear();
             _setCallBack("JOB_STATUS","start", _operationStatusList);
             for (int k = 0; k < deviceAddressList.Count; k++)
             {
@@ -330,7 +333,6 @@ namespace Selmeria.Device.Configuration
         public void BGW_ExportIDDConfiguration(object sender, DoWorkEventArgs e)
         {
             int ReturnCode;
-            exportStatus = 0;
             IDDDeviceAddress _deviceAddress = new IDDDeviceAddress()
             {
 
@@ -344,6 +346,7 @@ namespace Selmeria.Device.Configuration
 
             if (DsList.OneInfoList.Count == 0 || DsList.OneInfoList[index] == null)
             {
+                e.Result = index;
                 return;
             }
 
@@ -423,6 +426,7 @@ namespace Selmeria.Device.Configuration
                             if ((error != Selmeria.Device.TPEInformation.DSCI.DSC_ERROR.DSC_OK) || (ReturnCode == 0))
                             {
                                 exportStatus = (int)error;
+                                Selmeria.Device.TPEInformation.DSCI.dsc_Logout(DsList.OneInfoList[index].ds_handle);
                             }
                             else
                             {
@@ -467,6 +471,7 @@ namespace Selmeria.Device.Configuration
             catch (Exception ex)
             {
                 Setting.logger.LogEvent("BGW_ExportIDDConfiguration Error : {0}", ex);
+                e.Result = index;
             }
         }
 
@@ -529,10 +534,12 @@ namespace Selmeria.Device.Configuration
             try
             {
                 int dsciType = DsList.OneInfoList[index].suppInfo.dsci_type;
+                bool needLogout = false;
                 switch (dsciType)
                 {
                     case (int)DsList.DsciVersion.DSCI:
                         ReturnCode = Selmeria.Device.TPEInformation.DSCI.dsc_Login_Express(DsList.OneInfoList[index].ds_handle, DsList.OneInfoList[index].userName, DsList.OneInfoList[index].password);
+                        needLogout = true;
                         if (KeepNetworkSetting == true)
                         {
                             // Based on ID list  Keep all setting
@@ -1244,6 +1251,7 @@ namespace Selmeria.Device.Configuration
                         #region save and restart
                         ReturnCode = Selmeria.Device.TPEInformation.DSCI.dsc_SaveAndRestart(DsList.OneInfoList[index].ds_handle);
                         Selmeria.Device.TPEInformation.DSCI.dsc_Logout(DsList.OneInfoList[index].ds_handle);
+                        needLogout = false;
                         if (ReturnCode == (int)DSC_ERROR.DSC_OK)
                         {
                             var mountCurrentMac = new byte[6];
@@ -1442,6 +1450,8 @@ namespace Selmeria.Device.Configuration
                         return;
                 }
             SupportCMDCatch:
+                if (needLogout)
+                    Selmeria.Device.TPEInformation.DSCI.dsc_Logout(DsList.OneInfoList[index].ds_handle);
                 e.Result = index;
             }
             catch (Exception ex)
@@ -1545,6 +1555,7 @@ namespace Selmeria.Device.Configuration
             {
                 int timer = 0;
                 string lastStatus = "";
+                int s = _operationStatusList.FindIndex(st => DsList.GetIndexByDeviceAddress(new IDDDeviceAddress() { ipAddress = st.ipAddress, macAddress = st.macAddress }) == SettingDsOneInfomationList[i]);
                 try
                 {
                     while (!DsList.OneInfoList[SettingDsOneInfomationList[i]].isBackgroundWorkerFinish)
@@ -1560,28 +1571,28 @@ namespace Selmeria.Device.Configuration
                         if (DsList.OneInfoList[SettingDsOneInfomationList[i]].suppInfo.dsci_type == 
                             (int)DsList.DsciVersion.DSCI)
                         {
-                            if (_operationStatusList[i].message.key != 
+                            if (_operationStatusList[s].message.key != 
                                 "CMD_CONFIGURATION_PROCESS_90")
                             {
                                 if (timer > CfgTimeout * 3 / 4)
                                 {
-                                    _operationStatusList[i].message.key = 
+                                    _operationStatusList[s].message.key = 
                                         "CMD_CONFIGURATION_PROCESS_75";
                                 }
                                 else if (timer > CfgTimeout / 2)
                                 {
-                                    _operationStatusList[i].message.key = 
+                                    _operationStatusList[s].message.key = 
                                         "CMD_CONFIGURATION_PROCESS_50";
                                 }
                                 else if (timer > CfgTimeout / 4)
                                 {
-                                    _operationStatusList[i].message.key = 
+                                    _operationStatusList[s].message.key = 
                                         "CMD_CONFIGURATION_PROCESS_25";
                                 }
-                                if (_operationStatusList[i].message.key != lastStatus)
+                                if (_operationStatusList[s].message.key != lastStatus)
                                 {
                                     _setCallBack("JOB_STATUS", "running", _operationStatusList);
-                                    lastStatus = _operationStatusList[i].message.key;
+                                    lastStatus = _operationStatusList[s].message.key;
                                 }
                             }
                         }
