@@ -84,7 +84,8 @@ namespace Selmeria.Device.Configuration
         {
             string errorCode = string.Empty;
             int returnStatus = RequestConfigurationFile(login.token, ipAddress, fileName);
-            CopyExportConfigToRoot(fileName);
+            if (returnStatus == (int)HttpStatusCode.OK)
+                CopyExportConfigToRoot(fileName);
             return returnStatus;
         }
 
@@ -153,6 +154,11 @@ namespace Selmeria.Device.Configuration
                 response = (HttpWebResponse)ex.Response;
                 returnStatus = response != null ? (int)response.StatusCode : 0;
             }
+            finally
+            {
+                if (response != null)
+                    response.Close();
+            }
             #endregion
             return returnStatus;
         }
@@ -164,7 +170,7 @@ namespace Selmeria.Device.Configuration
         private void SaveConfigurationFile(string fileName, out int returnStatus, HttpWebResponse firstResponse, out Stream outStream)
         {
             outStream = firstResponse.GetResponseStream();
-            using (Stream file = File.OpenWrite(fileName))
+            using (Stream file = File.Create(fileName))
             {
                 outStream.CopyTo(file);
             }
