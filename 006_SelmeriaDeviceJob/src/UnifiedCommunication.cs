@@ -72,16 +72,19 @@ namespace Selmeria.Device.Job
                                 break;
                             }
                             if (AutoDeployment) {
-                                if (Setting._jobStatus.isScanning) {
-                                    Setting._jobStatus.allJobsCompleted = "running";
-                                } else {
-                                    if (failed) {
-                                        Setting._jobStatus.allJobsCompleted = "failed";
+                                lock (Setting.JobLock)
+                                {
+                                    if (Setting._jobStatus.isScanning) {
+                                        Setting._jobStatus.allJobsCompleted = "running";
                                     } else {
-                                        Setting._jobStatus.allJobsCompleted = "succeed";
+                                        if (failed) {
+                                            Setting._jobStatus.allJobsCompleted = "failed";
+                                        } else {
+                                            Setting._jobStatus.allJobsCompleted = "succeed";
+                                        }
+                                        DeleteDownLoadFolder(folderName);
+                                        break;
                                     }
-                                    DeleteDownLoadFolder(folderName);
-                                    break;
                                 }
                             }
                            
@@ -92,6 +95,17 @@ namespace Selmeria.Device.Job
                 }
                 catch (Exception ex)
                 {
+                    Setting._logger.LogEvent("DeleteDownLoadFolder " + ex.Message);
+                    if (!AutoDeployment) {
+                        JobStatus tmp;
+                        lock (Setting.JobLock)
+                        {
+                            Setting._jobStatus.allJobsCompleted = "failed";
+                            tmp = Setting._jobStatus.Clone(false);
+                        }
+                        Setting._scaning = false;
+                        _subJobCallBackIdx?.Invoke("complete", tmp);
+                    }
                 }
 
         }
