@@ -114,6 +114,8 @@ namespace Selmeria.Device.AIGQuickON
                 catch (Exception ex)
                 {
                     GlobalSettings._logger.LogEvent(@"AIGQuickOn Update exception: {0}", ex);
+                    GlobalSettings._stateData.action = "normal";
+                    GlobalSettings._stateData.state = @"update fail";
                 }
             }
             else
@@ -156,10 +158,10 @@ namespace Selmeria.Device.AIGQuickON
             } while (checkValue == null && checkCount < 3);
 
             var url = GetdlmUrl(environment);
-            var clientHandler = new HttpClientHandler();
+            using var clientHandler = new HttpClientHandler();
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             var options = new RestClientOptions(url.domain) { ConfigureMessageHandler = handler => clientHandler };
-            var client = new RestClient(options);
+            using var client = new RestClient(options);
 
             var request = new RestRequest("software?softwareType=UTILITY&channel=QuickOn&applicableVersion=1.0.0&limit=1");
             request.RequestFormat = DataFormat.Json;
@@ -189,7 +191,15 @@ namespace Selmeria.Device.AIGQuickON
             else
             {
                 var rawResponse = response.Content;
-                UpdateInfo updateInfo = JsonConvert.DeserializeObject<UpdateInfo>(rawResponse);
+                UpdateInfo updateInfo = null;
+                try
+                {
+                    updateInfo = JsonConvert.DeserializeObject<UpdateInfo>(rawResponse);
+                }
+                catch (Exception ex)
+                {
+                    GlobalSettings._logger.LogEvent("Read version info response fail : {0}", ex);
+                }
 
                 EligibleDeviceRoot eligible = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
                 string configFilePath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, "AIGQuickON.json"));
@@ -206,13 +216,13 @@ namespace Selmeria.Device.AIGQuickON
         private static DlmUrlData GetdlmUrl(string environment)
         {
             DlmUrlData url = new DlmUrlData();
-            if (environment.Equals("prod"))
+            if (environment == "prod")
             {
                 url.domain = string.Format("https://api.update-service.example/");
                 url.key = string.Format("YOUR_PROD_API_KEY");
                 url.secret = string.Format("YOUR_PROD_API_SECRET");
             }
-            else if (environment.Equals("stage"))
+            else if (environment == "stage")
             {
                 url.domain = string.Format("https://api.stage.update-service.example/");
                 url.key = string.Format("YOUR_STAGE_API_KEY");
@@ -230,7 +240,7 @@ namespace Selmeria.Device.AIGQuickON
 
         public static void RunArgument(string filename, string arguments)
         {
-            Process proc = new Process();
+            using Process proc = new Process();
             proc.StartInfo.FileName = filename;
             proc.StartInfo.Arguments = arguments;
             proc.StartInfo.UseShellExecute = true;
@@ -248,7 +258,7 @@ namespace Selmeria.Device.AIGQuickON
             string configFilePath = Path.GetFullPath(Path.Combine(GlobalSettings._BaseDirectoryPath, "AIGQuickON.json"));
 
             var month = DateTime.Now.ToString("MMMM", new CultureInfo("en-us")).Substring(0, 3);
-            var time = DateTime.Now.ToString(@" dd, yyyy HH:mm:ss");
+            var time = DateTime.Now.ToString(@" dd, yyyy HH:mm:ss", new CultureInfo("en-us"));
             eligible.data.lastCheckedTime = month + time;
 
             File.WriteAllText(configFilePath, JsonConvert.SerializeObject(eligible));
@@ -320,7 +330,7 @@ namespace Selmeria.Device.AIGQuickON
                 else
                 {
                     DateTime today = DateTime.Now;
-                    DateTime last = Convert.ToDateTime(eligible.data.lastCheckedTime);
+                    DateTime last = Convert.ToDateTime(eligible.data.lastCheckedTime, new CultureInfo("en-us"));
                     TimeSpan span = today - last;
                     var intDay = (int)span.TotalDays;
                     if (intDay > 7)
