@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -116,6 +117,8 @@ namespace Selmeria.Device.AIGQuickON
                 catch (Exception ex)
                 {
                     GlobalSettings._logger.LogEvent("AIGQuickOn Update exception: {0}", ex);
+                    GlobalSettings._stateData.action = "normal";
+                    GlobalSettings._stateData.state = "update fail";
                 }
             }
             else
@@ -184,16 +187,24 @@ namespace Selmeria.Device.AIGQuickON
                 EligibleDeviceRoot eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
                 var _eligibleJsonFilePath = GlobalSettings._AIGQuickONJsonpath;
 
-                eligibleDeviceData.data.newPackageVersion = $"{infomation.data[0].version} ({infomation.data[0].buildNumber})";
-                eligibleDeviceData.data.downloadUrl = infomation.data[0].downloadUrl;
-                eligibleDeviceData.data.releaseNote = infomation.data[0].releaseNote;
+                var latest = infomation.data?.FirstOrDefault();
+                eligibleDeviceData.data.newPackageVersion = latest != null ? $"{latest.version} ({latest.buildNumber})" : string.Empty;
+                eligibleDeviceData.data.downloadUrl = latest != null ? latest.downloadUrl : string.Empty;
+                eligibleDeviceData.data.releaseNote = latest?.releaseNote;
                 File.WriteAllText(_eligibleJsonFilePath, JsonConvert.SerializeObject(eligibleDeviceData));
                 RecordUpgradeDate();
             }
             else
             {
                 string temp = response.Content!;
-                UpdateInfo infomation = JsonConvert.DeserializeObject<UpdateInfo>(temp)!;
+                UpdateInfo? infomation = null;
+                try
+                {
+                    infomation = JsonConvert.DeserializeObject<UpdateInfo>(temp ?? string.Empty);
+                }
+                catch (JsonException)
+                {
+                }
 
                 EligibleDeviceRoot eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
                 var _eligibleJsonFilePath = GlobalSettings._AIGQuickONJsonpath;
@@ -238,7 +249,7 @@ namespace Selmeria.Device.AIGQuickON
         }
         public static void RunArgument(string filename, string arguments)
         {
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.FileName = filename;
             process.StartInfo.Arguments = arguments;
             process.StartInfo.UseShellExecute = true;
@@ -254,7 +265,7 @@ namespace Selmeria.Device.AIGQuickON
             EligibleDeviceRoot eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig(GlobalSettings.utility_type);
             var _eligibleJsonFilePath = GlobalSettings._AIGQuickONJsonpath;
             string month = DateTime.Now.ToString("MMMM", new CultureInfo("en-us")).Substring(0, 3);
-            string currentFormattedDate = DateTime.Now.ToString(" dd, yyyy HH:mm:ss");
+            string currentFormattedDate = DateTime.Now.ToString(" dd, yyyy HH:mm:ss", CultureInfo.InvariantCulture);
             eligibleDeviceData.data.lastCheckedTime = month + (string)currentFormattedDate;
             File.WriteAllText(_eligibleJsonFilePath, JsonConvert.SerializeObject(eligibleDeviceData));
         }
@@ -327,7 +338,7 @@ namespace Selmeria.Device.AIGQuickON
                 else
                 {
                     DateTime time1 = DateTime.Now;
-                    DateTime time2 = Convert.ToDateTime(eligibleDeviceData.data.lastCheckedTime);
+                    DateTime time2 = Convert.ToDateTime(eligibleDeviceData.data.lastCheckedTime, CultureInfo.InvariantCulture);
                     TimeSpan ts = time1 - time2;
                     int difference = (int)ts.TotalDays;
                     if (difference > 7)
@@ -352,9 +363,10 @@ namespace Selmeria.Device.AIGQuickON
                     Arguments = "/q",
                     UseShellExecute = true // operating system shell
                 };
-                p.Start();
+                if (p.Start()) p.WaitForExit();
                 GlobalSettings._logger.LogEvent("Updater Removed");
-                Directory.Delete(GlobalSettings._autoUpdateFolderPath, recursive: true);
+                if (Directory.Exists(GlobalSettings._autoUpdateFolderPath))
+                    Directory.Delete(GlobalSettings._autoUpdateFolderPath, recursive: true);
                 GlobalSettings._logger.LogEvent("AutoUpgradeFolder Removed");
             }
             else {
