@@ -82,9 +82,9 @@ namespace Selmeria.Device.AIGQuickON
                     provisioningAction = InitJobStatus(abstractJobs, deviceOperationStatus);
 
                     deviceOperationStatusList.Add(deviceOperationStatus);
-                }
 
-                GlobalSettings._exportCSV.WriteToCSV(deviceOperationStatus);
+                    GlobalSettings._exportCSV.WriteToCSV(deviceOperationStatus);
+                }
             }
             return deviceOperationStatusList;
         }
@@ -210,7 +210,14 @@ namespace Selmeria.Device.AIGQuickON
 
             if (abstractJobs.deviceIpList.Count != 0)
             {
-                await ExcuteJob(abstractJobs, folderName, type, planId, first);
+                try
+                {
+                    await ExcuteJob(abstractJobs, folderName, type, planId, first);
+                }
+                catch (Exception ex)
+                {
+                    GlobalSettings._logger.LogEvent(ex.ToString());
+                }
             }
 
             if (first)
