@@ -65,6 +65,7 @@ namespace Selmeria.Device.Registration {
         public async Task<int> RegisterDeviceToCloudServerAsync() {
             int statusCode = 0;
             string responseString = string.Empty;
+            AmazonIoTClient iotClient = null;
 
 
             try {
@@ -86,7 +87,7 @@ namespace Selmeria.Device.Registration {
                     }
                 }
 
-                AmazonIoTClient iotClient = new AmazonIoTClient(accessKeyId, secretAccessKey, regionEndpoint);
+                iotClient = new AmazonIoTClient(accessKeyId, secretAccessKey, regionEndpoint);
                 DescribeEndpointResponse describeEndpointResponse = await iotClient.DescribeEndpointAsync();
 
                 string hostName = describeEndpointResponse.EndpointAddress;
@@ -103,16 +104,21 @@ namespace Selmeria.Device.Registration {
                 string THING_NAME = deviceApi.deviceInfo.serialNumber;
                 AWSData.provisioning.thingID = THING_NAME;
                 /// List things
-                ListThingsResponse listThingsResponse = await iotClient.ListThingsAsync();
+                ListThingsResponse listThingsResponse = null;
                 bool exist_thing = false;
                 ThingAttribute thingAttribute = new ThingAttribute();
-                for (int i = 0; i < listThingsResponse.Things.Count; i++) {
-                    if (listThingsResponse.Things[i].ThingName.Equals(THING_NAME)) {
-                        exist_thing = true;
-                        thingAttribute = listThingsResponse.Things[i];
-                        break;
+                string nextThingsToken = null;
+                do {
+                    listThingsResponse = await iotClient.ListThingsAsync(new ListThingsRequest { NextToken = nextThingsToken });
+                    for (int i = 0; i < listThingsResponse.Things.Count; i++) {
+                        if (listThingsResponse.Things[i].ThingName.Equals(THING_NAME)) {
+                            exist_thing = true;
+                            thingAttribute = listThingsResponse.Things[i];
+                            break;
+                        }
                     }
-                }
+                    nextThingsToken = listThingsResponse.NextToken;
+                } while (!exist_thing && !string.IsNullOrEmpty(nextThingsToken));
                 ///If thing no exist , create new Thing & certificate
                 CreateKeysAndCertificateResponse KeysAndCertificateResponse = new CreateKeysAndCertificateResponse();
                 if (!exist_thing) {
@@ -177,14 +183,19 @@ namespace Selmeria.Device.Registration {
                     AttachThingPrincipalResponse attachThingPrincipalResponse = await iotClient.AttachThingPrincipalAsync(attachThingPrincipalRequest);
                 }
                 ///Check if DefaultPolicyName is exist, if not exist create Policy
-                ListPoliciesResponse listPoliciesResponse = await iotClient.ListPoliciesAsync();
+                ListPoliciesResponse listPoliciesResponse = null;
                 bool exist_policy = false;
-                for (int i = 0; i < listPoliciesResponse.Policies.Count; i++) {
-                    if (listPoliciesResponse.Policies[i].PolicyName.Equals(defaultPolicyName)) {
-                        exist_policy = true;
-                        break;
+                string nextPolicyMarker = null;
+                do {
+                    listPoliciesResponse = await iotClient.ListPoliciesAsync(new ListPoliciesRequest { Marker = nextPolicyMarker });
+                    for (int i = 0; i < listPoliciesResponse.Policies.Count; i++) {
+                        if (listPoliciesResponse.Policies[i].PolicyName.Equals(defaultPolicyName)) {
+                            exist_policy = true;
+                            break;
+                        }
                     }
-                }
+                    nextPolicyMarker = listPoliciesResponse.NextMarker;
+                } while (!exist_policy && !string.IsNullOrEmpty(nextPolicyMarker));
                 if (!exist_policy) {
                     CreatePolicyRequest createPolicyRequest = new CreatePolicyRequest();
                     createPolicyRequest.PolicyName = defaultPolicyName;
@@ -216,6 +227,8 @@ namespace Selmeria.Device.Registration {
                 /// Try to download RootCA file ,Download only the first time.
                 if (!File.Exists(rootCaCertFilePath)) {
                     DeviceApi.HttpExecute(rootCaUrl, ref statusCode, ref responseString);
+                    if (statusCode < 200 || statusCode >= 300 || string.IsNullOrEmpty(responseString))
+                        throw new Exception("Root CA download failed with status " + statusCode);
                     await File.WriteAllTextAsync(rootCaCertFilePath, responseString);
                 }
 
@@ -226,6 +239,9 @@ namespace Selmeria.Device.Registration {
                 statusCode = 400;
                 Debug.WriteLine("Create AWS Device Exception : {0}", ex);
                 GlobalSettings._logger.LogEvent("Create AWS Device Exception : {0}", ex);
+            }
+            finally {
+                iotClient?.Dispose();
             }
             return statusCode;
         }

@@ -26,6 +26,9 @@ namespace Amazon.IoT
 
         public Task<ListThingsResponse> ListThingsAsync() => Send<ListThingsResponse>("GET", "/things");
 
+        public Task<ListThingsResponse> ListThingsAsync(ListThingsRequest request) =>
+            Send<ListThingsResponse>("GET", "/things", request.NextToken == null ? "" : "nextToken=" + E(request.NextToken));
+
         public Task<CreateThingResponse> CreateThingAsync(CreateThingRequest request) =>
             Send<CreateThingResponse>("POST", "/things/" + E(request.ThingName), body: "{}");
 
@@ -52,7 +55,8 @@ namespace Amazon.IoT
         public Task<DeleteCertificateResponse> DeleteCertificateAsync(string certificateId) =>
             Send<DeleteCertificateResponse>("DELETE", "/certificates/" + E(certificateId));
 
-        public Task<ListPoliciesResponse> ListPoliciesAsync() => Send<ListPoliciesResponse>("GET", "/policies");
+        public Task<ListPoliciesResponse> ListPoliciesAsync(ListPoliciesRequest request) =>
+            Send<ListPoliciesResponse>("GET", "/policies", request.Marker == null ? "" : "marker=" + E(request.Marker));
 
         public Task<CreatePolicyResponse> CreatePolicyAsync(CreatePolicyRequest request) =>
             Send<CreatePolicyResponse>("POST", "/policies/" + E(request.PolicyName), body: JsonConvert.SerializeObject(new { policyDocument = request.PolicyDocument }));

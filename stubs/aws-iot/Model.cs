@@ -3,7 +3,9 @@ namespace Amazon.IoT.Model
 {
     public class DescribeEndpointResponse { public string EndpointAddress { get; set; } }
 
-    public class ListThingsResponse { public List<ThingAttribute> Things { get; set; } }
+    public class ListThingsRequest { public string NextToken { get; set; } }
+
+    public class ListThingsResponse { public List<ThingAttribute> Things { get; set; } public string NextToken { get; set; } }
 
     public class ThingAttribute { public string ThingName { get; set; } }
 
@@ -65,7 +67,9 @@ namespace Amazon.IoT.Model
 
     public class DeleteCertificateResponse { }
 
-    public class ListPoliciesResponse { public List<Policy> Policies { get; set; } }
+    public class ListPoliciesRequest { public string Marker { get; set; } }
+
+    public class ListPoliciesResponse { public List<Policy> Policies { get; set; } public string NextMarker { get; set; } }
 
     public class Policy { public string PolicyName { get; set; } }
 
