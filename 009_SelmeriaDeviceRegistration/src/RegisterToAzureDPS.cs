@@ -123,7 +123,7 @@ namespace Selmeria.Device.Registration
             _deviceTask.method = $"GET";
             this.dpsApiWorker.Execute(_deviceTask, ref statusCode, ref result, isToken: true);
 
-            if (result.Contains("201"))
+            if (statusCode == 201)
             {
                 statusCode = 200;
             }
