@@ -339,10 +339,12 @@ namespace Selmeria.Device.Registration
             int statusCode = 0;
             try
             {
-                var registryManager = RegistryManager.CreateFromConnectionString(connectionString);
-                string deviceId = id;
-                registryManager.RemoveDeviceAsync(deviceId).Wait();
-                registryManager.CloseAsync().Wait();
+                using (var registryManager = RegistryManager.CreateFromConnectionString(connectionString))
+                {
+                    string deviceId = id;
+                    registryManager.RemoveDeviceAsync(deviceId).Wait();
+                    registryManager.CloseAsync().Wait();
+                }
                 statusCode = (int)System.Net.HttpStatusCode.OK;
             }
             catch (Exception)

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Microsoft.Azure.Devices
 {
-    public class RegistryManager
+    public class RegistryManager : IDisposable
     {
         private readonly string hostName, keyName, key;
         private readonly HttpClient http = new HttpClient();
@@ -45,5 +45,7 @@ namespace Microsoft.Azure.Devices
             http.Dispose();
             return Task.CompletedTask;
         }
+
+        public void Dispose() => http.Dispose();
     }
 }
