@@ -221,7 +221,7 @@ namespace Selmeria.Device.Registration
             await Task.Run(() =>
             {
                 statusCode = RegisterDeviceToCloudServer();
-                if (statusCode == 200 || statusCode == 204)
+                if (statusCode == 200 || statusCode == 201 || statusCode == 204)
                 {
                     statusCode = ApplyCloudSettingsToDevice();
                     if (statusCode != 200 && statusCode != 201)
@@ -298,6 +298,7 @@ namespace Selmeria.Device.Registration
             }
             catch (System.Exception)
             {
+                statusCode = 400;
                 message.key = "DLM_PROJECTID_NULL";
                 message.value = "[Cloud Enrollment] Selmeria DLM Service: Get DLM project Exception.";
 #if DEBUG
