@@ -93,6 +93,10 @@ namespace Selmeria.Device.Ethernet
             string[] ipBuilder = ethernetAIGOfJobs.ethernet.startAddress.Split('.');
             int lastOctet = int.Parse(ipBuilder[ipBuilder.Length - 1]);
             lastOctet += ipIndex;
+            if (lastOctet > 255)
+            {
+                throw new ArgumentOutOfRangeException(nameof(ipIndex), "IP address range exceeds the last octet limit.");
+            }
             return ipBuilder[0] + "." + ipBuilder[1] + "." + ipBuilder[2] + "." + lastOctet;
         }
 
@@ -119,6 +123,7 @@ namespace Selmeria.Device.Ethernet
             catch (Exception exception)
             {
                 Setting._logger.LogEvent("Get Ethernet Interfaces Exception : {0}", exception);
+                getEthernetInterfacesResponse.statusCode = 400;
             }
             return getEthernetInterfacesResponse;
         }
