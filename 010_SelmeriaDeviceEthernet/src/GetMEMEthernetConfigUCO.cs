@@ -35,9 +35,13 @@ namespace Selmeria.Device.Ethernet
                 };
                 int statusCode = 0;
                 OverallEthernetRoot overallEthernetRoot = GetNetworkOverallInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
-                statusCode = 200;
+                int logLevelStatusCode = 200;
                 LogLevelOfMCM lLogLevelOfMCM = new LogLevelOfMCM();
-                lLogLevelOfMCM = GetLogLevelInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
+                lLogLevelOfMCM = GetLogLevelInfo(deviceInfo.tunnelIP, ref logLevelStatusCode, deviceLogin);
+                if (statusCode == 200)
+                {
+                    statusCode = logLevelStatusCode;
+                }
 
                 memEthernetRoot = new AgentEthernetRoot();
                 memEthernetRoot.data = new AgentEthernetData();
@@ -54,7 +58,7 @@ namespace Selmeria.Device.Ethernet
                     errorMessage.error.message = "Your session has expired. Please unlock the device to continue";
                     errorMessage.error.code = 401;
 
-                    Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                    Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                     JobStatus tmpJobStatus = new JobStatus();
                     tmpJobStatus.deviceOperationStatusList = new List<DeviceOperationStatusList>();
                     var tmpDeviceOperationStatus = new DeviceOperationStatusList();
@@ -95,8 +99,14 @@ namespace Selmeria.Device.Ethernet
             }
             catch (Exception exception)
             {
-                if (jobStatus != null && jobStatus.deviceOperationStatusList != null)
+                Setting._logger.LogEvent("Get Network Config Exception : {0}", exception);
+                if (jobStatus != null && jobStatus.deviceOperationStatusList != null
+                    && deviceIndex >= 0 && deviceIndex < jobStatus.deviceOperationStatusList.Count)
                 {
+                    if (jobStatus.deviceOperationStatusList[deviceIndex].message == null)
+                    {
+                        jobStatus.deviceOperationStatusList[deviceIndex].message = new Message();
+                    }
                     jobStatus.deviceOperationStatusList[deviceIndex].message.key = "UNKNOW_ERROR";
                     jobStatus.deviceOperationStatusList[deviceIndex].message.value = "[Get Network] : Unknown Error";
                 }
