@@ -71,7 +71,7 @@ namespace Selmeria.Device.ComputerInterface
             }
             catch (System.NullReferenceException)
             {
-                int mmIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                int mmIndex = deviceInfo == null ? -1 : Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                 if (mmIndex != -1)
                 {
                     Setting._tpeAndPlatformList.data.platformDevices[mmIndex].lockStatus = true;
@@ -123,7 +123,7 @@ namespace Selmeria.Device.ComputerInterface
                 
                 if (statusCode == 0 || statusCode == 401)
                 {
-                    int mmIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(ipAddress));
+                    int mmIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.tunnelIP == ipAddress || existingDevice.ipAddress == ipAddress);
                     if (mmIndex != -1)
                     {
                         Setting._tpeAndPlatformList.data.platformDevices[mmIndex].lockStatus = true;
@@ -167,7 +167,7 @@ namespace Selmeria.Device.ComputerInterface
 
                 if (statusCode == 0 || statusCode == 401)
                 {
-                    int mmIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(ipAddress));
+                    int mmIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.tunnelIP == ipAddress || existingDevice.ipAddress == ipAddress);
                     if (mmIndex != -1)
                     {
                         Setting._tpeAndPlatformList.data.platformDevices[mmIndex].lockStatus = true;
@@ -212,7 +212,7 @@ namespace Selmeria.Device.ComputerInterface
                 }
                 else if (statusCode == 0 || statusCode == 401)
                 {
-                    int mmIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(ipAddress));
+                    int mmIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.tunnelIP == ipAddress || existingDevice.ipAddress == ipAddress);
                     if (mmIndex != -1)
                     {
                         Setting._tpeAndPlatformList.data.platformDevices[mmIndex].lockStatus = true;
