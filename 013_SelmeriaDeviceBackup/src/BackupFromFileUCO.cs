@@ -61,10 +61,9 @@ namespace Selmeria.Device.Backup
                 deviceLogin.id = deviceInfo.id;
 
                 int statusCode = 0;
-                // Matches by substring, so an address that is contained in another can select the
-                // wrong entry. If nothing matches, -1 makes the indexing below throw and the
-                // method return 400.
-                var foundIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                // Matches the address exactly. If nothing matches, -1 makes the indexing below
+                // throw and the method return 400.
+                var foundIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                 // The same statusCode is passed by ref to both size queries and then to the
                 // upload. Only the upload's final value decides the outcome.
                 EstimateRoot estimateSizeRes = MemPlatformInfo.Device.GetBackupInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin); //this is for checking Size availability
@@ -172,7 +171,7 @@ namespace Selmeria.Device.Backup
                     memDeviceTask.path = string.Format("/api/v1/system/backup/restore?upload");
                     MEMDeviceApi memDeviceApi = new MEMDeviceApi(deviceLogin, deviceInfo.tunnelIP);
                     memDeviceApi.UploadFile(memDeviceTask, ref statusCode, ref responseData, fileName);
-                    var foundIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                    var foundIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                     if (statusCode.Equals(0))
                     {
                         // Restart SSH tunnel here
@@ -242,7 +241,7 @@ namespace Selmeria.Device.Backup
             // Attempt to copy backup zip file to device
             // First, copy the file to user's home folder
             SCPParameter scpParameter = new SCPParameter();
-            scpParameter.ipv6Address = jobStatus.deviceOperationStatusList[deviceIndex].ipAddress;
+            scpParameter.ipAddress = jobStatus.deviceOperationStatusList[deviceIndex].ipAddress;
             scpParameter.interfaceIndex = jobStatus.deviceOperationStatusList[deviceIndex].interfaceIndex;
             scpParameter.username = platformAccount.name;
             scpParameter.password = platformAccount.password;
