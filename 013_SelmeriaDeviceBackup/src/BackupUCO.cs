@@ -186,12 +186,24 @@ namespace Selmeria.Device.Backup
         void BackupWork(object sender, DoWorkEventArgs e)
         {
             int deviceIndex = (int)e.Argument;
-            PrepareJobStatus(deviceIndex);
+            try
+            {
+                PrepareJobStatus(deviceIndex);
 
-            DeviceInfo deviceInfo = JobUCO.GetMilAccount(deviceIndex, jobStatus);
-            int statusCode = iBackupBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
+                DeviceInfo deviceInfo = JobUCO.GetMilAccount(deviceIndex, jobStatus);
+                int statusCode = iBackupBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
 
-            CheckErrorStatus(deviceIndex, statusCode);
+                CheckErrorStatus(deviceIndex, statusCode);
+            }
+            catch (Exception ex)
+            {
+                Setting._logger.LogEvent("[Error]:Backup of " + jobStatus.deviceOperationStatusList[deviceIndex].ipAddress + " threw: " + ex.Message);
+                jobStatus.deviceOperationStatusList[deviceIndex].backupStatus = "failed";
+                jobStatus.deviceOperationStatusList[deviceIndex].message.value = task + " failed";
+                jobStatus.deviceOperationStatusList[deviceIndex].overallStatus = "failed";
+                DeviceOperationStatusList jobStatusInfo = jobStatus.deviceOperationStatusList[deviceIndex];
+                JobUCO.SetJobsSkipped(ref jobStatusInfo);
+            }
             FinishTask(deviceIndex);
         }
         void PrepareJobStatus(int deviceIndex)
