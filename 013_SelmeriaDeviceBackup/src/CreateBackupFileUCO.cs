@@ -33,7 +33,7 @@ public class CreateBackupFileUCO : IBackupBehavior
             int statusCode = 0;
             
             int index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice =>
-                existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                existingDevice.ipAddress == deviceInfo.ipAddress);
             
             EstimateRoot estimateRootForSpace =
                 Device.GetBackupInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
@@ -145,8 +145,16 @@ public class CreateBackupFileUCO : IBackupBehavior
 
             return statusCode;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            errorMessage ??= new ErrorData();
+            errorMessage.error = new Error();
+            errorMessage.error.message = ex.Message;
+            if (jobStatus != null)
+            {
+                jobStatus.deviceOperationStatusList[deviceIndex].messageDetails = ex.Message;
+            }
+            Setting._logger.LogEvent("Create Backup File Exception : {0}", ex);
             return 400;
         }
     }
