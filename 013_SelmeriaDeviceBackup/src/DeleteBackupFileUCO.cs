@@ -62,7 +62,7 @@ public class DeleteBackupFileUCO : IBackupBehavior
                 } while (!obj.data.status.Equals("idle") && statusCode == 200);
 
                 int index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice =>
-                    existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                    existingDevice.ipAddress == deviceInfo.ipAddress);
                 Setting._tpeAndPlatformList.data.platformDevices[index].availableSpace = deviceInfo.availableSpace;
                 Setting._tpeAndPlatformList.data.platformDevices[index].backupSize = deviceInfo.backupSize;
                 Setting._tpeAndPlatformList.data.platformDevices[index].backupCreateTime =
@@ -94,8 +94,13 @@ public class DeleteBackupFileUCO : IBackupBehavior
 
             return statusCode;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Setting._logger.LogEvent(deviceInfo?.ipAddress + " Delete Backup Exception : " + ex);
+            if (deviceInfo != null)
+            {
+                deviceInfo.messageDetails = ex.Message;
+            }
             return 400;
         }
     }
