@@ -25,7 +25,7 @@ namespace Selmeria.Device.Backup
            try
             {
                 errorMessage = new Job.ErrorData();
-                Int32 platformIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(downloadBackupFileOfJobs.ipv6Address));
+                Int32 platformIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == downloadBackupFileOfJobs.ipv6Address);
                 deviceInfo = Setting._tpeAndPlatformList.data.platformDevices[platformIndex];
                 deviceInfo.messageDetails = string.Empty;
                 DeviceLogin deviceLogin = new DeviceLogin()
@@ -67,21 +67,46 @@ namespace Selmeria.Device.Backup
                             System.Threading.Thread.Sleep(1000);
 
                         }
+                        if (!download_finish)
+                        {
+                            if (errorMessage.error == null)
+                                errorMessage.error = new Job.Error();
+                            if (string.IsNullOrEmpty(errorMessage.error.message))
+                                errorMessage.error.message = "download backup file failed";
+                            errorMessage.error.code = 400;
+                            statusCode = 400;
+                            System.IO.File.Delete(newBackupFilePath);
+                            Setting._tpeAndPlatformList.data.platformDevices[platformIndex].backupFilePath = string.Empty;
+                        }
                     }
-                    Setting._tpeAndPlatformList.data.platformDevices[platformIndex].backupFilePath = newBackupFilePath;
-                    SetFileUrl(export_fileName);
+                    if (statusCode == 200)
+                    {
+                        Setting._tpeAndPlatformList.data.platformDevices[platformIndex].backupFilePath = newBackupFilePath;
+                        SetFileUrl(export_fileName);
+                    }
                 }
                 if (errorMessage.error != null)
                 {
                     deviceInfo.messageDetails = errorMessage.error.message;
-                    jobStatus!.deviceOperationStatusList[deviceIndex].messageDetails = errorMessage.error.message;
+                    if (jobStatus != null)
+                        jobStatus.deviceOperationStatusList[deviceIndex].messageDetails = errorMessage.error.message;
                     Setting._logger.LogEvent(deviceInfo.ipAddress + " statusCode " + statusCode.ToString() + " " + errorMessage.error.message);
                 }
                 return statusCode;
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Setting._logger.LogEvent("Download Backup File Exception : {0}", ex);
+                if (errorMessage == null)
+                    errorMessage = new Job.ErrorData();
+                if (errorMessage.error == null)
+                {
+                    errorMessage.error = new Job.Error();
+                    errorMessage.error.message = ex.Message;
+                    errorMessage.error.exception = ex.Message;
+                }
+                errorMessage.error.code = (int)HttpStatusCode.BadRequest;
                 return (int)HttpStatusCode.BadRequest;
             }
         }
@@ -196,6 +221,11 @@ namespace Selmeria.Device.Backup
                 objResponse = (HttpWebResponse)webEx.Response;
                 returnStatus = objResponse != null ? (int)objResponse.StatusCode : (int)HttpStatusCode.BadRequest;
              } 
+            finally
+            {
+                if (objResponse != null)
+                    objResponse.Close();
+            }
 
                 return returnStatus;
         }
@@ -205,7 +235,7 @@ namespace Selmeria.Device.Backup
             outStream = firstResponse.GetResponseStream();
 
 
-            using (Stream fileStream = System.IO.File.OpenWrite(fileName))
+            using (Stream fileStream = System.IO.File.Create(fileName))
                 outStream.CopyTo(fileStream);
 
 
