@@ -39,16 +39,16 @@ namespace Selmeria.Device.Backup
                 }
                 else if(statusCode == (int)HttpStatusCode.OK)
                 {
-                    int platformIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));                    
-                    Setting._tpeAndPlatformList.data.platformDevices[platformIndex].message = "Processing Device Reboot";
+                    int platformIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);                    
+                    if (platformIndex >= 0) Setting._tpeAndPlatformList.data.platformDevices[platformIndex].message = "Processing Device Reboot";
                     deviceInfo.message = "Processing Device Reboot";
                     bool pingStatus = FindPlatform.CheckPingStatus(deviceInfo);
                     if (pingStatus == true)
                     {
-                        Setting._tpeAndPlatformList.data.platformDevices[platformIndex].message = "Device Update succeed";                        
+                        if (platformIndex >= 0) Setting._tpeAndPlatformList.data.platformDevices[platformIndex].message = "Device Update succeed";                        
                         jobStatus.deviceOperationStatusList[deviceIndex].message.value = "Device Update succeed";                        
                         jobStatus.deviceOperationStatusList[deviceIndex].scanType = ScanType.SCANTYPE_UPDATE;
-                        Setting._tpeAndPlatformList.data.platformDevices[platformIndex].scanType = ScanType.SCANTYPE_UPDATE;
+                        if (platformIndex >= 0) Setting._tpeAndPlatformList.data.platformDevices[platformIndex].scanType = ScanType.SCANTYPE_UPDATE;
                         statusCode = (int)HttpStatusCode.OK;
                     }
                     else
@@ -64,8 +64,9 @@ namespace Selmeria.Device.Backup
                 }                
                 return statusCode;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Setting._logger.LogEvent("Restore Backup Task Exception : {0}", ex);
                 return (int)HttpStatusCode.BadRequest;
             }
         }
