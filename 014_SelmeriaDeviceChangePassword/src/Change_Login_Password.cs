@@ -26,6 +26,7 @@ namespace Selmeria.Device.ChangePassword
         public int _deviceCount { get; set; }
         public int _deviceFinishCount { get; set; }
         public ErrorData errorMessage { get; set; }
+        private readonly ThreadLocal<ErrorData> _deviceError = new ThreadLocal<ErrorData>(() => new ErrorData());
         public TpeAndPlatformList ExecuteConfigTask(List<string> deviceIpList, PlatformAccount newlogin)
         {
             errorMessage = new ErrorData();
@@ -43,7 +44,7 @@ namespace Selmeria.Device.ChangePassword
             Scanning.SetWaitTime(30);
             for (var i = 0; i < deviceIpList.Count; i++)
             {
-                DeviceInfo deviceInfo = Setting._tpeAndPlatformList.data.platformDevices.Where(existingDevice => existingDevice.ipAddress.Contains(deviceIpList[i])).FirstOrDefault();
+                DeviceInfo deviceInfo = Setting._tpeAndPlatformList.data.platformDevices.Where(existingDevice => existingDevice.ipAddress == deviceIpList[i]).FirstOrDefault();
                 deviceInfo.messageDetails = string.Empty;
                 if (deviceInfo.platformAccount != null)
                 {
@@ -63,7 +64,7 @@ namespace Selmeria.Device.ChangePassword
                     }
                     else
                     {
-                        DeviceInfo deviceInfo_Platform = Setting._tpeAndPlatformList.data.platformDevices.Where(existingDevice => existingDevice.ipAddress.Contains(deviceIpList[i])).FirstOrDefault();
+                        DeviceInfo deviceInfo_Platform = Setting._tpeAndPlatformList.data.platformDevices.Where(existingDevice => existingDevice.ipAddress == deviceIpList[i]).FirstOrDefault();
                         deviceInfo_Platform.messageDetails = string.Empty;
                         if (deviceInfo_Platform != null)
                         {
@@ -117,18 +118,18 @@ namespace Selmeria.Device.ChangePassword
             DeviceInfo deviceInfo = (DeviceInfo)list[0];
 
             int code = ChangeMemPassword(deviceInfo, _newlogin);
-            var refindex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+            var refindex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
             if (code == 200)
             {
                 Setting._tpeAndPlatformList.data.platformDevices[refindex].platformAccount.password = _newlogin.newPassword;
             }
 
-            if (errorMessage.error != null)
+            if (_deviceError.Value.error != null)
             {
                 Setting._tpeAndPlatformList.data.platformDevices[refindex].status = "Failed";
-                Setting._tpeAndPlatformList.data.platformDevices[refindex].messageDetails = errorMessage.error.message;
+                Setting._tpeAndPlatformList.data.platformDevices[refindex].messageDetails = _deviceError.Value.error.message;
                 Setting._tpeAndPlatformList.data.platformDevices[refindex].message = "Configuration failed";
-                Setting._logger.LogEvent(deviceInfo.ipAddress + " statusCode " + code.ToString() + " " + errorMessage.error.message);
+                Setting._logger.LogEvent(deviceInfo.ipAddress + " statusCode " + code.ToString() + " " + _deviceError.Value.error.message);
             }
             else
                 Setting._tpeAndPlatformList.data.platformDevices[refindex].messageDetails = null;
@@ -140,7 +141,10 @@ namespace Selmeria.Device.ChangePassword
                 Setting._tpeAndPlatformList.data.platformDevices[refindex].messageDetails = "Change Password Exception";
                 Setting._logger.LogEvent(deviceInfo.ipAddress + " statusCode " + code.ToString() + " Change Password Exception");
             }
-            _tpeAndPlatformList.data.platformDevices.Add(Setting._tpeAndPlatformList.data.platformDevices[refindex]);
+            lock (_tpeAndPlatformList)
+            {
+                _tpeAndPlatformList.data.platformDevices.Add(Setting._tpeAndPlatformList.data.platformDevices[refindex]);
+            }
 
             if (_deviceFinishCount == -1)
                 _deviceFinishCount += 1;
@@ -151,6 +155,7 @@ namespace Selmeria.Device.ChangePassword
         public int ChangeMemPassword(DeviceInfo deviceInfo, PlatformAccount newlogin)
         {
             int code = 0;
+            _deviceError.Value = new ErrorData();
             try
             {
                 ChangePasswordRoot changePasswordRoot = new ChangePasswordRoot();
@@ -168,14 +173,16 @@ namespace Selmeria.Device.ChangePassword
                 {
                     if (responseString.Contains("error"))
                     {
-                        errorMessage = JsonConvert.DeserializeObject<ErrorData>(responseString);
+                        _deviceError.Value = JsonConvert.DeserializeObject<ErrorData>(responseString) ?? new ErrorData();
+                        errorMessage = _deviceError.Value;
                     }
                 }
                 else if (code == 0 && responseString == null)
                 {
-                    errorMessage.error = new Job.Error();
-                    errorMessage.error.message = "expired";
-                    errorMessage.error.code = 401;
+                    _deviceError.Value.error = new Job.Error();
+                    _deviceError.Value.error.message = "expired";
+                    _deviceError.Value.error.code = 401;
+                    errorMessage = _deviceError.Value;
                 }
             }
             catch (Exception e)
