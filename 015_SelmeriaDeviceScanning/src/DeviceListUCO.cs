@@ -63,6 +63,7 @@ namespace Selmeria.Device.Scanning
             }
             else
             {
+                _withIP = false;
                 deviceInfoList.Clear();
             }
 
@@ -197,7 +198,10 @@ namespace Selmeria.Device.Scanning
             deviceCount = 0;
             for (int i = 0; i < deviceInfoList.Count; i++)
             {
-                deviceCount++;
+                lock (Lock)
+                {
+                    deviceCount++;
+                }
                 BackgroundWorker worker = new BackgroundWorker();
                 worker.DoWork += new DoWorkEventHandler(UnlockWork);
                 worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerCompleted);
@@ -341,7 +345,7 @@ namespace Selmeria.Device.Scanning
             scanDevice.serialNumber = "TBZFB1013160";
             scanDevice.information = "none";
             newdeviceInfoList.Add(scanDevice);
-            deviceInfoList = newdeviceInfoList;
+            deviceInfoList = new List<DeviceInfo>(newdeviceInfoList);
 
             return deviceInfoList;
         }
