@@ -68,6 +68,13 @@ namespace Selmeria.Device.Scanning
                         Job.Setting._logger.LogEvent(originalDevice.ipAddress + " Invoke Locked");
                     }
                 }
+                else if (originalDevice.tunnelSshClient != null)
+                {
+                    originalDevice.tunnelport?.Stop();
+                    originalDevice.tunnelport?.Dispose();
+                    originalDevice.tunnelSshClient.Dispose();
+                    Job.Setting._logger.LogEvent(originalDevice.ipAddress + " Disconnect");
+                }
             }
         }
     }
