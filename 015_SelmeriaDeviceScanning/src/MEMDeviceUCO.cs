@@ -113,9 +113,9 @@ namespace Selmeria.Device.Scanning
             {
 
                 Utility.DeviceInfo? same_existingDevice = Job.Setting._tpeAndPlatformList.data.platformDevices
-                 .Where(existingDevice => existingDevice.ipAddress.Contains(newDevices.ipAddress)).FirstOrDefault();
+                 .Where(existingDevice => existingDevice.ipAddress.Equals(newDevices.ipAddress)).FirstOrDefault();
                 uint _port = 0;
-                Utility.DeviceInfo? same_existingDevice2 = Job.Setting._scanLock_MDNSPlatformList.data.platformDevices.Where(existingDevice => existingDevice.ipAddress.Contains(newDevices.ipAddress)).FirstOrDefault();
+                Utility.DeviceInfo? same_existingDevice2 = Job.Setting._scanLock_MDNSPlatformList.data.platformDevices.Where(existingDevice => existingDevice.ipAddress.Equals(newDevices.ipAddress)).FirstOrDefault();
                 if ((same_existingDevice != null && same_existingDevice.edge) || (same_existingDevice2 != null && same_existingDevice2.edge))
                 {
                     newDevices.lockStatus = true;
@@ -134,14 +134,20 @@ namespace Selmeria.Device.Scanning
                         }
                         else
                         {
-                            _port = Setting._port;
-                            Setting._port++;
+                            lock (Lock)
+                            {
+                                _port = Setting._port;
+                                Setting._port++;
+                            }
                         }
                     }
                     else
                     {
-                        _port = Setting._port;
-                        Setting._port++;
+                        lock (Lock)
+                        {
+                            _port = Setting._port;
+                            Setting._port++;
+                        }
                     }
                     if (newDevices.tunnelport != null)
                     {
@@ -202,6 +208,7 @@ namespace Selmeria.Device.Scanning
                                     {
                                         confirm_address = string.Format("{0}%{1}", newDevices.ipAddress, newDevices.interfaceIndex);
                                     }
+                                    newDevices.tunnelSshClient?.Dispose();
                                     newDevices.tunnelSshClient = new Renci.SshNet.SshClient(confirm_address, 22, newLogin.name, newLogin.password);
                                     newDevices.tunnelSshClient.ConnectionInfo.Timeout = new TimeSpan(0, 0, 5);
                                     newDevices.tunnelSshClient.Connect();
@@ -232,7 +239,7 @@ namespace Selmeria.Device.Scanning
                             Thread.Sleep(500);
                             string buffer = string.Empty;
                             buffer = shellStreamSSH.Expect(new Regex(@"[$#>:]"), new TimeSpan(0, 0, 2));
-                            if (buffer.Contains("You are required to change your password") || buffer.Contains("You must change your password"))
+                            if (buffer != null && (buffer.Contains("You are required to change your password") || buffer.Contains("You must change your password")))
                             {
                                 newDevices.changePassword = true;
                                 needChangePassword = true;
@@ -299,6 +306,7 @@ namespace Selmeria.Device.Scanning
                                     statusCode = LoginAndGetDeviceInfo(newDevices, newLogin);
                                 }
                             }
+                            shellStreamSSH.Dispose();
                         }
                     }
                 }
@@ -363,7 +371,7 @@ namespace Selmeria.Device.Scanning
                                 int opertionStatus_Index = 0;
                                 lock (Job.Setting.JobLock)
                                 {
-                                    opertionStatus_Index = Job.Setting._jobStatus.deviceOperationStatusList.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                                    opertionStatus_Index = Job.Setting._jobStatus.deviceOperationStatusList.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                                 }
                                 if (opertionStatus_Index != -1)
                                 {
@@ -380,11 +388,11 @@ namespace Selmeria.Device.Scanning
                                     lock (Job.Setting.JobLock)
                                     {
                                         returnDevices = Job.Setting._jobStatus.deviceOperationStatusList[opertionStatus_Index];
+                                        returnDevices.overallStatus = "running";
+                                        returnDevices.message = new Utility.Message();
+                                        returnDevices.message.value = "Processing Device Reboot";
+                                        returnDevices.messageDetails = "Processing Device Reboot";
                                     }
-                                    returnDevices.overallStatus = "running";
-                                    returnDevices.message = new Utility.Message();
-                                    returnDevices.message.value = "Processing Device Reboot";
-                                    returnDevices.messageDetails = "Processing Device Reboot";
                                     returns.deviceOperationStatusList.Add(returnDevices);
                                     _subJobCallBackIdx?.Invoke("running", returns);    //把狀態送出
                                     Job.Setting._logger.LogEvent(deviceInfo.ipAddress + " reboot");
@@ -421,6 +429,13 @@ namespace Selmeria.Device.Scanning
                                     Job.Setting._tpeAndPlatformList.data.platformDevices[index].mdns = deviceInfo.mdns;
                                     Job.Setting._tpeAndPlatformList.data.platformDevices[index].target = deviceInfo.target;
                                     Job.Setting._tpeAndPlatformList.data.platformDevices[index].port = deviceInfo.port;
+                                }
+                                // only the client that owns the failing port, and not on the session's listener
+                                // thread (Dispose waits for that thread to end)
+                                var deadClient = deviceInfo.tunnelSshClient;
+                                if (deadClient != null && ReferenceEquals(deviceInfo.tunnelport, error_port))
+                                {
+                                    System.Threading.Tasks.Task.Run(() => { try { deadClient.Dispose(); } catch (Exception) { } });
                                 }
                                 Job.Setting._logger.LogEvent(returnDevices.ipv6Address + " disconnected");
                             }
@@ -576,6 +591,13 @@ namespace Selmeria.Device.Scanning
                     }
                     #endregion
                 }
+                else
+                {
+                    newDevices.lockStatus = true;
+                    newDevices.status = "Failed";
+                    newDevices.message = "Unlock failed";
+                    newDevices.messageDetails = (statusCode >= 400 && statusCode < 500) ? "Incorrect username or password. Please try again." : "Unable to access the device. Please try again.";
+                }
             }
             else if (statusCode >= 400 && statusCode < 500)
             {
@@ -664,6 +686,7 @@ namespace Selmeria.Device.Scanning
                     {
                         confirm_address = string.Format("{0}%{1}", deviceInfo.ipAddress, deviceInfo.interfaceIndex);
                     }
+                    deviceInfo.tunnelSshClient?.Dispose();
                     deviceInfo.tunnelSshClient = new Renci.SshNet.SshClient(confirm_address, 22, deviceLogin.name, deviceLogin.password);
                     deviceInfo.tunnelSshClient.ConnectionInfo.Timeout = new TimeSpan(0, 0, 5);
                     deviceInfo.tunnelSshClient.Connect();
@@ -720,6 +743,7 @@ namespace Selmeria.Device.Scanning
                     }
                     statusCode = LoginAndGetDeviceInfo(deviceInfo, deviceLogin);
                 }
+                shellStreamSSH.Dispose();
             }
             else
             {
