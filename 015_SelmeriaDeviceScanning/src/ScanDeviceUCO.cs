@@ -110,7 +110,7 @@ namespace Selmeria.Device.Scanning
         {
             bool result = false;
 
-            if (tpeAndPlatformList.data.platformDevices.Any(existingDevice => existingDevice.ipAddress.Contains(newDeviceInfo.ipAddress)))
+            if (tpeAndPlatformList.data.platformDevices.Count(existingDevice => existingDevice.ipAddress.Contains(newDeviceInfo.ipAddress)) > 1)
             {
                 result = true;
             }
