@@ -127,8 +127,8 @@ namespace BackendService_DotNetCore.Controllers
                 int status = AutoUpdateUCO.GetNewVersionInfo();
                 if(status != 200 && status != 404){
                     GlobalSettings._logger.LogEvent("Get Cloud Package Exception");                  
-                    message.key = "GET_CLOUD_PACKAGE_UNKNOWN_ERROR";
-                    message.value = "Get Cloud Package Exception";
+                    message.data.key = "GET_CLOUD_PACKAGE_UNKNOWN_ERROR";
+                    message.data.value = "Get Cloud Package Exception";
                     return StatusCode(400,message);
                 }
                 else{
