@@ -134,7 +134,7 @@ namespace Selmeria.Device.Security
             return createJob;
         }
 
-        private async void Security_DoWork(object sender, DoWorkEventArgs e)
+        private void Security_DoWork(object sender, DoWorkEventArgs e)
         {
             int deviceIndex = (int)((List<object>)e.Argument)[0];
             PrepareJobStatus(deviceIndex);
