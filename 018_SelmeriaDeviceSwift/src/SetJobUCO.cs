@@ -88,6 +88,7 @@ namespace Selmeria.Device.Swift
                 }
             } catch (Exception e)
             {
+                Setting._logger.LogEvent("SetJob: " + e.ToString());
             }
 
             return Setting._jobStatus.planId;
@@ -147,10 +148,10 @@ namespace Selmeria.Device.Swift
 
                             Setting._jobStatus.deviceOperationStatusList.Add(deviceOperationStatus);
                         }
+                        Setting._exportCSV.WriteToCSV(deviceOperationStatus);
                     }
 
                 }
-                Setting._exportCSV.WriteToCSV(deviceOperationStatus);
 
             }
 
@@ -513,7 +514,15 @@ namespace Selmeria.Device.Swift
             bool needCleanup = (bool)worker_arguments[6];
 
             if (abstractJobs.deviceIpList.Count != 0){
-                ExcuteJob(abstractJobs, folderFullname, typeOfJob, AutoIP, first);
+                try
+                {
+                    ExcuteJob(abstractJobs, folderFullname, typeOfJob, AutoIP, first);
+                }
+                catch (Exception ex)
+                {
+                    Setting._logger.LogEvent("BGW_DoWork: " + ex.ToString());
+                    Setting._jobStatus.allJobsCompleted = "failed";
+                }
             }
         }
         private static void ExcuteJob(AbstractJobs abstractJobs, string folderName, Type type, string planId, bool first)
@@ -597,7 +606,7 @@ namespace Selmeria.Device.Swift
                 case "SystemUpgradeOfJobs":
                     {
                         Setting._logger.LogEvent("SystemUpgradeOfJobs");
-                        Setting._jobStatus.provisioningAction = "backup";
+                        Setting._jobStatus.provisioningAction = "firmwareUpgrade";
                         
                         var system = new SystemUpgrade.SystemUpgradeUCO(Setting._jobStatus, abstractJobs, folderName);
                         system.ExecuteUpgradeTask();
