@@ -30,12 +30,15 @@ namespace Selmeria.Device.Reset
                 };
                 int statusCode = 0;
                 SetReset(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
-                int _index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                int _index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                 var result = false;
 
                 if (statusCode == 200)
                 {
-                    Setting._tpeAndPlatformList.data.platformDevices[_index].message = "Processing Device Reboot";
+                    if (_index >= 0)
+                    {
+                        Setting._tpeAndPlatformList.data.platformDevices[_index].message = "Processing Device Reboot";
+                    }
                     deviceInfo.message = "Processing Device Reboot";
                     System.Threading.Thread.Sleep(90000);
                     int pingRetry = 0;
@@ -65,10 +68,16 @@ namespace Selmeria.Device.Reset
                 }
                 if (result)
                 {
-                    Setting._tpeAndPlatformList.data.platformDevices[_index].message = "Reset succeed";
+                    if (_index >= 0)
+                    {
+                        Setting._tpeAndPlatformList.data.platformDevices[_index].message = "Reset succeed";
+                    }
                     jobStatus.deviceOperationStatusList[deviceIndex].message.value = "Reset succeed";
                     jobStatus.deviceOperationStatusList[deviceIndex].scanType = ScanType.Existing;
-                    Setting._tpeAndPlatformList.data.platformDevices[_index].scanType = ScanType.Existing;
+                    if (_index >= 0)
+                    {
+                        Setting._tpeAndPlatformList.data.platformDevices[_index].scanType = ScanType.Existing;
+                    }
                     statusCode = 200;
                 }
                 else
