@@ -35,7 +35,7 @@ namespace Selmeria.Device.Reset
                 SetReset(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
                 if (statusCode == 200 || statusCode == 0)
                 {
-                    int _index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                    int _index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                     Setting._tpeAndPlatformList.data.platformDevices[_index].message = "Processing Device Reset";
                     deviceInfo.message = "Processing Device Reset";
                     statusCode = MEMDeviceUCO.ReSetTunnel(deviceInfo, deviceLogin, 10000, true);
@@ -127,6 +127,7 @@ namespace Selmeria.Device.Reset
             } while (!result && pingRetry < 30);
 
             Setting._logger.LogEvent(platformInfo.ipAddress + " ping retry" + pingRetry.ToString());
+            bool connected = false;
             while (true)
             {
                 try
@@ -139,10 +140,12 @@ namespace Selmeria.Device.Reset
                     platformInfo.tunnelSshClient = new SshClient(connectionIP, 22, platformInfo.platformAccount.name, "selmeria");
                     platformInfo.tunnelSshClient.ConnectionInfo.Timeout = TimeSpan.FromSeconds(30);
                     platformInfo.tunnelSshClient.Connect();
+                    connected = true;
                     break;
                 }
                 catch (Exception e)
                 {
+                    platformInfo.tunnelSshClient?.Dispose();
                     connectCount++;
                 }
 
@@ -152,6 +155,10 @@ namespace Selmeria.Device.Reset
                 {
                     break;
                 }
+            }
+            if (!connected)
+            {
+                return null;
             }
             Console.WriteLine(platformInfo.ipAddress + " ssh connecting");
             Setting._logger.LogEvent(platformInfo.ipAddress + " ssh connecting");
