@@ -15,7 +15,7 @@ namespace Selmeria.Device.SoftwareUpgrade
 {
     public class AutoUpdate : ISoftwareUpgradeBehavior
     {
-        private readonly object Lock = new object();
+        private static readonly object Lock = new object();
 
         public string downloadpath { get; set; }
         public string _folderpath { get; set; }
@@ -102,7 +102,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                             Device.Control.LedUCO.SetLed(ipAddress, "running", newlogin, deviceOperationStatusList.modelName);
 
                             Thread.Sleep(60000);
-                            CalculateDeb(downloadpath);
+                            CalculateDeb(debUrlfileLocalpath);
                             message.key = "SUCCESS";
                         }
                         else
@@ -128,7 +128,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                         {
                             statusCode = SoftwareUpgradeUCO.SetFirmwareVersion(deviceOperationStatusList, newlogin, softwareUpgradeUCO, statusCode, ipAddress);
 
-                            CalculateDeb(downloadpath);
+                            CalculateDeb(debUrlfileLocalpath);
                             message.key = "SUCCESS";
                         }
                         else
@@ -269,7 +269,7 @@ namespace Selmeria.Device.SoftwareUpgrade
         {
             if (folder_overload == true)
             {
-                string minChecksum = minDebFileName + ".sha.256";
+                string minChecksum = minDebFileName + ".sha256";
                 GlobalSettings._logger.LogEvent("the deb pool cache size is full, delete the less frequent deb file.");
                 FileController.DeleteFile(Path.GetFullPath(Path.Combine(GlobalSettings._DebPoolPath, minDebFileName)));
                 FileController.DeleteFile(Path.GetFullPath(Path.Combine(GlobalSettings._DebPoolPath, minChecksum)));
@@ -297,8 +297,22 @@ namespace Selmeria.Device.SoftwareUpgrade
             if (!File.Exists(debLocalpath))
             {
                 int downloadDebIndex = -1;
-                //find the task that is running for the same deb file
-                downloadDebIndex = FindDebIndex(debUrl, downloadDebIndex);
+                SoftwareUpgradeCheck.SoftwareUpgradeByUrl softwareUpgradeByUrl = null;
+                lock (Lock)
+                {
+                    //find the task that is running for the same deb file
+                    downloadDebIndex = FindDebIndex(debUrl, downloadDebIndex);
+                    if (downloadDebIndex == -1)
+                    {
+                        softwareUpgradeByUrl = new SoftwareUpgradeCheck.SoftwareUpgradeByUrl();
+                        softwareUpgradeByUrl.firstDownload = true;
+                        softwareUpgradeByUrl.debFileName = debUrl;
+                        softwareUpgradeByUrl.debFileSucceed = false;
+                        softwareUpgradeByUrl.downloadCompleted = false;
+                        //add the downloadDeb to list
+                        GlobalSettings._debDownloadList.Add(softwareUpgradeByUrl);
+                    }
+                }
 
                 //deb file is not exist in deb download folder, start the deb file download proces to the download folder.
                 //There are no tasks that download the same deb file at the same time
@@ -306,13 +320,8 @@ namespace Selmeria.Device.SoftwareUpgrade
                 {
                     Debug.WriteLine("download Start " + debUrl);
 
-                    SoftwareUpgradeCheck.SoftwareUpgradeByUrl softwareUpgradeByUrl = new SoftwareUpgradeCheck.SoftwareUpgradeByUrl();
-                    softwareUpgradeByUrl.firstDownload = true;
-                    softwareUpgradeByUrl.debFileName = debUrl;
-                    softwareUpgradeByUrl.debFileSucceed = false;
-                    softwareUpgradeByUrl.downloadCompleted = false;
-                    //add the downloadDeb to list
-                    lock (this.Lock) GlobalSettings._debDownloadList.Add(softwareUpgradeByUrl);
+                    try
+                    {
 
                     //check the same deb file is exist in the deb pool cache
                     string debFromPoolPath;
@@ -322,7 +331,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                     await SoftwareUpgradeCheck.DownloadFile(checksumString, checksumLocalPath);
                     GlobalSettings._logger.LogEvent("[CheckDebCachePool] DownloadFile done");
                     //record the slot
-                    downloadDebIndex = GlobalSettings._debDownloadList.FindIndex(x => x == softwareUpgradeByUrl);
+                    lock (Lock) downloadDebIndex = GlobalSettings._debDownloadList.FindIndex(x => x == softwareUpgradeByUrl);
 
                     if (_is_exist_deb)
                     {
@@ -364,8 +373,12 @@ namespace Selmeria.Device.SoftwareUpgrade
                         }
                     }
 
-                    GlobalSettings._debDownloadList[downloadDebIndex].debFileSucceed = downloadSucceed;
-                    GlobalSettings._debDownloadList[downloadDebIndex].downloadCompleted = true;
+                    }
+                    finally
+                    {
+                        softwareUpgradeByUrl.debFileSucceed = downloadSucceed;
+                        softwareUpgradeByUrl.downloadCompleted = true;
+                    }
                     Debug.WriteLine("downloadEnd " + debUrl);
                 }
                 //if deb file is downloading, wait until download completed.
@@ -384,6 +397,7 @@ namespace Selmeria.Device.SoftwareUpgrade
             else
             {
                 int downloadDebIndex = -1;
+                lock (Lock)
                 for (int i = 0; i < GlobalSettings._debDownloadList.Count; ++i)
                 {
                     if (GlobalSettings._debDownloadList[i].debFileName.Equals(debUrl))
@@ -424,7 +438,7 @@ namespace Selmeria.Device.SoftwareUpgrade
         {
 
             bool downloadSucceed = await SoftwareUpgradeCheck.DownloadFile(debUrl, debLocalpath);
-            bool is_same_sha256 = SHA256Cryptography(debLocalpath, checksumLocalPath);
+            bool is_same_sha256 = downloadSucceed && SHA256Cryptography(debLocalpath, checksumLocalPath);
 
             if (is_same_sha256)
             {
