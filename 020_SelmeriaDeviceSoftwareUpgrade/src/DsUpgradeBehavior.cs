@@ -1,5 +1,6 @@
 using Selmeria.Device.TPEInformation;
 using Selmeria.Utility;
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using static Selmeria.Device.TPEInformation.DSCI;
@@ -16,6 +17,7 @@ namespace Selmeria.Device.SoftwareUpgrade
         private List<IDDDeviceOperationStatus> _operationStatusList;
         private BackgroundWorker webSocketWorker;
         private static readonly object _opStatusLock = new object();
+        private readonly ConcurrentDictionary<int, bool> _isUpgradeFirmByIndex = new ConcurrentDictionary<int, bool>();
         private static int UpgradeTimeout = 40;
         private static int RestartTimeout = 75;
 
@@ -111,6 +113,8 @@ namespace Selmeria.Device.SoftwareUpgrade
             int index_0 = 0;
 
             UpgradeDsOneInfomationList.Clear();
+            _operationStatusList = new List<IDDDeviceOperationStatus>();
+            _isUpgradeFirmByIndex.Clear();
 
             _setCallBack("JOB_STATUS", "start", _operationStatusList);
 
@@ -289,7 +293,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                             }
                             UpgradeTimeout = (f_upgtout + k_upgtout) / 1000;
 
-                            IsUpgradeFirm = false;
+                            IsUpgradeFirm = _isUpgradeFirmByIndex[index_0] = false;
                             if ((DsList.OneInfoList[index_0].is_mgate != 0) && !((DsList.OneInfoList[index_0].is_mgate_mos == 1)))
                             {
 
@@ -305,7 +309,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                                 }
                                 else
                                 {
-                                    IsUpgradeFirm = true;
+                                    IsUpgradeFirm = _isUpgradeFirmByIndex[index_0] = true;
                                     result = dsc_Upgrade(DsList.OneInfoList[index_0].ds_handle, filename);
                                     if (result != 1)
                                     {
@@ -443,7 +447,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                                 {
                                     dsc_LibSetUpgTimeout(DsList.OneInfoList[index_0].ds_handle, f_upgtout + k_upgtout);
 
-                                    IsUpgradeFirm = true;
+                                    IsUpgradeFirm = _isUpgradeFirmByIndex[index_0] = true;
                                     result = dsc_Upgrade(DsList.OneInfoList[index_0].ds_handle, filename);
                                     if (result != 1)
                                     {
@@ -678,6 +682,10 @@ namespace Selmeria.Device.SoftwareUpgrade
             catch (Exception ex)
             {
                 Selmeria.Device.TPEInformation.Setting.logger.LogEvent("BGW_UpgradeFirmware Error : {0}", ex);
+                deviceOpStatus.status = "failed";
+                deviceOpStatus.message.key = "CMD_UPGRADE_FIRMWARE_FAIL";
+                deviceOpStatus.message.value = "Upgrade - Unknown error occured. Please retry.";
+                e.Result = index_0;
             }
         }
 
@@ -737,6 +745,11 @@ namespace Selmeria.Device.SoftwareUpgrade
         //  Check for MGATE's firmware image END
         //
 
+        private int StatusOrder(IDDDeviceOperationStatus s)
+        {
+            return UpgradeDsOneInfomationList.IndexOf(GetIndexByDeviceAddress(new() { ipAddress = s.ipAddress, macAddress = s.macAddress }));
+        }
+
         /*SSE MSG*/
         public void BGW_WebSocket(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
@@ -745,6 +758,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                 Thread.Sleep(100);
             }
 
+            _operationStatusList = _operationStatusList.OrderBy(StatusOrder).ToList();
             _setCallBack("JOB_STATUS", "running", _operationStatusList);
 
             for (int i = 0; i < UpgradeDsOneInfomationList.Count; i++)
@@ -766,7 +780,7 @@ namespace Selmeria.Device.SoftwareUpgrade
 
                         if (DsList.OneInfoList[UpgradeDsOneInfomationList[i]].suppInfo.dsci_type == 0)
                         {
-                            if (IsUpgradeFirm == true)  /*firmware upgrade*/
+                            if (_isUpgradeFirmByIndex.TryGetValue(UpgradeDsOneInfomationList[i], out bool isFirm) && isFirm)  /*firmware upgrade*/
                             {
                                 switch (DsList.OneInfoList[UpgradeDsOneInfomationList[i]].proc_step)
                                 {
