@@ -231,7 +231,7 @@ namespace Selmeria.Device.SoftwareUpgrade
         {
             try
             {
-                WebClient myWebClient = new WebClient();
+                using WebClient myWebClient = new WebClient();
                 var myStringWebResource = url;
                 Debug.WriteLine("Downloading File \"{0}\" from \"{1}\" .......\n\n", filename, myStringWebResource);
                 GlobalSettings._logger.LogEvent("Downloading File " + filename + " from " + myStringWebResource);
@@ -315,7 +315,7 @@ namespace Selmeria.Device.SoftwareUpgrade
             }
         }
 
-        private async void ApplyFirmwareWork(object sender, DoWorkEventArgs e)
+        private void ApplyFirmwareWork(object sender, DoWorkEventArgs e)
         {
             new FileController().CreateDirectory(_folderpath);
             var deviceIndex = (int)e.Argument;
@@ -341,8 +341,8 @@ namespace Selmeria.Device.SoftwareUpgrade
             {
                 ProvisioningConfiguration provisioningConfiguration = new ProvisioningConfiguration();
                 if (!jobStatus.deviceOperationStatusList[deviceIndex].modelName.Contains("AIG-101") && !jobStatus.deviceOperationStatusList[deviceIndex].modelName.Contains("AIG-302"))
-                    provisioningConfiguration = await DisableProvisionSchedule(deviceIndex, newlogin);
-                jobStatus.deviceOperationStatusList[deviceIndex].message = await iSoftwareUpgradeBehavior.UpgradeSoftware(jobStatus, deviceIndex, newlogin);
+                    provisioningConfiguration = DisableProvisionSchedule(deviceIndex, newlogin).GetAwaiter().GetResult();
+                jobStatus.deviceOperationStatusList[deviceIndex].message = iSoftwareUpgradeBehavior.UpgradeSoftware(jobStatus, deviceIndex, newlogin).GetAwaiter().GetResult();
                 string responseString = string.Empty;
                 if(!jobStatus.deviceOperationStatusList[deviceIndex].modelName.Contains("AIG-101") && !jobStatus.deviceOperationStatusList[deviceIndex].modelName.Contains("AIG-302"))
                     Device.Certificate.DeviceSecurityUCO.EnableProvisioningConfiguration(jobStatus.deviceOperationStatusList[deviceIndex].ipAddress, ref responseString, provisioningConfiguration.schedule.enable, newlogin);
@@ -508,6 +508,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                         bool loginForService = false;
                         statusCode = LoginDevice.GetLogin(deviceLogin, ipAddress, "/api/v1/auth", ref token, ref loginForService);
                         deviceLogin.token = token;
+                        if (statusCode == 200) statusCode = 0;
                     }
                     retry_times++;
                     if (retry_times > 40)
