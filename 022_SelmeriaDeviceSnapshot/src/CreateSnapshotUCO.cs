@@ -31,7 +31,12 @@ namespace Selmeria.Device.Snapshot
                     id = deviceInfo.id
                 };
                 int statusCode = 0;
-                int existingIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                int existingIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
+                if (existingIndex < 0)
+                {
+                    Setting._logger.LogEvent(deviceInfo.ipAddress + " device not found in platform device list");
+                    return (int)HttpStatusCode.BadRequest;
+                }
                 EstimateRoot estimateRoot = MemPlatformInfo.Device.GetSnapshotInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
                 if (statusCode == (int)HttpStatusCode.Unauthorized || statusCode == 0)
                 {
@@ -111,6 +116,7 @@ namespace Selmeria.Device.Snapshot
             }
             catch (Exception e)
             {
+                Setting._logger.LogEvent("Create Snapshot Exception : {0}", e);
                 return (int)HttpStatusCode.BadRequest;
             }
         }
