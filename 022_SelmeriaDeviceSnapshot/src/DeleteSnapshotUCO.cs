@@ -60,7 +60,7 @@ namespace Selmeria.Device.Snapshot
                         }
                     }
                     while (!fsSizeRoot.data.status.Equals("idle") && statusCode == (int)HttpStatusCode.OK);
-                    int existingIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                    int existingIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => string.Equals(existingDevice.ipAddress, deviceInfo.ipAddress));
                     Setting._tpeAndPlatformList.data.platformDevices[existingIndex].availableSpace = deviceInfo.availableSpace;
                     Setting._tpeAndPlatformList.data.platformDevices[existingIndex].snapshotSize = deviceInfo.snapshotSize;
                     Setting._tpeAndPlatformList.data.platformDevices[existingIndex].snapshotCreateTime = deviceInfo.snapshotCreateTime;
@@ -85,6 +85,7 @@ namespace Selmeria.Device.Snapshot
             }
             catch (Exception e)
             {
+                Setting._logger.LogEvent(deviceInfo.ipAddress + " Delete Snapshot Exception : {0}", e);
                 return (int)HttpStatusCode.BadRequest;
             }
         }
