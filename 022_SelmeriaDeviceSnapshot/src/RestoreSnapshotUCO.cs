@@ -34,7 +34,7 @@ namespace Selmeria.Device.Snapshot
                 getSnapshotSizeRoot = RestoreSnapshotInfo(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
                 if (statusCode == (int)HttpStatusCode.OK)
                 {
-                    int existingIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                    int existingIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                     Setting._tpeAndPlatformList.data.platformDevices[existingIndex].message = "Processing Device Reboot";
                     deviceInfo.message = "Processing Device Reboot";
                     WelcomeUCO.CheckWelcomeStatus(deviceInfo.tunnelIP, deviceInfo.platformAccount, 10000, "restore");
@@ -55,6 +55,8 @@ namespace Selmeria.Device.Snapshot
             }
             catch (Exception e)
             {
+                deviceInfo.message = "Revert Snapshot failed";
+                Setting._logger.LogEvent("Execute Restore Snapshot Exception : {0}", e);
                 return (int)HttpStatusCode.BadRequest;
             }
         }
