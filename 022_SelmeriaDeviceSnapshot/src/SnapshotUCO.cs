@@ -104,7 +104,15 @@ namespace Selmeria.Device.Snapshot
                     && !jobStatus.deviceOperationStatusList[deviceIndexList[i]].snapshotStatus.Equals("failed"))
                     {
                         var backgroundWorker = new System.ComponentModel.BackgroundWorker();
+                        var workerDeviceIndex = deviceIndexList[i];
                         backgroundWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(Snapshot_DoWork);
+                        backgroundWorker.RunWorkerCompleted += (s, args) =>
+                        {
+                            if (args.Error != null)
+                            {
+                                Snapshot_WorkerFailed(workerDeviceIndex, args.Error);
+                            }
+                        };
                         backgroundWorker.RunWorkerAsync(deviceIndexList[i]);
                         backgroundWorker.WorkerReportsProgress = true;
                         backgroundWorkers.Add(backgroundWorker);
@@ -151,6 +159,18 @@ namespace Selmeria.Device.Snapshot
             int statusCode = iSettingSnapshoBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
             CheckErrorStatus(deviceIndex, statusCode);
             FinishTask(deviceIndex);
+        }
+
+        private void Snapshot_WorkerFailed(int deviceIndex, Exception error)
+        {
+            jobStatus.deviceOperationStatusList[deviceIndex].snapshotStatus = "failed";
+            jobStatus.deviceOperationStatusList[deviceIndex].message.value = task + " failed";
+            jobStatus.deviceOperationStatusList[deviceIndex].overallStatus = "failed";
+            jobStatus.deviceOperationStatusList[deviceIndex].messageDetails = error.Message;
+            jobStatus.deviceOperationStatusList[deviceIndex].lastUpdatedTime = DateTime.UtcNow.ToString("o");
+            var jobDeviceStatus = jobStatus.deviceOperationStatusList[deviceIndex];
+            JobUCO.SetJobsSkipped(ref jobDeviceStatus);
+            JobUCO._subJobCallBackIdx?.Invoke("running", Setting._jobStatus);
         }
 
         private void PrepareJobStatus(int deviceIndex)
