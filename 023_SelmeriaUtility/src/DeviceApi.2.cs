@@ -140,6 +140,7 @@ namespace Selmeria.Utility
             if (body != null) request.AddBody(body, "application/json");	
 		    Thread.Sleep(300);
             RestResponse response = client.Execute(request);
+            client.Dispose();
             content = response.Content; // Raw content as string  
             statusCode = (int)response.StatusCode;
         }
