@@ -346,7 +346,7 @@ namespace Selmeria.Utility
             string stringToSign = WebUtility.UrlEncode(resourceUri) + "\n" + expiry;
             // key must be valid Base64, or Convert.FromBase64String throws FormatException before
             // any token is made.
-            HMACSHA256 hmac = new HMACSHA256(Convert.FromBase64String(key));
+            using HMACSHA256 hmac = new HMACSHA256(Convert.FromBase64String(key));
 
             var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
             string token = string.Format(System.Globalization.CultureInfo.InvariantCulture, "SharedAccessSignature sr={0}&sig={1}&se={2}", WebUtility.UrlEncode(resourceUri), WebUtility.UrlEncode(signature), expiry);
@@ -389,7 +389,7 @@ namespace Selmeria.Utility
                         task.method = m["method"].ToString();
                         // "post" becomes the payload string; when it holds a JSON object, ToString
                         // gives that object's JSON text, which Execute sends as the body.
-                        task.payload = m["post"].ToString();
+                        task.payload = m["post"]?.ToString();
                         deviceTaskList.Add(task);
                     }
                 }
