@@ -214,16 +214,17 @@ namespace Selmeria.Utility
                 ConfigureMessageHandler = handler => clientHandler,
                 ClientCertificates = new X509CertificateCollection() { cert },
             };
-            var client = new RestClient(options);
+            using (var client = new RestClient(options))
+            {
+                var request = new RestRequest("/api/v1/packages?category=tpe&model=" + modelName, Method.Get);
+                request.RequestFormat = DataFormat.Json;
+                request.AddHeader("Content-Type", "application/json");
+                request.AddParameter("application/json", ParameterType.RequestBody);
 
-            var request = new RestRequest("/api/v1/packages?category=tpe&model=" + modelName, Method.Get);
-            request.RequestFormat = DataFormat.Json;
-            request.AddHeader("Content-Type", "application/json");
-            request.AddParameter("application/json", ParameterType.RequestBody);
-
-            RestResponse response = client.Execute(request);
-            iStatusCode = (int)response.StatusCode;
-            SetTPESupportVersion(tpeSupportVersion, response);
+                RestResponse response = client.Execute(request);
+                iStatusCode = (int)response.StatusCode;
+                SetTPESupportVersion(tpeSupportVersion, response);
+            }
 
             return iStatusCode;
         }
@@ -282,7 +283,7 @@ namespace Selmeria.Utility
                 {
                     var eligibleDeviceData = GetEligibleDeviceUCO.ReadConfig("TPP");
                     value = eligibleDeviceData.data.DLM;
-                    environment = eligibleDeviceData.data.DLM;
+                    environment = eligibleDeviceData.data.DLM ?? "prod";
                 }
                 j++;
             } while (value == null && j < 3);
