@@ -230,7 +230,7 @@ namespace Selmeria.Utility
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 RepoInfo repoInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<RepoInfo>(response.Content!)!;
-                var list = repoInfo.data.Where(x => x.version == "").Select(x => x.version).ToList();
+                var list = repoInfo.data.Where(x => x.version != "").Select(x => x.version).ToList();
                 tpeSupportVersion.data = list.Distinct().ToList();
                 tpeSupportVersion.data.Sort();
                 tpeSupportVersion.data.Reverse();
@@ -260,7 +260,7 @@ namespace Selmeria.Utility
         /// Tries up to three times. On Windows a found registry value ends the loop at once; each
         /// miss logs, sets prod and retries, so a machine without the value ends up with prod. On
         /// other systems the DLM field of the TPP config is used as read. If that field is missing,
-        /// it is read again, up to three reads in all, and then returned as null.
+        /// it is read again, up to three reads in all, and then prod is returned.
         /// </summary>
         private static string GetdlmEnvironment()
         {
@@ -285,7 +285,7 @@ namespace Selmeria.Utility
                 {
                     EligibleDeviceRoot getEligibleDeviceRoot = GetEligibleDeviceUCO.ReadConfig("TPP");
                     tempEnvironment = getEligibleDeviceRoot.data.DLM;
-                    currentEnvironment = getEligibleDeviceRoot.data.DLM;
+                    currentEnvironment = getEligibleDeviceRoot.data.DLM ?? "prod";
                 }
                 count++;
             }
