@@ -30,9 +30,9 @@ namespace Selmeria.Utility
                 string responseRepo = GetRepoResponse(type);
                 try
                 {
-                    // Any text containing 400 anywhere, or an empty response, is taken as no
+                    // An unsuccessful or empty response is taken as no
                     // update.
-                    if (!responseRepo.Contains("400") && !responseRepo.Equals(string.Empty) && responseRepo != null)
+                    if (responseRepo != null && !responseRepo.Equals(string.Empty))
                     {
                         newGeneralEligibleDeviceList = JsonConvert.DeserializeObject<EligibleDeviceRoot>(responseRepo)!;
                     }
@@ -52,7 +52,8 @@ namespace Selmeria.Utility
         }
         /// <summary>
         /// Returns the raw body. If building the request or loading the certificate throws, the
-        /// error is logged and an empty string is returned. The HTTP status is not checked here.
+        /// error is logged and an empty string is returned. An unsuccessful HTTP status also
+        /// yields an empty string.
         /// </summary>
         private static string GetRepoResponse(string type)
         {
@@ -80,7 +81,8 @@ namespace Selmeria.Utility
                 request.AddParameter("application/json", ParameterType.RequestBody, true);
                 var response = client.Execute(request);
                 var statuscode = (int)response.StatusCode;
-                responseContent = response.Content!;
+                if (response.IsSuccessful)
+                    responseContent = response.Content!;
             }
             catch (Exception ex)
             {
