@@ -41,11 +41,12 @@ namespace Selmeria.Utility
         {
             try
             {
-                if (string.IsNullOrEmpty(LogPath))
+                var path = LogPath;
+                if (string.IsNullOrEmpty(path))
                 {
-                    LogPath = string.Format("{0}\\{1:yyyy}\\{1:MM}\\{1:yyyy-MM-dd}.txt", AppDomain.CurrentDomain.BaseDirectory, DateTime.Now);
+                    path = string.Format("{0}\\{1:yyyy}\\{1:MM}\\{1:yyyy-MM-dd}.txt", AppDomain.CurrentDomain.BaseDirectory, DateTime.Now);
                 }
-                var fileInfo = new FileInfo(LogPath);
+                var fileInfo = new FileInfo(path);
 
                 if (!fileInfo.Directory.Exists)
                 {
@@ -54,7 +55,7 @@ namespace Selmeria.Utility
 
                 lock (LockFile)
                 {
-                    using (var fileStream = new FileStream(LogPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                    using (var fileStream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                     {
                         using (var writer = new StreamWriter(fileStream))
                         {
