@@ -49,9 +49,12 @@ namespace Selmeria.Utility
                     if (content?.IndexOf("token") != -1)
                     {
                         Root item = JsonConvert.DeserializeObject<Root>(content);
-                        deviceToken = item.data.token;
-                        if (item.data.user.flag == "[passwordMustChange]") flagPwdChange = true;
-                        else flagPwdChange = false;
+                        if (item?.data != null)
+                        {
+                            deviceToken = item.data.token;
+                            if (item.data.user?.flag == "[passwordMustChange]") flagPwdChange = true;
+                            else flagPwdChange = false;
+                        }
                     }
                 httpStatus = (int)restResponseLogin.StatusCode;
 
