@@ -15,7 +15,11 @@ namespace Selmeria.Utility
         {
             Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
 
-            return string.IsNullOrEmpty(keyPath) ? localMachine : localMachine.OpenSubKey(keyPath);
+            if (string.IsNullOrEmpty(keyPath))
+                return localMachine;
+
+            using (localMachine)
+                return localMachine.OpenSubKey(keyPath);
         }
 
         public static object GetRegistryValue(string keyPath, string keyName)
@@ -24,9 +28,11 @@ namespace Selmeria.Utility
 
             try
             {
-                Microsoft.Win32.RegistryKey regKey = GetRegistryKey(keyPath);
-                if (regKey != null)
-                    value = regKey.GetValue(keyName);
+                using (Microsoft.Win32.RegistryKey regKey = GetRegistryKey(keyPath))
+                {
+                    if (regKey != null)
+                        value = regKey.GetValue(keyName);
+                }
             }
             catch (Exception)
             {
