@@ -34,7 +34,7 @@ public class SystemImageFromFileUCO : ISettingSystemUpgradeBehavior {
             var result = 0;
             InstallImageFromUSBorSD(deviceInfo.tunnelIP, ref result, platformLogin);
             var finishedDeviceId = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice =>
-                existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                existingDevice.ipAddress == deviceInfo.ipAddress);
             var connectResult = false;
             if (result == 200) {
                 Setting._tpeAndPlatformList.data.platformDevices[finishedDeviceId].message = "Processing Device Reboot";
@@ -125,6 +125,10 @@ public class SystemImageFromFileUCO : ISettingSystemUpgradeBehavior {
             }
             Thread.Sleep(1000 * 20);
         } while (retryTime < 5);
+        if (platformInfo.tunnelSshClient == null || !platformInfo.tunnelSshClient.IsConnected) {
+            Setting._logger.LogEvent(platformInfo.ipAddress + " ssh connect failed");
+            return null;
+        }
         Setting._logger.LogEvent(platformInfo.ipAddress + " ssh connecting");
         ShellStream shellStream;
         shellStream = platformInfo.tunnelSshClient.CreateShellStream("xterm",80,60,800,600,1024*64);
