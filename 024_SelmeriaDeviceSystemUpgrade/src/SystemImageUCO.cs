@@ -23,6 +23,7 @@ public class SystemImageUCO : ISettingSystemUpgradeBehavior {
                 listResultData =
                     JsonConvert.DeserializeObject<SystemImageRepoRoot>(SystemUpgradeUCO.GetRepoResponse(modelname, "SYSTEM%20IMAGE"));
                 systemImageRoot.data.imageList = listResultData.data;
+                result = 1;
             }
             
             return result==0 ? 400:200;
