@@ -183,10 +183,20 @@ namespace Selmeria.Device.SystemUpgrade {
     {
       int deviceIndex = (int)e.Argument;
 
-      PrepareJobStatus(deviceIndex);
-      DeviceInfo deviceInfo = JobUCO.GetMilAccount(deviceIndex, jobStatus);
-      int statusCode = iSettingSystemUpgradeBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
-      var deviceOperationStatus = CheckErrorStatus(deviceIndex, statusCode);
+      try
+      {
+        PrepareJobStatus(deviceIndex);
+        DeviceInfo deviceInfo = JobUCO.GetMilAccount(deviceIndex, jobStatus);
+        int statusCode = iSettingSystemUpgradeBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
+        var deviceOperationStatus = CheckErrorStatus(deviceIndex, statusCode);
+      }
+      catch (Exception ex)
+      {
+        Setting._logger.LogEvent("[Error]:System Upgrade of " + jobStatus.deviceOperationStatusList[deviceIndex].ipAddress + " " + ex.ToString());
+        jobStatus.deviceOperationStatusList[deviceIndex].softwareUpgradeStatus = "failed";
+        jobStatus.deviceOperationStatusList[deviceIndex].message.value = task + " failed";
+        jobStatus.deviceOperationStatusList[deviceIndex].overallStatus = "failed";
+      }
       FinishTask(deviceIndex);
     }
 
