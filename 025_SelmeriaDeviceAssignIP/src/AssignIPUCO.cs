@@ -148,7 +148,7 @@ public class AssignIPUCO
             }
             else
             {
-                if (jobStatus.deviceOperationStatusList[deviceIndexList[count]].computerInterfaceStatus.Equals("pending"))
+                if (jobStatus.deviceOperationStatusList[deviceIndexList[count]].ethernetStatus.Equals("pending"))
                     allFinish = false;
             }
         }
@@ -187,8 +187,17 @@ public class AssignIPUCO
         #endregion
 
         #region AssignIP 
-        DeviceInfo device = JobUCO.GetMilAccount(deviceIndex, jobStatus);
-        int statusCode = setAssignIP.ExecuteConfigTask(jobStatus, deviceIndex, device);
+        int statusCode;
+        try
+        {
+            DeviceInfo device = JobUCO.GetMilAccount(deviceIndex, jobStatus);
+            statusCode = setAssignIP.ExecuteConfigTask(jobStatus, deviceIndex, device);
+        }
+        catch (Exception ex)
+        {
+            Setting._logger.LogEvent("[Error]:Assign IP of " + jobStatus.deviceOperationStatusList[deviceIndex].ipAddress + " threw " + ex.Message);
+            statusCode = -1;
+        }
         #endregion
 
         #region status handling
