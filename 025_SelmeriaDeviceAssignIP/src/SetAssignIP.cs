@@ -67,7 +67,7 @@ public class SetAssignIP
             if (statuscode == 200)
             {
                 // update in temp json file
-                int existingManagedDeviceIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                int existingManagedDeviceIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Equals(deviceInfo.ipAddress));
                 Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].ethernetConnect = deviceInfo.ethernetConnect;
                 Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].netmask = deviceInfo.netmask;
                 Setting._tpeAndPlatformList.data.platformDevices[existingManagedDeviceIndex].ipv6Mode = deviceInfo.ipv6Mode;
@@ -162,6 +162,7 @@ public class SetAssignIP
                         {
                             ipStr = string.Format("{0}%{1}", deviceInfo.ipAddress, deviceInfo.interfaceIndex);
                         }
+                        deviceInfo.tunnelSshClient?.Dispose();
                         deviceInfo.tunnelSshClient = new SshClient(ipStr, 22, deviceLogin.name, deviceLogin.password);
                         deviceInfo.tunnelSshClient.ConnectionInfo.Timeout = new TimeSpan(0, 0, 5);
                         deviceInfo.tunnelSshClient.Connect();
@@ -185,12 +186,14 @@ public class SetAssignIP
                     Thread.Sleep(1000);
                     streamTCP.Expect(new System.Text.RegularExpressions.Regex(@"([$#>:])"), new System.TimeSpan(0, 0, 2));
 
+                    uint boundPort = 0;
                     if (deviceInfo.tunnelport != null)
                     {
+                        boundPort = deviceInfo.tunnelport.BoundPort;
                         deviceInfo.tunnelport.Stop();
                         deviceInfo.tunnelport.Dispose();
                     }
-                    deviceInfo.tunnelport = new ForwardedPortLocal("localhost", deviceInfo.tunnelport.BoundPort, "localhost", 8443);
+                    deviceInfo.tunnelport = new ForwardedPortLocal("localhost", boundPort, "localhost", 8443);
      
                     deviceInfo.tunnelport.Exception += MEMDeviceUCO.port_Exception;
                     deviceInfo.tunnelport.RequestReceived += MEMDeviceUCO.port_RequestReceived;
@@ -319,7 +322,7 @@ public class SetAssignIP
                 AssignIPConfigurations assignIPConfigurations = new AssignIPConfigurations();
                 assignIPConfigurations.ethernets = new List<EthernetsAssignItem>();
                 assignIPConfigurations.ethernets.Add(newSetEthernetsItem);
-                Setting._logger.LogEvent("{0} assignIPConfigurations : {1}, tunnelIP", assignIPConfigurations.ethernets[0].profiles[0].ip, newSetEthernetsItem.profiles[0].ip, ipAddress);
+                Setting._logger.LogEvent("{0} assignIPConfigurations : {1}, tunnelIP {2}", assignIPConfigurations.ethernets[0].profiles[0].ip, newSetEthernetsItem.profiles[0].ip, ipAddress);
                 memDeviceTask.payload = Newtonsoft.Json.JsonConvert.SerializeObject(assignIPConfigurations, Newtonsoft.Json.Formatting.Indented);
                 
                 MEMDeviceApi memDeviceApi = new MEMDeviceApi(deviceLogin, ipAddress);
