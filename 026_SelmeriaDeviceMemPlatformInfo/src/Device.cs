@@ -60,7 +60,10 @@ namespace Selmeria.Device.MemPlatformInfo
                 deviceTask.path = $"/api/v1/device/network/wan"; // MEM api 
                 MEMDeviceApi deviceApi = new MEMDeviceApi(deviceLogin, ipAddress);
                 deviceApi.Execute(deviceTask, ref statusCode, ref resultData);
-                deviceInfo = JsonConvert.DeserializeObject<WanRoot>(resultData);
+                if (statusCode == 200)
+                {
+                    deviceInfo = JsonConvert.DeserializeObject<WanRoot>(resultData);
+                }
             }
             catch (Exception ex)
             {
