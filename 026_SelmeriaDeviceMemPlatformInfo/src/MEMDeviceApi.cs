@@ -240,7 +240,12 @@ namespace Selmeria.Device.MemPlatformInfo
             request.AddHeader("Content-Type", "multipart/form-data");
             request.AddHeader("Authorization", this.Authorization + this.token);
             request.AddHeader("X-Auth-Uid", this.id);
-            using (var stream = await client.DownloadStreamAsync(request))
+            var downloadStream = await client.DownloadStreamAsync(request);
+            if (downloadStream == null)
+            {
+                return false;
+            }
+            using (var stream = downloadStream)
             using (System.IO.FileStream fileStream = new System.IO.FileStream(
                    fileName,
                    System.IO.FileMode.Create,
@@ -278,7 +283,7 @@ namespace Selmeria.Device.MemPlatformInfo
                 request.AddFile("rootCaCertFile", rootCaCertFile);
                 var response = client.Execute(request);
 
-                var responseContent = response.Content;
+                responseString = response.Content;
                 statusCode = (int)response.StatusCode;
             }
             catch (Exception)
@@ -372,7 +377,7 @@ namespace Selmeria.Device.MemPlatformInfo
                         MEMDeviceTask.description = stepString["description"].ToString();
                         MEMDeviceTask.path = stepString["path"].ToString();
                         MEMDeviceTask.method = stepString["method"].ToString();
-                        MEMDeviceTask.payload = stepString["post"].ToString();
+                        MEMDeviceTask.payload = stepString["post"]?.ToString();
                         MEMDeviceTasks.Add(MEMDeviceTask);
                     }
                 }
