@@ -61,6 +61,12 @@ namespace Selmeria.Device.MemPlatformInfo
                 }
                 while (count < 10);
 
+                if (count >= 10 && response == 200)
+                {
+                    // not a 4xx: LoginAndGetDeviceInfo maps 4xx to "Incorrect username or password"
+                    response = (int)503;
+                }
+
 
             }
             catch (Exception ex)
@@ -104,6 +110,11 @@ namespace Selmeria.Device.MemPlatformInfo
                     count++;
                 }
                 while (count < 20);
+
+                if (count >= 20)
+                {
+                    response = (int)400;
+                }
 
 
             }
