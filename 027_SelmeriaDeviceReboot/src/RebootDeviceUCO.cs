@@ -44,7 +44,7 @@ namespace Selmeria.Device.Reboot
                 int existingArrayId;
                 lock (Device.Job.Setting.JobLock)
                 {
-                    existingArrayId = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                    existingArrayId = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                 }
 
                 Setting._tpeAndPlatformList.data.platformDevices[existingArrayId].message = "Processing Device Reboot";
