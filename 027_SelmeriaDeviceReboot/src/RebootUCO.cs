@@ -171,9 +171,17 @@ namespace Selmeria.Device.Reboot
         private void Reboot_DoWork(object sender, DoWorkEventArgs e)
         {
             int deviceIndex = (int)e.Argument;
-            PrepareJobStatus(deviceIndex);
-            Utility.DeviceInfo deviceInfo = JobUCO.GetMilAccount(deviceIndex, this.jobStatus);
-            int statusCode = this.iSettingRebootBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
+            int statusCode = -1;
+            try
+            {
+                PrepareJobStatus(deviceIndex);
+                Utility.DeviceInfo deviceInfo = JobUCO.GetMilAccount(deviceIndex, this.jobStatus);
+                statusCode = this.iSettingRebootBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
+            }
+            catch (Exception ex)
+            {
+                Setting._logger.LogEvent("[Error]:Device reboot of index " + deviceIndex + " threw " + ex.Message);
+            }
             CheckErrorStatus(deviceIndex, statusCode);
             FinishTask(deviceIndex);
 
