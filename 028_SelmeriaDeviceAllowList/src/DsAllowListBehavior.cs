@@ -36,8 +36,7 @@ namespace Selmeria.Device.AllowList
         private int _maxRuleNumber;
         /// <summary>
         /// Set to true by any exception in BGW_GetAllowList, which then makes GetAllowList report
-        /// -1. Nothing in this class sets it back to false, so later reads on the same instance
-        /// also report -1.
+        /// -1. GetAllowList sets it back to false before each read.
         /// </summary>
         public bool isOthersLogin = false;
 
@@ -82,6 +81,7 @@ namespace Selmeria.Device.AllowList
             // only tracks this call's job.
             DsList.OneInfoList[tIndex].dsBackgroundWorker = new BackgroundWorker();
             DsList.OneInfoList[tIndex].isBackgroundWorkerFinish = false;
+            isOthersLogin = false;
             DsList.OneInfoList[tIndex].dsBackgroundWorker.DoWork += new DoWorkEventHandler(BGW_GetAllowList);
             DsList.OneInfoList[tIndex].dsBackgroundWorker.RunWorkerAsync(tIndex);
             // Blocks the caller, polling every 100 ms, so the fields filled by the worker are
@@ -107,7 +107,8 @@ namespace Selmeria.Device.AllowList
 
         /// <summary>
         /// Starts an asynchronous write and returns 1 as soon as both workers have started, or -1
-        /// when e is null. A return of 1 says nothing about the device. The outcome arrives later
+        /// when e is null or the previous job is still being reported. A return of 1 says nothing
+        /// about the device. The outcome arrives later
         /// through _setCallBack.
         /// </summary>
         public object SetAllowList(object e)
@@ -123,6 +124,11 @@ namespace Selmeria.Device.AllowList
                 return retValue;
             }
 
+            if (jobStatusWorker.IsBusy)
+            {
+                return retValue;
+            }
+            _operationStatusList.Clear();
             int tIndex = DsList.GetIndexByDeviceAddress(requestAllowList.deviceAddress);
             (int, RequestAllowList) orderPair = (tIndex, requestAllowList);
             DsList.OneInfoList[tIndex].dsBackgroundWorker = new BackgroundWorker();
@@ -210,6 +216,7 @@ namespace Selmeria.Device.AllowList
                                     // The MGate path always reports 24 slots, whatever the device
                                     // holds.
                                     _maxRuleNumber = 24;
+                                    _rule = new List<AllowListRule>();
                                     if (ipFilter.enable == 1)
                                     {
                                         _enable = true;
@@ -274,6 +281,7 @@ namespace Selmeria.Device.AllowList
                                     {
                                         // The device's slot count becomes the reported maximum.
                                         _maxRuleNumber = num;
+                                        _rule = new List<AllowListRule>();
                                         if (enable == 1)
                                         {
                                             _enable = true;
@@ -334,6 +342,7 @@ namespace Selmeria.Device.AllowList
                                     // Same handling as the apid fallback above, for devices that
                                     // are not MGate.
                                     _maxRuleNumber = num;
+                                    _rule = new List<AllowListRule>();
                                     if (enable == 1)
                                     {
                                         _enable = true;
@@ -400,8 +409,8 @@ namespace Selmeria.Device.AllowList
                             // attempted.
                             if (result != 1) { Console.WriteLine("sdsc_Login failed ret = {0}", result); }
                             SDSCI.ACCESSIBLE_IP_LIST_RESPONSE m_resAccessibleIP = new();
-                            // Unlike the DSCI branch, this one starts from an empty rule list and
-                            // a false flag, so earlier results never mix in.
+                            // Unlike the DSCI branch, this one clears the rule list and the flag
+                            // even when the read fails, so earlier results never mix in.
                             _enable = false;
                             _rule = new List<AllowListRule>();
                             result = SDSCI.sdsc_GetAccessibleIP(DsList.OneInfoList[index].ds_handle, ref m_resAccessibleIP);
@@ -427,12 +436,8 @@ namespace Selmeria.Device.AllowList
                             }
                             else
                             {
-                                // Status entries are only added by BGW_SetAllowList. If none
-                                // exists, this throws, and the catch below marks the read as
-                                // failed.
-                                _operationStatusList[0].status = "failed";
-                                _operationStatusList[0].message.key = "Fail";
-                                _operationStatusList[0].message.value = "Get Current Network Setting Fail";
+                                // The read failed, so GetAllowList reports -1 through this flag.
+                                isOthersLogin = true;
                             }
                             break;
                         }
@@ -440,8 +445,8 @@ namespace Selmeria.Device.AllowList
             }
             catch (Exception exception)
             {
-                // Any failure, such as an invalid index or a missing status entry, is reported to
-                // GetAllowList through this flag.
+                // Any failure, such as an invalid index, is reported to GetAllowList through this
+                // flag.
                 isOthersLogin = true;
                 Setting.logger.LogEvent("BGW_GetAllowList Error : {0}", exception);
             }
@@ -496,6 +501,13 @@ namespace Selmeria.Device.AllowList
                             DsList.OneInfoList[index].password); // UTF-8 password.
 
                             
+                            if (statusCode != 1)
+                            {
+                                _operationStatusList[0].status = "failed";
+                                _operationStatusList[0].message.key = "CMD_ALLOWLIST_IPFILTER_FAIL";
+                                _operationStatusList[0].message.value = "Allowlist - Action failed for unknown reason. Please retry.";
+                                break;
+                            }
                             DSCI.MGATE_ACCESSIP_RET IPFilter = new();
                             IPFilter.info = new DSCI.ACCESSIPINFO_MGATE[24];
                             // Slots past the request's rule count stay zeroed, which the read path
@@ -531,8 +543,8 @@ namespace Selmeria.Device.AllowList
                                 IPFilter.enable = 1;
                             }
 
-                            // The login status above is overwritten here. Only the outcome of the
-                            // set call decides what happens next.
+                            // The login status was checked above. From here, only the outcome of
+                            // the set call decides what happens next.
                             statusCode = DSCI.dsc_SetMGate_IPFilter(DsList.OneInfoList[index].ds_handle,
                                 IPFilter);
 
@@ -561,6 +573,7 @@ namespace Selmeria.Device.AllowList
                                         _operationStatusList[0].message.value = "Allowlist - Action failed for unknown reason. Please retry.";
                                         break;
                                 }
+                                DSCI.dsc_Logout(DsList.OneInfoList[index].ds_handle);
                                 // Leaves the switch on mType, skipping the save and restart.
                                 break;
                             }
@@ -637,6 +650,14 @@ namespace Selmeria.Device.AllowList
                             DsList.OneInfoList[index].userName, // UTF-8 user name.
                             DsList.OneInfoList[index].password); // UTF-8 password.
 
+                            if (statusCode != 1)
+                            {
+                                _operationStatusList[0].status = "failed";
+                                _operationStatusList[0].message.key = "CMD_ALLOWLIST_IPFILTER_FAIL";
+                                _operationStatusList[0].message.value = "Allowlist - Unknown error occured. Please retry.";
+                                break;
+                            }
+
                             // Up to 24 rules are written. Slots past the request's count stay
                             // zeroed.
                             DSCI.ACCESSIPINFO[] ipFilter = new DSCI.ACCESSIPINFO[24];
@@ -698,11 +719,25 @@ namespace Selmeria.Device.AllowList
                                         _operationStatusList[0].message.value = "Allowlist - Unknown error occured. Please retry.";
                                         break;
                                 }
+                                DSCI.dsc_Logout(DsList.OneInfoList[index].ds_handle);
                                 break;
                             }
 
+                            if (num < requestAllowList.rule.Count)
+                            {
+                                _operationStatusList[0].status = "failed";
+                                _operationStatusList[0].message.key = "CMD_ALLOWLIST_IPFILTER_PARAM";
+                                _operationStatusList[0].message.value = "Allowlist - Input values do not comply. Please check and retry.";
+                                DSCI.dsc_Logout(DsList.OneInfoList[index].ds_handle);
+                                break;
+                            }
+                            if (num > ipFilter.Length)
+                            {
+                                Array.Resize(ref ipFilter, num);
+                            }
+
                             // Sends the device's own slot count from the read above, not the
-                            // request's rule count. The 24-entry array must cover that count.
+                            // request's rule count. The array is grown above to cover that count.
                             statusCode = DSCI.dsc_SetIPFilter_ex(DsList.OneInfoList[index].ds_handle,
                                 enable, ipFilter, num);
 
@@ -731,6 +766,7 @@ namespace Selmeria.Device.AllowList
                                         _operationStatusList[0].message.value = "Allowlist - Unknown error occured. Please retry.";
                                         break;
                                 }
+                                DSCI.dsc_Logout(DsList.OneInfoList[index].ds_handle);
                                 // A failed set skips the save, so the device keeps its previous
                                 // list.
                                 break;
@@ -918,9 +954,11 @@ namespace Selmeria.Device.AllowList
             }
             catch (Exception exception)
             {
-                // Exceptions are only logged. Status entry [0] keeps whatever it held, which may
-                // still be "running".
+                // Exceptions are logged and mark status entry [0] as failed.
                 Setting.logger.LogEvent("BGW_SetAllowList Error : {0}", exception);
+                _operationStatusList[0].status = "failed";
+                _operationStatusList[0].message.key = "CMD_ALLOWLIST_IPFILTER_FAIL";
+                _operationStatusList[0].message.value = "Allowlist - Unknown error occured. Please retry.";
             }
 
         }
