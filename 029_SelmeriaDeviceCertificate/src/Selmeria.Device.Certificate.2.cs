@@ -104,6 +104,7 @@ namespace Selmeria.Device.Certificate
                         || jobStatus.deviceOperationStatusList[deviceIndexList[i]].securityStatus.Equals("failed"))
                         continue;
 
+                    jobStatus.deviceOperationStatusList[deviceIndexList[i]].securityStatus = "running";
                     BackgroundWorker bgwDeviceSecurity = new BackgroundWorker();
                     bgwDeviceSecurity.DoWork += BGW_DoWork2;
                     bgwDeviceSecurity.RunWorkerAsync(deviceIndexList[i]);
@@ -318,6 +319,9 @@ namespace Selmeria.Device.Certificate
 
                 Thread.Sleep(30 * 1000);
             } while (retry < 5);
+
+            if (retry >= 5)
+                statusCode = (int)HttpStatusCode.BadRequest;
 
             GlobalSettings._logger.LogEvent(ipAddress + " EnableProvisioningConfiguration " + statusCode.ToString());
             return statusCode;
