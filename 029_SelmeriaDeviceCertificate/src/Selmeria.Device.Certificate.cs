@@ -89,13 +89,16 @@ namespace Selmeria.Device.Certificate
                         {
                             continue;
                         }
+                        this.jobStatus.deviceOperationStatusList[this.deviceIndexList[i]].passwordStatus = "running";
                         var BGW = new BackgroundWorker();
                         BGW.DoWork += new DoWorkEventHandler(BGW_DoWork2);
                         BGW.RunWorkerAsync(this.deviceIndexList[i]);
                         BGW.WorkerReportsProgress = true;
                         BackgroundWorkerList.Add(BGW);
+                        isDeviceSecurityCompleted = false;
 
-                    }else if (this.jobStatus.deviceOperationStatusList[this.deviceIndexList[i]].passwordStatus.Equals("pending"))
+                    }else if (this.jobStatus.deviceOperationStatusList[this.deviceIndexList[i]].passwordStatus.Equals("pending")
+                        || this.jobStatus.deviceOperationStatusList[this.deviceIndexList[i]].passwordStatus.Equals("running"))
                         isDeviceSecurityCompleted = false;
                 }
 
@@ -176,7 +179,8 @@ namespace Selmeria.Device.Certificate
                     statusCode = 200;
                 }
 
-                GlobalSettings._tpeAndPlatformList.data.tpeDevices[globalDeviceIndex].parameterForDeviceScanning.password = this.security.newPassword;
+                if (statusCode == 200)
+                    GlobalSettings._tpeAndPlatformList.data.tpeDevices[globalDeviceIndex].parameterForDeviceScanning.password = this.security.newPassword;
 
             }
 
