@@ -25,9 +25,14 @@ public class DsLocateBehavior {
                 DsList.OneInfoList[idx].ds_handle,
                 DsList.OneInfoList[idx].userName,
                 DsList.OneInfoList[idx].password);
+            if(ret != (int)EventStruct.DSCE_SUCCEED){
+                return -1;
+            }
             
             if((modelFlag & (uint)DeviceType.DEV_TPE_IS_CAM) != 0 && 
                 (modelFlag & (uint)DeviceType.DEV_TPE_IS_ENCORDER) == 0){
+                DSCI.dsc_Logout(
+                    DsList.OneInfoList[idx].ds_handle);
                 return -1;//not support this device
             }
             if(locateOption){
@@ -52,7 +57,9 @@ public class DsLocateBehavior {
                 loginInfo,
                 ref loginInfoResponse);
             if(sdstatus != (int)EventStruct.DSCE_SUCCEED){
-                Console.WriteLine("sdsc_Login failed returnCode = {0}", sdstatus);}
+                Console.WriteLine("sdsc_Login failed returnCode = {0}", sdstatus);
+                message = "Failed";
+                return -1;}
             SDSCI.SET_LOCATE Locate = new SDSCI.SET_LOCATE();
             SDSCI.SET_LOCATE_RESPONSE LocateResponse = new SDSCI.SET_LOCATE_RESPONSE();
             if(locateOption){
