@@ -77,6 +77,7 @@ namespace Selmeria.Device.Control
             IDDDeviceAddress deviceAddress = new IDDDeviceAddress();
             var resetListLength = 0;
             ResetDsOneInfomationList.Clear();
+            _operationStatusList.Clear();
             //set job status.
             _setCallBack("JOB_STATUS", "start", _operationStatusList);
             for (int i = 0; i < deviceAddressList.Count; i++)
@@ -228,6 +229,7 @@ namespace Selmeria.Device.Control
                 }
             }
 
+            bool loggedIn = false;
             try
             {
                 int returnCode;
@@ -236,6 +238,7 @@ namespace Selmeria.Device.Control
                     case (int)DSCIReturnCode.DSCI_TYPE_TPE2:
                     {
                         returnCode = DSCI.dsc_Login_Express(DsList.OneInfoList[devIndex].ds_handle, DsList.OneInfoList[devIndex].userName, DsList.OneInfoList[devIndex].password);
+                        loggedIn = true;
                         unsafe
                         {
                             if (keepNetworkSetting)
@@ -261,7 +264,7 @@ namespace Selmeria.Device.Control
 
                                             case (int)DSCIReturnCode.DSCE_SOCKET:
                                                 operationStatus.status = "failed";
-                                                operationStatus.message.key = "CMD_RESET_IPV4_GATEWAY_SOCKET";
+                                                operationStatus.message.key = "CMD_RESET_IPV4_NETMASK_SOCKET";
                                                 operationStatus.message.value = "Reset - Unable to connect while performing Keep IP. Please check  IP configuration in device before processing further.";
                                                 break;
 
@@ -823,6 +826,7 @@ namespace Selmeria.Device.Control
 
                             returnCode = DSCI.dsc_SaveAndRestart(DsList.OneInfoList[devIndex].ds_handle);
 
+                            loggedIn = false;
                             DSCI.dsc_Logout(DsList.OneInfoList[devIndex].ds_handle);
 
                             if (returnCode != (int)DSCIReturnCode.DSC_NOERR)
@@ -1047,6 +1051,11 @@ namespace Selmeria.Device.Control
             catch (Exception ex)
             {
                 Setting.logger.LogEvent("BGW_Reset Error : {0}", ex);
+            }
+            finally
+            {
+                if (loggedIn)
+                    DSCI.dsc_Logout(DsList.OneInfoList[devIndex].ds_handle);
             }
         }
 
