@@ -249,7 +249,9 @@ namespace Selmeria.Device.Control
             var ipAddress = (string)parameters[0];
             var status = (string)parameters[1];
 
-            int jobStatusIndex = GlobalSettings._jobStatus.deviceOperationStatusList.FindIndex(existingDevice => existingDevice.ipAddress.Contains(ipAddress));
+            int jobStatusIndex = GlobalSettings._jobStatus.deviceOperationStatusList.FindIndex(existingDevice => existingDevice.ipAddress.Equals(ipAddress));
+            if (jobStatusIndex < 0)
+                return;
 
             int statusCode = 0;
             string message = string.Empty;
