@@ -33,6 +33,7 @@ namespace Selmeria.Device.Network
         public delegate void SetCallBack(string eventType, string status, List<IDDDeviceOperationStatus> operationStatusList);
         private static readonly object _opStatusLock = new object();
         private StatusMessage message = new StatusMessage();
+        private readonly Dictionary<int, StatusMessage> _deviceMessages = new Dictionary<int, StatusMessage>();
         static int RestartTimeout = 75;
         private static string CurrentMac;
         private static bool FindMatchDevice;
@@ -89,6 +90,10 @@ namespace Selmeria.Device.Network
             IDDDeviceAddress tempDeviceAddress = new IDDDeviceAddress();
 
             SettingDsOneInfomationList.Clear();
+            lock (_opStatusLock)
+            {
+                _deviceMessages.Clear();
+            }
             int index;
             int j;
             for (j = 0; j < deviceAddressList.Count; j++)
@@ -165,7 +170,10 @@ namespace Selmeria.Device.Network
 
                     networkSetting.ipv6Configuration.prefix = OneInfoList[SettingDsOneInfomationList[i1]].prefix;
                     networkSetting.ipv6Configuration.gateway = OneInfoList[SettingDsOneInfomationList[i1]].gatewayIPv6;
-                    networkSetting.ipv6Configuration.message = message;
+                    lock (_opStatusLock)
+                    {
+                        networkSetting.ipv6Configuration.message = _deviceMessages.TryGetValue(SettingDsOneInfomationList[i1], out StatusMessage deviceMessage) ? deviceMessage : new StatusMessage();
+                    }
                 }
                 networkSettingList.Add(networkSetting);
                 i1++;
@@ -203,6 +211,10 @@ namespace Selmeria.Device.Network
             int index = 0;
 
             SettingDsOneInfomationList.Clear();
+            lock (_opStatusLock)
+            {
+                _operationStatusList.Clear();
+            }
             for (int j = 0; j < networkSettingList.Count; j++)
             {
                 List<int> indexHasBeenSetting = new List<int>();
@@ -229,6 +241,11 @@ namespace Selmeria.Device.Network
                 OneInfoList[index].dsBackgroundWorker.DoWork += new DoWorkEventHandler(BGW_SetNetworkSetting);
                 OneInfoList[index].dsBackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BGW_NetworkSetting_compeleted);
                 OneInfoList[index].dsBackgroundWorker.RunWorkerAsync(listTuple);
+            }
+            if (webSocketWorker.IsBusy)
+            {
+                webSocketWorker = new BackgroundWorker();
+                webSocketWorker.DoWork += new DoWorkEventHandler(BGW_setJobStatus);
             }
             webSocketWorker.RunWorkerAsync();
             return 1;
@@ -348,19 +365,24 @@ namespace Selmeria.Device.Network
                                     }
                                     else
                                     {
+                                        StatusMessage deviceMessage = new StatusMessage();
+                                        lock (_opStatusLock)
+                                        {
+                                            _deviceMessages[index] = deviceMessage;
+                                        }
                                         switch (returnCode)
                                         {
                                             case DSC_ERR_TIMEOUT:
-                                                message.key = "CMD_ASSIGN_IP_IPV6_PREFIX_TOUT";
+                                                deviceMessage.key = "CMD_ASSIGN_IP_IPV6_PREFIX_TOUT";
                                                 goto end;
                                             case DSC_ERR_SOCKET:
-                                                message.key = "CMD_ASSIGN_IP_IPV6_PREFIX_SOCKET";
+                                                deviceMessage.key = "CMD_ASSIGN_IP_IPV6_PREFIX_SOCKET";
                                                 goto end;
                                             case DSC_ERR_PARAM:
-                                                message.key = "CMD_ASSIGN_IP_IPV6_PREFIX_PARAM";
+                                                deviceMessage.key = "CMD_ASSIGN_IP_IPV6_PREFIX_PARAM";
                                                 goto end;
                                             default:
-                                                message.key = "CMD_ASSIGN_IP_IPV6_PREFIX_FAIL";
+                                                deviceMessage.key = "CMD_ASSIGN_IP_IPV6_PREFIX_FAIL";
                                                 goto end;
                                         }
                                     }
@@ -465,6 +487,7 @@ namespace Selmeria.Device.Network
         {
             int index;
             int operationStatusIdx;
+            bool dscLogoutPending = false;
             NetworkSetting networkSetting = new NetworkSetting();
             List<int> deviceIndextotal = new List<int>();
 
@@ -515,6 +538,7 @@ namespace Selmeria.Device.Network
                         {
                             int returnCode;
                             returnCode = dsc_Login_Express(OneInfoList[index].ds_handle, OneInfoList[index].userName, OneInfoList[index].password);
+                            dscLogoutPending = true;
                             if (networkSetting.ipv4Configuration != null)
                             {
                                 returnCode = dsc_SetIP(OneInfoList[index].ds_handle, 0xFF, IPStringToInt(networkSetting.ipv4Configuration.ipAddress));
@@ -734,6 +758,7 @@ namespace Selmeria.Device.Network
                             }
                             returnCode = dsc_SaveAndRestart(OneInfoList[index].ds_handle);
                             dsc_Logout(OneInfoList[index].ds_handle);
+                            dscLogoutPending = false;
                             if (returnCode != DSC_NO_ERROR)
                             {
                                 switch (returnCode)
@@ -987,10 +1012,22 @@ namespace Selmeria.Device.Network
                         }
                 }
             end:
+                if (dscLogoutPending)
+                {
+                    dsc_Logout(OneInfoList[index].ds_handle);
+                }
                 e.Result = index;
             }
             catch (Exception ex)
             {
+                if (dscLogoutPending)
+                {
+                    dsc_Logout(OneInfoList[index].ds_handle);
+                }
+                _operationStatusList[operationStatusIdx].status = "failed";
+                _operationStatusList[operationStatusIdx].message.key = "CMD_ASSIGN_IP_NETWORK_SETTING_FAIL";
+                _operationStatusList[operationStatusIdx].message.value = "Assign IP - Unknown error occurred. Please retry.";
+                e.Result = index;
                 logger.LogEvent("BGW_SetNetworkSetting Error : {0}", new object[] { ex });
             }
         }
