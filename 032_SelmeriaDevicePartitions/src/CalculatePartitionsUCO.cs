@@ -32,7 +32,7 @@ namespace Selmeria.Device.Partitions
                 deviceLogin.id = deviceInfo.id;
 
                 int index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(
-                      existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress)
+                      existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress
                 );
 
                 deviceInfo.partitionOptions = device.GetPartitionList(deviceInfo, ref _statuscode, deviceLogin);
