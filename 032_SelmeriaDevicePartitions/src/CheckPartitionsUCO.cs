@@ -39,7 +39,7 @@ namespace Selmeria.Device.Partitions
                     deviceLogin.id = deviceInfo.id;
 
                     int index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(
-                          existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress)
+                          existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress
                     );
 
                     deviceInfo.partitionOptions = device.GetPartitionList(deviceInfo, ref _statuscode, deviceLogin);
@@ -98,7 +98,7 @@ namespace Selmeria.Device.Partitions
                     jobStatus.deviceOperationStatusList[deviceIndex].message.value = errorMessage.error.message;
                 }
 
-                return _statuscode;
+                return (errorMessage.error != null && _statuscode == 200) ? (int)errorMessage.error.code : _statuscode;
             }
             catch (Exception ex)
             {
