@@ -416,6 +416,10 @@ namespace Selmeria.Device.TPEInformation
 
 			int start_index = start_amp + name.Length;
 			int end_amp = capa.IndexOf("\n", start_index, capa.Length - start_index);
+			if (end_amp == -1)
+				end_amp = capa.IndexOf('\0', start_index);
+			if (end_amp == -1)
+				end_amp = capa.Length;
 
 			str_buf = capa.Substring(start_index + 1, end_amp - start_index - 1);
 		}
