@@ -236,9 +236,10 @@ namespace Selmeria.Device.TPEInformation
 
                 return statusCode;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 statusCode = 400;
+                Console.WriteLine("Execute AWS Exception : {0}", ex);
                 return statusCode;
             }
         }
@@ -328,7 +329,7 @@ namespace Selmeria.Device.TPEInformation
                         task.description = devTask["description"].ToString();
                         task.path = devTask["path"].ToString();
                         task.method = devTask["method"].ToString();
-                        task.payload = devTask["post"].ToString();
+                        task.payload = devTask["post"]?.ToString();
                         DeviceTaskList.Add(task);
                     }
                 }
