@@ -558,7 +558,7 @@ namespace Selmeria.Device.TPEInformation
                     // macAddress1
                     if (DSCI.BYTEtoMAC(oneInfo.ds_info.mac) == "00:00:00:00:00:00")
                     {
-                        dev.macAddress1 = "";
+                        dev.macAddress1 = " - ";
                     }
                     else
                     {
