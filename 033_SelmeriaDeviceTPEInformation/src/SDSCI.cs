@@ -314,7 +314,7 @@ namespace Selmeria.Device.TPEInformation
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = TIMESTAMP_LEN + 1)]
             public string successful_login_time;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = FAIL_LOGIN_TIME_NUM * (TIMESTAMP_LEN + 1))]
-            public char[,] failure_login_time;
+            public char[] failure_login_time;
 
             public SUCCESSFUL_LOGIN successful_login;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = FAIL_LOGIN_TIME_NUM)]
