@@ -52,7 +52,7 @@ namespace Selmeria.Device.TPEInformation
                 taskTimezone.method = "GET";
                 tpeDevice.Execute(taskTimezone, ref statusCode, ref responseString);
                 Timezone timezoneData = JsonConvert.DeserializeObject<Timezone>(responseString);
-                string timezone = timezoneData.data.zone.FirstOrDefault(zone => zone.cca2.Equals(System.Globalization.RegionInfo.CurrentRegion.Name)).name;
+                string timezone = timezoneData.data.zone.FirstOrDefault(zone => zone.cca2.Equals(System.Globalization.RegionInfo.CurrentRegion.Name))?.name ?? timeRoot.data.timezone;
 
                 //Create Culture
                 System.Globalization.CultureInfo customCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
