@@ -35,6 +35,8 @@ namespace Selmeria.Device.TPEInformation
                 DeviceApi tpeDevice = new DeviceApi(deviceLogin, ipAddress);
 
                 int tryCount = 0;
+                int notReadyCount = 0;
+                bool ready = false;
                 System.Threading.Thread.Sleep(waitTime);
                 do
                 {
@@ -42,14 +44,21 @@ namespace Selmeria.Device.TPEInformation
                     if (statusCode == (int)System.Net.HttpStatusCode.OK)
                     {
                         var welcomeRoot = JsonConvert.DeserializeObject<WelcomeRoot>(responseString);
-                        if (welcomeRoot.data.state.Equals("normal") && welcomeRoot.data.stateInternal.Equals("ready")) break;
+                        if (welcomeRoot.data.state.Equals("normal") && welcomeRoot.data.stateInternal.Equals("ready")) { ready = true; break; }
+                        notReadyCount++;
+                        System.Threading.Thread.Sleep(1000);
                     }
                     else
                     {
                         tryCount++;
                         System.Threading.Thread.Sleep(1000);
                     }
-                } while (tryCount < 30);
+                } while (tryCount < 30 && notReadyCount < 600);
+                // callers (020 AutoUpdate:208, ManualUpdate:234) take 200 as "device back and ready"
+                if (statusCode == (int)System.Net.HttpStatusCode.OK && !ready)
+                {
+                    statusCode = 503;
+                }
             }
             catch (Exception)
             {
