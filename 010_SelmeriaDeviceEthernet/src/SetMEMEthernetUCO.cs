@@ -50,7 +50,7 @@ namespace Selmeria.Device.Ethernet
                     }
                     if (statusCode == 200)
                     {
-                        int findIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(deviceInfo.ipAddress));
+                        int findIndex = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == deviceInfo.ipAddress);
                         Setting._tpeAndPlatformList.data.platformDevices[findIndex].ethernetConnect = deviceInfo.ethernetConnect;
                         Setting._tpeAndPlatformList.data.platformDevices[findIndex].netmask = deviceInfo.netmask;
                         Setting._tpeAndPlatformList.data.platformDevices[findIndex].ipv6Mode = deviceInfo.ipv6Mode;

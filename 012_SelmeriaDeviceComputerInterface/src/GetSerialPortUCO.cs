@@ -41,7 +41,7 @@ namespace Selmeria.Device.ComputerInterface
                     errorMessage.error = new Selmeria.Device.Job.Error();
                     errorMessage.error.message = "Your session has expired. Please unlock the device to continue";
                     errorMessage.error.code = 401;
-                    int index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress.Contains(device.ipAddress));
+                    int index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice => existingDevice.ipAddress == device.ipAddress);
 
                     JobStatus lockedStatus = new JobStatus();
                     lockedStatus.deviceOperationStatusList = new List<DeviceOperationStatusList>();

@@ -29,7 +29,7 @@ public class CalculateSpaceUCO
             for (int i = 0; i < calculateSpaceOfJobs.deviceIpList.Count; i++)
             {
                 int index = Setting._tpeAndPlatformList.data.platformDevices.FindIndex(existingDevice =>
-                    existingDevice.ipAddress.Contains(calculateSpaceOfJobs.deviceIpList[i]));
+                    existingDevice.ipAddress == calculateSpaceOfJobs.deviceIpList[i]);
                 if (index != -1)
                 {
                     int statusCode = 0;
