@@ -183,7 +183,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                             // count is updated; that update may also evict another package from
                             // the pool.
                             statusCode = SoftwareUpgradeUCO.SetFirmwareVersion(deviceOperationStatusList, newlogin, softwareUpgradeUCO, statusCode, ipAddress);
-                            CalculateDeb(downloadpath);
+                            CalculateDeb(debUrlfileLocalpath);
                             message.key = "SUCCESS";
                             GlobalSettings._logger.LogEvent($"[Software Upgrade] AIG: Upgrade(AIG) success");
                         }
@@ -210,7 +210,7 @@ namespace Selmeria.Device.SoftwareUpgrade
                         if (welcome == 200)
                         {
                             statusCode = SoftwareUpgradeUCO.SetFirmwareVersion(deviceOperationStatusList, newlogin, softwareUpgradeUCO, statusCode, ipAddress);
-                            CalculateDeb(downloadpath);
+                            CalculateDeb(debUrlfileLocalpath);
                             message.key = "SUCCESS";
                             message.value = null;
                             GlobalSettings._logger.LogEvent($"[Software Upgrade] AIG: Upgrade(AIG) success");
@@ -424,7 +424,7 @@ namespace Selmeria.Device.SoftwareUpgrade
         /// <summary>
         /// Guards the FindIndex and Add calls on the shared download list made below.
         /// </summary>
-        private readonly object Lock = new object();
+        private static readonly object Lock = new object();
         /// <summary>
         /// Returns true only when a verified package is in the working folder. If the file is
         /// absent and no job owns its URL, this call registers an entry, fetches the checksum,
@@ -442,27 +442,29 @@ namespace Selmeria.Device.SoftwareUpgrade
                 if (!File.Exists(debLocalpath))
                 {
                     int downloadDebIndex = -1;
+                    SoftwareUpgradeCheck.SoftwareUpgradeByUrl softwareUpgradeByUrl = null;
                     lock (Lock)
                     {
                         // Entries are matched on the full package URL stored in debFileName, not
                         // on the local file name.
                         downloadDebIndex = GlobalSettings._debDownloadList.FindIndex(x => x.debFileName == debUrl);
+                        if (downloadDebIndex == -1)
+                        {
+                            softwareUpgradeByUrl = new SoftwareUpgradeCheck.SoftwareUpgradeByUrl();
+                            softwareUpgradeByUrl.firstDownload = true;
+                            softwareUpgradeByUrl.debFileName = debUrl;
+                            softwareUpgradeByUrl.debFileSucceed = false;
+                            softwareUpgradeByUrl.downloadCompleted = false;
+                            GlobalSettings._debDownloadList.Add(softwareUpgradeByUrl);
+                        }
                     }
 
                     if (downloadDebIndex == -1)
                     {
                         Debug.WriteLine("download Start " + debUrl);
-                        var softwareUpgradeByUrl = new SoftwareUpgradeCheck.SoftwareUpgradeByUrl();
-                        softwareUpgradeByUrl.firstDownload = true;
-                        softwareUpgradeByUrl.debFileName = debUrl;
-                        softwareUpgradeByUrl.debFileSucceed = false;
-                        softwareUpgradeByUrl.downloadCompleted = false;
-
-                        lock (Lock)
+                        lock (Lock) downloadDebIndex = GlobalSettings._debDownloadList.FindIndex(x => x == softwareUpgradeByUrl);
+                        try
                         {
-                            GlobalSettings._debDownloadList.Add(softwareUpgradeByUrl);
-                        }
-                        downloadDebIndex = GlobalSettings._debDownloadList.FindIndex(x => x.debFileName == debUrl);
 
                         string debFromPoolPath;
                         // debFromPoolPath is the copy source used later if the pool checksum
@@ -534,10 +536,14 @@ namespace Selmeria.Device.SoftwareUpgrade
                             }
                         }
 
-                        // The result is stored before the completion flag is set. Waiting callers
-                        // read debFileSucceed only after seeing downloadCompleted.
-                        GlobalSettings._debDownloadList[downloadDebIndex].debFileSucceed = downloadSucceed;
-                        GlobalSettings._debDownloadList[downloadDebIndex].downloadCompleted = true;
+                        }
+                        finally
+                        {
+                            // The result is stored before the completion flag is set. Waiting callers
+                            // read debFileSucceed only after seeing downloadCompleted.
+                            softwareUpgradeByUrl.debFileSucceed = downloadSucceed;
+                            softwareUpgradeByUrl.downloadCompleted = true;
+                        }
                         Debug.WriteLine("downloadEnd " + debUrl);
                     }
                     else
@@ -599,7 +605,7 @@ namespace Selmeria.Device.SoftwareUpgrade
         public async Task<bool> CheckFileIntegrity(string debUrl, string debfileName, string checksumFileName, string checksumLocalPath, string debLocalpath)
         {
             var downloadSucceed = await SoftwareUpgradeCheck.DownloadFile(debUrl, debLocalpath);
-            var is_same_sha256 = SHA256Cryptography(debLocalpath, checksumLocalPath);
+            var is_same_sha256 = downloadSucceed && SHA256Cryptography(debLocalpath, checksumLocalPath);
             if (is_same_sha256)
             {
                 FileController fileController = new FileController();
