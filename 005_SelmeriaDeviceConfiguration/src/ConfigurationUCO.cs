@@ -193,6 +193,7 @@ namespace Selmeria.Device.Configuration
                     }
                     else
                     {
+                        jobStatus.deviceOperationStatusList[deviceIndexList[i]].configurationStatus = "running";
                         BackgroundWorker backgroundWorker = new BackgroundWorker();
                         backgroundWorker.DoWork += new DoWorkEventHandler(ConfigurationWork);
                         // Passes the index into deviceOperationStatusList, not the loop position;
