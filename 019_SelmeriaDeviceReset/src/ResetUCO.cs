@@ -145,11 +145,19 @@ namespace Selmeria.Device.Reset
         private void Reset_DoWork(object sender, DoWorkEventArgs e)
         {
             int deviceIndex = (int)e.Argument;
-            PrepareJobStatus(deviceIndex);
+            int statusCode = -1;
+            try
+            {
+                PrepareJobStatus(deviceIndex);
 
-            var deviceInfo = JobUCO.GetMilAccount(deviceIndex, jobStatus);
+                var deviceInfo = JobUCO.GetMilAccount(deviceIndex, jobStatus);
 
-            var statusCode = iSettingResetBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
+                statusCode = iSettingResetBehavior.ExecuteConfigTask(jobStatus, deviceIndex, deviceInfo);
+            }
+            catch (Exception ex)
+            {
+                Setting._logger.LogEvent("[Error]:Device reset of index " + deviceIndex + " threw " + ex.Message);
+            }
 
             CheckErrorStatus(deviceIndex, statusCode);
 
