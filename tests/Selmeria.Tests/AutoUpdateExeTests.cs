@@ -68,4 +68,22 @@ public class AutoUpdateExeTests
         Assert.Equal("https://notes", (string)settings["releasenoteUrl"]);
         Directory.Delete(state, true);
     }
+
+    [Fact]
+    public void UpdateWithoutAPackageKeepsTheInstall()
+    {
+        string state = Directory.CreateTempSubdirectory("up1").FullName, home = Path.Combine(state, "install") + "/";
+        Run(Installer(Path.Combine(state, "v1"), "AIG-QuickON-1.0.0-setup.exe", new() { ["AIGQuickON.json"] = "{\"data\":{}}", ["old.txt"] = "1" }), $"/DIR={home}", state);
+        foreach (var file in UpdaterFiles)
+        {
+            File.Copy(Path.Combine(AppContext.BaseDirectory, file), home + file);
+        }
+        Directory.CreateDirectory(Path.Combine(state, "services", "AIG QuickOn"));
+
+        Assert.Equal(0, Run("dotnet", home + "AutoUpdateExe.dll", state).ExitCode);
+
+        Assert.True(File.Exists(home + "old.txt"));
+        Assert.True(Directory.Exists(Path.Combine(state, "services", "AIG QuickOn")));
+        Directory.Delete(state, true);
+    }
 }
