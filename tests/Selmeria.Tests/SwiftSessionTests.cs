@@ -97,6 +97,10 @@ public class SwiftSessionTests
     {
         await SwiftDevice.Unlocked(client);
         string old = (string)(await FromDevice("api/v1/device/general"))["hostName"];
+        // listed first: a device whose address begins with this one's
+        var devices = Selmeria.Device.Job.Setting._tpeAndPlatformList.data.platformDevices;
+        var prefixed = new Selmeria.Utility.DeviceInfo { ipAddress = SwiftDevice.Ip + "0", lockStatus = true };
+        devices.Insert(0, prefixed);
         try
         {
             var (status, body) = await Hostname("swift-renamed");
@@ -111,6 +115,7 @@ public class SwiftSessionTests
         }
         finally
         {
+            devices.Remove(prefixed);
             await Hostname(old);
         }
     }
