@@ -22,7 +22,7 @@ namespace Selmeria.Device.Protocol
         {
         }
 
-        public int ExecuteSecurityTask(JobStatus jobStatus, int deviceIndex, int ipIndex, DeviceLogin newdeviceLogin)
+        public int ExecuteProtocolTask(JobStatus jobStatus, int deviceIndex, int ipIndex, DeviceLogin newdeviceLogin)
         {
             var device = TPEInformation.Device.SearchIpBySerialNumber(serialNumber, Setting._tpeAndPlatformList.data.platformDevices);
 

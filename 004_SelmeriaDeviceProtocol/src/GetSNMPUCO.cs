@@ -17,7 +17,7 @@ namespace Selmeria.Device.Protocol
         public GetSNMPRoot getSNMPRoot { get; set; }
         public string serialNumber { get; set; }
         public ErrorData errorMessage { get; set; }
-        public int ExecuteSecurityTask(JobStatus jobStatus, int deviceIndex, int ipIndex, DeviceLogin newdeviceLogin)
+        public int ExecuteProtocolTask(JobStatus jobStatus, int deviceIndex, int ipIndex, DeviceLogin newdeviceLogin)
         {
             try
             {

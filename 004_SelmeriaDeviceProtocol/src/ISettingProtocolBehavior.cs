@@ -14,6 +14,6 @@ namespace Selmeria.Device.Protocol
         /// <param name="jobStatus"></param>
         void PrepareTask(List<int> deviceIndexList, JobStatus jobStatus);
         void GetPayloadItem(object payload);
-        int ExecuteSecurityTask(JobStatus jobStatus, int deviceIndex, int ipIndex, DeviceLogin newdeviceLogin);
+        int ExecuteProtocolTask(JobStatus jobStatus, int deviceIndex, int ipIndex, DeviceLogin newdeviceLogin);
     }
 }

@@ -65,7 +65,7 @@ namespace Selmeria.Device.Protocol
         /// <summary>
         /// Executes the security task.
         /// </summary>
-        public async void ExecuteSecurityTask()
+        public async void ExecuteProtocolTask()
         {
             setSNMPUCO.PrepareTask(deviceIndexList, jobStatus);
             List<BackgroundWorker> backgroundWorkers = new List<BackgroundWorker>();

@@ -28,7 +28,7 @@ namespace Swift.Controllers
                 getSNMPUCO.serialNumber = serialNumber;
                 ISettingProtocolBehavior settingBehavior = getSNMPUCO;
                 settingBehavior.PrepareTask(null, null);
-                var statusCode = settingBehavior.ExecuteSecurityTask(null, 0, 0, null);
+                var statusCode = settingBehavior.ExecuteProtocolTask(null, 0, 0, null);
 
                 ErrorData errorData = getSNMPUCO.GetErrorData();
 
@@ -62,7 +62,7 @@ namespace Swift.Controllers
                 getMdnsUCO.serialNumber = serialNumber;
                 ISettingProtocolBehavior settingBehavior = getMdnsUCO;
                 settingBehavior.PrepareTask(null, null);
-                var statusCode = settingBehavior.ExecuteSecurityTask(null, 0, 0, null);
+                var statusCode = settingBehavior.ExecuteProtocolTask(null, 0, 0, null);
 
                 ErrorData errorData = getMdnsUCO.GetErrorData();
 

@@ -654,7 +654,7 @@ namespace Selmeria.Device.Swift
                         Setting._jobStatus.provisioningAction = "protocol";
 
                         var protocol = new Protocol.ProtocolUCO(Setting._jobStatus, abstractJobs);
-                        protocol.ExecuteSecurityTask();
+                        protocol.ExecuteProtocolTask();
                         break;
                     }
                 case "CreateBackupFileOfJobsMEM":
