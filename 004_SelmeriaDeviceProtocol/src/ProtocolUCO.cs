@@ -47,11 +47,11 @@ namespace Selmeria.Device.Protocol
         /// Set Device Index 
         /// </summary>
         /// <param name="jobStatus"></param>
-        /// <param name="securtiyOfJobs"></param>
-        private void InitDeviceIndexList(JobStatus jobStatus, AbstractJobs securtiyOfJobs)
+        /// <param name="protocolOfJobs"></param>
+        private void InitDeviceIndexList(JobStatus jobStatus, AbstractJobs protocolOfJobs)
         {
             this.deviceIndexList = new List<int>();
-            this.deviceIndexList = jobStatus.deviceOperationStatusList.Select((deviceOperationStatus, index) => new { deviceOperationStatus, index }).Where(p => p.deviceOperationStatus.overallStatus != "failed" && securtiyOfJobs.deviceIpList.Contains(p.deviceOperationStatus.ipAddress)).Select(x => x.index).ToList();
+            this.deviceIndexList = jobStatus.deviceOperationStatusList.Select((deviceOperationStatus, index) => new { deviceOperationStatus, index }).Where(p => p.deviceOperationStatus.overallStatus != "failed" && protocolOfJobs.deviceIpList.Contains(p.deviceOperationStatus.ipAddress)).Select(x => x.index).ToList();
 
             this.deviceIndexList.ForEach(index =>
             {
