@@ -43,11 +43,11 @@ using Setting = Selmeria.Device.Job.Setting;
                 getSerialPortUCO.serialNumber = serialNumber;
 
                 getSerialPortUCO._StatusCallBack = new GetSerialPortUCO.StatusCallBack(WebSocketHandler.wsJobStatus);
-                ISettingComputerInterfaceBehavior theo = getSerialPortUCO;
+                ISettingComputerInterfaceBehavior settingBehavior = getSerialPortUCO;
 
-                theo.PrepareTask(null, null);
+                settingBehavior.PrepareTask(null, null);
 
-                int statusCode = theo.ExecuteConfigTask(null, 0, 0, null); //執行step
+                int statusCode = settingBehavior.ExecuteConfigTask(null, 0, 0, null); //執行step
 
                 // Error
                 var errorData = getSerialPortUCO.GetErrorData();
@@ -91,11 +91,11 @@ using Setting = Selmeria.Device.Job.Setting;
                 getDIOUCO.serialNumber = serialNumber;
 
                 getDIOUCO._StatusCallBack = new GetDIOUCO.StatusCallBack(WebSocketHandler.wsJobStatus);
-                ISettingComputerInterfaceBehavior theo = getDIOUCO;
+                ISettingComputerInterfaceBehavior settingBehavior = getDIOUCO;
 
-                theo.PrepareTask(null, null);
+                settingBehavior.PrepareTask(null, null);
 
-                int statusCode = theo.ExecuteConfigTask(null, 0, 0, null); //執行step
+                int statusCode = settingBehavior.ExecuteConfigTask(null, 0, 0, null); //執行step
 
                 // Error
                 var errorData = getDIOUCO.GetErrorData();
@@ -138,11 +138,11 @@ using Setting = Selmeria.Device.Job.Setting;
                 getButtonsUCO.serialNumber = serialNumber;
 
                 getButtonsUCO._StatusCallBack = new GetButtonsUCO.StatusCallBack(WebSocketHandler.wsJobStatus);
-                ISettingComputerInterfaceBehavior theo = getButtonsUCO;
+                ISettingComputerInterfaceBehavior settingBehavior = getButtonsUCO;
 
-                theo.PrepareTask(null, null);
+                settingBehavior.PrepareTask(null, null);
 
-                int statusCode = theo.ExecuteConfigTask(null, 0, 0, null); //執行step
+                int statusCode = settingBehavior.ExecuteConfigTask(null, 0, 0, null); //執行step
                 if (statusCode == StatusCodes.Status404NotFound)
                     statusCode = StatusCodes.Status200OK;
 
