@@ -74,10 +74,9 @@ namespace Selmeria.Device.ComputerInterface
                 string relativeUrl = string.Format("/api/v1/device/serials");
                 deviceTask.path = relativeUrl;
 
-                List<Job.SetSerialPortDataItem> setNtp = [];
-                setNtp = computerInterfaceOfJobs.computerInterfaceItem.serialPort;
+                List<Job.SetSerialPortDataItem> serialPorts = computerInterfaceOfJobs.computerInterfaceItem.serialPort;
 
-                deviceTask.payload = Newtonsoft.Json.JsonConvert.SerializeObject((object)setNtp, Newtonsoft.Json.Formatting.Indented);
+                deviceTask.payload = Newtonsoft.Json.JsonConvert.SerializeObject(serialPorts, Newtonsoft.Json.Formatting.Indented);
 
                 MemPlatformInfo.MEMDeviceApi deviceApi = new MemPlatformInfo.MEMDeviceApi(deviceLogin, ipAddress);
 
@@ -132,7 +131,7 @@ namespace Selmeria.Device.ComputerInterface
                     }
                 }
 
-                deviceTask.payload = Newtonsoft.Json.JsonConvert.SerializeObject((object)setDio, Newtonsoft.Json.Formatting.Indented);
+                deviceTask.payload = Newtonsoft.Json.JsonConvert.SerializeObject(setDio, Newtonsoft.Json.Formatting.Indented);
 
                 MemPlatformInfo.MEMDeviceApi deviceApi = new MemPlatformInfo.MEMDeviceApi(deviceLogin, ipAddress);
 
@@ -171,13 +170,12 @@ namespace Selmeria.Device.ComputerInterface
                 deviceTask.method = "PATCH";
                 string relativeUrl = string.Format("/api/v1/device/buttons/{0}", getButtonsInfo.data[0].name);
                 deviceTask.path = relativeUrl;
-                Job.ButtonsDataItem buttontasks = new Job.ButtonsDataItem();
-                buttontasks = computerInterfaceOfJobs.computerInterfaceItem.buttons;
+                Job.ButtonsDataItem buttontasks = computerInterfaceOfJobs.computerInterfaceItem.buttons;
                 if (buttontasks.action == "snapshotRevert")
                 {
                     buttontasks.customScriptFileName = "customScript.sh";
                 }
-                deviceTask.payload = Newtonsoft.Json.JsonConvert.SerializeObject((object)buttontasks, Newtonsoft.Json.Formatting.Indented);
+                deviceTask.payload = Newtonsoft.Json.JsonConvert.SerializeObject(buttontasks, Newtonsoft.Json.Formatting.Indented);
                 MemPlatformInfo.MEMDeviceApi deviceApi = new MemPlatformInfo.MEMDeviceApi(deviceLogin, ipAddress);
                 deviceApi.Execute(deviceTask, ref statusCode, ref returnPayload);
                 if (returnPayload != null)
