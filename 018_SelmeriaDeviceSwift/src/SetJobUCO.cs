@@ -662,8 +662,8 @@ namespace Selmeria.Device.Swift
                         Setting._logger.LogEvent("CreateBackupFileOfJobsMEM");
                         Setting._jobStatus.provisioningAction = "backup";
                         
-                        var createsnapshot = new Backup.BackupUCO(Setting._jobStatus, abstractJobs, String.Empty);
-                        createsnapshot.BackupTask();
+                        var createBackup = new Backup.BackupUCO(Setting._jobStatus, abstractJobs, String.Empty);
+                        createBackup.BackupTask();
                         break;
                     }
                 case "RestoreBackupFileOfJobsMEM":
@@ -671,8 +671,8 @@ namespace Selmeria.Device.Swift
                         Setting._logger.LogEvent("RestoreBackupFileOfJobsMEM");
                         Setting._jobStatus.provisioningAction = "backup";
                         
-                        var deletesnapshot = new Backup.BackupUCO(Setting._jobStatus, abstractJobs, String.Empty);
-                        deletesnapshot.BackupTask();
+                        var restoreBackup = new Backup.BackupUCO(Setting._jobStatus, abstractJobs, String.Empty);
+                        restoreBackup.BackupTask();
                         break;
                     }
                 case "DeleteBackupFileOfJobsMEM":
@@ -680,8 +680,8 @@ namespace Selmeria.Device.Swift
                         Setting._logger.LogEvent("DeleteBackupFileOfJobsMEM");
                         Setting._jobStatus.provisioningAction = "backup";
                         
-                        var viewsnapshot = new Backup.BackupUCO(Setting._jobStatus, abstractJobs, String.Empty);
-                        viewsnapshot.BackupTask();
+                        var deleteBackup = new Backup.BackupUCO(Setting._jobStatus, abstractJobs, String.Empty);
+                        deleteBackup.BackupTask();
                         break;
                     }
                 case "CreateSnapshotOfJobsMEM":
@@ -689,8 +689,8 @@ namespace Selmeria.Device.Swift
                         Setting._logger.LogEvent("CreateSnapshotOfJobsMEM");
                         Setting._jobStatus.provisioningAction = "snapshot";
                         
-                        var createsnapshot = new Snapshot.SnapshotUCO(Setting._jobStatus, abstractJobs);
-                        createsnapshot.ExecuteSnapshotTask();
+                        var createSnapshot = new Snapshot.SnapshotUCO(Setting._jobStatus, abstractJobs);
+                        createSnapshot.ExecuteSnapshotTask();
                         break;
                     }
                 case "RestoreSnapshotOfJobsMEM":
@@ -698,8 +698,8 @@ namespace Selmeria.Device.Swift
                         Setting._logger.LogEvent("RestoreSnapshotOfJobsMEM");
                         Setting._jobStatus.provisioningAction = "snapshot";
                         
-                        var deletesnapshot = new Snapshot.SnapshotUCO(Setting._jobStatus, abstractJobs);
-                        deletesnapshot.ExecuteSnapshotTask();
+                        var restoreSnapshot = new Snapshot.SnapshotUCO(Setting._jobStatus, abstractJobs);
+                        restoreSnapshot.ExecuteSnapshotTask();
                         break;
                     }
                 case "DeleteSnapshotOfJobsMEM":
@@ -707,8 +707,8 @@ namespace Selmeria.Device.Swift
                         Setting._logger.LogEvent("DeleteSnapshotOfJobsMEM");
                         Setting._jobStatus.provisioningAction = "snapshot";
                         
-                        var viewsnapshot = new Snapshot.SnapshotUCO(Setting._jobStatus, abstractJobs);
-                        viewsnapshot.ExecuteSnapshotTask();
+                        var deleteSnapshot = new Snapshot.SnapshotUCO(Setting._jobStatus, abstractJobs);
+                        deleteSnapshot.ExecuteSnapshotTask();
                         break;
                     }
             }
