@@ -23,7 +23,7 @@ namespace Selmeria.Device.MemPlatformInfo
 
         public static int GetWelcome(string ipAddress, Login deviceLogin, int waitTime)
         {
-            int response = (int)400;
+            int response = 400;
             try
             {
                 string jsonbody = string.Empty;
@@ -64,21 +64,21 @@ namespace Selmeria.Device.MemPlatformInfo
                 if (count >= 10 && response == 200)
                 {
                     // not a 4xx: LoginAndGetDeviceInfo maps 4xx to "Incorrect username or password"
-                    response = (int)503;
+                    response = 503;
                 }
 
 
             }
             catch (Exception ex)
             {
-                response = (int)400;
+                response = 400;
             }
             return response;
         }
 
         public static int CheckWelcomeStatus(string ipAddress, Login deviceLogin, int waitTime, string status)
         {
-            int response = (int)400;
+            int response = 400;
             try
             {
                 string jsonbody = string.Empty;
@@ -113,14 +113,14 @@ namespace Selmeria.Device.MemPlatformInfo
 
                 if (count >= 20)
                 {
-                    response = (int)400;
+                    response = 400;
                 }
 
 
             }
             catch (Exception ex)
             {
-                response = (int)400;
+                response = 400;
             }
             return response;
         }
