@@ -291,7 +291,7 @@ namespace Selmeria.Device.Scanning
                                         FindPlatform.PrepareInstallSwiftAgent(newDevices, shellStreamSSH, ref haveAgent);
                                     }
                                     Job.Setting._logger.LogEvent(newDevices.ipAddress + " tunnelport setting");
-                                    newDevices.tunnelport = new Renci.SshNet.ForwardedPortLocal("localhost", _port, "localhost", 8443);
+                                    newDevices.tunnelport = new Renci.SshNet.ForwardedPortLocal("localhost", _port, "localhost", FindPlatform.AgentPort);
                                     newDevices.tunnelport.Exception += port_Exception;
                                     newDevices.tunnelport.RequestReceived += port_RequestReceived;
                                     newDevices.tunnelSshClient.AddForwardedPort(newDevices.tunnelport);
@@ -703,7 +703,7 @@ namespace Selmeria.Device.Scanning
             {
                 Renci.SshNet.ShellStream shellStreamSSH = deviceInfo.tunnelSshClient.CreateShellStream("xterm", 80, 60, 800, 600, 65536);
                 Job.Setting._logger.LogEvent(deviceInfo.ipv4Address + " " + deviceInfo.ipv6Address + " ReSetTunnel IsConnected");
-                deviceInfo.tunnelport = new Renci.SshNet.ForwardedPortLocal("localhost", deviceInfo.tunnelport.BoundPort, "localhost", 8443);
+                deviceInfo.tunnelport = new Renci.SshNet.ForwardedPortLocal("localhost", deviceInfo.tunnelport.BoundPort, "localhost", FindPlatform.AgentPort);
                 deviceInfo.tunnelport.Exception += port_Exception;
                 deviceInfo.tunnelport.RequestReceived += port_RequestReceived;
                 deviceInfo.tunnelSshClient.AddForwardedPort(deviceInfo.tunnelport);

@@ -193,7 +193,7 @@ public class SetAssignIP
                         deviceInfo.tunnelport.Stop();
                         deviceInfo.tunnelport.Dispose();
                     }
-                    deviceInfo.tunnelport = new ForwardedPortLocal("localhost", boundPort, "localhost", 8443);
+                    deviceInfo.tunnelport = new ForwardedPortLocal("localhost", boundPort, "localhost", FindPlatform.AgentPort);
      
                     deviceInfo.tunnelport.Exception += MEMDeviceUCO.port_Exception;
                     deviceInfo.tunnelport.RequestReceived += MEMDeviceUCO.port_RequestReceived;
