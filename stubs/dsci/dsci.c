@@ -1,5 +1,5 @@
 /* Stand-in for DSCI.dll, the native device server search library that the project declares in
- * 033_SelmeriaDeviceTPEInformation/src/DSCI.cs. It exports only the functions that the search,
+ * Selmeria/Device/TPEInformation/DSCI.cs. It exports only the functions that the search,
  * unlock and locate paths call, with the callers' signatures and struct layouts, and asks the
  * stand-in device (stubs/device) over UDP on loopback for everything it reports. */
 #define LIBNAME "dsci"

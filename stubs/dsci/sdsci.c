@@ -1,5 +1,5 @@
 /* Stand-in for sdsci.dll, the native search library for the newer (web-managed) device servers
- * that the project declares in 033_SelmeriaDeviceTPEInformation/src/SDSCI.cs. It exports only the
+ * that the project declares in Selmeria/Device/TPEInformation/SDSCI.cs. It exports only the
  * functions that the search, unlock and locate paths call, with the callers' signatures and struct
  * layouts, and asks the stand-in device (stubs/device) over UDP on loopback for what it reports. */
 #define LIBNAME "sdsci"
