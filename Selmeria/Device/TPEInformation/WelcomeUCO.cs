@@ -54,7 +54,7 @@ namespace Selmeria.Device.TPEInformation
                         System.Threading.Thread.Sleep(1000);
                     }
                 } while (tryCount < 30 && notReadyCount < 600);
-                // callers (020 AutoUpdate:208, ManualUpdate:234) take 200 as "device back and ready"
+                // callers (SoftwareUpgrade AutoUpdate, ManualUpdate) take 200 as "device back and ready"
                 if (statusCode == (int)System.Net.HttpStatusCode.OK && !ready)
                 {
                     statusCode = 503;
