@@ -142,8 +142,7 @@ namespace Selmeria.Device.Scanning
                 scanDevices.Add((NewSelmeriaCmdDeviceLib.Device)Marshal.PtrToStructure(binary + Marshal.SizeOf(typeof(NewSelmeriaCmdDeviceLib.Device)) * iLoopIndex, typeof(NewSelmeriaCmdDeviceLib.Device)));
             }
             NewSelmeriaCmdDeviceLib.Device_FreeData(binary);
-            List<NewSelmeriaCmdDeviceLib.Device> distinctDevices = scanDevices.Distinct().ToList();
-            scanDevices = distinctDevices;
+            scanDevices = scanDevices.Distinct().ToList();
         }
 
         private static List<NewSelmeriaCmdDeviceLib.Device> CheckDuplicateDevices(List<NewSelmeriaCmdDeviceLib.Device> newDevices, int retry, List<NewSelmeriaCmdDeviceLib.Device> scanDevices)
