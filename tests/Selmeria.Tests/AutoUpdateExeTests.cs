@@ -41,16 +41,24 @@ public class AutoUpdateExeTests
         return process;
     }
 
-    [Fact]
-    public async Task UpdateReplacesTheInstallAndCarriesTheSettingsOver()
+    /// <summary>Version 1.0.0 installed in state/install with the given settings file, the updater's files beside it
+    /// and its service registered; returns the install folder.</summary>
+    private static string InstallVersion1(string state, string settings)
     {
-        string state = Directory.CreateTempSubdirectory("up1").FullName, home = Path.Combine(state, "install") + "/";
-        Run(Installer(Path.Combine(state, "v1"), "AIG-QuickON-1.0.0-setup.exe", new() { ["AIGQuickON.json"] = "{\"data\":{\"tppVersion\":\"1.0.0 (1)\",\"showTutorial\":true}}", ["old.txt"] = "1" }), $"/DIR={home}", state);
+        string home = Path.Combine(state, "install") + "/";
+        Run(Installer(Path.Combine(state, "v1"), "AIG-QuickON-1.0.0-setup.exe", new() { ["AIGQuickON.json"] = settings, ["old.txt"] = "1" }), $"/DIR={home}", state);
         foreach (var file in UpdaterFiles)
         {
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), home + file);
         }
         Directory.CreateDirectory(Path.Combine(state, "services", "AIG QuickOn"));
+        return home;
+    }
+
+    [Fact]
+    public async Task UpdateReplacesTheInstallAndCarriesTheSettingsOver()
+    {
+        string state = Directory.CreateTempSubdirectory("up1").FullName, home = InstallVersion1(state, "{\"data\":{\"tppVersion\":\"1.0.0 (1)\",\"showTutorial\":true}}");
         File.WriteAllText(Path.Combine(state, "services", "AIG QuickOn", "state"), "RUNNING");
         string package = home + "AutoUpdateFolder\\/update-1.1.0";
         ZipFile.ExtractToDirectory(await new HttpClient().GetStreamAsync("https://api.update-prod.example/files/update-1.1.0.zip"), package);
@@ -72,13 +80,7 @@ public class AutoUpdateExeTests
     [Fact]
     public void UpdateWithoutAPackageKeepsTheInstall()
     {
-        string state = Directory.CreateTempSubdirectory("up1").FullName, home = Path.Combine(state, "install") + "/";
-        Run(Installer(Path.Combine(state, "v1"), "AIG-QuickON-1.0.0-setup.exe", new() { ["AIGQuickON.json"] = "{\"data\":{}}", ["old.txt"] = "1" }), $"/DIR={home}", state);
-        foreach (var file in UpdaterFiles)
-        {
-            File.Copy(Path.Combine(AppContext.BaseDirectory, file), home + file);
-        }
-        Directory.CreateDirectory(Path.Combine(state, "services", "AIG QuickOn"));
+        string state = Directory.CreateTempSubdirectory("up1").FullName, home = InstallVersion1(state, "{\"data\":{}}");
 
         Assert.Equal(0, Run("dotnet", home + "AutoUpdateExe.dll", state).ExitCode);
 
