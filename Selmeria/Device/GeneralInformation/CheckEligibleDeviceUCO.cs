@@ -181,7 +181,7 @@ namespace Selmeria.Device.GeneralInformation
             string prerelease = string.Empty;
             try
             {
-                if (!response.Contains("400") && !response.Equals(string.Empty) && response != null)
+                if (response != null && !response.Equals(string.Empty))
                 {
                     var tpedata = ((RepoInfo)JsonConvert.DeserializeObject<RepoInfo>(response));
                     for (int j = 0; j < tpedata.data.Count; j++)
@@ -459,7 +459,8 @@ namespace Selmeria.Device.GeneralInformation
                 request.AddParameter("application/json", ParameterType.RequestBody);
                 var response = client.Execute(request);
                 var statusCode = response.StatusCode;
-                responseContext = response.Content;  //raw content as string
+                if (response.IsSuccessful)
+                    responseContext = response.Content;  //raw content as string
 
             }
             catch (Exception e)
