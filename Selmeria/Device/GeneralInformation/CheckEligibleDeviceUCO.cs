@@ -332,7 +332,7 @@ namespace Selmeria.Device.GeneralInformation
                                     }
                                     else
                                     {
-                                        if (debV >= oldVersion)
+                                        if (debV > oldVersion || (debV == oldVersion && debBuildNumber >= oldBuildNumber))
                                         {
                                             oldVersion = debV;
                                             oldBuildNumber = debBuildNumber;
