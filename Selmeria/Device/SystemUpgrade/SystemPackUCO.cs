@@ -218,11 +218,12 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
             }
             if (extractResult) {
                 shell.WriteLine(string.Format(@$"mx-sw-updater upgrade -l"));
+                extractResult = false;
                 int upgradeCount = 0;
                 do {
                     resultString = shell.Expect(new Regex(@"([$#>:])"), new TimeSpan(0,0,2));
                     if (resultString.Contains("upgrade successfully")) {
-
+                        extractResult = true;
                         break;
                     }
                     Thread.Sleep(2000);
