@@ -61,6 +61,9 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
             return copyFileResult ? 200:400;
 
         } catch (Exception) {
+            if (deviceIndex == 0 && FindDebIndex(tarfileName) == -1) {
+                lock (Lock) Setting._debDownloadList.Add(new SoftwareUpgradeByUrl { debFileName = tarfileName, downloadCompleted = true });
+            }
             if (jobStatus != null && jobStatus.deviceOperationStatusList!=null) {
                 jobStatus.deviceOperationStatusList[deviceIndex].message.key = JobStatusMsgType.UNKNOW_ERROR;
                 jobStatus.deviceOperationStatusList[deviceIndex].message.value = $"[System Upgrade] : Unknown Error";
@@ -247,6 +250,7 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
     }
 
     public void PrepareTask(List<int> deviceIndexList, JobStatus jobStatus) {
+        Setting._debDownloadList.RemoveAll(x => x.debFileName.Contains(tarfileName));
         systemImageRoot = new SystemImageRoot();
         systemImageRoot.data = new SystemImageData();
         systemImageRoot.data.imageList = new List<DataItem>();
