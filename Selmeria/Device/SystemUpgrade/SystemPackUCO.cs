@@ -22,13 +22,14 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
     public SystemUpgradeOfJobs systemUpgradeOfJobs { get; set; }
     public SystemImageRoot systemImageRoot { get; set; }
     private readonly object Lock = new object();
+    private int firstDeviceIndex;
         
     public int ExecuteConfigTask(JobStatus jobStatus, int deviceIndex, DeviceInfo deviceInfo) {
         try {
             var copyFileResult = false;
             var debFindStatus = -1;
             bool IsFailbackIp = systemUpgradeOfJobs.failbackIpList.Any(x => x.Contains(jobStatus.deviceOperationStatusList[deviceIndex].ipAddress));
-            if (deviceIndex == 0)
+            if (deviceIndex == firstDeviceIndex)
             {
                 modelname = deviceInfo.modelName;
                 var downloadUrl = GetDownloadUrlbyID();
@@ -61,7 +62,7 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
             return copyFileResult ? 200:400;
 
         } catch (Exception) {
-            if (deviceIndex == 0 && FindDebIndex(tarfileName) == -1) {
+            if (deviceIndex == firstDeviceIndex && FindDebIndex(tarfileName) == -1) {
                 lock (Lock) Setting._debDownloadList.Add(new SoftwareUpgradeByUrl { debFileName = tarfileName, downloadCompleted = true });
             }
             if (jobStatus != null && jobStatus.deviceOperationStatusList!=null) {
@@ -250,6 +251,7 @@ public class SystemPackUCO : ISettingSystemUpgradeBehavior {
     }
 
     public void PrepareTask(List<int> deviceIndexList, JobStatus jobStatus) {
+        firstDeviceIndex = deviceIndexList.FirstOrDefault();
         Setting._debDownloadList.RemoveAll(x => x.debFileName.Contains(tarfileName));
         systemImageRoot = new SystemImageRoot();
         systemImageRoot.data = new SystemImageData();
