@@ -138,14 +138,21 @@ namespace Selmeria.Device.ComputerInterface
             return result;
         }
         
-        private async void ComputerInterface_DoWork(object sender, DoWorkEventArgs e)
+        private void ComputerInterface_DoWork(object sender, DoWorkEventArgs e)
         {
             List<object> arg = e.Argument as List<object>;
             int deviceIndex = (int)arg[0];
-
-            PrepareJobStatus(deviceIndex);
-            DeviceInfo deviceLogin = JobUCO.GetMilAccount(deviceIndex, jobStatus);
-            int statusCode = setComputerInterfaceUCO.ExecuteConfigTask(jobStatus, deviceIndex, deviceLogin);
+            int statusCode = -1;
+            try
+            {
+                PrepareJobStatus(deviceIndex);
+                DeviceInfo deviceLogin = JobUCO.GetMilAccount(deviceIndex, jobStatus);
+                statusCode = setComputerInterfaceUCO.ExecuteConfigTask(jobStatus, deviceIndex, deviceLogin);
+            }
+            catch (Exception ex)
+            {
+                Setting._logger.LogEvent("[Error]:Set ComputerInterface of index " + deviceIndex + " threw " + ex.Message);
+            }
 
             CheckErrorStatus(deviceIndex, statusCode);
 
