@@ -39,7 +39,7 @@ namespace Selmeria.Device.Ethernet
                 deviceInfo.messageDetails = string.Empty;
                 int statusCode = 0;
                 SetMCMEnable(deviceInfo.tunnelIP, ref statusCode, deviceLogin, agentEthernetConfigOfJobs.enableMCM);
-                if(agentEthernetConfigOfJobs.enableMCM)
+                if(agentEthernetConfigOfJobs.enableMCM && statusCode == 200)
                 {
                     SetLogLevelOfMCM(deviceInfo.tunnelIP, ref statusCode, deviceLogin);
                     if (statusCode == 200)
@@ -109,7 +109,6 @@ namespace Selmeria.Device.Ethernet
                     task.path = string.Format($"/api/v1/system/connection-manager?disable=true");
                 }
                 new MEMDeviceApi(deviceLogin, ipAddress).Execute(task, ref statusCode, ref responseContentData);
-                statusCode = 200;
             }
             catch (Exception ex)
             {
