@@ -51,6 +51,7 @@ namespace Selmeria.Device.SoftwareUpgrade
           var debInfo = await CheckDebUrlfileLocalpathExist();
           GlobalSettings._SoftwareUpgradeByUrlList[index].debFileSucceed = debInfo.find;
           GlobalSettings._SoftwareUpgradeByUrlList[index].debFileName = debInfo.debfilename;
+          GlobalSettings._SoftwareUpgradeByUrlList[index].downloadCompleted = true;
           DebFileName = debInfo.debfilename;
           downloadSucceed = debInfo.find;
         }
@@ -73,14 +74,14 @@ namespace Selmeria.Device.SoftwareUpgrade
     private DebInfo onAirFirstDownloadSoftwareUrl(int index)
     {
       DebInfo debInfo = new DebInfo();
-      while (!GlobalSettings._SoftwareUpgradeByUrlList[index].debFileSucceed)
+      while (!GlobalSettings._SoftwareUpgradeByUrlList[index].downloadCompleted)
       {
         Debug.WriteLine("Waiting for Downloading Deb File");
         GlobalSettings._logger.LogEvent("Waiting for Downloading Deb File");
         Thread.Sleep(10000);
       }
       debInfo.debfilename = GlobalSettings._SoftwareUpgradeByUrlList[index].debFileName;
-      debInfo.find = true;
+      debInfo.find = GlobalSettings._SoftwareUpgradeByUrlList[index].debFileSucceed;
       var path = Path.Combine(folderName, debInfo.debfilename);
       debUrlfileLocalpath = Path.GetFullPath(path);
       return debInfo;
