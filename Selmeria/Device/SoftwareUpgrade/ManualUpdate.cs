@@ -118,7 +118,8 @@ namespace Selmeria.Device.SoftwareUpgrade
           "[Software Upgrade] : File not found, please check your file is available.";
         GlobalSettings._exportCSV.WriteToCSV(jobStatus.deviceOperationStatusList[deviceIndexList[x]]);
         OperationStatus.DeviceOperationStatusList deviceOperationStatusList = jobStatus.deviceOperationStatusList[deviceIndexList[x]];
-        LedUCO.SetLedStatus(ref deviceOperationStatusList, this.newlogin);
+        JobUCO.SetDeviceApiAccount(deviceIndexList[x], out Login login, out DeviceApi deviceApi, jobStatus);
+        LedUCO.SetLedStatus(ref deviceOperationStatusList, login);
       }
     }
 
@@ -147,7 +148,8 @@ namespace Selmeria.Device.SoftwareUpgrade
           GlobalSettings._exportCSV.WriteToCSV(jobStatus.deviceOperationStatusList[deviceIndexList[index]]);
           OperationStatus.DeviceOperationStatusList deviceOperationStatusList =
             jobStatus.deviceOperationStatusList[deviceIndexList[index]];
-          LedUCO.SetLedStatus(ref deviceOperationStatusList, this.newlogin);
+          JobUCO.SetDeviceApiAccount(deviceIndexList[index], out Login login, out DeviceApi deviceApi, jobStatus);
+          LedUCO.SetLedStatus(ref deviceOperationStatusList, login);
         }
       }
     }
