@@ -45,9 +45,7 @@ namespace Selmeria.Utility
             debfilename = debInfo.debfilename;
             folderUrl = debInfo.folderUrl;
             string filePath = Path.GetFullPath(Path.Combine(folderName, debfilename));
-            if(debInfo.find && IsInsideFolder(folderName, filePath))
-                await DownloadFile(folderUrl + debfilename, filePath);
-            else
+            if(!debInfo.find || !IsInsideFolder(folderName, filePath) || !await DownloadFile(folderUrl + debfilename, filePath))
                 debfilename=string.Empty;
             return debfilename;
         }
