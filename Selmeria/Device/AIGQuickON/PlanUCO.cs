@@ -861,7 +861,7 @@ namespace Selmeria.Device.AIGQuickON
 
                 FileController fileController = new FileController();
 
-                string zipFileName = name + "_" + planId + ".zip";
+                string zipFileName = Path.GetFileName(name) + "_" + planId + ".zip";
                 string zipFilePath = Path.Combine((Path.GetDirectoryName(folderName)), zipFileName);
                 fileController.CreateZipFile(folderName, zipFilePath, password);
 
