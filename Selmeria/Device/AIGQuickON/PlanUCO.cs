@@ -1618,7 +1618,7 @@ namespace Selmeria.Device.AIGQuickON
 
             if (local)
             {
-                swZipFilePath = Directory.GetFiles(GlobalSettings._LoadTaskFolder, "*" + selectLoadPlan.planId + ".zip").Select(Path.GetFullPath).ToArray();
+                swZipFilePath = Directory.GetFiles(GlobalSettings._LoadTaskFolder, "*" + Path.GetFileName(selectLoadPlan.planId) + ".zip").Select(Path.GetFullPath).ToArray();
                 if (swZipFilePath.Length != 0)
                 {
                     zipFilePath = swZipFilePath[0];
