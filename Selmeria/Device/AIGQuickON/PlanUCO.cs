@@ -577,7 +577,7 @@ namespace Selmeria.Device.AIGQuickON
         private void CreatePlan_DoWork(object sender, DoWorkEventArgs e)
         {
             ExtractPlanPayload();          
-            CheckDownloadDeb();
+            CheckDownloadDeb().Wait();
             int packageStatusCode = CreatePackage(planProtection.planName, planProtection.password);
             DeviceOperationStatusForCreatePlan(GlobalSettings._createPlanStatus.deviceOperationStatusList, true);
 
