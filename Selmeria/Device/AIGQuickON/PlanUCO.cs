@@ -942,7 +942,7 @@ namespace Selmeria.Device.AIGQuickON
             return deviceOperationStatus;
         }
 
-        private async void SetDeviceOperationStatusList()
+        private void SetDeviceOperationStatusList()
         {
             GlobalSettings._logger.LogEvent("SetDeviceOperationStatusList1.." + GlobalSettings._createPlanStatus.allJobsCompleted);
             if (createPlan)
