@@ -1385,7 +1385,7 @@ namespace Selmeria.Device.AIGQuickON
 
                     for (int i = 0; i < latest.count; i++)
                     {
-                        if (latest.data[i].version == "" && latest.data[i].version == DebVersion)
+                        if (latest.data[i].version == DebVersion)
                         {
                             debUrl = latest.data[i].downloadUrl;
                             checkGetUrl = true;
