@@ -1362,7 +1362,7 @@ namespace Selmeria.Device.AIGQuickON
 
                 var response = client.Execute(request);
                 var statusCode = (int)response.StatusCode;
-                Versions = response.Content;
+                Versions = statusCode == 200 ? response.Content : string.Empty;
             }
             catch (Exception)
             {                
@@ -1374,7 +1374,7 @@ namespace Selmeria.Device.AIGQuickON
 
             try
             {
-                if (!Versions.Contains("400") && !Versions.Equals(string.Empty) && Versions != null)
+                if (!Versions.Equals(string.Empty) && Versions != null)
                 {
                     Selmeria.Utility.Repo.RepoInfo latest = Newtonsoft.Json.JsonConvert.DeserializeObject<Selmeria.Utility.Repo.RepoInfo>(Versions);
 
