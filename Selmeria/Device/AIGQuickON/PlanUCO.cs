@@ -285,23 +285,11 @@ namespace Selmeria.Device.AIGQuickON
         {
             dynamic result;
             string str = Convert.ToString(post);
-            str = str.Substring(1, str.Length - 2).Replace("\r\n", "").Replace("\n", "").Replace("\"", "").Replace(" ", "");
-            string[] substr = str.Split(",");
+            List<Newtonsoft.Json.Linq.JProperty> substr = Newtonsoft.Json.Linq.JObject.Parse(str).Properties().ToList();
             IDictionary<string, dynamic> completed = new System.Dynamic.ExpandoObject();
-            for (int j = 0; j < substr.Length; j++)
+            for (int j = 0; j < substr.Count; j++)
             {
-                string k = string.Empty;
-                k = substr[j];
-
-                if (substr[j].Contains("assignIotHub"))
-                {
-                    k = substr[j] + substr[j + 1];
-                    j++;
-                }
-
-                string[] t = k.Split(':');
-                completed.Add(t[0], t[1]);
-
+                completed.Add(substr[j].Name, substr[j].Value.Type == Newtonsoft.Json.Linq.JTokenType.String ? substr[j].Value.ToString() : substr[j].Value.ToString(Newtonsoft.Json.Formatting.None));
             }
 
             if (type == "azureDPS")
