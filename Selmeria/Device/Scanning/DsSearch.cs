@@ -348,6 +348,8 @@ namespace Selmeria.Device.Scanning
 
                 // Initialize search parameters
                 m_stop_search = false;
+                ds_search_started = false;
+                sds_search_started = false;
                 m_search_ip = ip;
                 m_search_cnt = cnt;
                 m_search_timeout = timeout;
@@ -395,6 +397,8 @@ namespace Selmeria.Device.Scanning
 
                 // Initialize search parameters
                 m_stop_search = false;
+                ds_search_started = false;
+                sds_search_started = false;
                 m_search_cnt = cnt;
                 m_search_timeout = timeout;
                 m_family = family;
