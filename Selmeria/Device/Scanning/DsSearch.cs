@@ -351,6 +351,7 @@ namespace Selmeria.Device.Scanning
                 ds_search_started = false;
                 sds_search_started = false;
                 m_search_ip = ip;
+                m_search_ip_array = Array.Empty<uint>();
                 m_search_cnt = cnt;
                 m_search_timeout = timeout;
                 CheckAddrFamiliy(m_search_ip, ref family);
