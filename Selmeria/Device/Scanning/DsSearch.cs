@@ -810,12 +810,12 @@ namespace Selmeria.Device.Scanning
                     }
                 }
 
+                uint tmpPseudoIpAddr = 0;
+                byte[] tmpMac = { 0, 0, 0, 0, 0, 0 };
                 try
                 {
                     DsList.OneInfoList[tmpIndex].userName = "";
                     DsList.OneInfoList[tmpIndex].password = "";
-                    uint tmpPseudoIpAddr = 0;
-                    byte[] tmpMac = { 0, 0, 0, 0, 0, 0 };
                     CheckLan(DsList.OneInfoList[tmpIndex], ref tmpPseudoIpAddr, ref tmpMac);
 
                     TPEInformation.Setting.logger.LogEvent("DS_DeviceInfo DsList.Count = {0}, tmpIndex = {1}, ip = {2}, MAC = {3}",
@@ -1203,12 +1203,6 @@ namespace Selmeria.Device.Scanning
                         return;
                     }
 
-                    if ((DsList.OneInfoList[tmpIndex].ds_info.flag & 1) == 0)
-                    {
-                        DSCI.DoDeleteIpForwardEntry(tmpPseudoIpAddr);
-                        DSCI.DoDeleteIpNetEntry(tmpPseudoIpAddr, DsList.OneInfoList[tmpIndex].ds_info.host_ip_addr, tmpMac);
-                    }
-
                     return;
                 }
                 catch (Exception error)
@@ -1216,6 +1210,14 @@ namespace Selmeria.Device.Scanning
                     TPEInformation.Setting.logger.LogEvent("DeviceInfo Error tmpIndex: {0}, Count: {1}", tmpIndex, DsList.OneInfoList.Count);
                     TPEInformation.Setting.logger.LogEvent("DeviceInfo Error : {0}", error);
                     return;
+                }
+                finally
+                {
+                    if ((DsList.OneInfoList[tmpIndex].ds_info.flag & 1) == 0)
+                    {
+                        DSCI.DoDeleteIpForwardEntry(tmpPseudoIpAddr);
+                        DSCI.DoDeleteIpNetEntry(tmpPseudoIpAddr, DsList.OneInfoList[tmpIndex].ds_info.host_ip_addr, tmpMac);
+                    }
                 }
             }
         }
@@ -1243,12 +1245,12 @@ namespace Selmeria.Device.Scanning
                     return;
                 }
 
+                uint tmpPseudoIpAddr = 0;
+                byte[] tmpMac = { 0, 0, 0, 0, 0, 0 };
                 try
                 {
                     DsList.OneInfoList[tmpIndex].userName = "";
                     DsList.OneInfoList[tmpIndex].password = "";
-                    uint tmpPseudoIpAddr = 0;
-                    byte[] tmpMac = { 0, 0, 0, 0, 0, 0 };
                     CheckLan(DsList.OneInfoList[tmpIndex], ref tmpPseudoIpAddr, ref tmpMac);
 
                     TPEInformation.Setting.logger.LogEvent("SDS_DeviceInfo DsList.Count = {0}, tmpIndex = {1}, ip = {2}, MAC = {3}",
@@ -1393,28 +1395,24 @@ namespace Selmeria.Device.Scanning
                     DsList.OneInfoList[tmpIndex].is_mgate = 0;
                     DsList.OneInfoList[tmpIndex].is_mgate_mos = 0;
 
-                    // Stop
-                    if ((DsList.OneInfoList[tmpIndex].ds_info.flag & 1) == 0)
-                    {
-                        if (m_stop_search)
-                        {
-                            return;
-                        }
-                        DSCI.DoDeleteIpForwardEntry(tmpPseudoIpAddr);
-                        DSCI.DoDeleteIpNetEntry(tmpPseudoIpAddr, DsList.OneInfoList[tmpIndex].ds_info.host_ip_addr, tmpMac);
-                    }
-
                     return;
                 }
                 catch (Exception error)
                 {
-                    uint tmpPseudoIpAddr = 0;
-                    byte[] tmpMac = { 0, 0, 0, 0, 0, 0 };
                     CheckLan(DsList.OneInfoList[tmpIndex], ref tmpPseudoIpAddr, ref tmpMac);
                     TPEInformation.Setting.logger.LogEvent("SDSDeviceInfo ip = {0}, MAC = {1}, tmpIndex = {2}",
                                             DSCI.IPAddressToString(DsList.OneInfoList[tmpIndex].ds_info.pseudo_ip_addr), BYTEtoMAC(tmpMac), tmpIndex);
                     TPEInformation.Setting.logger.LogEvent("SDSDeviceInfo Error : {0}", error);
                     return;
+                }
+                finally
+                {
+                    // Stop
+                    if ((DsList.OneInfoList[tmpIndex].ds_info.flag & 1) == 0)
+                    {
+                        DSCI.DoDeleteIpForwardEntry(tmpPseudoIpAddr);
+                        DSCI.DoDeleteIpNetEntry(tmpPseudoIpAddr, DsList.OneInfoList[tmpIndex].ds_info.host_ip_addr, tmpMac);
+                    }
                 }
             }
         }
