@@ -59,6 +59,12 @@ public class QuickOnPlanTests
         Assert.Equal("succeed", (string)body["data"]["allJobsCompleted"]);
         Assert.Equal(name, (string)body["data"]["planName"]);
         Assert.True(File.Exists(Path.Combine(GlobalSettings._SavePath, $"{name}_{planId}.zip")));
+
+        // a name with a folder separator is zipped in the plan folder, under its last part
+        planId = await CreatePlan("2024/05");
+        (_, body) = await client.Call(HttpMethod.Get, $"plan/{planId}/status");
+        Assert.Equal("succeed", (string)body["data"]["allJobsCompleted"]);
+        Assert.True(File.Exists(Path.Combine(GlobalSettings._SavePath, $"05_{planId}.zip")));
     }
 
     /// <summary>Downloads a created plan (GET plan/{id}?download=true) and uploads it (PUT plan), as the front end does.</summary>
@@ -262,7 +268,7 @@ public class QuickOnPlanTests
     {
         string planId = await CreatePlan("steps", "pw",
             "{\"enable\":true,\"isLocal\":false,\"auto\":false,\"url\":\"https://repo.prod.example/files/edge-agent_2.3.1-1234.yaml\"}",
-            "{\"enable\":true,\"serviceType\":\"thingsProCloud\",\"post\":{\"email\":\"user@example.com\",\"password\":\"Passw0rd!\",\"projectName\":\"Factory\",\"enableAutoConnect\":true,\"reconnectInterval\":60}}");
+            "{\"enable\":true,\"serviceType\":\"thingsProCloud\",\"post\":{\"email\":\"user@example.com\",\"password\":\"Pass,w0rd 2!\",\"projectName\":\"Factory\",\"enableAutoConnect\":true,\"reconnectInterval\":60}}");
         var (status, body) = await Upload("steps", planId, "pw");
         Assert.Equal(200, status);
         Assert.Equal("edge-agent_2.3.1-1234_armhf.deb", (string)body["data"]["softwareUpgrade"]["softwareUpgradeFileName"]);
@@ -270,6 +276,7 @@ public class QuickOnPlanTests
         var cloud = body["data"]["cloudService"]["cloudServiceList"][0];
         Assert.Equal("thingsProCloud", (string)cloud["serviceType"]);
         Assert.Equal("Factory", (string)cloud["post"]["projectName"]);
+        Assert.Equal("Pass,w0rd 2!", (string)cloud["post"]["password"]);
         Assert.Equal(JTokenType.Boolean, cloud["post"]["enableAutoConnect"].Type);
         Assert.Equal(60, (int)cloud["post"]["reconnectInterval"]);
     }

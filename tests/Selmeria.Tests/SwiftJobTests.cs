@@ -208,7 +208,11 @@ public class SwiftJobTests
         var row = await client.Run(HttpMethod.Post, "reset", new { deviceIpList = SwiftJob.Device, resetType = "factory" }, 400);
         Assert.Equal("succeed", (string)row["resetStatus"]);
         Assert.Equal("public", await Community());
-        // The reset ended the device's sessions: lock it, so that the next test unlocks it again.
+        // The reset ended the device's sessions: a job sent with the old one fails and locks the device; the revoke
+        // clears the program's sessions, so that the next test unlocks it again.
+        row = await client.Run(HttpMethod.Post, "ethernets", new { deviceIpList = SwiftJob.Device, enableMCM = false });
+        Assert.Equal("failed", (string)row["ethernetStatus"]);
+        Assert.True((bool)row["lockStatus"]);
         Assert.Equal(200, (await client.Call(HttpMethod.Post, "device/revoke")).status);
     }
 
