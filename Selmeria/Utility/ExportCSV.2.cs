@@ -57,9 +57,9 @@ namespace Selmeria.Utility
                 using (var sw = new StreamWriter(CsvPath, true))
                 {
                     if (item == null)
-                        sw.WriteLineAsync($"Model Name,Serial No.,Software Version,SoftwareUpgrade Status,Configuration Status,Registration Status,ChangePassword Status,Security Status,Status,IPv6,MAC Address,Last Updated Time");
+                        sw.WriteLine($"Model Name,Serial No.,Software Version,SoftwareUpgrade Status,Configuration Status,Registration Status,ChangePassword Status,Security Status,Status,IPv6,MAC Address,Last Updated Time");
                     else
-                        sw.WriteLineAsync($"{item.modelName},{item.serialNumber},{item.softwareVersion},{item.softwareUpgradeStatus},{item.configurationStatus},{item.registrationStatus},{item.passwordStatus},{item.securityStatus},{item.overallStatus},{item.ipAddress},{item.macAddress},{item.latestUpdatedTime}");
+                        sw.WriteLine($"{item.modelName},{item.serialNumber},{item.softwareVersion},{item.softwareUpgradeStatus},{item.configurationStatus},{item.registrationStatus},{item.passwordStatus},{item.securityStatus},{item.overallStatus},{item.ipAddress},{item.macAddress},{item.latestUpdatedTime}");
 
                     sw.Close();
                 }
@@ -72,7 +72,7 @@ namespace Selmeria.Utility
             {
                 using (var sw = new StreamWriter(CsvPath, true))
                 {
-                    sw.WriteLineAsync(text);
+                    sw.WriteLine(text);
                     sw.Close();
                 }
             }

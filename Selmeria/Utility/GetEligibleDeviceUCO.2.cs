@@ -23,7 +23,7 @@ namespace Selmeria.Utility
 
                 try
                 {
-                    if (response != null && !response.Contains("400") && !response.Equals(String.Empty))
+                    if (response != null && !response.Equals(String.Empty))
                     {
                         eligibleDevice = JsonConvert.DeserializeObject<EligibleDeviceRoot>(response);
                     }
@@ -79,7 +79,8 @@ namespace Selmeria.Utility
                 RestResponse response = client.Execute(request);
 
                 int iStatusCode = (int)response.StatusCode;
-                responseContent = response.Content;
+                if (response.IsSuccessful)
+                    responseContent = response.Content;
             }
             catch (Exception e)
             {

@@ -64,10 +64,13 @@ namespace Selmeria.Utility
                     restContent.IndexOf("token") != -1)
                 {
                     Root deviceInfo = JsonConvert.DeserializeObject<Root>(restContent);
-                    deviceToken = deviceInfo.data.token;
+                    if (deviceInfo?.data != null)
+                    {
+                        deviceToken = deviceInfo.data.token;
 
-                    if (deviceInfo.data.user.flag == "[passwordMustChange]") flagPwdChange = true;
-                    else flagPwdChange = false;
+                        if (deviceInfo.data.user?.flag == "[passwordMustChange]") flagPwdChange = true;
+                        else flagPwdChange = false;
+                    }
 
 
                 }
